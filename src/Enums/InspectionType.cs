@@ -1,0 +1,9 @@
+namespace DalvaNex.Client.Enums
+{
+    public enum InspectionType
+    {
+        Empty = 0,
+        Defect = 1,
+        Condition = 2,
+    }
+}

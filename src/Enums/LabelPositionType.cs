@@ -1,0 +1,9 @@
+namespace DalvaNex.Client.Enums
+{
+    public enum LabelPositionType
+    {
+        None = 0,
+        Left = 1,
+        Top = 2
+    }
+}

@@ -1,0 +1,8 @@
+namespace DalvaNex.Client.Enums
+{
+    public enum LoginStatusType
+    {
+        LoggedOut = 0,
+        LoggedIn = 1
+    }
+}

@@ -1,0 +1,8 @@
+namespace DalvaNex.Client.Enums
+{
+    public enum NavStack
+    {
+        Landing = 1,
+        Main = 2
+    }
+}

@@ -1,0 +1,9 @@
+namespace DalvaNex.Client.Enums
+{
+    public enum ServiceConnectionType
+    {
+        Full = 1,
+        Partial = 2,
+        None = 3
+    }
+}

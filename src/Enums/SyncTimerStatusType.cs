@@ -1,0 +1,8 @@
+namespace DalvaNex.Client.Enums
+{
+    public enum SyncTimerStatusType
+    {
+        Start = 0,
+        Stop = 1,
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace DalvaNex.Client.Exceptions
+{
+    /// <summary>
+    /// Carries no message; the exception type alone identifies the condition.
+    /// </summary>
+    public class TokenInvalidException : Exception
+    {
+        public TokenInvalidException()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace DalvaNex.Client.Helpers
+{
+    public static class JobHelper
+    {
+        static JobHelper()
+        {
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using System.IO;
+
+namespace DalvaNex.Client.Helpers
+{
+    public class StreamHelper
+    {
+        /// <summary>
+        /// Reads the whole stream from the start; the stream must support Length and seeking, and a
+        /// single Read call may return fewer bytes than asked.
+        /// </summary>
+        public static byte[] AsBytes(Stream stream)
+        {
+            if (stream == null)
+                return null;
+
+            byte[] bytes = new byte[stream.Length];
+            stream.Position = 0;
+            stream.Read(bytes, 0, bytes.Length);
+            return bytes;
+        }
+    }
+}
