@@ -1,4 +1,5 @@
 using FreshTinyIoC;
+using Xamarin.Essentials;
 using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.Services;
 using Refit;
@@ -69,11 +70,11 @@ namespace DalvaNex.Client
 
             container.Register<IVersionService, VersionService>().AsSingleton();
 
-            // Public Provisioning with Refit
-            const string provisioningServiceEndpoint = "https://provisioning.example";
+            // Public Provisioning with Refit; the address is a setting whose default is the public service
+            var provisioningServiceEndpoint = Preferences.Get("ProvisioningServiceUrl", "https://provisioning.example");
             // The Refit client is built eagerly here with a fixed base address, and its HttpClient
             // is kept for the life of the app rather than created per request.
-            var apiProvisioning = RestService.For<IApiProvision>(new HttpClient { BaseAddress = new System.Uri(provisioningServiceEndpoint) });
+            var apiProvisioning = RestService.For<IApiProvision>(new HttpClient { BaseAddress = new System.Uri(provisioningServiceEndpoint) }, new RefitSettings(new NewtonsoftJsonContentSerializer()));
             // Registers the already built instance, so ProvisioningService receives this exact
             // client whenever it is constructed.
             container.Register(apiProvisioning);

@@ -57,7 +57,7 @@ namespace DalvaNex.Client.Interfaces
         /// </summary>
         Task<TreeNodesResponse> GetTreeNodes(System.DateTime? from, int skip, int take, bool onlyActive = false);
         Task<TreeNodesResponse> GetTreeNodes(string treeNodeIds);
-        Task<ChangedTreeNodesResponse> GetChangedTreeNodes(string externalIds, System.DateTime? from);
+        Task<ChangedTreeNodesResponse> GetChangedTreeNodes(string externalIds, System.DateTime? from = null);
         Task<List<int>> GetGoneTreeNodes(string externalIds, System.DateTime? from);
         Task<bool> ChangeJobStatus(List<JobStatusHistoryView> statuses);
         /// <summary>

@@ -14,7 +14,7 @@ namespace DalvaNex.Client.Interfaces
         /// <summary>
         /// isDirty marks the saved job for upload on the next sync.
         /// </summary>
-        Task<bool> SaveInternalJob(JobMasterView job, bool isDirty);
+        Task<bool> SaveInternalJob(JobMasterView job, bool isDirty = true);
         Task<int> SaveExternalFieldBinaryData(int jobId, int pageFieldId, byte[] binaryData);
         Task<int> SaveInternalFieldBinaryData(JobFieldBinaryData binary);
         Task<bool> DeleteGridBinaryData(int jobId);

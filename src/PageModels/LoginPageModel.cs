@@ -391,6 +391,7 @@ namespace DalvaNex.Client.PageModels
                 {
                     LogService.TrackEvent("Login failure - user not configured in system", nameof(ProcessLogin));
                     await _dialogService.DisplayAlert("LoginErrorTitle", "OnlineLoginFailureMessage", "OK");
+                    _settingsService.IsLoggedIn = false;
                     return;
                 }
 
@@ -398,12 +399,14 @@ namespace DalvaNex.Client.PageModels
                 {
                     LogService.TrackEvent("Login failure - user does not belong to a crew", nameof(ProcessLogin));
                     await _dialogService.DisplayAlert("LoginErrorTitle", "OnlineLoginNoCrewMessage", "OK");
+                    _settingsService.IsLoggedIn = false;
                     return;
                 }
 
                 if (clientVersionCheckResult != VersionCheckResultType.VersionAvailable)
                 {
                     await DisplayInvalidVersionMessage(ApiType.Client, clientVersionCheckResult);
+                    _settingsService.IsLoggedIn = false;
                     return;
                 }
 

@@ -433,7 +433,7 @@ namespace DalvaNex.Client.Services
             return response;
         }
 
-        public async Task<ChangedTreeNodesResponse> GetChangedTreeNodes(string externalIds, DateTime? from)
+        public async Task<ChangedTreeNodesResponse> GetChangedTreeNodes(string externalIds, DateTime? from = null)
         {
             ChangedTreeNodesResponse response = null;
 

@@ -24,7 +24,7 @@ namespace DalvaNex.Client.Services
                 // A new client per call applies the caller's base URL and a timeout in
                 // milliseconds. A bad URL or a timeout is caught below and returns false.
                 var client = new HttpClient { BaseAddress = new Uri(clientUrl), Timeout = TimeSpan.FromMilliseconds(pingTimeout) };
-                var apiPing = RestService.For<IApiPing>(client);
+                var apiPing = RestService.For<IApiPing>(client, new RefitSettings(new NewtonsoftJsonContentSerializer()));
 
                 return await apiPing.Ping();
             }

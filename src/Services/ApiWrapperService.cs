@@ -35,7 +35,7 @@ namespace DalvaNex.Client.Services
             string versionBaseUrl = _versionService.VersionBaseUrl(ApiType.None, 0, 0, _settingsService.ClientServiceUrl);
 
             _apiClientVersion = RestService.For<IApiVersion>(
-                new HttpClient(new AuthenticatedHttpClientHandler(_serviceConnection, _apiAuthService)) { BaseAddress = new Uri(versionBaseUrl) }
+                new HttpClient(new AuthenticatedHttpClientHandler(_serviceConnection, _apiAuthService)) { BaseAddress = new Uri(versionBaseUrl) }, new RefitSettings(new NewtonsoftJsonContentSerializer())
             );
         }
 
@@ -61,7 +61,7 @@ namespace DalvaNex.Client.Services
             // AuthApiVersions setting only takes effect on a rebuild.
             string versionBaseUrl = _versionService.VersionBaseUrl(ApiType.Auth, App.MinAuthApiVersion, App.MaxAuthApiVersion, _settingsService.AuthServiceUrl);
             _apiPermission = RestService.For<IApiPermission>(
-                new HttpClient(new AuthenticatedHttpClientHandler(_serviceConnection, _apiAuthService)) { BaseAddress = new Uri(versionBaseUrl) }
+                new HttpClient(new AuthenticatedHttpClientHandler(_serviceConnection, _apiAuthService)) { BaseAddress = new Uri(versionBaseUrl) }, new RefitSettings(new NewtonsoftJsonContentSerializer())
             );
         }
 
@@ -83,7 +83,7 @@ namespace DalvaNex.Client.Services
         {
             string versionBaseUrl = _versionService.VersionBaseUrl(ApiType.Client, App.MinClientApiVersion, App.MaxClientApiVersion, _settingsService.ClientServiceUrl);
             _apiClient = RestService.For<IApiClient>(
-                new HttpClient(new AuthenticatedHttpClientHandler(_serviceConnection, _apiAuthService)) { BaseAddress = new Uri(versionBaseUrl) }
+                new HttpClient(new AuthenticatedHttpClientHandler(_serviceConnection, _apiAuthService)) { BaseAddress = new Uri(versionBaseUrl) }, new RefitSettings(new NewtonsoftJsonContentSerializer())
             );
         }
 
@@ -106,7 +106,7 @@ namespace DalvaNex.Client.Services
             // This service shares the client service URL and version range with ApiClient.
             string versionBaseUrl = _versionService.VersionBaseUrl(ApiType.Client, App.MinClientApiVersion, App.MaxClientApiVersion, _settingsService.ClientServiceUrl);
             _apiPrisaRaMetadata = RestService.For<IApiPrisaRaMetadata>(
-                new HttpClient(new AuthenticatedHttpClientHandler(_serviceConnection, _apiAuthService)) { BaseAddress = new Uri(versionBaseUrl) }
+                new HttpClient(new AuthenticatedHttpClientHandler(_serviceConnection, _apiAuthService)) { BaseAddress = new Uri(versionBaseUrl) }, new RefitSettings(new NewtonsoftJsonContentSerializer())
             );
         }
 

@@ -37,7 +37,7 @@ namespace DalvaNex.Client.Services
                     // the field stays null so the next read retries.
                     _apiAuth = RestService.For<IApiAuth>
                     (
-                        new HttpClient { BaseAddress = new Uri(baseAddress) }
+                        new HttpClient { BaseAddress = new Uri(baseAddress) }, new RefitSettings(new NewtonsoftJsonContentSerializer())
                     );
                 }
                 return _apiAuth;
@@ -57,7 +57,7 @@ namespace DalvaNex.Client.Services
 
                     _apiAuthVersion = RestService.For<IApiVersion>
                     (
-                        new HttpClient { BaseAddress = new Uri(baseAddress) }
+                        new HttpClient { BaseAddress = new Uri(baseAddress) }, new RefitSettings(new NewtonsoftJsonContentSerializer())
                     );
                 }
                 return _apiAuthVersion;

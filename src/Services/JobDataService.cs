@@ -146,7 +146,7 @@ namespace DalvaNex.Client.Services
         /// UpdateAsync matches on primary key, so job.Id must refer to an existing row. Always
         /// returns true; a failure surfaces as an exception.
         /// </summary>
-        public async Task<bool> SaveInternalJob(JobMasterView job, bool isDirty)
+        public async Task<bool> SaveInternalJob(JobMasterView job, bool isDirty = true)
         {
             SQLite.SQLiteAsyncConnection connection = await _sqliteService.GetDatabaseConnection();
             var jobMaster = new JobMaster(job)
@@ -718,7 +718,7 @@ namespace DalvaNex.Client.Services
             }
             catch (SQLite.SQLiteException e)
             {
-                _logService.LogException(e, method: "RunSql");
+                _logService.LogException(e, callerMemberName: "RunSql");
                 retval = false;
             }
             return retval;

@@ -26,7 +26,7 @@ namespace DalvaNex.Client.Services
 
                 // Invariant culture keeps a dot as the decimal separator in every locale. Latitude
                 // comes first, and %2C is an encoded comma.
-                var uri = new Uri(String.Format(CultureInfo.InvariantCulture, "https://api.what3words.com/v3/convert-to-3wa?coordinates={0}%2C{1}&key=YOUR_W3W_API_KEY", latitude, longitude));
+                var uri = new Uri(String.Format(CultureInfo.InvariantCulture, "{2}/v3/convert-to-3wa?coordinates={0}%2C{1}&key=YOUR_W3W_API_KEY", latitude, longitude, Xamarin.Essentials.Preferences.Get("W3WServiceUrl", "https://api.what3words.com")));
                 var response = await _client.GetAsync(uri);
                 if (response.IsSuccessStatusCode)
                 {
