@@ -9,12 +9,12 @@ namespace DalvaNex.Client.Helpers
     {
         private static readonly Double Epsilon = 0.001;
 
-        public static bool Near(double a, double b) => Math.Abs(a - b) <= Epsilon;
-        public static bool NotNear(double a, double b) => Math.Abs(a - b) > Epsilon;
+        public static bool Near(this double a, double b) => Math.Abs(a - b) <= Epsilon;
+        public static bool NotNear(this double a, double b) => Math.Abs(a - b) > Epsilon;
         /// <summary>
         /// Greater and Less need a gap above the tolerance, so 1.0 against 1.0005 is neither.
         /// </summary>
-        public static bool Greater(double a, double b) => a - b > Epsilon;
-        public static bool Less(double a, double b) => b - a > Epsilon;
+        public static bool Greater(this double a, double b) => a - b > Epsilon;
+        public static bool Less(this double a, double b) => b - a > Epsilon;
     }
 }

@@ -2,13 +2,13 @@ using System.IO;
 
 namespace DalvaNex.Client.Helpers
 {
-    public class StreamHelper
+    public static class StreamHelper
     {
         /// <summary>
         /// Reads the whole stream from the start; the stream must support Length and seeking, and a
         /// single Read call may return fewer bytes than asked.
         /// </summary>
-        public static byte[] AsBytes(Stream stream)
+        public static byte[] AsBytes(this Stream stream)
         {
             if (stream == null)
                 return null;
