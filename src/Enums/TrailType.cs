@@ -5,5 +5,7 @@ namespace DalvaNex.Client.Enums
         OVERVIEW = 0,
         POINT = 1,
         LINE = 2,
+        // The overview trail is drawn as a polygon: MapBase names it POLYGON, rules may use either name.
+        POLYGON = OVERVIEW,
     }
 }

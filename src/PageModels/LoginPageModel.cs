@@ -426,7 +426,7 @@ namespace DalvaNex.Client.PageModels
 
         /// <summary>
         /// Shows an alert only when the version is below the minimum or above the maximum.
-        /// VersionNotFound shows nothing, even though callers still treat it as a failure.
+        /// NoVersions shows nothing, even though callers still treat it as a failure.
         /// </summary>
         private async Task DisplayInvalidVersionMessage(ApiType auth, VersionCheckResultType versionCheckResult)
         {
@@ -462,7 +462,7 @@ namespace DalvaNex.Client.PageModels
                     }
                     break;
 
-                case VersionCheckResultType.VersionNotFound:
+                case VersionCheckResultType.NoVersions:
                 case VersionCheckResultType.VersionAvailable:
                     break;
             }
@@ -471,7 +471,7 @@ namespace DalvaNex.Client.PageModels
             {
                 var invalidApiMessage = Translator.Translate(invalidApiMessageKey);
                 IsBusy = false;
-                await _dialogService.DisplayAlert(invalidApiTitle, invalidApiMessage, okText);
+                await _dialogService.DisplayUntranslatedAlert(invalidApiTitle, invalidApiMessage, okText);
             }
         }
 

@@ -2383,7 +2383,7 @@ namespace DalvaNex.Client.Services
                 var assetIdField = FieldHelper.GetControlByFieldName(assetIdFieldParam);
                 var assetClassIdField = FieldHelper.GetControlByFieldName(assetClassIdFieldParam);
                 var componentIdField = FieldHelper.GetControlByFieldName(componentIdFieldParam);
-                var pageType = (PrisaRaPageType)Enum.Parse(typeof(PrisaRaPageType), pageTypeString);
+                var pageType = (AssetTabType)Enum.Parse(typeof(AssetTabType), pageTypeString);
                 var assetId = assetIdField.Text;
                 var assetIdValid = (!string.IsNullOrEmpty(assetId));
                 var assetClassIdValid = int.TryParse(assetClassIdField.Text, out var assetClassId);
@@ -2434,7 +2434,7 @@ namespace DalvaNex.Client.Services
         /// Only popup pages can be swapped. The generated collection must contain exactly one page,
         /// or nothing changes.
         /// </summary>
-        private async Task RenderPrisaRaPageControls(int assetClassId, int componentId, PageRulePanel pageRulePanel, PrisaRaPageType pageType)
+        private async Task RenderPrisaRaPageControls(int assetClassId, int componentId, PageRulePanel pageRulePanel, AssetTabType pageType)
         {
             var currentPageWizardPageControl = FieldHelper.WizardPages.CurrentPage;
             if (!currentPageWizardPageControl.IsPopupPage)

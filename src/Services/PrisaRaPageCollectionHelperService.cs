@@ -37,7 +37,7 @@ namespace DalvaNex.Client.Services
             _logService = logService;
         }
 
-        public async Task<PageCollectionView> GeneratePageCollection(PrisaRaPageType prisaRaPageType, int assetClassGroupId, int assetClassId, int componentId)
+        public async Task<PageCollectionView> GeneratePageCollection(AssetTabType prisaRaPageType, int assetClassGroupId, int assetClassId, int componentId)
         {
             var pageTypeId = (int)prisaRaPageType;
 
@@ -245,7 +245,7 @@ namespace DalvaNex.Client.Services
                 IsReadOnly = isReadonly,
                 IsVisible = isVisible,
                 IsMandatory = (!isReadonly) && isMandatory,
-                LabelPositionTypeId = (int)LabelPositionType.Above,
+                LabelPositionTypeId = (int)LabelPositionType.Top,
                 IsSystemField = false,
                 IsSingleControlOnPage = false,
                 Parameters = parameters,
@@ -274,7 +274,7 @@ namespace DalvaNex.Client.Services
                 IsReadOnly = true,
                 IsVisible = true,
                 IsMandatory = false,
-                LabelPositionTypeId = (int)LabelPositionType.Above,
+                LabelPositionTypeId = (int)LabelPositionType.Top,
                 IsSystemField = false,
                 IsSingleControlOnPage = false,
                 Parameters = new List<ParameterView> { new ParameterView { TypeId = (int)ParameterType.InstructionLabelBold, Value = "Y" } },

@@ -44,7 +44,7 @@ namespace DalvaNex.Client.Services
                     }
                     else
                     {
-                        connectionType = _settingsService.CanSyncOnlyOnWifi ? ServiceConnectionType.ReadOnly : ServiceConnectionType.Full;
+                        connectionType = _settingsService.CanSyncOnlyOnWifi ? ServiceConnectionType.Partial : ServiceConnectionType.Full;
                     }
                 }
             }

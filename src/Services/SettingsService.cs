@@ -1016,12 +1016,12 @@ namespace DalvaNex.Client.Services
         {
             get
             {
-                // AuthProvider.None also means "not loaded", so while the stored value is None,
+                // AuthProvider.Unknown also means "not loaded", so while the stored value is Unknown,
                 // storage is read on every get.
-                if (_authProvider == AuthProvider.None)
+                if (_authProvider == AuthProvider.Unknown)
                 {
                     // Stored as the enum's integer value.
-                    _authProvider = (AuthProvider)Preferences.Get("AuthProvider", (int)AuthProvider.None);
+                    _authProvider = (AuthProvider)Preferences.Get("AuthProvider", (int)AuthProvider.Unknown);
                 }
                 return _authProvider;
             }
