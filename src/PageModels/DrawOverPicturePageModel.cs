@@ -10,6 +10,7 @@ namespace DalvaNex.Client.PageModels
     using SkiaSharp;
     using SkiaSharp.Views.Forms;
     using Xamarin.Forms;
+    using GestureState = DalvaNex.Client.Effects.GestureState;
 
     public partial class DrawOverPicturePageModel : BasePopupPageModel
     {
