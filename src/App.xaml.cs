@@ -115,5 +115,13 @@ namespace DalvaNex.Client
             var toResumeMessage = new ChangeSyncTimerRunStatusMessage() { CanRun = true };
             _messagingService.Publish<ChangeSyncTimerRunStatusMessage>(toResumeMessage, "ChangeSyncRun");
         }
+
+        /// <summary>
+        /// The platform hands over an app link (URI scheme); the pages that subscribe act on it.
+        /// </summary>
+        protected override void OnAppLinkRequestReceived(Uri uri)
+        {
+            _messagingService.Publish(new UriSchemeMessage { Uri = uri });
+        }
     }
 }

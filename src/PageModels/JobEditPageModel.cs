@@ -5,7 +5,6 @@ using DalvaNex.Client.Helpers;
 using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.Messages;
 using DalvaNex.Client.Models;
-using DalvaNex.Client.Views;
 
 namespace DalvaNex.Client.PageModels
 {

@@ -3,10 +3,7 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using DalvaNex.Client.Assets;
 using DalvaNex.Client.CustomControls;
-using DalvaNex.Client.ViewModels;
-using DalvaNex.Client.Utilities;
 using Xamarin.Forms.Xaml.Diagnostics;
 
 namespace DalvaNex.Client.Pages

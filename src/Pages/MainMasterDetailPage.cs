@@ -1,6 +1,5 @@
 using System;
 using FreshMvvm;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 using DalvaNex.Client.Enums;
 using DalvaNex.Client.Interfaces;
@@ -37,7 +36,7 @@ namespace DalvaNex.Client.Pages
             MasterBehavior = MasterBehavior.Popover;
             // Swipe to open the menu is turned off on iOS, so the menu opens there only when
             // IsPresented is set.
-            IsGestureEnabled = DeviceInfo.Platform != DevicePlatform.iOS;
+            IsGestureEnabled = Device.RuntimePlatform != Device.iOS;
 
             Master = FreshPageModelResolver.ResolvePageModel<MainMasterPageModel>();
         }

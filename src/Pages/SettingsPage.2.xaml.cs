@@ -1,7 +1,6 @@
 using System.Resources;
 using DalvaNex.Client.Behaviors;
 using DalvaNex.Client.CustomControls;
-using DalvaNex.Client.Extensions;
 using DalvaNex.Client.Helpers;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

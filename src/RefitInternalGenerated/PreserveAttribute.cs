@@ -1,20 +1,10 @@
 using DalvaNex.Client.Interfaces;
-using DalvaNex.Client.Models.Authentication;
-using DalvaNex.Client.Models.Common;
-using DalvaNex.Client.Models.Info;
-using DalvaNex.Client.Models.JobList;
-using DalvaNex.Client.Models.NearbyAssets;
-using DalvaNex.Client.Models.Notifications;
-using DalvaNex.Client.Models.SystemInfo;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
-using Plugin.Media.Abstractions;
 using Xamarin.Forms;
-using DalvaNex.Client.Models.Provisioning;
 using DalvaNex.Client.Models;
-using DalvaNex.Client.Models.CameraMetadata;
 /* ReSharper disable once CheckNamespace */
 namespace DalvaNex.Client.RefitInternalGenerated
 {

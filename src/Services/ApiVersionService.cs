@@ -5,9 +5,7 @@ using System.Collections.Generic;
 using DalvaNex.Client.Models;
 using DalvaNex.Client.Exceptions;
 using Refit;
-using DalvaNex.Client.Resx;
 using System;
-using Essential.Interfaces;
 
 namespace DalvaNex.Client.Services
 {

@@ -82,6 +82,8 @@ namespace DalvaNex.Client.Services
         {
             // string.Format throws when format is null or refers to more arguments than are given.
             var message = string.Format(format, args);
+            // Standard error, like the analytics log lines; standard output is the app's screen.
+            Console.Error.WriteLine($"[{severity}] {message}");
         }
 
         private static string Truncate(string value, int length)

@@ -9,9 +9,7 @@ using SQLite;
 using Xamarin.Essentials;
 using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.Models;
-using DalvaNex.Client.ViewModels;
 using Newtonsoft.Json;
-using DalvaNex.Client.Repositories;
 
 namespace DalvaNex.Client.Services
 {

@@ -40,6 +40,7 @@ namespace DalvaNex.Client.Services
                 Application.Current.Resources["ThemedBackgroundColor"] = Application.Current.Resources["LightBackgroundColor"];
                 Application.Current.Resources["ThemedPaperColor"] = Application.Current.Resources["LightPaperColor"];
                 Application.Current.Resources["ThemedTextColor"] = Application.Current.Resources["LightTextColor"];
+                Application.Current.Resources["ThemedHintColor"] = Application.Current.Resources["LightHintColor"];
                 Application.Current.Resources["ThemedLiteBarColor"] = Application.Current.Resources["LightLiteBarColor"];
                 Application.Current.Resources["ThemedItemHighlightColor"] = Application.Current.Resources["LightItemHighlightColor"];
                 Application.Current.Resources["ThemedPadColor"] = Application.Current.Resources["LightPadColor"];
