@@ -1,6 +1,8 @@
 using DalvaNex.Client.Helpers;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DalvaNex.Client.Tests
 {
     /// <summary>
