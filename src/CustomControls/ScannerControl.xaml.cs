@@ -144,6 +144,9 @@ namespace DalvaNex.Client.CustomControls
         public override async Task UpdateFieldValue(string text, byte[] bytes, bool isLoading)
         {
             SetControlType();
+            // The loaded code goes into the data, else a stored value shows as empty.
+            BaseControl.GetData().ScanCode = text;
+            BaseControl.Refresh();
             await base.UpdateFieldValue(text, bytes, isLoading);
             await ControlValueChanged(isLoading);
         }

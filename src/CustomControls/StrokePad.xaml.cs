@@ -117,6 +117,7 @@ namespace DalvaNex.Client.CustomControls
         private partial class Drawing
         {
             public double StrokeWidth { get; set; }
+            public Color StrokeColor { get; set; }
 
             public bool Active
             {

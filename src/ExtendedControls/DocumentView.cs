@@ -11,7 +11,7 @@ namespace DalvaNex.Client.ExtendedControls
             : base()
         {
             // Binds Data to a property of the same name on the BindingContext, two-way.
-            SetBinding(DataProperty, "Data", BindingMode.TwoWay);
+            this.SetBinding(DataProperty, "Data", BindingMode.TwoWay);
         }
 
         public DocumentData Data

@@ -13,6 +13,7 @@ namespace DalvaNex.Client.Interfaces
         Action OnFit { get; set; }
         Action OnZoomIn { get; set; }
         Action OnZoomOut { get; set; }
+        Action<Xamarin.Forms.Color> OnPickColor { get; set; }
 
         /// <summary>
         /// The Update methods enable or disable each button to match the drawing's current state.

@@ -8,6 +8,6 @@ namespace DalvaNex.Client.Interfaces
         /// width and height are nullable so either can be left out; the scale and quality values
         /// are passed through as given.
         /// </summary>
-        Task<byte[]> ResizeImage(byte[] data, uint? width, uint? height, float scale, float quality);
+        Task<byte[]> ResizeImage(byte[] data, uint? width = null, uint? height = null, float scale = 1, float quality = 1);
     }
 }

@@ -11,6 +11,7 @@ namespace DalvaNex.Client.Models
         public string PageTitle { get; set; }
         public string StrokeData { get; set; }
         public double StrokeWidth { get; set; }
+        public Xamarin.Forms.Color StrokeColor { get; set; }
         public Action<string, byte[]> OnResult { get; set; }
     }
 }

@@ -10,6 +10,7 @@ namespace DalvaNex.Client.PageModels
     using SkiaSharp;
     using SkiaSharp.Views.Forms;
     using Xamarin.Forms;
+    using GestureState = DalvaNex.Client.Effects.GestureState;
 
     public partial class DrawOverPicturePageModel : BasePopupPageModel
     {
@@ -95,6 +96,7 @@ namespace DalvaNex.Client.PageModels
             public double Width { get; }
             public double Height { get; }
             public double StrokeWidth { get; set; }
+            public Color StrokeColor { get; set; }
 
             public double OffsetX
             {

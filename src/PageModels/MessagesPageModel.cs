@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using DalvaNex.Client.Enums;
-using DalvaNex.Client.Extensions;
 using DalvaNex.Client.Helpers;
 using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.Messages;

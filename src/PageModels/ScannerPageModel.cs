@@ -1,5 +1,4 @@
 using DalvaNex.Client.Enums;
-using DalvaNex.Client.Extensions;
 using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.Models;
 using System;

@@ -30,6 +30,7 @@ namespace DalvaNex.Client.PageModels
         private Command _syncOnlyOnWiFiCommand;
         private Command _savePhotosToGalleryCommand;
         private Command _saveBaseUrlCommand;
+        private Command _deleteOfflineDataCommand;
         private bool _isDarkTheme;
         private bool _isStatusIndicator;
         private bool _canSyncOnlyOnWifi;
@@ -87,6 +88,10 @@ namespace DalvaNex.Client.PageModels
         public Command SaveBaseUrlCommand => _saveBaseUrlCommand ??
                                                      (_saveBaseUrlCommand =
                                                          new Command(SaveBaseUrl));
+
+        public Command DeleteOfflineDataCommand => _deleteOfflineDataCommand ??
+                                                   (_deleteOfflineDataCommand =
+                                                       new Command(async () => await DeleteOfflineData()));
 
         /// <summary>
         /// Only the service address waits for an explicit save command. Typing into BaseUrl alone
@@ -179,6 +184,7 @@ namespace DalvaNex.Client.PageModels
             RaisePropertyChanged(nameof(SavePhotosToGalleryCaption));
             RaisePropertyChanged(nameof(YesCaption));
             RaisePropertyChanged(nameof(NoCaption));
+            RaisePropertyChanged(nameof(DeleteOfflineDataCaption));
             RaisePropertyChanged(nameof(PageTitle));
 
             // Other screens learn of the language change through this message, because they bind
@@ -314,6 +320,8 @@ namespace DalvaNex.Client.PageModels
         public string YesCaption => Translator.Translate("Yes");
 
         public string NoCaption => Translator.Translate("No");
+
+        public string DeleteOfflineDataCaption => Translator.Translate("DeleteOfflineData");
 
         public string LanguageCode
         {

@@ -17,6 +17,7 @@ namespace DalvaNex.Client.PageModels
         public IStrokePadHandler _strokePadHandler;
 
         private double _strokeWidth;
+        private Color _strokeColor;
 
 
         public SignaturePageModel(ILogService logService,

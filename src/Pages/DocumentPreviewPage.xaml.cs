@@ -41,7 +41,7 @@ namespace DalvaNex.Client.Pages
         public DocumentPreviewPage()
         {
             InitializeComponent();
-            SetBinding(IsLoadingProperty, "IsLoading", BindingMode.OneWay);
+            this.SetBinding(IsLoadingProperty, "IsLoading", BindingMode.OneWay);
         }
     }
 }

@@ -66,8 +66,8 @@ namespace DalvaNex.Client.Pages
             // These bindings copy BarHandler and CanvasHandler into the binding context's
             // properties of the same names. This lets the drawing logic receive the page's
             // handlers and attach its callbacks.
-            SetBinding(BarHandlerProperty, nameof(BarHandler), BindingMode.OneWayToSource);
-            SetBinding(CanvasHandlerProperty, nameof(CanvasHandler), BindingMode.OneWayToSource);
+            this.SetBinding(BarHandlerProperty, nameof(BarHandler), BindingMode.OneWayToSource);
+            this.SetBinding(CanvasHandlerProperty, nameof(CanvasHandler), BindingMode.OneWayToSource);
 
             // This is assigned after SetBinding, so the OneWayToSource binding pushes the new
             // value to the source.
@@ -300,6 +300,8 @@ namespace DalvaNex.Client.Pages
             public Action OnZoomOut { get; set; }
 
             public Action<bool> OnZoomOutState { get; set; }
+
+            public Action<Color> OnPickColor { get; set; }
 
             public void UpdateUndoState(bool available)
             {

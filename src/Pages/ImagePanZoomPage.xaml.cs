@@ -1,5 +1,3 @@
-using DalvaNex.Client.Extensions;
-using DalvaNex.Client.ViewModels;
 using FreshMvvm;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

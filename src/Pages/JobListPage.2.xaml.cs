@@ -49,6 +49,19 @@ namespace DalvaNex.Client.Pages
             offlineIcon.BackgroundColor = Color.Transparent;
             statusStack.Children.Add( offlineIcon );
 
+            // Messages: opens the list; the glyph shows an alert mark while any message is unread.
+            var messagesIcon = new Label { Text = "\uDB80\uDDEE", VerticalOptions = LayoutOptions.Center };
+            messagesIcon.SetDynamicResource( VisualElement.StyleProperty, "IconLabel" );
+            messagesIcon.Triggers.Add( new DataTrigger( typeof( Label ) )
+            {
+                Binding = new Binding( "HaveMessages" ), Value = true,
+                Setters = { new Setter { Property = Label.TextProperty, Value = "\uDB81\uDECF" } }
+            } );
+            var messagesTap = new TapGestureRecognizer();
+            messagesTap.SetBinding( TapGestureRecognizer.CommandProperty, "ShowMessagesCommand" );
+            messagesIcon.GestureRecognizers.Add( messagesTap );
+            statusStack.Children.Add( messagesIcon );
+
             var jobCountBadge = new Badge();
             jobCountBadge.SetBinding( Badge.BadgeTextProperty, "JobCount" );
             jobCountBadge.SetDynamicResource( VisualElement.BackgroundColorProperty, "ThemedPaperColor" );

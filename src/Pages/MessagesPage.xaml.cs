@@ -1,6 +1,5 @@
 using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Resources;
-using DalvaNex.Client.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -26,12 +26,11 @@ namespace DalvaNex.Client.Pages
         public ScannerPage()
         {
             InitializeComponent();
-            SetBinding(ScanTypeProperty, nameof(ScanType), BindingMode.OneWay);
+            this.SetBinding(ScanTypeProperty, nameof(ScanType), BindingMode.OneWay);
             // OneWayToSource means ScanCode only flows out to the view model's ScanCode, never
             // back in.
-            SetBinding(ScanCodeProperty, nameof(ScanCode), BindingMode.OneWayToSource);
-            SetBinding(ScanInfoProperty, nameof(ScanInfo), BindingMode.OneWay);
-            SetBinding(ScanInfoProperty, nameof(ScanInfo), BindingMode.OneWay);
+            this.SetBinding(ScanCodeProperty, nameof(ScanCode), BindingMode.OneWayToSource);
+            this.SetBinding(ScanInfoProperty, nameof(ScanInfo), BindingMode.OneWay);
         }
 
         private void OnTagReceived(ITagInfo tagInfo)

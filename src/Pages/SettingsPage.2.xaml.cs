@@ -1,7 +1,5 @@
-using System.Resources;
 using DalvaNex.Client.Behaviors;
 using DalvaNex.Client.CustomControls;
-using DalvaNex.Client.Extensions;
 using DalvaNex.Client.Helpers;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -124,6 +122,13 @@ namespace DalvaNex.Client.Pages
             completedBehavior.SetBinding(EventToCommandBehavior.CommandProperty, "SaveBaseUrlCommand");
             baseUrlEditor.Behaviors.Add(completedBehavior);
             layoutGrid.Children.Add(baseUrlEditor);
+
+            // Delete offline data
+            var deleteButton = new Button { Margin = new Thickness(0, 20, 0, 0), VerticalOptions = LayoutOptions.Start };
+            deleteButton.SetBinding(Button.TextProperty, "DeleteOfflineDataCaption");
+            deleteButton.SetBinding(Button.CommandProperty, "DeleteOfflineDataCommand");
+            Grid.SetRow(deleteButton, 12);
+            layoutGrid.Children.Add(deleteButton);
 
             Content = new ScrollView
             {

@@ -1,8 +1,3 @@
-using DalvaNex.Client.Shared;
-using DalvaNex.Client.Shared.Models;
-using DalvaNex.Client.Shared.Models.Unexposed;
-using DalvaNex.Client.Shared.ViewModels;
-using DalvaNex.Core;
 using FreshMvvm;
 using Newtonsoft.Json;
 using Xamarin.Essentials;

@@ -1,20 +1,5 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Rg.Plugins.Popup;
-using Rg.Plugins.Popup.Pages;
-using DalvaNex.Client.Station;
-using DalvaNex.Client.Charge;
-using DalvaNex.Client.ViewModels;
-using DalvaNex.Client.Utilities;
-using Esri.ArcGISRuntime.Geometry;
-using Esri.ArcGISRuntime.Data;
-using Esri.ArcGISRuntime.Security;
-using Microsoft.Identity.Client;
-using Essential.Interfaces;
-using DalvaNex.Client.Station.AssetManagement;
-
-using DalvaNex.Client.Utilities.DalvaNexErrors;
-using Esri.ArcGISRuntime.Data.UtilityNetworks;
 
 namespace DalvaNex.Client.Pages
 {
@@ -27,7 +12,7 @@ namespace DalvaNex.Client.Pages
         /// </summary>
         public SettingsPage()
         {
-            // Loads the layout from the paired XAML; named elements stay null until this has run.
+            // Builds the layout in code (SettingsPage.2); there is no XAML for this page.
             InitializeComponent();
             
         }

@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Interfaces;
 using Newtonsoft.Json;
-using DalvaNex.Client.Shared.ViewModels.M01;
 
 namespace DalvaNex.Client.Pages
 {
