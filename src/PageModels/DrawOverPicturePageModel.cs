@@ -96,6 +96,7 @@ namespace DalvaNex.Client.PageModels
             public double Width { get; }
             public double Height { get; }
             public double StrokeWidth { get; set; }
+            public Color StrokeColor { get; set; }
 
             public double OffsetX
             {

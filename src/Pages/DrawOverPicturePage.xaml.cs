@@ -301,6 +301,8 @@ namespace DalvaNex.Client.Pages
 
             public Action<bool> OnZoomOutState { get; set; }
 
+            public Action<Color> OnPickColor { get; set; }
+
             public void UpdateUndoState(bool available)
             {
                 OnUndoState?.Invoke(available);

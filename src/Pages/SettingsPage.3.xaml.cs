@@ -1,3 +1,4 @@
+using FreshMvvm;
 using Newtonsoft.Json;
 using Xamarin.Essentials;
 using Xamarin.Forms;
