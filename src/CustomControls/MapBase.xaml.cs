@@ -32,6 +32,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Forms.Internals;
 using Command = Xamarin.Forms.Command;
+using PermissionStatus = Plugin.Permissions.Abstractions.PermissionStatus;
 using GeometryHelper = DalvaNex.Client.Helpers.GeometryHelper;
 using Point = Xamarin.Forms.Point;
 
@@ -1041,6 +1042,10 @@ namespace DalvaNex.Client.CustomControls
         private bool _MapView_LocationDisplayLoaded;
         private MapLocationDataSource mapLocationDataSource;
         private const int FakeMapGroupIdSnailTrail = -1;
+        /// <summary>
+        /// How far (device-independent units) from a tap a graphic still counts as tapped.
+        /// </summary>
+        private const int TapTolerance = 10;
 
         private async void MapView_NavigationCompleted(object sender, EventArgs e)
         {
@@ -1418,7 +1423,7 @@ namespace DalvaNex.Client.CustomControls
                 {
                     // Job and depot graphics are searched together, and the nearest graphic
                     // decides which callout is shown.
-                    var graphic = MapHelper.FindNearestGraphic(overlays, e.Location, MapView);
+                    var graphic = MapHelper.FindNearestGraphic(overlays, e.Location, MapView, TapTolerance);
                     if (graphic != null)
                     {
                         if (graphic.GraphicsOverlay.Id.SameAs(_jobListGraphicsOverlay.Id))
@@ -1440,7 +1445,7 @@ namespace DalvaNex.Client.CustomControls
         public async Task SelectAssetAsync(GeoViewInputEventArgs e, bool isSingleSelectionMode)
         {
             // Graphics are identified within 10 device-independent units of the tap.
-            const int tolerance = 10;
+            const int tolerance = TapTolerance;
             const bool returnPopupsOnly = false;
 
             var screenPoint = e.Position;
@@ -1490,7 +1495,7 @@ namespace DalvaNex.Client.CustomControls
                 await CloseMapSearchPanel();
 
                 //find nearest graphics to onscreen location
-                var graphic = MapHelper.FindNearestGraphic(graphics, tapLocation, MapView);
+                var graphic = MapHelper.FindNearestGraphic(graphics, tapLocation, MapView, tolerance);
 
                 if (graphic != null)
                 {
@@ -2200,6 +2205,52 @@ namespace DalvaNex.Client.CustomControls
             }
         }
 
+        private async Task SearchKeywordAsync()
+        {
+            // An asset key is tried before an address. ShowAssetSelectionList clears SearchText,
+            // so the keyword is read first and put back after.
+            var keyword = SearchText;
+            var graphics = await _gisDataService.GetAssetGraphicsByKeyword(_selectedAssetClasses, keyword,
+                AddressSearchMode.AssetKey, PrisaRaModeIsEnabled);
+            if (graphics.Count == 0)
+            {
+                graphics = await _gisDataService.GetAssetGraphicsByKeyword(_selectedAssetClasses, keyword,
+                    AddressSearchMode.Address, PrisaRaModeIsEnabled);
+            }
+
+            ShowAssetSelectionList(graphics);
+            SearchText = keyword;
+        }
+
+        private async void LocationDisplay_LocationChangedAsync(object sender, Esri.ArcGISRuntime.Location.Location e)
+        {
+            var point = e?.Position;
+            if (point == null)
+                return;
+
+            // Each fix extends the trails being recorded; when both run, the overview trail is
+            // the one drawn.
+            SnailTrailBuilder shown = null;
+            foreach (var builder in new[] { _miniSnailTrailBuilder, _overviewSnailTrailBuilder })
+            {
+                if (builder.Started)
+                {
+                    builder.Add(point);
+                    shown = builder;
+                }
+            }
+
+            // One point is not drawn: reading SnailTrail would widen it into its buffer.
+            if (shown == null || shown.Count < 2)
+                return;
+
+            await Device.InvokeOnMainThreadAsync(() =>
+            {
+                _currentSnailTrailOverlay.Graphics.Clear();
+                _currentSnailTrailOverlay.Graphics.Add(new Graphic(shown.SnailTrail));
+            });
+        }
+
         private async Task SubAssetSelectedHanlder(JobAssetView asset)
         {
             if (!asset.IsNullOrEmpty())
@@ -2480,7 +2531,7 @@ namespace DalvaNex.Client.CustomControls
         public async Task<string> StopSnailTrail(TrailType trailType)
         {
             String wkt = null;
-            if (trailType == TrailType.POLYGON)
+            if (trailType == TrailType.OVERVIEW)
             {
                 if (_overviewSnailTrailBuilder.Started == true)
                 {
@@ -2551,7 +2602,7 @@ namespace DalvaNex.Client.CustomControls
 
         public async Task StartSnailTrail(TrailType trailType)
         {
-            if (trailType == TrailType.POLYGON)
+            if (trailType == TrailType.OVERVIEW)
             {
                 // A trail already in progress is not restarted, so repeated starts keep the
                 // recorded points.
@@ -2783,6 +2834,7 @@ namespace DalvaNex.Client.CustomControls
         private Command _clearSubAssetCommand;
         private Command _closeMapSearchPanelTappedCommand;
         private Command _mapSearchPanelSelectedCommand;
+        private Command _searchKeywordCommand;
         private SnailTrail _currentSnailTrail;
         private String _transactionId;
 
@@ -2854,7 +2906,16 @@ namespace DalvaNex.Client.CustomControls
             _closeMapSearchPanelTappedCommand ?? (_closeMapSearchPanelTappedCommand = new Command(async () => await CloseMapSearchPanel()));
 
         public Command MapSearchPanelSelectedCommand =>
-            _mapSearchPanelSelectedCommand ?? (_mapSearchPanelSelectedCommand = new Command(async item => await MapSearchPanelSelectedHandler(item)));
+            _mapSearchPanelSelectedCommand ?? (_mapSearchPanelSelectedCommand = new Command(async item =>
+            {
+                // A tap on a row of the search panel toggles its tick.
+                if (item is ListPickerItem listItem)
+                    listItem.IsSelected = !listItem.IsSelected;
+                await MapSearchPanelSelectedHandler(item);
+            }));
+
+        public Command SearchKeywordCommand =>
+            _searchKeywordCommand ?? (_searchKeywordCommand = new Command(async () => await SearchKeywordAsync()));
 
         public IList<Graphic> JobGraphics
         {

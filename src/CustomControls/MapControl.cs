@@ -945,6 +945,62 @@ namespace DalvaNex.Client.CustomControls
         #endregion
 
 
+        #region Nearest Defect
+
+        /// <summary>
+        /// Selects and links the asset of the layer nearest to the defect, when it lies within
+        /// distance metres of it.
+        /// </summary>
+        public async Task GetAssetNearestDefectAsync(string layerName, double distance)
+        {
+            var graphic = await GetGraphicNearestDefectAsync(layerName, distance);
+            if (graphic == null)
+                return;
+
+            var jobAsset = GraphicHelper.GetJobAsset(graphic, MapBase.Instance.PrisaRaModeIsEnabled);
+            MapBase.Instance.SetCurrentAsset(jobAsset, graphic, false, true, true);
+            AssetKey = jobAsset.AssetKey;
+            AssetLayer = jobAsset.AssetLayer;
+            ComponentId = jobAsset.ComponentId;
+            await OnJobDataChangeAsync();
+        }
+
+        /// <summary>
+        /// The attribute of the asset nearest to the defect (within distance metres), or empty.
+        /// </summary>
+        public async Task<string> GetAssetAttributeNearestDefectAsync(string layerName, double distance, string attributeKey)
+        {
+            var graphic = await GetGraphicNearestDefectAsync(layerName, distance);
+            if (graphic == null)
+                return string.Empty;
+
+            return await GetAssetAttributeValue(GraphicHelper.GetJobAsset(graphic, MapBase.Instance.PrisaRaModeIsEnabled), attributeKey);
+        }
+
+        async Task<Graphic> GetGraphicNearestDefectAsync(string layerName, double distance)
+        {
+            var defect = MapHelper.ToMapPoint(MapBase.Instance.DefectLocation, SpatialReferences.Wgs84, SpatialReferences.WebMercator);
+            if (!MapHelper.IsValid(defect) || string.IsNullOrEmpty(layerName))
+                return null;
+
+            // The layer is a class id in PrisaRa mode and a class name otherwise.
+            var assetClass = MapBase.Instance.PrisaRaModeIsEnabled && int.TryParse(layerName, out int assetClassId)
+                ? await _gisDataService.GetAssetClass(assetClassId)
+                : await _gisDataService.GetAssetClass(layerName);
+            if (assetClass == null)
+                return null;
+
+            var graphic = await _gisDataService.GetNearestAssetGraphic(assetClass.AssetClassId, defect.X, defect.Y);
+            var nearest = graphic?.Geometry == null ? null : GeometryEngine.NearestCoordinate(graphic.Geometry, defect)?.Coordinate;
+            if (nearest == null)
+                return null;
+
+            var metres = GeometryEngine.DistanceGeodetic(nearest, defect, LinearUnits.Meters, AngularUnits.Degrees, GeodeticCurveType.Geodesic).Distance;
+            return metres <= distance ? graphic : null;
+        }
+
+        #endregion
+
         #region Json Meta Data Helper
 
         /// <summary>
@@ -1026,6 +1082,12 @@ namespace DalvaNex.Client.CustomControls
                                 await OnDefectSelectedAsync();
                             }
                         }
+                    }
+                    else if (extent.SpatialReference != null && MapHelper.IsValid(extent.GetCenter()))
+                    {
+                        // Already WGS84: the centre is the defect as it is.
+                        DefectLocation = MapHelper.ToLocation(extent.GetCenter());
+                        await OnDefectSelectedAsync();
                     }
                 }
             }

@@ -4,6 +4,7 @@ using System.Linq;
 using Esri.ArcGISRuntime.Geometry;
 using NetTopologySuite.IO;
 using GeomGeometry = NetTopologySuite.Geometries.Geometry;
+using GeometryType = Esri.ArcGISRuntime.Geometry.GeometryType;
 
 namespace DalvaNex.Client.Helpers {
     /// <summary>
@@ -227,12 +228,14 @@ namespace DalvaNex.Client.Helpers {
             Polygon result = null;
             if (geom.OgcGeometryType == NetTopologySuite.Geometries.OgcGeometryType.Polygon ||
                 geom.OgcGeometryType == NetTopologySuite.Geometries.OgcGeometryType.MultiPolygon) {
-                // Every ring, holes included, is flattened into Coordinates and added as its own
-                // part, so interior rings become separate Esri parts.
+                // Every ring, holes included, is added as its own part, so interior rings become
+                // separate Esri parts.
                 var list = new List<IEnumerable<MapPoint>>();
                 for (var i = 0; i < geom.NumGeometries; i++) {
-                    var coords = geom.GetGeometryN(i).Coordinates.ToEsriCoordinates();
-                    list.Add(coords);
+                    var polygon = (NetTopologySuite.Geometries.Polygon)geom.GetGeometryN(i);
+                    list.Add(polygon.ExteriorRing.Coordinates.ToEsriCoordinates());
+                    foreach (var hole in polygon.InteriorRings)
+                        list.Add(hole.Coordinates.ToEsriCoordinates());
                 }
                 result = new Polygon(list, spatialReference);
             }

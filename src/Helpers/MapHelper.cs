@@ -479,7 +479,9 @@ namespace DalvaNex.Client.Helpers
         /// </summary>
         public static double CurrentZoomLevel(this MapView mapView)
         {
-            return Math.Abs(Math.Round(Math.Log(mapView.Map.MinScale / mapView.MapScale / 2) / Math.Log(2), 0));
+            // A basemap that sets no MinScale (Bing) leaves it 0; zoom level 1's scale stands in.
+            var minScale = mapView.Map.MinScale > 0 ? mapView.Map.MinScale : ScaleByZoomLevel(1);
+            return Math.Abs(Math.Round(Math.Log(minScale / mapView.MapScale / 2) / Math.Log(2), 0));
         }
 
         /// <summary>

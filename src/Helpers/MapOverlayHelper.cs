@@ -20,9 +20,9 @@ namespace DalvaNex.Client.Helpers
         /// Gets the overlay.
         /// </summary>
         /// <param name="overlayType">The map overlay to get.</param>
-        /// <param name="renderingMode">The rendering mode.</param>
+        /// <param name="mode">The rendering mode.</param>
         /// <returns></returns>
-        public static GraphicsOverlay GetOverlay(MapOverlays overlayType, GraphicsRenderingMode renderingMode = GraphicsRenderingMode.Dynamic)
+        public static GraphicsOverlay GetOverlay(MapOverlays overlayType, GraphicsRenderingMode mode = GraphicsRenderingMode.Dynamic)
         {
             GraphicsOverlay graphicsOverlay = new GraphicsOverlay();
 
@@ -72,7 +72,7 @@ namespace DalvaNex.Client.Helpers
 
             // Applied after the renderer so every layer type, including unmatched ones, gets the
             // requested mode.
-            graphicsOverlay.RenderingMode = renderingMode;
+            graphicsOverlay.RenderingMode = mode;
 
             graphicsOverlay.Id = GetOverlayId(overlayType);
 

@@ -32,6 +32,13 @@ namespace DalvaNex.Client.Helpers
         public const int DefaultMarkerSize = 10;
         public const double DefaultMarkerSizeFactor = 2.0;
 
+        // Built in the static constructor (no initialisers, so the colours above are ready first).
+        public static SimpleMarkerSymbol DefaultMarkerSymbol;
+        public static SimpleMarkerSymbol DefaultLinkedAssetMarkerSymbol;
+        public static SimpleLineSymbol DefaultLineSymbol;
+        public static SimpleLineSymbol DefaultRouteLineSymbol;
+        public static SimpleFillSymbol DefaultFillSymbol;
+
         public static MapStyleView DefaultPointLinkedAssetStyle = new MapStyleView()
         {
             StyleId = 6,

@@ -24,7 +24,7 @@ namespace DalvaNex.Client.Models
         public double YMin { get; set; }
         [Column("ymax")]
         public double YMax { get; set; }
-        [Column("id")]
+        [PrimaryKey, AutoIncrement, Column("id")]
         public int ID { get; set; }
         [Column("asset_class_id")]
         public int AssetClassId { get; set; }

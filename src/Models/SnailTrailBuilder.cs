@@ -16,6 +16,11 @@ namespace DalvaNex.Client.Models
 
         public bool Started { get { return _started; } }
 
+        /// <summary>
+        /// Number of points collected so far.
+        /// </summary>
+        public int Count => _points.Count;
+
         public SnailTrailBuilder() 
         {
             _points = new List<MapPoint>();

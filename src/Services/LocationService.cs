@@ -15,6 +15,7 @@ namespace DalvaNex.Client.Services
     using Xamarin.Essentials;
     using Xamarin.Forms;
     using XamLocation = Xamarin.Essentials.Location;
+    using PermissionStatus = Plugin.Permissions.Abstractions.PermissionStatus;
 
     /// <summary>
     /// Wraps device location, permission requests and position listening, and turns positions into
