@@ -38,6 +38,7 @@ using Point = Xamarin.Forms.Point;
 
 namespace DalvaNex.Client.CustomControls
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MapBase
     {
         /// <summary>
@@ -3199,10 +3200,10 @@ namespace DalvaNex.Client.CustomControls
             switch (MapBaseMode)
             {
                 case MapBaseMode.JobList:
-                    SetBinding(JobGraphicsProperty, "JobLocations");
-                    SetBinding(PageModelCoreMethodsProperty, "CoreMethods");
-                    SetBinding(CrewsProperty, "Crews");
-                    SetBinding(RouteProperty, "RouteSummary");
+                    this.SetBinding(JobGraphicsProperty, "JobLocations");
+                    this.SetBinding(PageModelCoreMethodsProperty, "CoreMethods");
+                    this.SetBinding(CrewsProperty, "Crews");
+                    this.SetBinding(RouteProperty, "RouteSummary");
 
                     _jobEditGraphicsOverlay.IsVisible = false;
                     _defectGraphicsOverlay.IsVisible = false;

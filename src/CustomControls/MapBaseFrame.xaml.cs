@@ -8,6 +8,7 @@ using Esri.ArcGISRuntime.Xamarin.Forms;
 
 namespace DalvaNex.Client.CustomControls
 {
+    [Xamarin.Forms.Xaml.XamlCompilation(Xamarin.Forms.Xaml.XamlCompilationOptions.Compile)]
     public partial class MapBaseFrame : Grid
     {
         private List<string> _assetIds;
