@@ -2,6 +2,7 @@ using System.Linq;
 using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.ExtendedControls;
 using DalvaNex.Client.Interfaces;
+using DalvaNex.Client.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -166,9 +167,9 @@ namespace DalvaNex.Client.ItemViews
             // Add Parent button to second last column
             _parentButton = new ExtendedButton {Style = (Style) Application.Current.Resources["BadgeButton"]};
 
-            _parentButton.SetBinding(Button.TextProperty, nameof(JobWrapper.ChildCount),
+            _parentButton.SetBinding(Button.TextProperty, nameof(JobMasterView.ChildCount),
                 converter: (IValueConverter) Application.Current.Resources["ChildCountConverter"]);
-            _parentButton.SetBinding(IsVisibleProperty, $"{nameof(JobWrapper.IsParent)}");
+            _parentButton.SetBinding(IsVisibleProperty, $"{nameof(JobMasterView.IsParent)}");
 
             _parentButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
 
@@ -224,7 +225,7 @@ namespace DalvaNex.Client.ItemViews
 
             tDataTrigger.Binding = new Binding
             {
-                Path = nameof(JobWrapper.IsFavourite)
+                Path = nameof(JobMasterView.IsFavourite)
             };
 
             var tSetter = new Setter

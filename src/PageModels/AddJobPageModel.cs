@@ -61,10 +61,10 @@ namespace DalvaNex.Client.PageModels
         }
 
         public string SelectPrompt => Translator.Translate("SelectOneItem");
-        private void SelectSingleItem(ListPickerItem item)
+        private async void SelectSingleItem(ListPickerItem item)
         {
             // The popup is closed first, then the caller gets a one-item list.
-            CancelAction(new SyncFlag());
+            await CancelAction(new SyncFlag());
             var itemList = new List<ListPickerItem> { item };
             // Relies on Init having received PickerInitData; otherwise _initData is null here.
             _initData.OnSelect(itemList);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Threading.Tasks;
 using DalvaNex.Client.Enums;
-using DalvaNex.Client.Extensions;
 using DalvaNex.Client.Helpers;
 using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.Models;

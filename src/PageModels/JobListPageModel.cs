@@ -795,6 +795,7 @@ namespace DalvaNex.Client.PageModels
             // Goes through the property so the search box on screen is cleared too.
             SearchText = _settingsService.SearchText;
             _settingsService.FilteredCrews = null;
+            _settingsService.FilteredJobStatuses = null;
             _settingsService.FilteredJobTypes = null;
             _settingsService.FilteredPriorities = null;
             _settingsService.SelectedStartOn = null;
@@ -1335,6 +1336,13 @@ namespace DalvaNex.Client.PageModels
             // Posted to the main thread because it is also called from the timer callback.
             MainThread.BeginInvokeOnMainThread(async () => {
                 await _dialogService.DisplayAlert("RoutePlanningErrorTitle", "RoutePlanningErrorMessage", "OK");
+            });
+        }
+
+        private async Task ShowRoutePlanCompleted()
+        {
+            MainThread.BeginInvokeOnMainThread(async () => {
+                await _dialogService.DisplayAlert("RoutePlanningCompletedTitle", "RoutePlanningCompletedMessage", "OK");
             });
         }
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using DalvaNex.Client.Extensions;
 using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.Models;
 using Xamarin.Forms;

@@ -1,13 +1,5 @@
-using FreshMvvm;
-using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-
-using DalvaNex.Client.Assets;
-using DalvaNex.Client.CustomControls;
-using DalvaNex.Client.ViewModels;
-using DalvaNex.Client.Utilities;
-using Xamarin.Forms.Xaml.Diagnostics;
 
 namespace DalvaNex.Client.Pages
 {

@@ -229,14 +229,7 @@ namespace DalvaNex.Client.Pages
             MainList.BackgroundColor = ( Color ) Application.Current.Resources[ "MenuBackgroundColor" ];
             MainList.SetBinding( VisualElement.IsVisibleProperty, "IsListTab" );
 
-            var itemTemplate = new DataTemplate();
-            var itemTemplateLoader = new ItemTemplateLoader
-            {
-                parentValues = new object[] { itemTemplate, MainList, InternalMainGrid, this },
-                root = this
-            };
-            ( ( Xamarin.Forms.Internals.IDataTemplate ) itemTemplate ).LoadTemplate = itemTemplateLoader.LoadDataTemplate;
-            MainList.SetValue( LiteList.ItemTemplateProperty, itemTemplate );
+            MainList.SetValue( LiteList.ItemTemplateProperty, CreateJobItemTemplate() );
 
             InternalMainGrid.Children.Add( MainList );
 

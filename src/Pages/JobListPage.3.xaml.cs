@@ -1,9 +1,6 @@
 using DalvaNex.Client.CustomControls;
-using DalvaNex.Client.Helpers;
 using DalvaNex.Client.ItemViews;
-using DalvaNex.Client.ViewModels.Jobs;
 using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 
 namespace DalvaNex.Client.Pages
 {

@@ -11,6 +11,11 @@ namespace DalvaNex.Client.Pages
   [XamlCompilation(XamlCompilationOptions.Compile)]
   public partial class JobListPage : ContentPage
   {
+    // Set by InitializeComponent (JobListPage.2); CreateJobItemTemplate (JobListPage.3) binds to MainList.
+    Grid InternalMainGrid;
+    Grid InternalMapGrid;
+    LiteList MainList;
+
     public Grid MainGrid
     {
       get { return InternalMainGrid; }

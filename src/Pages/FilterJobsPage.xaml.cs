@@ -1,0 +1,14 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace DalvaNex.Client.Pages
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class FilterJobsPage : ContentPage
+    {
+        public FilterJobsPage()
+        {
+            InitializeComponent();
+        }
+    }
+}
