@@ -38,7 +38,9 @@ namespace DalvaNex.Client.PageModels
         private string _ampm;
 
 
-        private int _minuteInterval = 0;
+        // 1 until the setting is read: the page binds MinList while Init awaits it, and an interval
+        // of 0 would never end the list.
+        private int _minuteInterval = 1;
         private readonly int YearRange = 150;
 
         private List<string> _monthList;
@@ -94,6 +96,10 @@ namespace DalvaNex.Client.PageModels
             {
                 _minuteInterval = 1;
             }
+
+            // The minute wheel may have been built with the interim interval; rebuild it.
+            _minList = null;
+            RaisePropertyChanged(nameof(MinList));
         }
 
 
