@@ -311,7 +311,7 @@ namespace DalvaNex.Client.CustomControls
             }
         }
 
-        public virtual Task UpdateFieldValue(string text, byte[] bytes, bool isLoading)
+        public virtual Task UpdateFieldValue(string text, byte[] bytes = null, bool isLoading = false)
         {
             Text = text;
             Bytes = bytes;
@@ -354,7 +354,7 @@ namespace DalvaNex.Client.CustomControls
 
         #region original text and binary states
 
-        public virtual Task SetOriginalFieldValue(string fieldValue, byte[] fieldValueBytes)
+        public virtual Task SetOriginalFieldValue(string fieldValue, byte[] fieldValueBytes = null)
         {
             _originalText = fieldValue;
             _originalBytes = fieldValueBytes;
@@ -880,7 +880,7 @@ namespace DalvaNex.Client.CustomControls
             Children.Add(labelsGrid, colNum, rowNum);
         }
 
-        public async Task ControlValueChanged(bool isLoading)
+        public async Task ControlValueChanged(bool isLoading = false)
         {
             RefreshDisabledText();
             UpdateMandatoryIndicator();

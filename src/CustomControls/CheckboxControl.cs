@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
+using DalvaNex.Client.Helpers;
 using DalvaNex.Client.Interfaces;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -90,6 +91,11 @@ namespace DalvaNex.Client.CustomControls
                 }
 
                 return "N";
+            }
+            set
+            {
+                base.Text = value;
+                BaseControl.IsChecked = value.SameAs("Y");
             }
         }
 

@@ -1,6 +1,5 @@
 using Esri.ArcGISRuntime.Tasks.Offline;
 using DalvaNex.Client.Enums;
-using DalvaNex.Client.Extensions;
 using DalvaNex.Client.Helpers;
 using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.Models;
@@ -8,10 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
-using DalvaNex.Client.Data;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using static DalvaNex.Client.Constants.Colors;
 
 namespace DalvaNex.Client.CustomControls
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DalvaNex.Client.Enums;
-using DalvaNex.Client.Helper;
 using DalvaNex.Client.Helpers;
 using DalvaNex.Client.Interfaces;
 

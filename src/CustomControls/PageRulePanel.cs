@@ -1,5 +1,4 @@
 using DalvaNex.Client.Enums;
-using DalvaNex.Client.Helper;
 using DalvaNex.Client.Helpers;
 using DalvaNex.Client.Models;
 using System.Collections.Generic;
@@ -10,8 +9,8 @@ namespace DalvaNex.Client.CustomControls
     {
         private WizardPageControl _pageControl;
 
-        private PrisaRaPageType _pageType;
-        public PrisaRaPageType PageType
+        private AssetTabType _pageType;
+        public AssetTabType PageType
         {
             get => _pageType;
             private set
@@ -92,7 +91,7 @@ namespace DalvaNex.Client.CustomControls
         /// Resets the page context and clears any retained data, so SetAssetData must be called
         /// again after this before DataIsSet is true.
         /// </summary>
-        public void ConfigurePage(WizardPageControl pageControl, PrisaRaPageType pageType, int assetClassId, int assetClassGroupId, int componentId)
+        public void ConfigurePage(WizardPageControl pageControl, AssetTabType pageType, int assetClassId, int assetClassGroupId, int componentId)
         {
             _pageControl = pageControl;
             PageType = pageType;

@@ -10,7 +10,7 @@ namespace DalvaNex.Client.CustomControls
         {
             InitializeComponent();
 
-            SetBinding(ShowPageCommandProperty, "ShowPageCommand", BindingMode.OneTime);
+            this.SetBinding(ShowPageCommandProperty, "ShowPageCommand", BindingMode.OneTime);
             TapBox.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => ShowPageCommand.Execute(null)) });
         }
 

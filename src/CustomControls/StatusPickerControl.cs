@@ -361,13 +361,13 @@ namespace DalvaNex.Client.CustomControls
             return isRequiredControl;
         }
 
-        public async Task<bool> FireBusinessRules(BusinessRuleCategoryType categoryType, TriggerEventType eventType = TriggerEventType.None, bool isScaffolding = false)
+        public async Task<bool> FireBusinessRules(BusinessRuleCategoryType categoryType, TriggerEventType eventType = TriggerEventType.None, bool isDownStreamAllowed = false)
         {
             bool valid = true;
             // Without page field info, no rules run and the value counts as valid.
             if (PageFieldInfo != null)
             {
-                valid = await BusinessRuleHelper.FireBusinessRules(PageFieldInfo.BusinessRules, PageFieldInfo.PageFieldId, Text, categoryType, eventType, isScaffolding);
+                valid = await BusinessRuleHelper.FireBusinessRules(PageFieldInfo.BusinessRules, PageFieldInfo.PageFieldId, Text, categoryType, eventType, isDownStreamAllowed);
             }
             return valid;
         }

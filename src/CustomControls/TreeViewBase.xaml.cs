@@ -10,6 +10,7 @@ using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using TreeViewItem = DalvaNex.Client.Models.TreeViewItem;
 
 namespace DalvaNex.Client.CustomControls
 {

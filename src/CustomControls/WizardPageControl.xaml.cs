@@ -922,14 +922,14 @@ namespace DalvaNex.Client.CustomControls
         /// In column mode an exception from one control is caught and skipped, so the rules of the
         /// remaining controls still run. In single-control mode an exception leaves this method.
         /// </summary>
-        public async Task FireBusinessRules(BusinessRuleCategoryType categoryType, TriggerEventType eventType, bool isScaffolding)
+        public async Task FireBusinessRules(BusinessRuleCategoryType categoryType, TriggerEventType eventType, bool isDownStreamAllowed = false)
         {
             if (_hasSingleControl)
             {
                 foreach (var child in PageGrid.Children)
                 {
                     if (child is BaseControl uc)
-                        await uc.FireBusinessRules(categoryType, eventType, isScaffolding);
+                        await uc.FireBusinessRules(categoryType, eventType, isDownStreamAllowed);
                 }
             }
             else
@@ -942,7 +942,7 @@ namespace DalvaNex.Client.CustomControls
                         {
                             try
                             {
-                                await uc.FireBusinessRules(categoryType, eventType, isScaffolding);
+                                await uc.FireBusinessRules(categoryType, eventType, isDownStreamAllowed);
                             }
                             catch (Exception)
                             {

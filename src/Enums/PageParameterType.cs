@@ -2,9 +2,9 @@ namespace DalvaNex.Client.Enums
 {
     public enum PageParameterType
     {
-        DisablePrevButton = 1,
-        DisableNextButton = 2,
-        DisableCloseButton = 3,
-        IsPopup = 4
+        PrevButton = 1,
+        NextButton = 2,
+        CloseButton = 3,
+        PopupPage = 4
     }
 }

@@ -10,7 +10,7 @@ namespace DalvaNex.Client.Interfaces
         /// <summary>
         /// Builds the page layout for the given page type, asset class group, class and component.
         /// </summary>
-        Task<PageCollectionView> GeneratePageCollection(PrisaRaPageType prisaRaPageType, int assetClassGroupId, int assetClassId, int componentId);
+        Task<PageCollectionView> GeneratePageCollection(AssetTabType prisaRaPageType, int assetClassGroupId, int assetClassId, int componentId);
 
         /// <summary>
         /// Attribute values are keyed by integer id; the plain and Extra variants handle different

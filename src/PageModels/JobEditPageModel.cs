@@ -1,11 +1,12 @@
 using System;
 using System.Threading.Tasks;
+using DalvaNex.Client.Enums;
+using FreshMvvm;
 using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Helpers;
 using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.Messages;
 using DalvaNex.Client.Models;
-using DalvaNex.Client.Views;
 
 namespace DalvaNex.Client.PageModels
 {
@@ -333,7 +334,7 @@ namespace DalvaNex.Client.PageModels
             // when Parameters is null.
             if (jobType?.Parameters?.Count > 0)
             {
-                var param = jobType.Parameters.Find(parameter => parameter.TypeId == (int)ParameterType.CanSelfDeleteJob);
+                var param = jobType.Parameters.Find(parameter => parameter.TypeId == (int)JobTypeParameterTypes.CanDeleteNewJob);
 
                 // Only a value matching "Y" under SameAs enables deletion; any other value, or a
                 // missing parameter, leaves it disabled.

@@ -1,8 +1,6 @@
-using DalvaNex.Client.Extensions;
 using DalvaNex.Client.Helpers;
 using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.Models;
-using DalvaNex.Client.UIModels;
 using Rg.Plugins.Popup.Pages;
 using System;
 using System.Collections.Generic;

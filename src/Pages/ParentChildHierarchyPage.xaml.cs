@@ -1,7 +1,6 @@
 using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.PageModels;
-using DalvaNex.Client.PageModels.HelperPageModels;
 using FreshMvvm;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

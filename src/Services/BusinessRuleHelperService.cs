@@ -2383,7 +2383,7 @@ namespace DalvaNex.Client.Services
                 var assetIdField = FieldHelper.GetControlByFieldName(assetIdFieldParam);
                 var assetClassIdField = FieldHelper.GetControlByFieldName(assetClassIdFieldParam);
                 var componentIdField = FieldHelper.GetControlByFieldName(componentIdFieldParam);
-                var pageType = (PrisaRaPageType)Enum.Parse(typeof(PrisaRaPageType), pageTypeString);
+                var pageType = (AssetTabType)Enum.Parse(typeof(AssetTabType), pageTypeString);
                 var assetId = assetIdField.Text;
                 var assetIdValid = (!string.IsNullOrEmpty(assetId));
                 var assetClassIdValid = int.TryParse(assetClassIdField.Text, out var assetClassId);
@@ -2434,7 +2434,7 @@ namespace DalvaNex.Client.Services
         /// Only popup pages can be swapped. The generated collection must contain exactly one page,
         /// or nothing changes.
         /// </summary>
-        private async Task RenderPrisaRaPageControls(int assetClassId, int componentId, PageRulePanel pageRulePanel, PrisaRaPageType pageType)
+        private async Task RenderPrisaRaPageControls(int assetClassId, int componentId, PageRulePanel pageRulePanel, AssetTabType pageType)
         {
             var currentPageWizardPageControl = FieldHelper.WizardPages.CurrentPage;
             if (!currentPageWizardPageControl.IsPopupPage)
@@ -3085,6 +3085,50 @@ namespace DalvaNex.Client.Services
             }
 
             return retval;
+        }
+
+        /// <summary>
+        /// Works CalculateTotalMacro out left to right: operands and operators alternate between
+        /// '|', e.g. "[&Length]|*|[&Width]|+|2"; "[&Name]" is the named field's text, other
+        /// operands go through GetCalculationValue. ABS gives the absolute difference and a
+        /// division by zero gives 0. The result goes to the targets with NumDecimalPlaces decimals.
+        /// </summary>
+        private async Task FireCalculateTotal(BusinessRuleView rule, string controlValue)
+        {
+            var tokens = GetRuleParameter(rule, BusinessRuleParameterType.CalculateTotalMacro).Split('|');
+            var decimalPlaces = GetRuleParameter(rule, BusinessRuleParameterType.NumDecimalPlaces);
+            var preventCascade = GetRuleParameter(rule, BusinessRuleParameterType.CalculateTotalMacro_PreventCascade).ToBool();
+            var total = 0d;
+            var op = OperatorType.Add;
+            for (var i = 0; i < tokens.Length; i++)
+            {
+                var token = tokens[i].Trim();
+                if (i % 2 == 1)
+                {
+                    op = GetCalculationOperator(token);
+                    continue;
+                }
+                double value;
+                if (token.StartsWith("[&") && token.EndsWith("]"))
+                    double.TryParse(FieldHelper.GetControlByFieldName(token.Substring(2, token.Length - 3))?.Text, out value);
+                else
+                    value = await GetCalculationValue(token, controlValue);
+                total = op switch
+                {
+                    OperatorType.Subtract => total - value,
+                    OperatorType.Multiply => total * value,
+                    OperatorType.Divide => value == 0 ? 0 : total / value,
+                    OperatorType.Div => value == 0 ? 0 : Math.Truncate(total / value),
+                    OperatorType.Mod => value == 0 ? 0 : total % value,
+                    OperatorType.Abs => Math.Abs(total - value),
+                    _ => total + value
+                };
+            }
+            var result = total.ToString(decimalPlaces.NotEmpty() ? "F" + decimalPlaces : "");
+            foreach (var targetPageFieldId in rule.TargetPageFieldIds)
+            {
+                await FieldHelper.SetControlValue(targetPageFieldId, result, preventCascade);
+            }
         }
 
         /// <summary>

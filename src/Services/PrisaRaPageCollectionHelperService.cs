@@ -37,7 +37,7 @@ namespace DalvaNex.Client.Services
             _logService = logService;
         }
 
-        public async Task<PageCollectionView> GeneratePageCollection(PrisaRaPageType prisaRaPageType, int assetClassGroupId, int assetClassId, int componentId)
+        public async Task<PageCollectionView> GeneratePageCollection(AssetTabType prisaRaPageType, int assetClassGroupId, int assetClassId, int componentId)
         {
             var pageTypeId = (int)prisaRaPageType;
 
@@ -150,72 +150,67 @@ namespace DalvaNex.Client.Services
             // and gets none.
             if (fieldTypeId == 5) //Look Up Combo
             {
-                // Lookup combos never offer a "none" entry, and they accept typed text.
-                parameters.Add(new ParameterView() { TypeId = (int)ParameterType.LookupComboHasIsNoneOption, Value = "N" });
-                parameters.Add(new ParameterView() { TypeId = (int)ParameterType.LookupComboIsEditable, Value = "Y" });
                 if (!StringHelper.IsEmpty(luTableName))
                 {
-                    parameters.Add(new ParameterView() { TypeId = (int)ParameterType.LookupComboLuTableName, Value = luTableName });
+                    parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.ListPickerLookupType, Value = luTableName });
                 }
                 if (!StringHelper.IsEmpty(luOptions))
                 {
-                    parameters.Add(new ParameterView() { TypeId = (int)ParameterType.LookupComboUseStaticOptions, Value = "Y" });
-                    parameters.Add(new ParameterView() { TypeId = (int)ParameterType.LookupComboStaticOptions, Value = luOptions });
+                    parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.ListPickerUseOptions, Value = "Y" });
+                    parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.ListPickerOptions, Value = luOptions });
                 }
                 if (!StringHelper.IsEmpty(preFilter))
                 {
-                    parameters.Add(new ParameterView() { TypeId = (int)ParameterType.LookupComboPreFilter, Value = preFilter });
+                    parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.ListPickerPreFilterLookupValue, Value = preFilter });
                 }
                 if (!StringHelper.IsEmpty(defaultValue))
                 {
-                    parameters.Add(new ParameterView() { TypeId = (int)ParameterType.ControlDefaultValue, Value = defaultValue });
+                    parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.ListPickerDefaultValue, Value = defaultValue });
                 }
             }
             if (fieldTypeId == 18) //Query Combo
             {
                 if (!StringHelper.IsEmpty(luTableName))
                 {
-                    parameters.Add(new ParameterView() { TypeId = (int)ParameterType.QueryComboQueryName, Value = luTableName });
+                    parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.ListSelectorLookupType, Value = luTableName });
                 }
                 if (!StringHelper.IsEmpty(luOptions))
                 {
-                    parameters.Add(new ParameterView() { TypeId = (int)ParameterType.QueryComboUseStaticOptions, Value = "Y" });
-                    parameters.Add(new ParameterView() { TypeId = (int)ParameterType.QueryComboStaticOptions, Value = luOptions });
+                    parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.ListSelectorUseOptions, Value = "Y" });
+                    parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.ListSelectorOptions, Value = luOptions });
                 }
                 if (!StringHelper.IsEmpty(preFilter))
                 {
-                    parameters.Add(new ParameterView() { TypeId = (int)ParameterType.QueryComboPreFilter, Value = preFilter });
+                    parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.ListSelectorPreFilterLookupValue, Value = preFilter });
                 }
                 if (!StringHelper.IsEmpty(defaultValue))
                 {
-                    parameters.Add(new ParameterView() { TypeId = (int)ParameterType.ControlDefaultValue, Value = defaultValue });
+                    parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.ListSelectorDefaultValue, Value = defaultValue });
                 }
             }
             if (fieldTypeId == 6) //Date/DateTime 
             {
-                // Both Date and the other type that maps to 6 get a non-null picker that starts
-                // from a default value. Only the DATE/DATETIME option differs between them.
-                parameters.Add(new ParameterView() { TypeId = (int)ParameterType.DateTimeIsAllowNull, Value = "N" });
-                parameters.Add(new ParameterView() { TypeId = (int)ParameterType.DateTimeIsAllowDefaultValue, Value = "Y" });
+                // Only the DATE/DATETIME option differs between Date and the other type that maps
+                // to 6.
                 if (assetFieldType == AssetFieldType.Date)
                 {
-                    parameters.Add(new ParameterView() { TypeId = (int)ParameterType.DateTimeOption, Value = "DATE" });
+                    parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.DateTimeType, Value = "DATE" });
                 }
                 else
                 {
-                    parameters.Add(new ParameterView() { TypeId = (int)ParameterType.DateTimeOption, Value = "DATETIME" });
+                    parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.DateTimeType, Value = "DATETIME" });
                 }
             }
             if (assetFieldType == AssetFieldType.Slider)
             {
                 // Sliders are whole numbers from 0 to 100.
-                parameters.Add(new ParameterView() { TypeId = (int)ParameterType.SliderPrecision, Value = "0" });
-                parameters.Add(new ParameterView() { TypeId = (int)ParameterType.SliderMinimumValue, Value = "0" });
-                parameters.Add(new ParameterView() { TypeId = (int)ParameterType.SliderMaximumValue, Value = "100" });
+                parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.DecimalPlaces, Value = "0" });
+                parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.MinimumValue, Value = "0" });
+                parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.MaximumValue, Value = "100" });
             }
             if (assetFieldType == AssetFieldType.Numeric)
             {
-                parameters.Add(new ParameterView() { TypeId = (int)ParameterType.NumericPrecision, Value = "2" });
+                parameters.Add(new ParameterView() { TypeId = (int)PageFieldParameterType.DecimalPlaces, Value = "2" });
             }
 
             bool isVisible = assetClassPermissionType != AssetClassPermissionType.None;
@@ -245,7 +240,7 @@ namespace DalvaNex.Client.Services
                 IsReadOnly = isReadonly,
                 IsVisible = isVisible,
                 IsMandatory = (!isReadonly) && isMandatory,
-                LabelPositionTypeId = (int)LabelPositionType.Above,
+                LabelPositionTypeId = (int)LabelPositionType.Top,
                 IsSystemField = false,
                 IsSingleControlOnPage = false,
                 Parameters = parameters,
@@ -274,10 +269,10 @@ namespace DalvaNex.Client.Services
                 IsReadOnly = true,
                 IsVisible = true,
                 IsMandatory = false,
-                LabelPositionTypeId = (int)LabelPositionType.Above,
+                LabelPositionTypeId = (int)LabelPositionType.Top,
                 IsSystemField = false,
                 IsSingleControlOnPage = false,
-                Parameters = new List<ParameterView> { new ParameterView { TypeId = (int)ParameterType.InstructionLabelBold, Value = "Y" } },
+                Parameters = new List<ParameterView> { new ParameterView { TypeId = (int)PageFieldParameterType.IsBold, Value = "Y" } },
                 BusinessRules = new List<BusinessRuleView>()
             };
 
@@ -315,20 +310,20 @@ namespace DalvaNex.Client.Services
                 return;
             }
 
-            // The rule lives on the parent and targets the child. When the parent is refreshed,
-            // the child is disabled while the parent is empty and its list is refiltered.
+            // The rule lives on the parent and targets the child. When the parent changes, the
+            // child's list is refiltered by "prefilter|parent value", so the child's trailing
+            // "|[&parent]" macro is left out of the prefilter.
+            preFilterExpression = preFilterExpression?.Substring(0, Math.Max(0, preFilterExpression.LastIndexOf("|[&", StringComparison.Ordinal)));
             BusinessRuleView lookupBR = new BusinessRuleView
             {
-                BusinessRuleCategoryId = (int)BusinessRuleCategoryType.Control,
+                BusinessRuleCategoryId = (int)BusinessRuleCategoryType.Event,
                 IsToggled = false,
-                StatusTypeId = (int)StatusType.Both,
-                BusinessRuleTypeId = (int)BusinessRuleType.DisableIfParentIsEmpty,
-                TriggerEventTypeIds = new List<int> { (int)BusinessRuleTriggerEventType.Refresh },
+                BusinessRuleTypeId = (int)BusinessRuleType.FilteredLookup,
+                TriggerEventTypeIds = new List<int> { (int)TriggerEventType.SourceChanged },
                 Parameters = new List<ParameterView>()
                 {
-                    new ParameterView { TypeId = (int)ParameterType.BRLuTableName, Value = luTablename },
-                    new ParameterView { TypeId = (int)ParameterType.BRPreFilter, Value = preFilterExpression },
-                    new ParameterView { TypeId = (int)ParameterType.BREnableDisableOnRefresh, Value = "Y" }
+                    new ParameterView { TypeId = (int)BusinessRuleParameterType.LookupDescription, Value = luTablename },
+                    new ParameterView { TypeId = (int)BusinessRuleParameterType.LookupFilter_PreFilterValue, Value = preFilterExpression }
                 },
                 TargetPageFieldIds = new List<int> { child.PageFieldId }
             };
@@ -340,9 +335,9 @@ namespace DalvaNex.Client.Services
         private void AssignCalculatedTotalBusinessRule(PageFieldView child, string equation, List<AssetAttributeFieldView> assetAttributes, List<PageFieldView> pagefieldViews)
         {
             // Tokens are separated by '|'. Numeric tokens are attribute field ids and are replaced
-            // by "[&label]". All other tokens (operators, constants) are kept as they are. For
-            // example, "12|*|15" becomes "[&Length]|*|[&Width]" when fields 12 and 15 are labelled
-            // Length and Width.
+            // by "[&field name]", which FireCalculateTotal reads. All other tokens (operators,
+            // constants) are kept as they are. For example, "12|*|15" becomes
+            // "[&PRP_Virtual_12]|*|[&PRP_Virtual_15]".
             string[] equationFields = equation.Split('|');
 
             List<string> deNormalisedList = new List<string>();
@@ -371,7 +366,7 @@ namespace DalvaNex.Client.Services
                         pageFieldViewsUsedInCalculation.Add(pageFieldView);
                     }
 
-                    string replacement = "[&" + fieldLabel + "]";
+                    string replacement = "[&" + GenerateFieldName(fieldId) + "]";
                     deNormalisedList.Add(replacement);
                 }
                 else
@@ -399,16 +394,14 @@ namespace DalvaNex.Client.Services
             {
                 BusinessRuleView calculatorBR = new BusinessRuleView
                 {
-                    BusinessRuleCategoryId = (int)BusinessRuleCategoryType.Control,
+                    BusinessRuleCategoryId = (int)BusinessRuleCategoryType.Event,
                     IsToggled = false,
-                    StatusTypeId = (int)StatusType.Both,
-                    BusinessRuleTypeId = (int)BusinessRuleType.Calculation,
-                    TriggerEventTypeIds = new List<int> { (int)BusinessRuleTriggerEventType.Refresh },
+                    BusinessRuleTypeId = (int)BusinessRuleType.CalculateTotal,
+                    TriggerEventTypeIds = new List<int> { (int)TriggerEventType.SourceChanged },
                     Parameters = new List<ParameterView>()
                     {
-                        new ParameterView { TypeId = (int)ParameterType.BRUserCalculationEquation, Value = deNormalisedEquation },
-                        new ParameterView { TypeId = (int)ParameterType.BRUserCalculationPrecision, Value = "2" },
-                        new ParameterView { TypeId = (int)ParameterType.BREvaluateForNonVisible, Value = "Y" }
+                        new ParameterView { TypeId = (int)BusinessRuleParameterType.CalculateTotalMacro, Value = deNormalisedEquation },
+                        new ParameterView { TypeId = (int)BusinessRuleParameterType.NumDecimalPlaces, Value = "2" }
                     },
                     TargetPageFieldIds = new List<int> { child.PageFieldId }
                 };
@@ -420,18 +413,17 @@ namespace DalvaNex.Client.Services
 
         private void AssignDepthToInvertValidationBusinessRule(PageFieldView pageFieldView, int assetClassId)
         {
-            // The check runs when the user leaves the field. It receives the asset class so it can
-            // be evaluated for that class.
+            // The check is installed when the field's value is set. It receives the asset class so
+            // it can be evaluated for that class.
             BusinessRuleView lookupBR = new BusinessRuleView
             {
-                BusinessRuleCategoryId = (int)BusinessRuleCategoryType.Control,
+                BusinessRuleCategoryId = (int)BusinessRuleCategoryType.Event,
                 IsToggled = false,
-                StatusTypeId = (int)StatusType.Both,
-                BusinessRuleTypeId = (int)BusinessRuleType.ValidationPopup,
-                TriggerEventTypeIds = new List<int> { (int)BusinessRuleTriggerEventType.Leave },
+                BusinessRuleTypeId = (int)BusinessRuleType.ValidateDepthToInvert,
+                TriggerEventTypeIds = new List<int> { (int)TriggerEventType.SourceChanged },
                 Parameters = new List<ParameterView>()
                 {
-                    new ParameterView { TypeId = (int)ParameterType.InvertDepthAssetClass, Value = assetClassId.ToString() },
+                    new ParameterView { TypeId = (int)BusinessRuleParameterType.ValidateDepthToInvert_AssetClassId, Value = assetClassId.ToString() },
                 },
                 TargetPageFieldIds = new List<int> { pageFieldView.PageFieldId }
             };
