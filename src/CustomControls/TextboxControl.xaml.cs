@@ -7,7 +7,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
-using static DalvaNex.Client.Helpers.StringHelper;
 
 namespace DalvaNex.Client.CustomControls
 {
@@ -64,7 +63,7 @@ namespace DalvaNex.Client.CustomControls
                 BaseControl.MaxLength = FieldSize;
             }
 
-            Placeholder = IsEmpty(Placeholder) ? FieldHelper.GetTranslation("NoTextEntered") : Placeholder;
+            Placeholder = StringHelper.IsEmpty(Placeholder) ? FieldHelper.GetTranslation("NoTextEntered") : Placeholder;
             BaseControl.Placeholder = Placeholder;
             BaseControl.TextChanged += OnTextChanged;
 
