@@ -3088,6 +3088,50 @@ namespace DalvaNex.Client.Services
         }
 
         /// <summary>
+        /// Works CalculateTotalMacro out left to right: operands and operators alternate between
+        /// '|', e.g. "[&Length]|*|[&Width]|+|2"; "[&Name]" is the named field's text, other
+        /// operands go through GetCalculationValue. ABS gives the absolute difference and a
+        /// division by zero gives 0. The result goes to the targets with NumDecimalPlaces decimals.
+        /// </summary>
+        private async Task FireCalculateTotal(BusinessRuleView rule, string controlValue)
+        {
+            var tokens = GetRuleParameter(rule, BusinessRuleParameterType.CalculateTotalMacro).Split('|');
+            var decimalPlaces = GetRuleParameter(rule, BusinessRuleParameterType.NumDecimalPlaces);
+            var preventCascade = GetRuleParameter(rule, BusinessRuleParameterType.CalculateTotalMacro_PreventCascade).ToBool();
+            var total = 0d;
+            var op = OperatorType.Add;
+            for (var i = 0; i < tokens.Length; i++)
+            {
+                var token = tokens[i].Trim();
+                if (i % 2 == 1)
+                {
+                    op = GetCalculationOperator(token);
+                    continue;
+                }
+                double value;
+                if (token.StartsWith("[&") && token.EndsWith("]"))
+                    double.TryParse(FieldHelper.GetControlByFieldName(token.Substring(2, token.Length - 3))?.Text, out value);
+                else
+                    value = await GetCalculationValue(token, controlValue);
+                total = op switch
+                {
+                    OperatorType.Subtract => total - value,
+                    OperatorType.Multiply => total * value,
+                    OperatorType.Divide => value == 0 ? 0 : total / value,
+                    OperatorType.Div => value == 0 ? 0 : Math.Truncate(total / value),
+                    OperatorType.Mod => value == 0 ? 0 : total % value,
+                    OperatorType.Abs => Math.Abs(total - value),
+                    _ => total + value
+                };
+            }
+            var result = total.ToString(decimalPlaces.NotEmpty() ? "F" + decimalPlaces : "");
+            foreach (var targetPageFieldId in rule.TargetPageFieldIds)
+            {
+                await FieldHelper.SetControlValue(targetPageFieldId, result, preventCascade);
+            }
+        }
+
+        /// <summary>
         /// The operator text is trimmed and upper-cased, so "div" and " Mod " are recognised. Both
         /// "\" and "/" mean divide, and unknown text gives None.
         /// </summary>
