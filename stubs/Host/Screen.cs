@@ -1,0 +1,620 @@
+// The text screen of stubs/Host (stand-in for the phone's display and touch screen): after each
+// command it prints the page on top, its title and then each visible label, entry, button, switch,
+// picker, list row and tappable view with a number, and any dialog waiting for an answer. Commands
+// act as the user's finger would; device input (photo, scan, tag, location) goes to the device
+// stand-ins of stubs/. Program.Main reads the commands from standard input; tests call Run.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using DalvaNex.Client.Effects;
+using Plugin.Geolocator;
+using Plugin.Media;
+using Plugin.NFC;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Internals;
+using ZXing.Net.Mobile.Forms;
+
+namespace DalvaNex.Host
+{
+    /// <summary>The app on a text screen: Start, then Run one command at a time, then Stop.</summary>
+    public sealed class Screen
+    {
+        private const string Help = "commands: tap N|text, type N|text VALUE, pick N|text [ITEM], back, menu, answer TEXT, " +
+            "touch N x,y x,y ..., photo FILE, scan FILE, tag TEXT, location LAT,LON, link URI, sleep, resume, quit";
+        private readonly List<Item> _items = new List<Item>();
+        private Platform _platform;
+        private bool _quit;
+
+        /// <summary>Whether the app runs.</summary>
+        public bool IsRunning => _platform != null;
+
+        /// <summary>Quiet time after which the screen is printed (longer while async work may still run).</summary>
+        public TimeSpan Quiet { get; set; } = TimeSpan.FromMilliseconds(150);
+
+        /// <summary>Quiet time while async void methods run.</summary>
+        public TimeSpan Patience { get; set; } = TimeSpan.FromMilliseconds(1000);
+
+        /// <summary>Longest wait for the app to settle after a command.</summary>
+        public TimeSpan MaxWait { get; set; } = TimeSpan.FromSeconds(60);
+
+        /// <summary>Starts the app with its data in dataFolder (null: the default) after writing the settings to Preferences; returns the first screen.</summary>
+        public string Start(string dataFolder, IDictionary<string, string> settings) => Start(dataFolder, settings,
+            () => (Application)Activator.CreateInstance(System.Type.GetType("DalvaNex.Client.App, DalvaNex.Client", true)));
+
+        /// <summary>Starts the application createApp makes; returns the first screen.</summary>
+        public string Start(string dataFolder, IDictionary<string, string> settings, Func<Application> createApp)
+        {
+            if (dataFolder != null)
+            {
+                FileSystem.AppDataDirectory = Path.GetFullPath(dataFolder);
+                FileSystem.CacheDirectory = Path.Combine(FileSystem.AppDataDirectory, "cache");
+            }
+            foreach (KeyValuePair<string, string> setting in settings ?? new Dictionary<string, string>())
+            {
+                Preferences.Set(setting.Key, setting.Value);
+            }
+            _quit = false;
+            _platform = new Platform();
+            _platform.Invoke(() =>
+            {
+                _platform.Start(createApp);
+                return 0;
+            });
+            return Show(string.Empty);
+        }
+
+        /// <summary>Runs one command and returns the screen after it.</summary>
+        public string Run(string command)
+        {
+            if (_platform == null)
+            {
+                return "not running\n";
+            }
+            string reply = _platform.Invoke(() => Execute(command.Trim()));
+            if (_quit || _platform.HasQuit)
+            {
+                Stop();
+                return reply + "\n";
+            }
+            return Show(reply);
+        }
+
+        /// <summary>Ends the app.</summary>
+        public void Stop()
+        {
+            _platform?.Stop();
+            _platform = null;
+        }
+
+        private string Show(string reply)
+        {
+            _platform.Settle(Quiet, Patience, MaxWait);
+            return _platform.Invoke(() => Render(reply));
+        }
+
+        private string Render(string reply)
+        {
+            var text = new StringBuilder();
+            foreach (string note in _platform.TakeNotes())
+            {
+                text.AppendLine("! " + note);
+            }
+            if (!string.IsNullOrEmpty(reply))
+            {
+                text.AppendLine("> " + reply);
+            }
+            _items.Clear();
+            Page page = _platform.TopPage;
+            text.AppendLine("== " + Title(page) + " ==");
+            if (page != null)
+            {
+                foreach (Element child in _platform.Children(page))
+                {
+                    Walk(child, null);
+                }
+            }
+            int number = 0;
+            foreach (Item item in _items)
+            {
+                text.AppendLine(item.View == null ? "   " + item.Line : $"{++number}. {item.Line}");
+            }
+            switch (_platform.Dialogs.LastOrDefault())
+            {
+                case AlertArguments alert:
+                    text.AppendLine("-- " + alert.Title).AppendLine(alert.Message);
+                    text.AppendLine(string.Join(" ", new[] { alert.Accept, alert.Cancel }.Where(b => b != null).Select(b => $"[{b}]")) + "  (answer TEXT)");
+                    break;
+                case ActionSheetArguments sheet:
+                    text.AppendLine("-- " + sheet.Title);
+                    text.AppendLine(string.Join(" ", Choices(sheet).Select(b => $"[{b}]")) + "  (answer TEXT)");
+                    break;
+            }
+            return text.ToString();
+        }
+
+        private static string Title(Page page)
+        {
+            for (Element e = page; e != null; e = e.Parent)
+            {
+                if (e is Page p && !string.IsNullOrEmpty(p.Title))
+                {
+                    return p.Title;
+                }
+            }
+            return string.Empty;
+        }
+
+        /// <summary>Adds the visible element to the screen; inside a row or tappable view (texts not null) its label texts go to that line.</summary>
+        private void Walk(Element element, List<string> texts)
+        {
+            if (element is Page || (element is VisualElement visual && !visual.IsVisible))
+            {
+                return;
+            }
+            var rows = _platform.Rows(element);
+            if (rows != null)
+            {
+                foreach ((object item, Element row) in rows)
+                {
+                    Item line = Group(row, "row");
+                    line.Row = item;
+                    line.List = element;
+                }
+                return;
+            }
+            bool tappable = element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+            if (tappable || element.Effects.OfType<TouchEffect>().Any())
+            {
+                Group(element, tappable ? "tap" : "touch");
+                return;
+            }
+            switch (element)
+            {
+                case Label label:
+                    if (texts != null)
+                    {
+                        texts.Add(Text(label));
+                    }
+                    else if (Clean(Text(label)).Length > 0)
+                    {
+                        Add(element, Clean(Text(label)), Clean(Text(label))).Plain = true;
+                    }
+                    return;
+                case TextCell cell:
+                    texts?.Add(cell.Text);
+                    texts?.Add(cell.Detail);
+                    return;
+                case InputView input:
+                    string value = input is Entry entry && entry.IsPassword ? new string('*', input.Text?.Length ?? 0) : input.Text;
+                    Add(element, $"[entry {input.Placeholder}] {value}{State(input)}", input.Placeholder);
+                    return;
+                case Button button:
+                    Add(element, $"[button] {Clean(button.Text)}{State(button)}", Clean(button.Text));
+                    return;
+                case Switch toggle:
+                    Add(element, (toggle.IsToggled ? "[on]" : "[off]") + State(toggle), "switch");
+                    return;
+                case CheckBox check:
+                    Add(element, (check.IsChecked ? "[x]" : "[ ]") + State(check), "checkbox");
+                    return;
+                case Picker picker:
+                    Add(element, $"[picker {picker.Title}] {(picker.SelectedIndex >= 0 ? picker.Items[picker.SelectedIndex] : "")}  ({string.Join(" | ", picker.Items)}){State(picker)}", picker.Title);
+                    return;
+                case ActivityIndicator busy:
+                    if (busy.IsRunning)
+                    {
+                        Add(null, "(busy)", null);
+                    }
+                    return;
+                case ZXingScannerView scanner:
+                    Add(element, scanner.IsScanning ? "[scanner] scanning (scan FILE)" : "[scanner]", "scanner");
+                    return;
+                case WebView web:
+                    string source = web.Source is HtmlWebViewSource html ? html.Html : (web.Source as UrlWebViewSource)?.Url;
+                    Add(element, "[web] " + Clean(Regex.Replace(source ?? "", "<[^>]*>", " ")), "web");
+                    return;
+            }
+            foreach (Element child in _platform.Children(element))
+            {
+                Walk(child, texts);
+            }
+        }
+
+        /// <summary>One line for a row or tappable view with the texts of its labels; its buttons and the like get lines of their own.</summary>
+        private Item Group(Element element, string kind)
+        {
+            Item item = Add(element, null, null);
+            var texts = new List<string>();
+            switch (element)
+            {
+                case Label label:
+                    texts.Add(Text(label));
+                    break;
+                case TextCell cell:
+                    texts.Add(cell.Text);
+                    texts.Add(cell.Detail);
+                    break;
+                default:
+                    foreach (Element child in _platform.Children(element))
+                    {
+                        Walk(child, texts);
+                    }
+                    break;
+            }
+            string cleaned = string.Join(" | ", texts.Select(Clean).Where(t => t.Length > 0));
+            item.Name = cleaned.Length > 0 ? cleaned : string.Join(" ", texts.Select(Glyphs).Where(t => t.Length > 0));
+            item.Line = $"[{kind}] {item.Name}{(element is VisualElement visual ? State(visual) : "")}";
+            return item;
+        }
+
+        private static string Text(Label label) =>
+            label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
+
+        private Item Add(Element view, string line, string name)
+        {
+            var item = new Item { View = view, Line = line, Name = name ?? string.Empty };
+            _items.Add(item);
+            return item;
+        }
+
+        private static string State(VisualElement element) =>
+            !element.IsEnabled || (element is InputView input && input.IsReadOnly) ? " (disabled)" : string.Empty;
+
+        /// <summary>The text without icon glyphs (private-use characters) and line breaks.</summary>
+        private static string Clean(string text) =>
+            new string((text ?? "").Where(c => !char.IsSurrogate(c) && (c < '\uE000' || c > '\uF8FF')).Select(c => char.IsControl(c) ? ' ' : c).ToArray()).Trim();
+
+        /// <summary>Names of the icon glyphs in the text, e.g. icon-F0772.</summary>
+        private static string Glyphs(string text)
+        {
+            var names = new List<string>();
+            for (int i = 0; i < (text ?? "").Length; i += char.IsSurrogatePair(text, i) ? 2 : 1)
+            {
+                int code = char.ConvertToUtf32(text, i);
+                if (code >= 0xE000 && (code <= 0xF8FF || code >= 0xF0000))
+                {
+                    names.Add("icon-" + code.ToString("X"));
+                }
+            }
+            return string.Join(" ", names);
+        }
+
+        private string Execute(string command)
+        {
+            int space = command.IndexOf(' ');
+            string verb = (space < 0 ? command : command.Substring(0, space)).ToLowerInvariant();
+            string rest = space < 0 ? string.Empty : command.Substring(space + 1).Trim();
+            Application app = _platform.App;
+            try
+            {
+                switch (verb)
+                {
+                    case "":
+                        return string.Empty;
+                    case "tap":
+                        return Tap(Find(rest));
+                    case "type":
+                        (string target, string value) = Split(rest);
+                        return Type(Find(target), value);
+                    case "pick":
+                        return Pick(rest);
+                    case "back":
+                        return Back();
+                    case "menu":
+                        return Menu();
+                    case "answer":
+                        return Answer(rest);
+                    case "touch":
+                        return Touch(rest);
+                    case "photo":
+                        if (!File.Exists(rest))
+                        {
+                            return "no file " + rest;
+                        }
+                        CrossMedia.NextPhotoPath = Path.GetFullPath(rest);
+                        return "the camera will take " + CrossMedia.NextPhotoPath;
+                    case "scan":
+                        return Scan(rest);
+                    case "tag":
+                        return CrossNFC.Current.Deliver(rest) ? "tag read" : "no one is reading tags";
+                    case "location":
+                        double[] at = rest.Split(',').Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+                        Geolocation.Feed(at[0], at[1]);
+                        CrossGeolocator.Current.Feed(at[0], at[1]);
+                        return $"at {at[0].ToString(CultureInfo.InvariantCulture)},{at[1].ToString(CultureInfo.InvariantCulture)}";
+                    case "link":
+                        app.SendOnAppLinkRequestReceived(new Uri(rest));
+                        return string.Empty;
+                    case "sleep":
+                        app.SendSleep();
+                        return "asleep";
+                    case "resume":
+                        app.SendResume();
+                        return string.Empty;
+                    case "quit":
+                        app.SendSleep();
+                        _quit = true;
+                        return "bye";
+                    default:
+                        return Help;
+                }
+            }
+            catch (FormatException e)
+            {
+                return e.Message + " " + Help;
+            }
+            catch (Exception e)
+            {
+                // On the phone an exception out of a touch handler ends the app; here it is shown.
+                return "crash: " + e;
+            }
+        }
+
+        /// <summary>The item by its number, else by its text (whole, then part); buttons and the like before plain labels.</summary>
+        private Item Find(string target)
+        {
+            var numbered = _items.Where(i => i.View != null).ToList();
+            if (int.TryParse(target, out int number))
+            {
+                return number >= 1 && number <= numbered.Count ? numbered[number - 1] : null;
+            }
+            return numbered.OrderBy(i => i.Plain).FirstOrDefault(i => string.Equals(i.Name, target, StringComparison.OrdinalIgnoreCase))
+                ?? numbered.OrderBy(i => i.Plain).FirstOrDefault(i => target.Length > 0 && i.Name.IndexOf(target, StringComparison.OrdinalIgnoreCase) >= 0);
+        }
+
+        /// <summary>Splits `target value`; a target with spaces is written in quotes.</summary>
+        private static (string Target, string Value) Split(string text)
+        {
+            if (text.StartsWith("\"", StringComparison.Ordinal) && text.IndexOf('"', 1) > 0)
+            {
+                int end = text.IndexOf('"', 1);
+                return (text.Substring(1, end - 1), text.Substring(end + 1).Trim());
+            }
+            int space = text.IndexOf(' ');
+            return space < 0 ? (text, string.Empty) : (text.Substring(0, space), text.Substring(space + 1));
+        }
+
+        private string Tap(Item item)
+        {
+            switch (item?.View)
+            {
+                case null:
+                    return "nothing like that on the screen";
+                case VisualElement disabled when !disabled.IsEnabled:
+                    return "disabled";
+                case Button button:
+                    button.SendClicked();
+                    return string.Empty;
+                case Switch toggle:
+                    toggle.IsToggled = !toggle.IsToggled;
+                    return string.Empty;
+                case CheckBox check:
+                    check.IsChecked = !check.IsChecked;
+                    return string.Empty;
+                case Picker picker:
+                    return "choose with: pick N ITEM";
+            }
+            if (item.Row != null)
+            {
+                return Select(item);
+            }
+            for (Element e = item.View; e != null; e = e.Parent)
+            {
+                if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList() is var taps && taps.Count > 0)
+                {
+                    taps.ForEach(t => t.SendTapped(view));
+                    return string.Empty;
+                }
+            }
+            return "nothing happens";
+        }
+
+        private static string Type(Item item, string value)
+        {
+            switch (item?.View)
+            {
+                case null:
+                    return "nothing like that on the screen";
+                case InputView input when !input.IsEnabled || input.IsReadOnly:
+                    return "disabled";
+                case InputView input:
+                    input.Text = value;
+                    return string.Empty;
+                case Picker picker:
+                    return Choose(picker, value);
+                default:
+                    return "cannot type there";
+            }
+        }
+
+        private string Pick(string text)
+        {
+            Item item = Find(text);
+            if (item?.Row != null)
+            {
+                return Select(item);
+            }
+            (string target, string value) = Split(text);
+            return Find(target)?.View is Picker picker ? Choose(picker, value) : "no such list row or picker";
+        }
+
+        private static string Choose(Picker picker, string value)
+        {
+            int index = int.TryParse(value, out int number) ? number - 1
+                : picker.Items.ToList().FindIndex(i => string.Equals(i, value, StringComparison.OrdinalIgnoreCase));
+            if (index < 0 || index >= picker.Items.Count)
+            {
+                return "choose one of: " + string.Join(" | ", picker.Items);
+            }
+            picker.SelectedIndex = index;
+            return string.Empty;
+        }
+
+        /// <summary>Selects a list row the way the list's platform view does.</summary>
+        private string Select(Item item)
+        {
+            switch (item.View is VisualElement row && !row.IsEnabled ? null : item.List)
+            {
+                case ListView list:
+                    list.NotifyRowTapped(_platform.Rows(list).Select(r => r.Row).ToList().IndexOf(item.View), (Cell)item.View);
+                    return string.Empty;
+                case SelectableItemsView list when list.SelectionMode == SelectionMode.Multiple:
+                    if (!list.SelectedItems.Remove(item.Row))
+                    {
+                        list.SelectedItems.Add(item.Row);
+                    }
+                    return string.Empty;
+                case SelectableItemsView list when list.SelectionMode == SelectionMode.Single:
+                    list.SelectedItem = item.Row;
+                    return string.Empty;
+                default:
+                    return "this row cannot be selected";
+            }
+        }
+
+        private string Back()
+        {
+            object dialog = _platform.Dialogs.LastOrDefault();
+            if (dialog != null)
+            {
+                _platform.Dialogs.Remove(dialog);
+                (dialog as AlertArguments)?.SetResult(false);
+                (dialog as ActionSheetArguments)?.SetResult((dialog as ActionSheetArguments).Cancel);
+                return "dialog closed";
+            }
+            Page root = _platform.Root;
+            if (root == null || root.SendBackButtonPressed())
+            {
+                return string.Empty;
+            }
+            if (root != _platform.App.MainPage)
+            {
+                _platform.App.MainPage.Navigation.PopModalAsync();
+                return string.Empty;
+            }
+            return "nothing to go back to: the phone would leave the app";
+        }
+
+        private string Menu()
+        {
+            for (Page page = _platform.Root; page != null; page = (page as IPageContainer<Page>)?.CurrentPage)
+            {
+                if (page is FlyoutPage flyout)
+                {
+                    flyout.IsPresented = !flyout.IsPresented;
+                    return string.Empty;
+                }
+            }
+            return "no side menu here";
+        }
+
+        private string Answer(string text)
+        {
+            object dialog = _platform.Dialogs.LastOrDefault();
+            switch (dialog)
+            {
+                case AlertArguments alert:
+                    bool accept = alert.Accept != null && string.Equals(text, alert.Accept, StringComparison.OrdinalIgnoreCase);
+                    if (!accept && alert.Accept != null && !string.Equals(text, alert.Cancel, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return $"answer {alert.Accept} or {alert.Cancel}";
+                    }
+                    _platform.Dialogs.Remove(dialog);
+                    alert.SetResult(accept);
+                    return string.Empty;
+                case ActionSheetArguments sheet:
+                    var choices = Choices(sheet).ToList();
+                    string choice = int.TryParse(text, out int n) && n >= 1 && n <= choices.Count ? choices[n - 1]
+                        : choices.FirstOrDefault(c => string.Equals(c, text, StringComparison.OrdinalIgnoreCase));
+                    if (choice == null)
+                    {
+                        return "answer one of: " + string.Join(" | ", choices);
+                    }
+                    _platform.Dialogs.Remove(dialog);
+                    sheet.SetResult(choice);
+                    return string.Empty;
+                default:
+                    return "no question to answer";
+            }
+        }
+
+        private static IEnumerable<string> Choices(ActionSheetArguments sheet) =>
+            (sheet.Buttons ?? Enumerable.Empty<string>()).Concat(new[] { sheet.Destruction, sheet.Cancel }).Where(b => b != null);
+
+        /// <summary>touch N x,y x,y ...: a finger pressed at the first point, moved through the others, lifted at the last.</summary>
+        private string Touch(string text)
+        {
+            string[] parts = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            Element element = parts.Length > 1 ? Find(parts[0])?.View : null;
+            while (element != null && !element.Effects.OfType<TouchEffect>().Any())
+            {
+                element = element.Parent;
+            }
+            if (element == null)
+            {
+                return "touch N x,y x,y ...: N must take touches";
+            }
+            var points = parts.Skip(1).Select(p => p.Split(','))
+                .Select(p => new Point(double.Parse(p[0], CultureInfo.InvariantCulture), double.Parse(p[1], CultureInfo.InvariantCulture))).ToList();
+            _platform.Layout();
+            var steps = new List<(TouchActionType Type, Point At)> { (TouchActionType.Pressed, points[0]) };
+            steps.AddRange(points.Skip(1).Take(points.Count - 2).Select(p => (TouchActionType.Moved, p)));
+            steps.Add((TouchActionType.Released, points[points.Count - 1]));
+            foreach ((TouchActionType type, Point at) in steps)
+            {
+                foreach (TouchEffect effect in element.Effects.OfType<TouchEffect>())
+                {
+                    effect.OnTouchAction(element, new TouchActionEventArgs(1, type, at, type != TouchActionType.Released));
+                }
+            }
+            return string.Empty;
+        }
+
+        private string Scan(string file)
+        {
+            if (!File.Exists(file))
+            {
+                return "no file " + file;
+            }
+            ZXingScannerView scanner = Find(_platform.TopPage);
+            if (scanner == null)
+            {
+                return "no scanner on the screen";
+            }
+            var result = scanner.Feed(file);
+            return result == null ? "no code found in " + file : "scanned " + result.Text;
+        }
+
+        private ZXingScannerView Find(Element element)
+        {
+            foreach (Element child in element == null ? Enumerable.Empty<Element>() : _platform.Children(element))
+            {
+                if (child is VisualElement visual && !visual.IsVisible)
+                {
+                    continue;
+                }
+                ZXingScannerView found = child as ZXingScannerView ?? Find(child);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
+        }
+
+        private sealed class Item
+        {
+            public Element View;
+            public string Line;
+            public string Name;
+            public object Row;
+            public Element List;
+            public bool Plain;
+        }
+    }
+}
