@@ -246,11 +246,16 @@ namespace DalvaNex.Host
                     }
                     break;
             }
+            // An icon button names itself by its hidden caption (what a screen reader says), else by its glyphs.
             string cleaned = string.Join(" | ", texts.Select(Clean).Where(t => t.Length > 0));
-            item.Name = cleaned.Length > 0 ? cleaned : string.Join(" ", texts.Select(Glyphs).Where(t => t.Length > 0));
+            item.Name = cleaned.Length > 0 ? cleaned : Captions(element).FirstOrDefault(t => t.Length > 0)
+                ?? string.Join(" ", texts.Select(Glyphs).Where(t => t.Length > 0));
             item.Line = $"[{kind}] {item.Name}{(element is VisualElement visual ? State(visual) : "")}";
             return item;
         }
+
+        private IEnumerable<string> Captions(Element element) =>
+            _platform.Children(element).SelectMany(c => c is Label label ? new[] { Clean(Text(label)) } : Captions(c));
 
         private static string Text(Label label) =>
             label.FormattedText != null ? string.Concat(label.FormattedText.Spans.Select(s => s.Text)) : label.Text;
