@@ -11,6 +11,9 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using DalvaNex.Client.Effects;
+using Esri.ArcGISRuntime.Geometry;
+using Esri.ArcGISRuntime.Mapping;
+using Esri.ArcGISRuntime.Xamarin.Forms;
 using Plugin.Geolocator;
 using Plugin.Media;
 using Plugin.NFC;
@@ -214,6 +217,16 @@ namespace DalvaNex.Host
                 case ZXingScannerView scanner:
                     Add(element, scanner.IsScanning ? "[scanner] scanning (scan FILE)" : "[scanner]", "scanner");
                     return;
+                case MapView map:
+                    var centre = map.GetCurrentViewpoint(ViewpointType.CenterAndScale)?.TargetGeometry is MapPoint at
+                        ? (MapPoint)GeometryEngine.Project(at, SpatialReferences.Wgs84) : null;
+                    string shown = centre == null ? "no viewpoint" : FormattableString.Invariant($"{centre.Y:0.#####},{centre.X:0.#####} 1:{map.MapScale:0}");
+                    Add(element, $"[map] {shown}, {map.GraphicsOverlays.Sum(o => o.Graphics.Count)} graphics (tap N LAT,LON)", "map");
+                    if (map.IsCalloutVisible)
+                    {
+                        Add(element, $"[callout] {map.Callout.Text} {map.Callout.DetailText}", map.Callout.Text ?? string.Empty).Callout = true;
+                    }
+                    return;
                 case WebView web:
                     string source = web.Source is HtmlWebViewSource html ? html.Html : (web.Source as UrlWebViewSource)?.Url;
                     Add(element, "[web] " + Clean(Regex.Replace(source ?? "", "<[^>]*>", " ")), "web");
@@ -302,6 +315,13 @@ namespace DalvaNex.Host
                     case "":
                         return string.Empty;
                     case "tap":
+                        (string spot, string where) = Split(rest);
+                        if (Find(spot)?.View is MapView map && where.Contains(','))
+                        {
+                            double[] point = where.Split(',').Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+                            map.SimulateTap(new MapPoint(point[1], point[0], SpatialReferences.Wgs84));
+                            return string.Empty;
+                        }
                         return Tap(Find(rest));
                     case "type":
                         (string target, string value) = Split(rest);
@@ -407,6 +427,11 @@ namespace DalvaNex.Host
             if (item.Row != null)
             {
                 return Select(item);
+            }
+            if (item.Callout && item.View is MapView map)
+            {
+                map.Callout.OnButtonClick?.Invoke(map.Callout.Tag);
+                return string.Empty;
             }
             for (Element e = item.View; e != null; e = e.Parent)
             {
@@ -620,6 +645,7 @@ namespace DalvaNex.Host
             public object Row;
             public Element List;
             public bool Plain;
+            public bool Callout;
         }
     }
 }
