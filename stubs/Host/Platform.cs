@@ -258,8 +258,10 @@ namespace DalvaNex.Host
         private void Loop()
         {
             SynchronizationContext.SetSynchronizationContext(new MainContext(this));
+            bool changed = false;
             foreach ((Action action, bool activity) in _queue.GetConsumingEnumerable())
             {
+                changed |= activity;
                 try
                 {
                     action();
@@ -269,8 +271,9 @@ namespace DalvaNex.Host
                     // On the phone an exception escaping to the main loop ends the app; here it is shown.
                     Note("crash: " + e);
                 }
-                if (_queue.Count == 0 && App != null)
+                if (changed && _queue.Count == 0 && App != null)
                 {
+                    changed = false;
                     try
                     {
                         Refresh();
