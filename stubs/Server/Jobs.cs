@@ -314,7 +314,10 @@ namespace DalvaNex.Server
                 {
                     lock (s)
                     {
-                        var jobs = jobIds.Select(j => s.Find("Jobs", j)).ToList();
+                        // An optimise request names no jobs: it plans over all the crew's jobs.
+                        var jobs = jobIds.Count == 0
+                            ? s.Set("Jobs").Where(r => Int(r.O["CrewId"]) == crewId && r.O["Latitude"] != null && r.O["Longitude"] != null).ToList()
+                            : jobIds.Select(j => s.Find("Jobs", j)).ToList();
                         var ok = s.CrewsOf(user).Contains(crewId) && jobs.Count > 0 && jobs.All(r => r != null && Int(r.O["CrewId"]) == crewId && r.O["Latitude"] != null && r.O["Longitude"] != null);
                         if (ok)
                         {
