@@ -17,8 +17,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Effects;
 using DalvaNex.Client.Interfaces;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -177,7 +179,7 @@ namespace DalvaNex.Host
         public Page Root => App?.MainPage == null ? null : App.MainPage.Navigation.ModalStack.LastOrDefault() ?? App.MainPage;
 
         /// <summary>Popups shown above the pages, the last on top.</summary>
-        public IReadOnlyList<Page> Popups => Array.Empty<Page>();
+        public IReadOnlyList<Page> Popups => PopupNavigation.Instance.PopupStack;
 
         /// <summary>The page the user sees on top: a popup, the open side menu or the current page.</summary>
         public Page TopPage
@@ -233,9 +235,27 @@ namespace DalvaNex.Host
                         made.Remove(gone);
                     }
                     return shown.Select(item => (item, (Element)(made.TryGetValue(item, out View v) ? v : made[item] = MakeRow(items, item)))).ToList();
+                case LiteList lite:
+                    // LiteList's rows: tappable ContentViews around each item's view, in its StackLayout.
+                    var stack = Find<StackLayout>(lite);
+                    return stack == null ? new List<(object, Element)>()
+                        : stack.Children.OfType<ContentView>().Select(r => (r.Content?.BindingContext, (Element)r)).ToList();
                 default:
                     return null;
             }
+        }
+
+        private static T Find<T>(Element element) where T : Element
+        {
+            foreach (Element child in ((IElementController)element).LogicalChildren)
+            {
+                T found = child as T ?? Find<T>(child);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
         }
 
         /// <summary>Posts work to the main thread; `activity` false for animation frames, which do not keep the app busy.</summary>

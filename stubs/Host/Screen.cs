@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Effects;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
@@ -17,6 +18,7 @@ using Esri.ArcGISRuntime.Xamarin.Forms;
 using Plugin.Geolocator;
 using Plugin.Media;
 using Plugin.NFC;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -499,6 +501,10 @@ namespace DalvaNex.Host
                         list.SelectedItems.Add(item.Row);
                     }
                     return string.Empty;
+                case LiteList _:
+                    var view = (View)item.View;
+                    view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList().ForEach(t => t.SendTapped(view));
+                    return string.Empty;
                 case SelectableItemsView list when list.SelectionMode == SelectionMode.Single:
                     list.SelectedItem = item.Row;
                     return string.Empty;
@@ -516,6 +522,14 @@ namespace DalvaNex.Host
                 (dialog as AlertArguments)?.SetResult(false);
                 (dialog as ActionSheetArguments)?.SetResult((dialog as ActionSheetArguments).Cancel);
                 return "dialog closed";
+            }
+            if (_platform.Popups.LastOrDefault() is Page popup)
+            {
+                if (!popup.SendBackButtonPressed())
+                {
+                    PopupNavigation.Instance.PopAsync();
+                }
+                return string.Empty;
             }
             Page root = _platform.Root;
             if (root == null || root.SendBackButtonPressed())
