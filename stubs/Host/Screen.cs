@@ -12,6 +12,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Effects;
+using DalvaNex.Client.Enums;
+using DalvaNex.Client.ExtendedControls;
+using DalvaNex.Client.Models;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.Xamarin.Forms;
@@ -164,11 +167,13 @@ namespace DalvaNex.Host
             var rows = _platform.Rows(element);
             if (rows != null)
             {
+                object selected = (element as LiteList)?.SelectedItem ?? (element as ListView)?.SelectedItem ?? (element as SelectableItemsView)?.SelectedItem;
                 foreach ((object item, Element row) in rows)
                 {
                     Item line = Group(row, "row");
                     line.Row = item;
                     line.List = element;
+                    line.Line += item != null && Equals(item, selected) ? " (selected)" : string.Empty;
                 }
                 return;
             }
@@ -228,6 +233,22 @@ namespace DalvaNex.Host
                     {
                         Add(element, $"[callout] {map.Callout.Text} {map.Callout.DetailText}", map.Callout.Text ?? string.Empty).Callout = true;
                     }
+                    return;
+                case Image image when image.Source is StreamImageSource:
+                    // a photo or signature the app holds
+                    if (texts != null)
+                    {
+                        texts.Add("[image]");
+                    }
+                    else
+                    {
+                        Add(element, "[image]", "image");
+                    }
+                    return;
+                case DocumentView document:
+                    DocumentData data = document.Data;
+                    string body = data?.Type == DocumentType.TXT ? Clean(Encoding.UTF8.GetString(data.Data ?? Array.Empty<byte>())) : string.Empty;
+                    Add(element, data == null ? "[document]" : $"[document {data.Type}, {data.Data?.Length ?? 0} bytes] {body}", "document");
                     return;
                 case WebView web:
                     string source = web.Source is HtmlWebViewSource html ? html.Html : (web.Source as UrlWebViewSource)?.Url;
@@ -625,7 +646,7 @@ namespace DalvaNex.Host
             {
                 return "no file " + file;
             }
-            ZXingScannerView scanner = Find(_platform.TopPage);
+            ZXingScannerView scanner = Scanner(_platform.TopPage);
             if (scanner == null)
             {
                 return "no scanner on the screen";
@@ -634,7 +655,7 @@ namespace DalvaNex.Host
             return result == null ? "no code found in " + file : "scanned " + result.Text;
         }
 
-        private ZXingScannerView Find(Element element)
+        private ZXingScannerView Scanner(Element element)
         {
             foreach (Element child in element == null ? Enumerable.Empty<Element>() : _platform.Children(element))
             {
@@ -642,7 +663,7 @@ namespace DalvaNex.Host
                 {
                     continue;
                 }
-                ZXingScannerView found = child as ZXingScannerView ?? Find(child);
+                ZXingScannerView found = child as ZXingScannerView ?? Scanner(child);
                 if (found != null)
                 {
                     return found;
