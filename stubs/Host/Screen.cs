@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using DalvaNex.Client;
 using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Effects;
 using DalvaNex.Client.Enums;
@@ -51,8 +52,7 @@ namespace DalvaNex.Host
         public TimeSpan MaxWait { get; set; } = TimeSpan.FromSeconds(60);
 
         /// <summary>Starts the app with its data in dataFolder (null: the default) after writing the settings to Preferences; returns the first screen.</summary>
-        public string Start(string dataFolder, IDictionary<string, string> settings) => Start(dataFolder, settings,
-            () => (Application)Activator.CreateInstance(System.Type.GetType("DalvaNex.Client.App, DalvaNex.Client", true)));
+        public string Start(string dataFolder, IDictionary<string, string> settings) => Start(dataFolder, settings, () => new App());
 
         /// <summary>Starts the application createApp makes; returns the first screen.</summary>
         public string Start(string dataFolder, IDictionary<string, string> settings, Func<Application> createApp)
@@ -204,7 +204,8 @@ namespace DalvaNex.Host
                     Add(element, $"[entry {input.Placeholder}] {value}{State(input)}", input.Placeholder);
                     return;
                 case Button button:
-                    Add(element, $"[button] {Clean(button.Text)}{State(button)}", Clean(button.Text));
+                    string caption = Clean(button.Text).Length > 0 ? Clean(button.Text) : Glyphs(button.Text);
+                    Add(element, $"[button] {caption}{State(button)}", caption);
                     return;
                 case Switch toggle:
                     Add(element, (toggle.IsToggled ? "[on]" : "[off]") + State(toggle), "switch");
@@ -286,9 +287,13 @@ namespace DalvaNex.Host
             string cleaned = string.Join(" | ", texts.Select(Clean).Where(t => t.Length > 0));
             item.Name = cleaned.Length > 0 ? cleaned : Captions(element).FirstOrDefault(t => t.Length > 0)
                 ?? string.Join(" ", texts.Select(Glyphs).Where(t => t.Length > 0));
-            item.Line = $"[{kind}] {item.Name}{(element is VisualElement visual ? State(visual) : "")}";
+            item.Line = $"[{kind}] {item.Name}{(element is VisualElement visual ? State(visual) : "")}{(Selected(element) ? " (selected)" : "")}";
             return item;
         }
+
+        /// <summary>Whether the option button (or its framed label) shows as selected.</summary>
+        private static bool Selected(Element element) =>
+            (element as IconLabelButton)?.IsSelected == true || (element as FramedLabel)?.IsSelected == true;
 
         private IEnumerable<string> Captions(Element element) =>
             _platform.Children(element).SelectMany(c => c is Label label ? new[] { Clean(Text(label)) } : Captions(c));
