@@ -94,8 +94,14 @@ namespace DalvaNex.Host
             }
             Invoke(() =>
             {
-                MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
-                MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
+                // The phone's process ends here: what the app left in process-wide stores goes with it,
+                // so an app started later in this process starts clean.
+                while (PopupNavigation.Instance.PopupStack.Count > 0)
+                {
+                    PopupNavigation.Instance.PopAsync(false);
+                }
+                MethodInfo clear = typeof(MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+                clear?.Invoke(clear.IsStatic ? null : MessagingCenter.Instance, null);
                 Launcher.Opened -= OnLauncherOpened;
                 return 0;
             });

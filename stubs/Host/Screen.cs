@@ -38,6 +38,7 @@ namespace DalvaNex.Host
         private readonly List<Item> _items = new List<Item>();
         private Platform _platform;
         private bool _quit;
+        private bool _asleep;
 
         /// <summary>Whether the app runs.</summary>
         public bool IsRunning => _platform != null;
@@ -67,6 +68,7 @@ namespace DalvaNex.Host
                 Preferences.Set(setting.Key, setting.Value);
             }
             _quit = false;
+            _asleep = false;
             _platform = new Platform();
             _platform.Invoke(() =>
             {
@@ -92,9 +94,17 @@ namespace DalvaNex.Host
             return Show(reply);
         }
 
-        /// <summary>Ends the app.</summary>
+        /// <summary>Ends the app (it is sent to sleep first, as when the phone closes it).</summary>
         public void Stop()
         {
+            if (_platform != null && !_asleep)
+            {
+                _platform.Invoke(() =>
+                {
+                    _platform.App.SendSleep();
+                    return 0;
+                });
+            }
             _platform?.Stop();
             _platform = null;
         }
@@ -385,12 +395,13 @@ namespace DalvaNex.Host
                         return string.Empty;
                     case "sleep":
                         app.SendSleep();
+                        _asleep = true;
                         return "asleep";
                     case "resume":
                         app.SendResume();
+                        _asleep = false;
                         return string.Empty;
                     case "quit":
-                        app.SendSleep();
                         _quit = true;
                         return "bye";
                     default:
