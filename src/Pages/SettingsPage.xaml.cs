@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-
 namespace DalvaNex.Client.Pages
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
@@ -13,7 +12,7 @@ namespace DalvaNex.Client.Pages
         /// </summary>
         public SettingsPage()
         {
-            // Loads the layout from the paired XAML; named elements stay null until this has run.
+            // Builds the layout in code (SettingsPage.2); this page has no XAML.
             InitializeComponent();
             
         }
