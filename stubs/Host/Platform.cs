@@ -17,8 +17,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Effects;
 using DalvaNex.Client.Interfaces;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -92,8 +94,14 @@ namespace DalvaNex.Host
             }
             Invoke(() =>
             {
-                MessagingCenter.Unsubscribe<Page, AlertArguments>(this, Page.AlertSignalName);
-                MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName);
+                // The phone's process ends here: what the app left in process-wide stores goes with it,
+                // so an app started later in this process starts clean.
+                while (PopupNavigation.Instance.PopupStack.Count > 0)
+                {
+                    PopupNavigation.Instance.PopAsync(false);
+                }
+                MethodInfo clear = typeof(MessagingCenter).GetMethod("ClearSubscribers", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance);
+                clear?.Invoke(clear.IsStatic ? null : MessagingCenter.Instance, null);
                 Launcher.Opened -= OnLauncherOpened;
                 return 0;
             });
@@ -177,7 +185,7 @@ namespace DalvaNex.Host
         public Page Root => App?.MainPage == null ? null : App.MainPage.Navigation.ModalStack.LastOrDefault() ?? App.MainPage;
 
         /// <summary>Popups shown above the pages, the last on top.</summary>
-        public IReadOnlyList<Page> Popups => Array.Empty<Page>();
+        public IReadOnlyList<Page> Popups => PopupNavigation.Instance.PopupStack;
 
         /// <summary>The page the user sees on top: a popup, the open side menu or the current page.</summary>
         public Page TopPage
@@ -233,9 +241,27 @@ namespace DalvaNex.Host
                         made.Remove(gone);
                     }
                     return shown.Select(item => (item, (Element)(made.TryGetValue(item, out View v) ? v : made[item] = MakeRow(items, item)))).ToList();
+                case LiteList lite:
+                    // LiteList's rows: tappable ContentViews around each item's view, in its StackLayout.
+                    var stack = Find<StackLayout>(lite);
+                    return stack == null ? new List<(object, Element)>()
+                        : stack.Children.OfType<ContentView>().Select(r => (r.Content?.BindingContext, (Element)r)).ToList();
                 default:
                     return null;
             }
+        }
+
+        private static T Find<T>(Element element) where T : Element
+        {
+            foreach (Element child in ((IElementController)element).LogicalChildren)
+            {
+                T found = child as T ?? Find<T>(child);
+                if (found != null)
+                {
+                    return found;
+                }
+            }
+            return null;
         }
 
         /// <summary>Posts work to the main thread; `activity` false for animation frames, which do not keep the app busy.</summary>

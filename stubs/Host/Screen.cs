@@ -10,13 +10,19 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using DalvaNex.Client;
+using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Effects;
+using DalvaNex.Client.Enums;
+using DalvaNex.Client.ExtendedControls;
+using DalvaNex.Client.Models;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.Xamarin.Forms;
 using Plugin.Geolocator;
 using Plugin.Media;
 using Plugin.NFC;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -32,6 +38,7 @@ namespace DalvaNex.Host
         private readonly List<Item> _items = new List<Item>();
         private Platform _platform;
         private bool _quit;
+        private bool _asleep;
 
         /// <summary>Whether the app runs.</summary>
         public bool IsRunning => _platform != null;
@@ -46,8 +53,7 @@ namespace DalvaNex.Host
         public TimeSpan MaxWait { get; set; } = TimeSpan.FromSeconds(60);
 
         /// <summary>Starts the app with its data in dataFolder (null: the default) after writing the settings to Preferences; returns the first screen.</summary>
-        public string Start(string dataFolder, IDictionary<string, string> settings) => Start(dataFolder, settings,
-            () => (Application)Activator.CreateInstance(System.Type.GetType("DalvaNex.Client.App, DalvaNex.Client", true)));
+        public string Start(string dataFolder, IDictionary<string, string> settings) => Start(dataFolder, settings, () => new App());
 
         /// <summary>Starts the application createApp makes; returns the first screen.</summary>
         public string Start(string dataFolder, IDictionary<string, string> settings, Func<Application> createApp)
@@ -62,6 +68,7 @@ namespace DalvaNex.Host
                 Preferences.Set(setting.Key, setting.Value);
             }
             _quit = false;
+            _asleep = false;
             _platform = new Platform();
             _platform.Invoke(() =>
             {
@@ -87,9 +94,17 @@ namespace DalvaNex.Host
             return Show(reply);
         }
 
-        /// <summary>Ends the app.</summary>
+        /// <summary>Ends the app (it is sent to sleep first, as when the phone closes it).</summary>
         public void Stop()
         {
+            if (_platform != null && !_asleep)
+            {
+                _platform.Invoke(() =>
+                {
+                    _platform.App.SendSleep();
+                    return 0;
+                });
+            }
             _platform?.Stop();
             _platform = null;
         }
@@ -162,11 +177,13 @@ namespace DalvaNex.Host
             var rows = _platform.Rows(element);
             if (rows != null)
             {
+                object selected = (element as LiteList)?.SelectedItem ?? (element as ListView)?.SelectedItem ?? (element as SelectableItemsView)?.SelectedItem;
                 foreach ((object item, Element row) in rows)
                 {
                     Item line = Group(row, "row");
                     line.Row = item;
                     line.List = element;
+                    line.Line += item != null && Equals(item, selected) ? " (selected)" : string.Empty;
                 }
                 return;
             }
@@ -197,7 +214,8 @@ namespace DalvaNex.Host
                     Add(element, $"[entry {input.Placeholder}] {value}{State(input)}", input.Placeholder);
                     return;
                 case Button button:
-                    Add(element, $"[button] {Clean(button.Text)}{State(button)}", Clean(button.Text));
+                    string caption = Clean(button.Text).Length > 0 ? Clean(button.Text) : Glyphs(button.Text);
+                    Add(element, $"[button] {caption}{State(button)}", caption);
                     return;
                 case Switch toggle:
                     Add(element, (toggle.IsToggled ? "[on]" : "[off]") + State(toggle), "switch");
@@ -226,6 +244,22 @@ namespace DalvaNex.Host
                     {
                         Add(element, $"[callout] {map.Callout.Text} {map.Callout.DetailText}", map.Callout.Text ?? string.Empty).Callout = true;
                     }
+                    return;
+                case Image image when image.Source is StreamImageSource:
+                    // a photo or signature the app holds
+                    if (texts != null)
+                    {
+                        texts.Add("[image]");
+                    }
+                    else
+                    {
+                        Add(element, "[image]", "image");
+                    }
+                    return;
+                case DocumentView document:
+                    DocumentData data = document.Data;
+                    string body = data?.Type == DocumentType.TXT ? Clean(Encoding.UTF8.GetString(data.Data ?? Array.Empty<byte>())) : string.Empty;
+                    Add(element, data == null ? "[document]" : $"[document {data.Type}, {data.Data?.Length ?? 0} bytes] {body}", "document");
                     return;
                 case WebView web:
                     string source = web.Source is HtmlWebViewSource html ? html.Html : (web.Source as UrlWebViewSource)?.Url;
@@ -263,9 +297,13 @@ namespace DalvaNex.Host
             string cleaned = string.Join(" | ", texts.Select(Clean).Where(t => t.Length > 0));
             item.Name = cleaned.Length > 0 ? cleaned : Captions(element).FirstOrDefault(t => t.Length > 0)
                 ?? string.Join(" ", texts.Select(Glyphs).Where(t => t.Length > 0));
-            item.Line = $"[{kind}] {item.Name}{(element is VisualElement visual ? State(visual) : "")}";
+            item.Line = $"[{kind}] {item.Name}{(element is VisualElement visual ? State(visual) : "")}{(Selected(element) ? " (selected)" : "")}";
             return item;
         }
+
+        /// <summary>Whether the option button (or its framed label) shows as selected.</summary>
+        private static bool Selected(Element element) =>
+            (element as IconLabelButton)?.IsSelected == true || (element as FramedLabel)?.IsSelected == true;
 
         private IEnumerable<string> Captions(Element element) =>
             _platform.Children(element).SelectMany(c => c is Label label ? new[] { Clean(Text(label)) } : Captions(c));
@@ -357,12 +395,13 @@ namespace DalvaNex.Host
                         return string.Empty;
                     case "sleep":
                         app.SendSleep();
+                        _asleep = true;
                         return "asleep";
                     case "resume":
                         app.SendResume();
+                        _asleep = false;
                         return string.Empty;
                     case "quit":
-                        app.SendSleep();
                         _quit = true;
                         return "bye";
                     default:
@@ -499,6 +538,10 @@ namespace DalvaNex.Host
                         list.SelectedItems.Add(item.Row);
                     }
                     return string.Empty;
+                case LiteList _:
+                    var view = (View)item.View;
+                    view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList().ForEach(t => t.SendTapped(view));
+                    return string.Empty;
                 case SelectableItemsView list when list.SelectionMode == SelectionMode.Single:
                     list.SelectedItem = item.Row;
                     return string.Empty;
@@ -516,6 +559,14 @@ namespace DalvaNex.Host
                 (dialog as AlertArguments)?.SetResult(false);
                 (dialog as ActionSheetArguments)?.SetResult((dialog as ActionSheetArguments).Cancel);
                 return "dialog closed";
+            }
+            if (_platform.Popups.LastOrDefault() is Page popup)
+            {
+                if (!popup.SendBackButtonPressed())
+                {
+                    PopupNavigation.Instance.PopAsync();
+                }
+                return string.Empty;
             }
             Page root = _platform.Root;
             if (root == null || root.SendBackButtonPressed())
@@ -611,7 +662,7 @@ namespace DalvaNex.Host
             {
                 return "no file " + file;
             }
-            ZXingScannerView scanner = Find(_platform.TopPage);
+            ZXingScannerView scanner = Scanner(_platform.TopPage);
             if (scanner == null)
             {
                 return "no scanner on the screen";
@@ -620,7 +671,7 @@ namespace DalvaNex.Host
             return result == null ? "no code found in " + file : "scanned " + result.Text;
         }
 
-        private ZXingScannerView Find(Element element)
+        private ZXingScannerView Scanner(Element element)
         {
             foreach (Element child in element == null ? Enumerable.Empty<Element>() : _platform.Children(element))
             {
@@ -628,7 +679,7 @@ namespace DalvaNex.Host
                 {
                     continue;
                 }
-                ZXingScannerView found = child as ZXingScannerView ?? Find(child);
+                ZXingScannerView found = child as ZXingScannerView ?? Scanner(child);
                 if (found != null)
                 {
                     return found;
