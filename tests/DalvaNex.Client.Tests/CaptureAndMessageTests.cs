@@ -1,0 +1,147 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using SkiaSharp;
+using Xunit;
+using ZXing;
+using ZXing.Common;
+using ZXing.Rendering;
+
+namespace DalvaNex.Client.Tests
+{
+    /// <summary>
+    /// Capture fields of the Inspection job's Capture page, and the messages, walked on the Host's screen against the server.
+    /// </summary>
+    public class CaptureAndMessageTests
+    {
+        /// <summary>Signs in and opens J1001 on its Capture page.</summary>
+        private static AppSession OpenCapture()
+        {
+            var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap J1001", "type \"No number entered\" 3", "tap Next");
+            return app;
+        }
+
+        /// <summary>A PNG file of the picture draw paints on a white w x h canvas.</summary>
+        private static string Png(int w, int h, Action<SKCanvas> draw)
+        {
+            using var bitmap = new SKBitmap(w, h);
+            using (var canvas = new SKCanvas(bitmap))
+            {
+                canvas.Clear(SKColors.White);
+                draw(canvas);
+            }
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+            using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+            File.WriteAllBytes(file, data.ToArray());
+            return file;
+        }
+
+        /// <summary>A PNG of a QR code holding text, drawn by ZXing.Net.</summary>
+        private static string QrPng(string text)
+        {
+            var writer = new BarcodeWriterPixelData { Format = BarcodeFormat.QR_CODE, Options = new EncodingOptions { Width = 200, Height = 200 } };
+            PixelData pixels = writer.Write(text);
+            return Png(pixels.Width, pixels.Height, canvas =>
+            {
+                using var qr = new SKBitmap(new SKImageInfo(pixels.Width, pixels.Height, SKColorType.Bgra8888, SKAlphaType.Premul));
+                Marshal.Copy(pixels.Pixels, 0, qr.GetPixels(), pixels.Pixels.Length);
+                canvas.DrawBitmap(qr, 0, 0);
+            });
+        }
+
+        [Fact]
+        public void SignatureStrokesAreSavedAsPictureAndUploaded()
+        {
+            using var app = OpenCapture();
+            Assert.Contains("== Signature ==", app.Do("tap 5"));
+            var form = app.Do("touch 1 10,10 50,50 90,20", "tap Save");
+            Assert.Contains("4. [tap] [image]", form);
+            app.Do("tap Save and close", "tap icon-F0156");
+            var binary = app.Store.Binaries.Single(b => b.JobMasterId == 1001 && b.PageFieldId == 201);
+            Assert.Equal(SKEncodedImageFormat.Jpeg, SKCodec.Create(new MemoryStream(binary.Bytes)).EncodedFormat);
+        }
+
+        [Fact]
+        public void QrCodeScannedIntoTheField()
+        {
+            using var app = OpenCapture();
+            Assert.Contains("[scanner] scanning", app.Do("tap icon-F0432"));
+            Assert.Contains("[tap] POLE-P-001", app.Do("scan " + QrPng("POLE-P-001")));
+        }
+
+        [Fact]
+        public void NfcTagReadIntoTheField()
+        {
+            using var app = OpenCapture();
+            app.Do("tap icon-F0003");
+            Assert.Contains("[tap] TAG-42", app.Do("tag TAG-42"));
+        }
+    
+        /// <summary>Saves and closes the job, syncs, and decodes the picture the server then holds for the field.</summary>
+        private static SKBitmap Uploaded(AppSession app, int pageFieldId)
+        {
+            app.Do("tap Save and close", "tap icon-F0156");
+            return SKBitmap.Decode(app.Store.Binaries.Single(b => b.JobMasterId == 1001 && b.PageFieldId == pageFieldId).Bytes);
+        }
+
+        [Fact]
+        public void PhotoTakenReplacesThePictureAndIsUploaded()
+        {
+            using var app = OpenCapture();
+            app.Do("photo " + Png(64, 48, c => c.Clear(SKColors.Blue)), "tap icon-F0100");
+            using var picture = Uploaded(app, 202);
+            Assert.Equal(64, picture.Width);
+            Assert.True(picture.GetPixel(32, 24).Blue > 200 && picture.GetPixel(32, 24).Red < 50);
+        }
+
+        [Fact]
+        public void DrawingOverThePictureIsSavedIntoIt()
+        {
+            using var app = OpenCapture();
+            app.Do("photo " + Png(64, 48, c => { }), "tap icon-F02E9");
+            Assert.Contains("== Draw on picture ==", app.Do("tap 10"));
+            app.Do("touch 1 5,5 300,300 5,300", "tap Save");
+            using var picture = Uploaded(app, 202);
+            Assert.Equal(64, picture.Width);
+            Assert.Contains(Enumerable.Range(0, picture.Width).SelectMany(x => Enumerable.Range(0, picture.Height).Select(y => picture.GetPixel(x, y))), p => p.Green < 128);
+        }
+
+        [Fact]
+        public void PictureOpensForPanAndZoom()
+        {
+            using var app = OpenCapture();
+            Assert.Contains("1. [image]", app.Do("tap 7"));
+            Assert.Contains("7. [tap] [image]", app.Do("tap Close"));
+        }
+
+        [Fact]
+        public void AttachedDocumentIsPreviewed()
+        {
+            using var app = new AppSession();
+            var plan = File.ReadAllBytes(Png(30, 20, c => c.Clear(SKColors.Gray)));
+            app.Store.Binaries.Add(new Server.Binary { Id = 5, JobMasterId = 1001, PageFieldId = 207, Bytes = plan });
+            app.SignInToJobList();
+            app.Do("tap J1001", "type \"No number entered\" 3", "tap Next");
+            Assert.Contains($"[document PNG, {plan.Length} bytes]", app.Do("tap 27"));
+        }
+
+        [Fact]
+        public void GpsPositionGoesIntoTheField()
+        {
+            using var app = OpenCapture();
+            var form = app.Do("location -38.2,146.5", "tap icon-F01A4");
+            Assert.Contains("[tap] -38.2, 146.5", form);
+        }
+
+        [Fact]
+        public void LinkOpensInTheInAppBrowser()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            Assert.Contains("[web] https://example.com/safety-manual", app.Do("tap J1001", "tap Safety manual"));
+        }
+    }
+}
