@@ -20,7 +20,7 @@ namespace DalvaNex.Client.Tests
         public string Url { get; }
         public string Last { get; private set; }
 
-        /// <summary>What the server holds.</summary>
+        /// <summary>The server's data.</summary>
         public Store Store => _server.Services.GetRequiredService<Store>();
 
         public AppSession()
@@ -28,9 +28,10 @@ namespace DalvaNex.Client.Tests
             _server = ServerApp.Build(new[] { "--urls", "http://127.0.0.1:0" });
             _server.StartAsync().Wait();
             Url = _server.Urls.First();
-            // A new process on the phone: the app's static state starts afresh.
-            App.IsEditing = App.IsSyncing = App.IsMessageSyncing = PageModels.JobListPageModel.Subscribed = false;
+            // On the phone each start is a new process: the app's statics start afresh.
+            App.IsEditing = App.IsSyncing = App.IsMessageSyncing = false;
             App.ExternalUri = null;
+            DalvaNex.Client.PageModels.JobListPageModel.Subscribed = false;
             var folder = Path.Combine(Path.GetTempPath(), "dnx-" + Guid.NewGuid().ToString("N"));
             Last = Screen.Start(folder, new Dictionary<string, string>
             {

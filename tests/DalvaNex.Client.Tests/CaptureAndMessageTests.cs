@@ -143,5 +143,42 @@ namespace DalvaNex.Client.Tests
             app.SignInToJobList();
             Assert.Contains("[web] https://example.com/safety-manual", app.Do("tap J1001", "tap Safety manual"));
         }
+    
+        [Fact]
+        public void MessagesAreListedSearchedAndRefreshed()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            var list = app.Do("tap icon-F06CF");
+            Assert.Contains("[row] Welcome", list);
+            Assert.Contains("[row] South yard closed", list);
+            var found = app.Do("type \"Search messages\" storm");
+            Assert.Contains("[row] Storm warning", found);
+            Assert.DoesNotContain("Welcome", found);
+            app.Store.Change("Messages", Server.Store.Obj(("MessageId", 4), ("Title", "Depot open late"), ("MessageBody", "Until 20:00."),
+                ("MessageContentTypeId", 1), ("MessagePriorityId", 1), ("CreatedTime", "2025-06-02T07:00:00")));
+            Assert.Contains("[row] Depot open late", app.Do("tap icon-F0156", "tap icon-F04E6"));
+        }
+
+        [Fact]
+        public void MessageReadIsReceiptedOnSyncAndThenDeleted()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap icon-F06CF");
+            Assert.Contains("Sync runs every minute.", app.Do("tap Welcome"));
+            app.Do("tap Close", "tap icon-F04E6");
+            Assert.Equal(2, app.Store.Receipts[(1, 1)]);
+            Assert.DoesNotContain("Welcome", app.Do("tap 9", "answer Yes"));
+        }
+
+        [Fact]
+        public void UnreadMessageCannotBeDeleted()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            Assert.Contains("Read this message before deleting it.", app.Do("tap icon-F06CF", "tap 5"));
+            Assert.Contains("[row] South yard closed", app.Do("answer OK"));
+        }
     }
 }
