@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using DalvaNex.Host;
 using DalvaNex.Server;
 using Microsoft.AspNetCore.Builder;
@@ -32,6 +33,7 @@ namespace DalvaNex.Client.Tests
             App.IsEditing = App.IsSyncing = App.IsMessageSyncing = false;
             App.ExternalUri = null;
             DalvaNex.Client.PageModels.JobListPageModel.Subscribed = false;
+            typeof(CustomControls.MapBase).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             var folder = Path.Combine(Path.GetTempPath(), "dnx-" + Guid.NewGuid().ToString("N"));
             Last = Screen.Start(folder, new Dictionary<string, string>
             {

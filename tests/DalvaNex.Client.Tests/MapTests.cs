@@ -1,0 +1,62 @@
+using System.Linq;
+using Xunit;
+
+namespace DalvaNex.Client.Tests
+{
+    /// <summary>
+    /// The job-list map and the job form's map page, walked on the Host's screen against the server.
+    /// The map draws nothing: the screen prints its centre, scale, graphics count and callout.
+    /// </summary>
+    public class MapTests
+    {
+        /// <summary>Signs in and opens the map page of J1001's map field (linked to pole P-001).</summary>
+        private static AppSession OpenJobMap()
+        {
+            var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap J1001", "type \"No number entered\" 3", "tap Next", "tap Next", "tap Next");
+            return app;
+        }
+
+        [Fact]
+        public void JobListMapShowsJobsAndDepotsAndOpensAJobFromItsPin()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            Assert.Contains("[map] no viewpoint, 6 graphics", app.Do("tap Map"));
+            Assert.Contains("[callout] 12 Main St, Morwell Inspect pole P-001", app.Do("tap map -38.203,146.517"));
+            Assert.Contains("[entry No text entered] Inspect pole P-001", app.Do("tap 12 Main St"));
+        }
+
+        [Fact]
+        public void MapFieldOpensTheMapOnTheJobAndZoomsAndSwitchesBasemap()
+        {
+            using var app = OpenJobMap();
+            Assert.Contains("[tap] P-001", app.Last);
+            Assert.Contains("[map] -38.203,146.517 1:4514", app.Do("tap P-001"));
+            Assert.Contains("1:2257", app.Do("tap +"));
+            Assert.Contains("[button] Road", app.Do("tap Aerial"));
+        }
+
+        [Fact]
+        public void DownloadedAssetLayersAreIdentifiedByTap()
+        {
+            using var app = OpenJobMap();
+            Assert.Equal(new[] { 1, 3, 4 }, app.Store.Exports.Select(e => e.Type).OrderBy(t => t));
+            var found = app.Do("tap P-001", "tap map -38.204,146.518");
+            Assert.Contains("P-002 Pole", found);
+            Assert.Contains("L-001 Conductor", found);
+            Assert.Contains("PR-014 Property", app.Do("tap map -38.203404,146.517783"));
+        }
+
+        [Fact]
+        public void DefectPlacedOnTheMapIsSavedWithTheJob()
+        {
+            using var app = OpenJobMap();
+            Assert.Contains("7 graphics", app.Do("tap P-001", "tap Add defect", "tap map -38.2035,146.5175"));
+            app.Do("tap Close", "tap Save and close", "tap icon-F0156");
+            var job = app.Store.Find("Jobs", 1001).O.ToJsonString();
+            Assert.Contains("DefectLatitude=-38.2035", job);
+        }
+    }
+}
