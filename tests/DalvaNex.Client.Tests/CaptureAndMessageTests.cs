@@ -59,7 +59,7 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("== Signature ==", app.Do("tap 5"));
             var form = app.Do("touch 1 10,10 50,50 90,20", "tap Save");
             Assert.Contains("4. [tap] [image]", form);
-            app.Do("tap Save and close", "tap icon-F0156");
+            app.Do("tap Save and close", "tap icon-F04E6");
             var binary = app.Store.Binaries.Single(b => b.JobMasterId == 1001 && b.PageFieldId == 201);
             Assert.Equal(SKEncodedImageFormat.Jpeg, SKCodec.Create(new MemoryStream(binary.Bytes)).EncodedFormat);
         }
@@ -83,7 +83,7 @@ namespace DalvaNex.Client.Tests
         /// <summary>Saves and closes the job, syncs, and decodes the picture the server then holds for the field.</summary>
         private static SKBitmap Uploaded(AppSession app, int pageFieldId)
         {
-            app.Do("tap Save and close", "tap icon-F0156");
+            app.Do("tap Save and close", "tap icon-F04E6");
             return SKBitmap.Decode(app.Store.Binaries.Single(b => b.JobMasterId == 1001 && b.PageFieldId == pageFieldId).Bytes);
         }
 

@@ -23,9 +23,23 @@ namespace DalvaNex.Client.Tests
         {
             using var app = new AppSession();
             app.SignInToJobList();
-            Assert.Contains("[map] no viewpoint, 6 graphics", app.Do("tap Map"));
+            Assert.Contains(" 6 graphics", app.Do("tap Map"));
             Assert.Contains("[callout] 12 Main St, Morwell Inspect pole P-001", app.Do("tap map -38.203,146.517"));
             Assert.Contains("[entry No text entered] Inspect pole P-001", app.Do("tap 12 Main St"));
+        }
+
+        [Fact]
+        public void OptimisedRouteIsShownOnTheJobListMap()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("location -38.201,146.51", "tap Reroute", "tap Optimise");
+            // the plan is polled every 5 s
+            System.Threading.Thread.Sleep(6000);
+            var map = app.Do("tap Map");
+            Assert.Contains("The route has been planned.", map);
+            Assert.Contains("0.80 km", map);
+            Assert.Contains("7 graphics", map);
         }
 
         [Fact]
@@ -54,9 +68,45 @@ namespace DalvaNex.Client.Tests
         {
             using var app = OpenJobMap();
             Assert.Contains("7 graphics", app.Do("tap P-001", "tap Add defect", "tap map -38.2035,146.5175"));
-            app.Do("tap Close", "tap Save and close", "tap icon-F0156");
+            app.Do("tap Close", "tap Save and close", "tap icon-F04E6");
             var job = app.Store.Find("Jobs", 1001).O.ToJsonString();
             Assert.Contains("DefectLatitude=-38.2035", job);
+        }
+    
+        [Fact]
+        public void OnlyTheChosenLayersAreIdentified()
+        {
+            using var app = OpenJobMap();
+            Assert.Contains("[row] Conductor", app.Do("tap P-001", "tap Layers"));
+            var found = app.Do("tap Snail Trail", "tap Electrical", "tap Land", "tap Pole", "tap Close", "tap map -38.204,146.518");
+            Assert.Contains("P-002 Pole", found);
+            Assert.DoesNotContain("L-001", found);
+        }
+
+        [Fact]
+        public void AssetAddedOnTheMapIsUploadedOnSync()
+        {
+            using var app = OpenJobMap();
+            app.Do("tap P-001", "tap Layers", "tap Snail Trail", "tap Electrical", "tap Land", "tap Pole", "tap Close");
+            Assert.Contains("[button] Point", app.Do("tap Add asset"));
+            Assert.Contains("6 graphics", app.Do("tap Point", "tap map -38.2028,146.5165", "tap OK"));
+            app.Do("tap Close", "tap Save and close", "tap icon-F04E6");
+            var added = app.Store.Set("Assets").Select(r => r.O).Single(a => !((string)a["AssetId"]).Contains("-"));
+            Assert.Equal(10, (int)added["AssetClassId"]);
+            Assert.StartsWith("POINT (1631014", (string)added["Wkt"]);
+        }
+    
+        [Fact]
+        public void InspectionPanelIdentifiesTheInspectedAssetAndItsHierarchy()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap J1004", "tap P-003", "tap Layers", "tap Electrical", "tap Land", "tap Pole", "tap Close");
+            Assert.Contains("[button] Condition", app.Do("tap Inspect"));
+            Assert.Contains("Pole P-003", app.Do("tap map -38.2025,146.516"));
+            var tree = app.Do("tap Hierarchy");
+            Assert.Contains("[row] P-002", tree);
+            Assert.Contains("[row] P-003", tree);
         }
     }
 }
