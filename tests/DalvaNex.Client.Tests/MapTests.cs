@@ -108,5 +108,26 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[row] P-002", tree);
             Assert.Contains("[row] P-003", tree);
         }
+    
+        [Fact]
+        public void OtherCrewsSnailTrailIsShownWithItsLayer()
+        {
+            using var app = OpenJobMap();
+            Assert.Contains(" 6 graphics", app.Do("tap P-001"));
+            Assert.Contains(" 7 graphics", app.Do("tap Layers", "tap Snail Trail", "tap Close"));
+        }
+
+        [Fact]
+        public void AssetAttributesOpenFromTheMapAndEditsAreKept()
+        {
+            using var app = new AppSession();
+            app.Store.Find("Settings", 4).O["SettingValue"] = "false";
+            app.SignInToJobList();
+            app.Do("tap J1001", "type \"No number entered\" 3", "tap Next", "tap Next", "tap Next", "tap P-001", "tap map -38.203,146.517", "tap S1-F1-P001 Pole");
+            var attributes = app.Do("tap Attributes");
+            Assert.Contains("[entry ] Timber", attributes);
+            Assert.Contains("[entry ] P-001 (disabled)", attributes);
+            Assert.Contains("[entry ] Steel", app.Do("type 4 Steel", "tap Save", "tap Attributes"));
+        }
     }
 }
