@@ -65,6 +65,17 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void SignatureIsKeptUntilTheDeleteIsConfirmed()
+        {
+            using var app = OpenCapture();
+            app.Do("tap 5", "touch 1 10,10 50,50 90,20", "tap Save");
+            Assert.Contains("Delete this signature?", app.Do("tap 6"));
+            // the delete link shows only while the signature is held
+            Assert.Contains("6. [tap] icon-F01B4", app.Do("answer No"));
+            Assert.Contains("6. Customer signature", app.Do("tap 6", "answer Yes"));
+        }
+
+        [Fact]
         public void QrCodeScannedIntoTheField()
         {
             using var app = OpenCapture();

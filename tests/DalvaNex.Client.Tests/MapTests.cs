@@ -129,5 +129,22 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[entry ] P-001 (disabled)", attributes);
             Assert.Contains("[entry ] Steel", app.Do("type 4 Steel", "tap Save", "tap Attributes"));
         }
+    
+        [Fact]
+        public void RuleButtonPlacesTheDefectAtTheMapCentre()
+        {
+            using var app = OpenJobMap();
+            app.Do("tap P-001", "tap Close", "tap Place defect here", "tap Save and close", "tap icon-F04E6");
+            Assert.Contains("DefectLatitude=-38.203", app.Store.Find("Jobs", 1001).O.ToJsonString());
+        }
+    
+        [Fact]
+        public void AddingAnAssetNeedsExactlyOneLayer()
+        {
+            using var app = OpenJobMap();
+            var refused = app.Do("tap P-001", "tap Add asset");
+            Assert.Contains("Select exactly one layer on the map to add an asset to.", refused);
+            Assert.DoesNotContain("[button] Point", app.Do("answer OK"));
+        }
     }
 }
