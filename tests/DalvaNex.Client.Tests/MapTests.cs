@@ -146,5 +146,22 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("Select exactly one layer on the map to add an asset to.", refused);
             Assert.DoesNotContain("[button] Point", app.Do("answer OK"));
         }
+    
+        [Fact]
+        public void AssetAddedByAnotherCrewArrivesInAGisDeltaAndIsMerged()
+        {
+            using var app = new AppSession();
+            app.Store.Find("Settings", 8).O["SettingValue"] = "1";
+            app.SignInToJobList();
+            using var http = new System.Net.Http.HttpClient();
+            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",
+                (string)app.Store.Issue(app.Store.User("sam@example.com"))["access_token"]);
+            var body = "{\"AssetId\":\"P-009\",\"AssetClassId\":10,\"AssetGeometry\":\"POINT (16310142.17 -4608114.4)\"}";
+            Assert.True(http.PostAsync(app.Url + "/Asset/Detail", new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
+            // GIS sync runs at most once a GisSyncSeconds
+            System.Threading.Thread.Sleep(1500);
+            app.Do("tap icon-F04E6", "tap J1001", "type \"No number entered\" 3", "tap Next", "tap Next", "tap Next");
+            Assert.Contains("P-009 Pole", app.Do("tap P-001", "tap map -38.2028,146.5165"));
+        }
     }
 }
