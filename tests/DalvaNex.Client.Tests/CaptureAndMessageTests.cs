@@ -52,6 +52,13 @@ namespace DalvaNex.Client.Tests
             });
         }
 
+        /// <summary>Saves and closes the job, syncs, and decodes the picture the server then holds for the field.</summary>
+        private static SKBitmap Uploaded(AppSession app, int pageFieldId)
+        {
+            app.Do("tap Save and close", "tap icon-F04E6");
+            return SKBitmap.Decode(app.Store.Binaries.Single(b => b.JobMasterId == 1001 && b.PageFieldId == pageFieldId).Bytes);
+        }
+
         [Fact]
         public void SignatureStrokesAreSavedAsPictureAndUploaded()
         {
@@ -89,13 +96,6 @@ namespace DalvaNex.Client.Tests
             using var app = OpenCapture();
             app.Do("tap icon-F0003");
             Assert.Contains("[tap] TAG-42", app.Do("tag TAG-42"));
-        }
-    
-        /// <summary>Saves and closes the job, syncs, and decodes the picture the server then holds for the field.</summary>
-        private static SKBitmap Uploaded(AppSession app, int pageFieldId)
-        {
-            app.Do("tap Save and close", "tap icon-F04E6");
-            return SKBitmap.Decode(app.Store.Binaries.Single(b => b.JobMasterId == 1001 && b.PageFieldId == pageFieldId).Bytes);
         }
 
         [Fact]
@@ -154,7 +154,7 @@ namespace DalvaNex.Client.Tests
             app.SignInToJobList();
             Assert.Contains("[web] https://example.com/safety-manual", app.Do("tap J1001", "tap Safety manual"));
         }
-    
+
         [Fact]
         public void MessagesAreListedSearchedAndRefreshed()
         {

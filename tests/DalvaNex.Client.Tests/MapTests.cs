@@ -72,7 +72,7 @@ namespace DalvaNex.Client.Tests
             var job = app.Store.Find("Jobs", 1001).O.ToJsonString();
             Assert.Contains("DefectLatitude=-38.2035", job);
         }
-    
+
         [Fact]
         public void OnlyTheChosenLayersAreIdentified()
         {
@@ -95,7 +95,7 @@ namespace DalvaNex.Client.Tests
             Assert.Equal(10, (int)added["AssetClassId"]);
             Assert.StartsWith("POINT (1631014", (string)added["Wkt"]);
         }
-    
+
         [Fact]
         public void InspectionPanelIdentifiesTheInspectedAssetAndItsHierarchy()
         {
@@ -108,7 +108,7 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[row] P-002", tree);
             Assert.Contains("[row] P-003", tree);
         }
-    
+
         [Fact]
         public void OtherCrewsSnailTrailIsShownWithItsLayer()
         {
@@ -129,7 +129,7 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[entry ] P-001 (disabled)", attributes);
             Assert.Contains("[entry ] Steel", app.Do("type 4 Steel", "tap Save", "tap Attributes"));
         }
-    
+
         [Fact]
         public void RuleButtonPlacesTheDefectAtTheMapCentre()
         {
@@ -137,7 +137,7 @@ namespace DalvaNex.Client.Tests
             app.Do("tap P-001", "tap Close", "tap Place defect here", "tap Save and close", "tap icon-F04E6");
             Assert.Contains("DefectLatitude=-38.203", app.Store.Find("Jobs", 1001).O.ToJsonString());
         }
-    
+
         [Fact]
         public void AddingAnAssetNeedsExactlyOneLayer()
         {
@@ -146,7 +146,7 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("Select exactly one layer on the map to add an asset to.", refused);
             Assert.DoesNotContain("[button] Point", app.Do("answer OK"));
         }
-    
+
         [Fact]
         public void AssetAddedByAnotherCrewArrivesInAGisDeltaAndIsMerged()
         {
