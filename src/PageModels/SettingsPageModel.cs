@@ -35,7 +35,6 @@ namespace DalvaNex.Client.PageModels
         private bool _canSyncOnlyOnWifi;
         private bool _canSavePhotosToGallery;
         private string _baseUrl;
-        private string _selectedLanguageCode = "en";
 
         public SettingsPageModel(ILogService logService, ISettingsService settingsService,
             IMessagingService messagingService, ITranslator translator, IThemeService themeService,
@@ -324,17 +323,17 @@ namespace DalvaNex.Client.PageModels
 
         public string LanguageCode
         {
-            get => _selectedLanguageCode;
+            get => _languageCode;
             set
             {
                 // The comparison is ordinal, so codes that differ only in case count as different
                 // and raise a change.
-                if (string.Equals(_selectedLanguageCode, value, StringComparison.Ordinal))
+                if (string.Equals(_languageCode, value, StringComparison.Ordinal))
                 {
                     return;
                 }
 
-                _selectedLanguageCode = value;
+                _languageCode = value;
                 RaisePropertyChanged(nameof(LanguageCode));
             }
         }

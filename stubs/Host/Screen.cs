@@ -493,6 +493,8 @@ namespace DalvaNex.Host
                     return "disabled";
                 case InputView input:
                     input.Text = value;
+                    // leaving an editor ends the edit
+                    (input as Editor)?.SendCompleted();
                     return string.Empty;
                 case Picker picker:
                     return Choose(picker, value);

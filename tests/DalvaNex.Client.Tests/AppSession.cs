@@ -5,6 +5,7 @@ using System.Linq;
 using DalvaNex.Host;
 using DalvaNex.Server;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace DalvaNex.Client.Tests
@@ -18,18 +19,35 @@ namespace DalvaNex.Client.Tests
         public readonly Screen Screen = new Screen();
         public string Url { get; }
         public string Last { get; private set; }
+        public WebApplication Server => _server;
+        public Store Store => _server.Services.GetRequiredService<Store>();
+        /// <summary>The app's data folder.</summary>
+        public string Folder { get; }
 
-        public AppSession()
+        /// <summary>Starts the server and the app; settings are written over the default ones.</summary>
+        public AppSession(IDictionary<string, string> settings = null)
         {
             _server = ServerApp.Build(new[] { "--urls", "http://127.0.0.1:0" });
             _server.StartAsync().Wait();
             Url = _server.Urls.First();
-            var folder = Path.Combine(Path.GetTempPath(), "dnx-" + Guid.NewGuid().ToString("N"));
-            Last = Screen.Start(folder, new Dictionary<string, string>
+            Folder = Path.Combine(Path.GetTempPath(), "dnx-" + Guid.NewGuid().ToString("N"));
+            var all = new Dictionary<string, string>
             {
                 ["ProvisioningServiceUrl"] = Url,
                 ["W3WServiceUrl"] = Url,
-            });
+            };
+            foreach (var setting in settings ?? all)
+            {
+                all[setting.Key] = setting.Value;
+            }
+            Last = Screen.Start(Folder, all);
+        }
+
+        /// <summary>Ends the app and starts it again on the same data folder; returns the first screen.</summary>
+        public string Restart()
+        {
+            Screen.Stop();
+            return Last = Screen.Start(Folder, null);
         }
 
         /// <summary>Runs the commands one by one; returns the last screen.</summary>
