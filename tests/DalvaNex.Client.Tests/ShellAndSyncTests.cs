@@ -26,6 +26,20 @@ namespace DalvaNex.Client.Tests
             }
         }
 
+        /// <summary>A count from the app's local database.</summary>
+        private static int Count(AppSession app, string sql)
+        {
+            var db = new SQLite.SQLiteConnection(System.IO.Path.Combine(app.Folder, "unity.sq3"));
+            try
+            {
+                return db.ExecuteScalar<int>(sql);
+            }
+            finally
+            {
+                db.Close();
+            }
+        }
+
         private static object Resource(string key) => Application.Current.Resources[key];
 
         [Fact]
@@ -285,6 +299,58 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("All data stored on this device will be deleted and you will be logged out. Continue?", ask);
             Assert.Contains("== Login ==", app.Do("answer Yes"));
             Assert.DoesNotContain("Alex Field", app.Do("menu", "tap About"));
+        }
+
+        [Fact]
+        public void EditedJobIsUploadedOnSync()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap J1001");
+            Thread.Sleep(2000);
+            app.Do("type 6 4", "type 4 Pole inspected", "tap Save and close");
+            Assert.Contains("J1001 | Pole inspected", app.Do("tap icon-F04E6"));
+            lock (app.Store)
+            {
+                Assert.Equal("Pole inspected", (string)app.Store.Find("Jobs", 1001).O["JobDescription"]);
+            }
+        }
+
+        [Fact]
+        public void WhileEditingOnlyTheLiteSyncRuns()
+        {
+            using var app = new AppSession(new Dictionary<string, string> { ["SyncCheckSeconds"] = "1" });
+            lock (app.Store)
+            {
+                app.Store.Find("Settings", 1).O["SettingValue"] = "1";
+            }
+            app.SignInToJobList();
+            AddJob(app, 1103, "Waits for the full sync");
+            app.Do("location -38.26,146.56", "tap J1001", "tap 2", "tap On site");
+            Thread.Sleep(3500);
+            app.Do("location -38.26,146.56");
+            lock (app.Store)
+            {
+                Assert.NotEqual(2, Store.Int(app.Store.Find("Jobs", 1001).O["JobStatusTypeId"]));
+                Assert.Equal(-38.26, (double)app.Store.Set("UserLocations").Last().O["Latitude"]);
+            }
+            Assert.Equal(0, Count(app, "select count(*) from JobMaster where JobMasterId = 1103"));
+        }
+
+        [Fact]
+        public void InspectionMetadataAndHistoriesAreSynced()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            lock (app.Store)
+            {
+                app.Store.Change("DefectTypes", new JsonObject { ["DefectTypeId"] = 9, ["AssetClassId"] = 10, ["ComponentId"] = 1, ["ServiceTypePriorityId"] = 1, ["DefectTypeDescription"] = "Leaning pole" });
+            }
+            app.Do("tap icon-F04E6");
+            Assert.Equal(1, Count(app, "select count(*) from DefectType where DefectTypeId = 9"));
+            Assert.Equal(1, Count(app, "select count(*) from DefectInspectionInfo"));
+            Assert.Equal(1, Count(app, "select count(*) from ConditionInspectionInfo"));
+            Assert.Equal(6, Count(app, "select count(*) from AssetAttributeData"));
         }
     }
 }
