@@ -298,6 +298,7 @@ namespace DalvaNex.Client.Tests
             var ask = app.Do("menu", "tap Settings", "tap Delete offline data");
             Assert.Contains("All data stored on this device will be deleted and you will be logged out. Continue?", ask);
             Assert.Contains("== Login ==", app.Do("answer Yes"));
+            Assert.Equal(0, Count(app, "select count(*) from sqlite_master where name = 'JobMaster'"));
             Assert.DoesNotContain("Alex Field", app.Do("menu", "tap About"));
         }
 
@@ -351,6 +352,42 @@ namespace DalvaNex.Client.Tests
             Assert.Equal(1, Count(app, "select count(*) from DefectInspectionInfo"));
             Assert.Equal(1, Count(app, "select count(*) from ConditionInspectionInfo"));
             Assert.Equal(6, Count(app, "select count(*) from AssetAttributeData"));
+        }
+
+        [Fact]
+        public void MissingUsernameOrPasswordIsAskedFor()
+        {
+            using var app = new AppSession();
+            Assert.Contains("Please enter a username.", app.Do("tap Next"));
+            var screen = app.Do("answer OK", "type Username alex@example.com", "tap Next", "tap Login");
+            Assert.Contains("Please enter a password.", screen);
+        }
+
+        [Fact]
+        public void NewMessagesAreDownloadedOnSync()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            lock (app.Store)
+            {
+                app.Store.Change("Messages", new JsonObject { ["MessageId"] = 4, ["Title"] = "Depot open late", ["MessageBody"] = "Until 20:00.", ["MessageContentTypeId"] = 1,
+                    ["MessagePriorityId"] = 1, ["CreatedTime"] = "2025-06-02T07:00:00", ["CrewIds"] = new JsonArray() });
+            }
+            app.Do("tap icon-F04E6");
+            Assert.Equal(1, Count(app, "select count(*) from Message where MessageId = 4"));
+        }
+
+        [Fact]
+        public void OfflineDataIsNotDeletedWhileAJobWaitsForUpload()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap J1001");
+            Thread.Sleep(2000);
+            app.Server.StopAsync().Wait();
+            app.Do("type 6 4", "tap Save and close");
+            var screen = app.Do("menu", "tap Settings", "tap Delete offline data");
+            Assert.Contains("Some jobs have not been synchronised yet. Synchronise them before deleting the offline data.", screen);
         }
     }
 }
