@@ -40,13 +40,22 @@ namespace DalvaNex.Client.Tests
             {
                 all[setting.Key] = setting.Value;
             }
+            Fresh();
             Last = Screen.Start(Folder, all);
+        }
+
+        /// <summary>The app's statics as a new process has them (a session may end mid-edit or mid-sync).</summary>
+        private static void Fresh()
+        {
+            App.IsEditing = App.IsSyncing = App.IsMessageSyncing = false;
+            App.ExternalUri = null;
         }
 
         /// <summary>Ends the app and starts it again on the same data folder; returns the first screen.</summary>
         public string Restart()
         {
             Screen.Stop();
+            Fresh();
             return Last = Screen.Start(Folder, null);
         }
 
