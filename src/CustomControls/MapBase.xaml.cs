@@ -3023,7 +3023,8 @@ namespace DalvaNex.Client.CustomControls
                     // find job address' location
                     if (viewpoint == null)
                     {
-                        string address = OnGetJobAddress();
+                        // No map field may have set the callback yet.
+                        string address = OnGetJobAddress?.Invoke();
                         if (Helpers.StringHelper.NotEmpty(address))
                         {
                             var geocodeResult = await _gisDataService.GetAssetGeometryByAddress(address, PrisaRaModeIsEnabled);
@@ -3218,6 +3219,10 @@ namespace DalvaNex.Client.CustomControls
                     _linkedAssetsGraphicsOverlay.Graphics.Clear();
                     _miniSnailTrailBuilder.Clear();
                     _overviewSnailTrailBuilder.Clear();
+
+                    // The layers can turn active before the bindings above bring the jobs and
+                    // depots, so the map is fitted to them once more now that they are here.
+                    await MoveMapAsync();
                     break;
                 case MapBaseMode.JobEdit:
                     _jobEditGraphicsOverlay.IsVisible = true;
