@@ -4,7 +4,6 @@
 // effects and the DependencyService services the pages ask of the platform. No renderers: the text
 // screen (Screen.cs) shows what this class keeps.
 using System;
-using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -70,6 +69,7 @@ namespace DalvaNex.Host
         {
             Device.PlatformServices = this;
             Device.Info = new ScreenInfo();
+            Ticker.SetDefault(null);
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.RegisterSingleton<ISystemResourcesProvider>(this);
             DependencyService.RegisterSingleton<IImageTransformationService>(new ImageTransformation());
@@ -628,7 +628,11 @@ namespace DalvaNex.Host
             {
                 _timer = new Timer(_ =>
                 {
-                    if (Interlocked.Exchange(ref _queued, 1) == 0)
+                    if (_platform._queue.IsAddingCompleted)
+                    {
+                        DisableTimer();
+                    }
+                    else if (Interlocked.Exchange(ref _queued, 1) == 0)
                     {
                         _platform.Post(() =>
                         {
