@@ -177,7 +177,11 @@ namespace DalvaNex.Client.Services
                 (int)BusinessRuleType.SetFieldMandatoryProperty,
                 (int)BusinessRuleType.EnableDisableControl,
                 (int)BusinessRuleType.ShowListItems,
-                (int)BusinessRuleType.HideListItems
+                (int)BusinessRuleType.HideListItems,
+                (int)BusinessRuleType.ValidateField,
+                (int)BusinessRuleType.ValidateJobStatusByConditions,
+                (int)BusinessRuleType.AddDeleteGridRow,
+                (int)BusinessRuleType.ShowHideMapOverlays
             };
             return (toggledTypes.Contains(rule.BusinessRuleTypeId));
         }
