@@ -49,19 +49,6 @@ namespace DalvaNex.Client.Pages
             offlineIcon.BackgroundColor = Color.Transparent;
             statusStack.Children.Add( offlineIcon );
 
-            // Messages: opens the list; the glyph shows an alert mark while any message is unread.
-            var messagesIcon = new Label { Text = "\uDB80\uDDEE", VerticalOptions = LayoutOptions.Center };
-            messagesIcon.SetDynamicResource( VisualElement.StyleProperty, "IconLabel" );
-            messagesIcon.Triggers.Add( new DataTrigger( typeof( Label ) )
-            {
-                Binding = new Binding( "HaveMessages" ), Value = true,
-                Setters = { new Setter { Property = Label.TextProperty, Value = "\uDB81\uDECF" } }
-            } );
-            var messagesTap = new TapGestureRecognizer();
-            messagesTap.SetBinding( TapGestureRecognizer.CommandProperty, "ShowMessagesCommand" );
-            messagesIcon.GestureRecognizers.Add( messagesTap );
-            statusStack.Children.Add( messagesIcon );
-
             var jobCountBadge = new Badge();
             jobCountBadge.SetBinding( Badge.BadgeTextProperty, "JobCount" );
             jobCountBadge.SetDynamicResource( VisualElement.BackgroundColorProperty, "ThemedPaperColor" );
@@ -96,6 +83,7 @@ namespace DalvaNex.Client.Pages
                 {
                     new ColumnDefinition { Width = GridLength.Auto },
                     new ColumnDefinition { Width = GridLength.Star },
+                    new ColumnDefinition { Width = GridLength.Auto },
                     new ColumnDefinition { Width = GridLength.Auto },
                     new ColumnDefinition { Width = GridLength.Auto },
                     new ColumnDefinition { Width = GridLength.Auto }
@@ -150,6 +138,20 @@ namespace DalvaNex.Client.Pages
             syncTap.SetBinding( TapGestureRecognizer.CommandProperty, "SyncJobsCommand" );
             syncIcon.GestureRecognizers.Add( syncTap );
             searchGrid.Children.Add( syncIcon );
+
+            // Messages: opens the list; the glyph shows an alert mark while any message is unread.
+            var messagesIcon = new Label { Text = "\uDB80\uDDEE", Margin = new Thickness( 10, 0 ) };
+            Grid.SetColumn( messagesIcon, 5 );
+            messagesIcon.SetDynamicResource( VisualElement.StyleProperty, "IconLabel" );
+            messagesIcon.Triggers.Add( new DataTrigger( typeof( Label ) )
+            {
+                Binding = new Binding( "HaveMessages" ), Value = true,
+                Setters = { new Setter { Property = Label.TextProperty, Value = "\uDB81\uDECF" } }
+            } );
+            var messagesTap = new TapGestureRecognizer();
+            messagesTap.SetBinding( TapGestureRecognizer.CommandProperty, "ShowMessagesCommand" );
+            messagesIcon.GestureRecognizers.Add( messagesTap );
+            searchGrid.Children.Add( messagesIcon );
 
             InternalMainGrid.Children.Add( searchGrid );
 
