@@ -31,7 +31,6 @@ namespace DalvaNex.Client.Pages
             // back in.
             this.SetBinding(ScanCodeProperty, nameof(ScanCode), BindingMode.OneWayToSource);
             this.SetBinding(ScanInfoProperty, nameof(ScanInfo), BindingMode.OneWay);
-            this.SetBinding(ScanInfoProperty, nameof(ScanInfo), BindingMode.OneWay);
         }
 
         private void OnTagReceived(ITagInfo tagInfo)
