@@ -272,6 +272,17 @@ namespace Esri.ArcGISRuntime.Xamarin.Forms
             return true;
         }
 
+        /// <summary>A view moved onto another page draws its layers again, as on the device.</summary>
+        protected override void OnParentSet()
+        {
+            base.OnParentSet();
+            if (Parent != null && _shownBasemap != null)
+            {
+                _shownBasemap = null;
+                Device.BeginInvokeOnMainThread(ShowBasemap);
+            }
+        }
+
         private void ShowBasemap()
         {
             var basemap = _map?.Basemap;
