@@ -279,7 +279,7 @@ namespace Esri.ArcGISRuntime.Xamarin.Forms
             if (Parent != null && _shownBasemap != null)
             {
                 _shownBasemap = null;
-                Device.BeginInvokeOnMainThread(ShowBasemap);
+                global::Xamarin.Forms.Device.BeginInvokeOnMainThread(ShowBasemap);
             }
         }
 
