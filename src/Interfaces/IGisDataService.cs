@@ -42,6 +42,8 @@ namespace DalvaNex.Client.Interfaces
         Task MergeDeltaPackage(string path, string deltaAlias);
         Task<List<Graphic>> GetSnailTrailGraphicsByExtent(double minx, double maxx, double miny, double maxy);
         Task SaveSnailTrail(SnailTrail snailTrail);
+        Task<List<SnailTrail>> GetDirtySnailTrails();
+        Task UpdateSnailTrail(SnailTrail snailTrail);
         Task SaveAsset(Esri.ArcGISRuntime.Geometry.Geometry geometry, int assetClassId, string assetId, int componentId);
         /// <summary>
         /// Dirty assets are those edited on the device and not yet synced.

@@ -2693,6 +2693,7 @@ namespace DalvaNex.Client.Services
                                 await _prisaRaMetadataService.GetAssetLabel(assetClassId, assetId, assetClass.LabelAttributeKey);
                             asset.Label = label;
                         }
+                        await _gisDataService.UpdateAsset(asset);
                     }
                 }
 

@@ -899,6 +899,8 @@ namespace DalvaNex.Client.Services
             var connection = await GetDatabaseConnection(GisDatabaseType.Gis);
             try
             {
+                // A trail recorded here goes up with the next sync.
+                snailTrail.IsDirty = true;
                 await connection.InsertAsync(snailTrail);
             }
             catch (Exception e)

@@ -331,6 +331,14 @@ namespace DalvaNex.Client.Services
 					await _gisDataService.UpdateAsset(asset);
 				}
 			}
+			foreach (var snailTrail in await _gisDataService.GetDirtySnailTrails())
+			{
+				if (await _apiPrisaRaService.UploadSnailTrail(snailTrail))
+				{
+					snailTrail.IsDirty = false;
+					await _gisDataService.UpdateSnailTrail(snailTrail);
+				}
+			}
 		}
 
 		/// <summary>
