@@ -135,6 +135,11 @@ namespace DalvaNex.Host
                 {
                     Walk(child, null);
                 }
+                // the title bar the page puts in its navigation bar
+                if (NavigationPage.GetTitleView(page) is View bar)
+                {
+                    Walk(bar, null);
+                }
             }
             int number = 0;
             foreach (Item item in _items)

@@ -5,6 +5,7 @@ using System.Linq;
 using DalvaNex.Host;
 using DalvaNex.Server;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace DalvaNex.Client.Tests
@@ -19,11 +20,18 @@ namespace DalvaNex.Client.Tests
         public string Url { get; }
         public string Last { get; private set; }
 
+        /// <summary>The server's data.</summary>
+        public Store Store => _server.Services.GetRequiredService<Store>();
+
         public AppSession()
         {
             _server = ServerApp.Build(new[] { "--urls", "http://127.0.0.1:0" });
             _server.StartAsync().Wait();
             Url = _server.Urls.First();
+            // On the phone each start is a new process: the app's statics start afresh.
+            App.IsEditing = App.IsSyncing = App.IsMessageSyncing = false;
+            App.ExternalUri = null;
+            DalvaNex.Client.PageModels.JobListPageModel.Subscribed = false;
             var folder = Path.Combine(Path.GetTempPath(), "dnx-" + Guid.NewGuid().ToString("N"));
             Last = Screen.Start(folder, new Dictionary<string, string>
             {

@@ -1,0 +1,182 @@
+using System.Linq;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace DalvaNex.Client.Tests
+{
+    /// <summary>
+    /// The job form's jobs (F1-F12), walked on the Host's screen against the server; then the
+    /// rules and validation they rest on.
+    /// </summary>
+    public class JobFormTests
+    {
+        private const string Poles = "\"No number entered\"";
+
+        /// <summary>Signs in and opens J1001 (Inspection: Details, Capture, Readings, Map).</summary>
+        private static AppSession OpenInspection()
+        {
+            var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap J1001");
+            return app;
+        }
+
+        private static JsonObject ServerJob(AppSession app, int id)
+        {
+            lock (app.Store)
+            {
+                return (JsonObject)app.Store.Find("Jobs", id).O.DeepClone();
+            }
+        }
+
+        private static string FieldValue(JsonObject job, string name) =>
+            (string)JsonNode.Parse((string)job["JobDetails"])["FieldDetails"].AsArray().FirstOrDefault(f => (string)f["FieldName"] == name)?["FieldValue"];
+
+        [Fact]
+        public void OpenJobBuildsTheFirstPageFromThePageCollection()
+        {
+            using var app = OpenInspection();
+            string form = app.Last;
+            Assert.Contains("1. Details", form);
+            Assert.Contains("[entry No text entered] Inspect pole P-001", form);
+            Assert.Contains("Poles checked", form);
+            Assert.Contains("[tap] Fine (selected)", form);
+            Assert.Contains("Check every pole on the feeder and record hazards.", form);
+            Assert.Contains("[tap] Save and close", form);
+        }
+
+        [Fact]
+        public void NextAndPreviousMoveThroughThePages()
+        {
+            using var app = OpenInspection();
+            Assert.Contains("1. Capture", app.Do($"type {Poles} 5", "tap Next"));
+            Assert.Contains("1. Readings", app.Do("tap Next"));
+            Assert.Contains("[row] P-001 | 12.5", app.Last);
+            Assert.Contains("1. Capture", app.Do("tap Previous"));
+        }
+
+        [Fact]
+        public void FieldsOfEachKindTakeInput()
+        {
+            using var app = OpenInspection();
+            app.Do("type \"No text entered\" Inspect pole P-001 twice", $"type {Poles} 7", "tap Wet", "tap checkbox");
+            string form = app.Do("tap Select an item", "tap Major");
+            Assert.Contains("[entry No text entered] Inspect pole P-001 twice", form);
+            Assert.Contains("[entry No number entered] 7", form);
+            Assert.Contains("[tap] Wet (selected)", form);
+            Assert.Contains("[x]", form);
+            Assert.Contains("22. [tap] Major", form);
+            app.Do("tap No date and time selected");
+            Assert.Contains("[tap] Save", app.Last);
+            Assert.DoesNotContain("No date and time selected", app.Do("tap Save"));
+        }
+
+        [Fact]
+        public void SaveAndCloseQueuesTheJobAndTheServerHoldsItAfterTheSync()
+        {
+            using var app = OpenInspection();
+            app.Do("type \"No text entered\" Inspect pole P-001 and stay", $"type {Poles} 12");
+            Assert.Contains("[row] J1001 | Inspect pole P-001 and stay", app.Do("tap Save and close"));
+            JsonObject job = ServerJob(app, 1001);
+            Assert.Equal("Inspect pole P-001 and stay", (string)job["JobDescription"]);
+            Assert.Equal("12", FieldValue(job, "PolesChecked"));
+        }
+
+        [Fact]
+        public void DeleteJobTakesItOffTheList()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap J2001", "tap Delete job");
+            Assert.Contains("[Yes]", app.Last);
+            string list = app.Do("answer Yes");
+            Assert.Contains("[row] J1001", list);
+            Assert.DoesNotContain("J2001", list);
+        }
+
+        [Fact]
+        public void ChangeStatusGoesToTheServerOnSave()
+        {
+            using var app = OpenInspection();
+            app.Do($"type {Poles} 5", "tap 2");
+            Assert.Contains("== Change status from Allocated ==", app.Last);
+            Assert.Contains("[tap] On site", app.Do("tap On site"));
+            Assert.Contains("[row] J1001 | Inspect pole P-001 | 12 Main St, Morwell | On site", app.Do("tap Save and close"));
+            Assert.Equal(3, (int)ServerJob(app, 1001)["JobStatusTypeId"]);
+        }
+
+        [Fact]
+        public void What3WordsRuleFillsTheFieldFromTheLocation()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("location -38.203,146.517", "tap J1001", $"type {Poles} 5", "tap Next");
+            string page = app.Do("tap No location entered");
+            Assert.Contains("[tap] -38.203, 146.517", page);
+            Assert.Matches(@"\n\d+\. [a-z]+\.[a-z]+\.[a-z]+\n\d+\. what3words", page);
+        }
+
+        // Rules and validation the form rests on.
+
+        [Fact]
+        public void EventRulesSetValuesFilterListsAndShowFields()
+        {
+            using var app = OpenInspection();
+            // SetFieldValueOnTrigger expands the macros into the read-only Inspector field
+            Assert.Contains("Alex Field 20", app.Do("tap Stamp inspector"));
+            // FilteredLookup: the repair methods follow the severity
+            app.Do("tap Select an item", "tap Minor", "tap Select an item");
+            Assert.Contains("[row] Tighten fittings", app.Last);
+            Assert.DoesNotContain("Replace component", app.Last);
+            app.Do("tap Close");
+            // ShowHideControl runs when the page opens: Hazard type shows once Hazard found is on
+            Assert.DoesNotContain("Hazard type", app.Last);
+            app.Do("tap checkbox", $"type {Poles} 5", "tap Next", "tap Previous");
+            Assert.Contains("Hazard type", app.Last);
+        }
+
+        [Fact]
+        public void GridRowAddsUpIntoTheTotalAndCancelDropsTheEdit()
+        {
+            using var app = OpenInspection();
+            app.Do($"type {Poles} 5", "tap Next", "tap Next", "tap icon-F0416");
+            app.Do("type \"No text entered\" P-002", "type \"No number entered\" 7.5", "tap Save");
+            // CalculateGridTotal: 12.5 + 7.5
+            Assert.Contains(". 20.0\n", app.Last);
+            Assert.Equal(2, app.Last.Split('\n').Count(l => l.Contains("[row]")));
+            app.Do("tap icon-F0416", "type \"No text entered\" P-009", "tap Cancel");
+            string grid = app.Do("answer Yes");
+            Assert.Equal(2, grid.Split('\n').Count(l => l.Contains("[row]")));
+            Assert.Contains(". 20.0\n", grid);
+        }
+
+        [Fact]
+        public void ValidateRuleStopsThePageMoveWithItsMessage()
+        {
+            using var app = OpenInspection();
+            app.Do($"type {Poles} 25", "tap Next");
+            Assert.Contains("At most 20 poles per job", app.Last);
+            Assert.Contains("1. Details", app.Do("answer OK"));
+            Assert.Contains("1. Capture", app.Do($"type {Poles} 20", "tap Next"));
+        }
+
+        [Fact]
+        public void BoundedNumberMustBeFilledAndAnInvalidJobCannotClose()
+        {
+            using var app = OpenInspection();
+            Assert.Contains("Poles checked must be a number.", app.Do("tap Next"));
+            app.Do("answer OK", "tap Save and close");
+            Assert.Contains("This job has invalid fields and cannot be closed.", app.Last);
+            Assert.Contains("1. Details", app.Do("answer OK"));
+        }
+
+        [Fact]
+        public void MandatoryFieldMustBeFilled()
+        {
+            using var app = OpenInspection();
+            app.Do("type \"No text entered\" ", $"type {Poles} 5", "tap Next");
+            Assert.Contains("Some fields on this page are missing or invalid.", app.Last);
+            Assert.Contains("1. Details", app.Do("answer OK"));
+        }
+    }
+}

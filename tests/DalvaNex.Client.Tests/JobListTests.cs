@@ -1,0 +1,210 @@
+using System.Diagnostics;
+using System.Linq;
+using System.Text.Json.Nodes;
+using DalvaNex.Server;
+using Xunit;
+
+namespace DalvaNex.Client.Tests
+{
+    /// <summary>
+    /// The job list's jobs (J1-J15), walked on the Host's screen against the server.
+    /// </summary>
+    public class JobListTests
+    {
+        private const string Sync = "tap icon-F04E6";
+
+        /// <summary>Changes a server job and stamps it, so the next sync carries it.</summary>
+        private static void ChangeJob(AppSession app, int id, string field, JsonNode value)
+        {
+            lock (app.Store)
+            {
+                JsonObject job = app.Store.Find("Jobs", id).O;
+                job[field] = value;
+                app.Store.Change("Jobs", job);
+            }
+        }
+
+        [Fact]
+        public void RowsShowTheFieldsOfTheListConfig()
+        {
+            using var app = new AppSession();
+            lock (app.Store)
+            {
+                JsonObject config = app.Store.Find("JobListConfigs", 1).O;
+                JsonArray fields = config["JobListConfigFields"].AsArray();
+                fields.Remove(fields.First(f => (string)f["FieldName"] == "JobAddress"));
+                app.Store.Change("JobListConfigs", config);
+            }
+            string list = app.SignInToJobList();
+            Assert.Contains("[row] J1001 | Inspect pole P-001 | Allocated", list);
+            Assert.DoesNotContain("12 Main St", list);
+        }
+
+        [Fact]
+        public void SyncBringsAJobAddedOnTheServer()
+        {
+            using var app = new AppSession();
+            Assert.DoesNotContain("J1005", app.SignInToJobList());
+            lock (app.Store)
+            {
+                JsonObject job = Store.Own(app.Store.Find("Jobs", 1001).O);
+                job["JobMasterId"] = 1005;
+                job["JobNumber"] = "J1005";
+                job["JobDescription"] = "Check fuse F-7";
+                app.Store.Change("Jobs", job);
+            }
+            Assert.Contains("[row] J1005 | Check fuse F-7", app.Do(Sync));
+        }
+
+        [Fact]
+        public void SyncUpdatesChangedRowsAndDropsRemovedJobs()
+        {
+            using var app = new AppSession();
+            Assert.Contains("J2001", app.SignInToJobList());
+            ChangeJob(app, 1001, "JobDescription", "Inspect pole P-001 again");
+            lock (app.Store)
+            {
+                app.Store.Remove("Jobs", 2001);
+            }
+            string list = app.Do(Sync);
+            Assert.Contains("[row] J1001 | Inspect pole P-001 again", list);
+            Assert.DoesNotContain("J2001", list);
+        }
+
+        [Fact]
+        public void SearchNarrowsTheListAndClearingRestoresIt()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            string found = app.Do("type \"Search jobs\" pole");
+            Assert.Contains("J1001 | Inspect pole", found);
+            Assert.DoesNotContain("J1002", found);
+            Assert.DoesNotContain("J2001", found);
+            Assert.Contains("J2001", app.Do("tap icon-F0156"));
+        }
+
+        [Fact]
+        public void FilterByPriorityShowsOnlyThoseJobs()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap Filter jobs", "tap All priorities", "tap Urgent", "tap Close");
+            Assert.Contains("[button] Urgent", app.Last);
+            string list = app.Do("tap Apply");
+            Assert.Contains("[row] J1002 | Feeder 1 patrol", list);
+            Assert.DoesNotContain("J1001", list);
+            Assert.DoesNotContain("J2001", list);
+        }
+
+        [Fact]
+        public void MapAndListSwitch()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            string map = app.Do("tap Map");
+            Assert.Contains("[map]", map);
+            Assert.DoesNotContain("[row] J1001", map);
+            string list = app.Do("tap Jobs");
+            Assert.Contains("[row] J1001", list);
+            Assert.DoesNotContain("[map]", list);
+        }
+
+        [Fact]
+        public void FavouriteStarsTheJobAndTheFavouritesFilterKeepsIt()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            // the star button right after J1001's row
+            Assert.Contains("13. [button] icon-F04CE", app.Do("tap 13"));
+            app.Do("tap Filter jobs", "tap All jobs", "tap Favourite");
+            string list = app.Do("tap Apply");
+            Assert.Contains("[row] J1001", list);
+            Assert.DoesNotContain("J1002", list);
+        }
+
+        [Fact]
+        public void ChildJobsAndBackToParents()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            string children = app.Do("tap 15");
+            Assert.Contains("Feeder 1 patrol", children);
+            Assert.Contains("[row] J1003 | Replace cross-arm on P-002", children);
+            Assert.DoesNotContain("J1001", children);
+            string parents = app.Do("tap icon-F0CE1");
+            Assert.Contains("[row] J1001", parents);
+            Assert.DoesNotContain("J1003", parents);
+        }
+
+        [Fact]
+        public void MarkAllReadEmptiesTheNewJobsFilter()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap Filter jobs", "tap All jobs", "tap New");
+            Assert.Contains("[row] J1001", app.Do("tap Apply"));
+            string list = app.Do("tap icon-F05E0");
+            Assert.DoesNotContain("[row]", list);
+        }
+
+        [Fact]
+        public void UnreadFlagOpensMessagesAndClearsOnceAllAreRead()
+        {
+            using var app = new AppSession();
+            Assert.Contains("[tap] icon-F06CF", app.SignInToJobList());
+            Assert.Contains("[row] Welcome", app.Do("tap icon-F06CF"));
+            app.Do("tap Welcome", "tap Close", "tap South yard", "tap Close", "tap Close");
+            Assert.Contains("[tap] icon-F01EE", app.Last);
+        }
+
+        [Fact]
+        public void RoutePlanOrdersTheJobsOnTheServer()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("location -38.201,146.51", "tap Reroute", "tap Optimise");
+            var clock = Stopwatch.StartNew();
+            while (!app.Last.Contains("Route planned") && clock.Elapsed.TotalSeconds < 20)
+            {
+                System.Threading.Thread.Sleep(500);
+                app.Do("");
+            }
+            Assert.Contains("Route planned", app.Last);
+            Assert.NotNull(app.Store.Find("Routes", 1));
+            Assert.DoesNotContain("Remaining distance\n11. 0.00 km", app.Do("answer OK"));
+        }
+
+        [Fact]
+        public void DeepLinksOpenAJobOrTheAddPage()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            Assert.Contains("[entry No text entered] P-003", app.Do("link dalvanex://edit?jobmasterid=1004"));
+            app.Do("tap Save and close");
+            Assert.Contains("== Add job ==", app.Do("link dalvanex://add?latitude=-38.2&longitude=146.5&jobaddress=7%20High%20St"));
+        }
+
+        [Fact]
+        public void BulkChangeSetsTheStatusOfTheChosenJobs()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap Bulk change", "tap J2001", "tap No status selected", "tap Allocated");
+            string list = app.Do("tap Apply");
+            Assert.Contains("[row] J2001 | Vegetation check near PR-014 | 14 Main St, Morwell | Allocated", list);
+            Assert.Equal(2, (int)app.Store.Find("Jobs", 2001).O["JobStatusTypeId"]);
+        }
+
+        [Fact]
+        public void AddJobOpensTheFormAndTheSavedJobReachesTheServer()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap Add job", "tap Repair", "tap North Crew");
+            Assert.Contains("Parent job", app.Last);
+            app.Do("type \"No text entered\" Fix the gate");
+            Assert.Contains("Fix the gate", app.Do("tap Save and close"));
+            Assert.Contains(app.Store.Set("Jobs"), r => (string)r.O["JobDescription"] == "Fix the gate" && (int)r.O["CrewId"] == 1);
+        }
+    }
+}
