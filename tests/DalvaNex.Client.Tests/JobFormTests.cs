@@ -116,6 +116,20 @@ namespace DalvaNex.Client.Tests
             Assert.Matches(@"\n\d+\. [a-z]+\.[a-z]+\.[a-z]+\n\d+\. what3words", page);
         }
 
+        [Fact]
+        public void InspectionAttributesPageShowsTheAssetAndKeepsTheEdit()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            // J1004's side panel: Asset, Attributes, Extra fields; RenderPrisaRaPage builds the page
+            app.Do("tap J1004", "tap icon-F035C", "tap 14");
+            Assert.Contains("[tap] Concrete", app.Last);
+            Assert.Contains("[entry No number entered] 14", app.Last);
+            // SavePrisaRaPageData stores the edit (the upload waits for AssetAttributeSyncSeconds)
+            app.Do("type \"No number entered\" 15", "tap Save", "tap Save and close");
+            Assert.Contains("[entry No number entered] 15", app.Do("tap J1004", "tap icon-F035C", "tap 14"));
+        }
+
         // Rules and validation the form rests on.
 
         [Fact]
