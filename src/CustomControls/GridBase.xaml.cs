@@ -446,6 +446,15 @@ namespace DalvaNex.Client.CustomControls
             return row;
         }
 
+        /// <summary>Shows the rows again after an edit changed their cells in place (any change rebuilds the list).</summary>
+        public void RefreshRows()
+        {
+            if (GridRows.Count > 0)
+            {
+                GridRows[0] = GridRows[0];
+            }
+        }
+
         public void AddRowToGrid(GridRowInfo row)
         {
             GridRows.Add(row);

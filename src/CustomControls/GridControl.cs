@@ -295,6 +295,7 @@ namespace DalvaNex.Client.CustomControls
         {
             await FireBusinessRules(BusinessRuleCategoryType.Event, TriggerEventType.SourceChanged);
 
+            BaseControl.RefreshRows();
             UpdateMandatoryIndicator();
         }
 

@@ -550,6 +550,10 @@ namespace DalvaNex.Host
                 case SelectableItemsView list when list.SelectionMode == SelectionMode.Single:
                     list.SelectedItem = item.Row;
                     return string.Empty;
+                case ItemsView _ when item.View is View tapped && tapped.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
+                    // a row that takes the tap itself
+                    tapped.GestureRecognizers.OfType<TapGestureRecognizer>().ToList().ForEach(t => t.SendTapped(tapped));
+                    return string.Empty;
                 default:
                     return "this row cannot be selected";
             }

@@ -150,18 +150,32 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
-        public void GridRowAddsUpIntoTheTotalAndCancelDropsTheEdit()
+        public void GridRowsEditAndAddUpIntoTheTotalAndCancelDropsTheEdit()
         {
             using var app = OpenInspection();
-            app.Do($"type {Poles} 5", "tap Next", "tap Next", "tap icon-F0416");
+            app.Do($"type {Poles} 5", "tap Next", "tap Next", "tap P-001");
+            app.Do("type \"No number entered\" 13", "tap Save", "tap icon-F0416");
             app.Do("type \"No text entered\" P-002", "type \"No number entered\" 7.5", "tap Save");
-            // CalculateGridTotal: 12.5 + 7.5
-            Assert.Contains(". 20.0\n", app.Last);
-            Assert.Equal(2, app.Last.Split('\n').Count(l => l.Contains("[row]")));
+            Assert.Contains("[row] P-001 | 13\n", app.Last);
+            Assert.Contains("[row] P-002 | 7.5\n", app.Last);
+            // CalculateGridTotal: 13 + 7.5
+            Assert.Contains(". 20.5\n", app.Last);
             app.Do("tap icon-F0416", "type \"No text entered\" P-009", "tap Cancel");
             string grid = app.Do("answer Yes");
-            Assert.Equal(2, grid.Split('\n').Count(l => l.Contains("[row]")));
-            Assert.Contains(". 20.0\n", grid);
+            Assert.DoesNotContain("P-009", grid);
+            Assert.Contains(". 20.5\n", grid);
+        }
+
+        [Fact]
+        public void TreePickChoosesAnAssetUnderTheParent()
+        {
+            using var app = OpenInspection();
+            app.Do($"type {Poles} 5", "tap Next", "tap North Substation");
+            Assert.Contains("[row] Height | 12", app.Last);
+            Assert.Contains("[row] Height | 11", app.Do("tap Pole P-002"));
+            Assert.Contains("[tap] North Substation | Pole P-002", app.Do("tap Close"));
+            app.Do("tap Save and close");
+            Assert.Equal("ParentAsset=S1|ChildAsset=S1-F1-P002", FieldValue(ServerJob(app, 1001), "Site"));
         }
 
         [Fact]
