@@ -130,6 +130,28 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[entry No number entered] 15", app.Do("tap J1004", "tap icon-F035C", "tap 14"));
         }
 
+        [Fact]
+        public void AssetAttributesFromTheMapAreEdited()
+        {
+            using var app = new AppSession();
+            lock (app.Store)
+            {
+                // the map offers Attributes when PrisaRa mode is off
+                JsonObject setting = app.Store.Find("Settings", 4).O;
+                setting["SettingValue"] = "false";
+                app.Store.Change("Settings", setting);
+            }
+            app.SignInToJobList();
+            app.Do("tap J1001", $"type {Poles} 5", "tap Next", "tap Next", "tap Next", "tap P-001");
+            // only the Pole layer, then tap pole P-001
+            app.Do("tap Layers", "tap Snail Trail", "tap Conductor", "tap Property", "tap Close", "tap 1 -38.203,146.517");
+            string page = app.Do("tap Attributes");
+            Assert.Contains("[entry ] P-001 (disabled)", page);
+            Assert.Contains("6. [entry ] 12", page);
+            app.Do("type 6 13", "tap Save");
+            Assert.Contains("6. [entry ] 13", app.Do("tap Attributes"));
+        }
+
         // Rules and validation the form rests on.
 
         [Fact]
