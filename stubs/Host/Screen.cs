@@ -135,6 +135,11 @@ namespace DalvaNex.Host
                 {
                     Walk(child, null);
                 }
+                // the title bar the page puts in its navigation bar
+                if (NavigationPage.GetTitleView(page) is View bar)
+                {
+                    Walk(bar, null);
+                }
             }
             int number = 0;
             foreach (Item item in _items)
@@ -546,6 +551,10 @@ namespace DalvaNex.Host
                     return string.Empty;
                 case SelectableItemsView list when list.SelectionMode == SelectionMode.Single:
                     list.SelectedItem = item.Row;
+                    return string.Empty;
+                case ItemsView _ when item.View is View tapped && tapped.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
+                    // a row that takes the tap itself
+                    tapped.GestureRecognizers.OfType<TapGestureRecognizer>().ToList().ForEach(t => t.SendTapped(tapped));
                     return string.Empty;
                 default:
                     return "this row cannot be selected";

@@ -49,6 +49,7 @@ namespace DalvaNex.Client.Tests
         {
             App.IsEditing = App.IsSyncing = App.IsMessageSyncing = false;
             App.ExternalUri = null;
+            DalvaNex.Client.PageModels.JobListPageModel.Subscribed = false;
         }
 
         /// <summary>Ends the app and starts it again on the same data folder; returns the first screen.</summary>
