@@ -180,6 +180,7 @@ namespace DalvaNex.Client.Tests
             using var app = new AppSession();
             app.Store.Config["AuthenticationScheme"] = new JsonObject { ["AuthProvider"] = 2, ["ClientId"] = "c", ["TenantId"] = "t", ["Scopes"] = new JsonArray() };
             var screen = app.Do("type Username alex@example.com", "tap Next");
+            Assert.Contains("Log in with your organisation account.", screen);
             Assert.DoesNotContain("[entry Password]", screen);
         }
 
@@ -205,6 +206,7 @@ namespace DalvaNex.Client.Tests
             var screen = app.Do("tap icon-F04E6");
             Assert.Contains("-- Session expired", screen);
             Assert.Contains("== Login ==", app.Do("answer OK"));
+            Assert.DoesNotContain("Logout", app.Do("menu"));
         }
 
         [Fact]
