@@ -143,7 +143,7 @@ namespace DalvaNex.Client.Services
                     // CalculateTotal, PopulateListWithAssets and toggled rule types fire even when
                     // the condition is false. All other rule types fire only when the condition
                     // holds.
-                    if (rule.BusinessRuleTypeId == (int)BusinessRuleType.CalculateTotal || rule.BusinessRuleTypeId == (int)BusinessRuleType.PopulateListWithAssets || rule.IsToggled || result)
+                    if (rule.BusinessRuleTypeId == (int)BusinessRuleType.CalculateTotal || rule.BusinessRuleTypeId == (int)BusinessRuleType.PopulateListWithAssets || rule.BusinessRuleTypeId == (int)BusinessRuleType.ValidateField || rule.IsToggled || result)
                     {
                         // An exception from one rule is logged and swallowed so the remaining
                         // rules still run. In that case retval keeps the value it had from the
@@ -177,7 +177,11 @@ namespace DalvaNex.Client.Services
                 (int)BusinessRuleType.SetFieldMandatoryProperty,
                 (int)BusinessRuleType.EnableDisableControl,
                 (int)BusinessRuleType.ShowListItems,
-                (int)BusinessRuleType.HideListItems
+                (int)BusinessRuleType.HideListItems,
+                (int)BusinessRuleType.ValidateField,
+                (int)BusinessRuleType.ValidateJobStatusByConditions,
+                (int)BusinessRuleType.AddDeleteGridRow,
+                (int)BusinessRuleType.ShowHideMapOverlays
             };
             return (toggledTypes.Contains(rule.BusinessRuleTypeId));
         }
@@ -2689,6 +2693,7 @@ namespace DalvaNex.Client.Services
                                 await _prisaRaMetadataService.GetAssetLabel(assetClassId, assetId, assetClass.LabelAttributeKey);
                             asset.Label = label;
                         }
+                        await _gisDataService.UpdateAsset(asset);
                     }
                 }
 

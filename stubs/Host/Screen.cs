@@ -498,6 +498,8 @@ namespace DalvaNex.Host
                     return "disabled";
                 case InputView input:
                     input.Text = value;
+                    // leaving an editor ends the edit
+                    (input as Editor)?.SendCompleted();
                     return string.Empty;
                 case Picker picker:
                     return Choose(picker, value);
@@ -549,6 +551,10 @@ namespace DalvaNex.Host
                     return string.Empty;
                 case SelectableItemsView list when list.SelectionMode == SelectionMode.Single:
                     list.SelectedItem = item.Row;
+                    return string.Empty;
+                case ItemsView _ when item.View is View tapped && tapped.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
+                    // a row that takes the tap itself
+                    tapped.GestureRecognizers.OfType<TapGestureRecognizer>().ToList().ForEach(t => t.SendTapped(tapped));
                     return string.Empty;
                 default:
                     return "this row cannot be selected";

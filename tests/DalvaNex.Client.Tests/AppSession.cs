@@ -20,26 +20,46 @@ namespace DalvaNex.Client.Tests
         public readonly Screen Screen = new Screen();
         public string Url { get; }
         public string Last { get; private set; }
-
-        /// <summary>The server's data.</summary>
+        public WebApplication Server => _server;
         public Store Store => _server.Services.GetRequiredService<Store>();
+        /// <summary>The app's data folder.</summary>
+        public string Folder { get; }
 
-        public AppSession()
+        /// <summary>Starts the server and the app; settings are written over the default ones.</summary>
+        public AppSession(IDictionary<string, string> settings = null)
         {
             _server = ServerApp.Build(new[] { "--urls", "http://127.0.0.1:0" });
             _server.StartAsync().Wait();
             Url = _server.Urls.First();
-            // On the phone each start is a new process: the app's statics start afresh.
+            Folder = Path.Combine(Path.GetTempPath(), "dnx-" + Guid.NewGuid().ToString("N"));
+            var all = new Dictionary<string, string>
+            {
+                ["ProvisioningServiceUrl"] = Url,
+                ["W3WServiceUrl"] = Url,
+            };
+            foreach (var setting in settings ?? all)
+            {
+                all[setting.Key] = setting.Value;
+            }
+            Fresh();
+            Last = Screen.Start(Folder, all);
+        }
+
+        /// <summary>The app's statics as a new process has them (a session may end mid-edit or mid-sync).</summary>
+        private static void Fresh()
+        {
             App.IsEditing = App.IsSyncing = App.IsMessageSyncing = false;
             App.ExternalUri = null;
             DalvaNex.Client.PageModels.JobListPageModel.Subscribed = false;
             typeof(CustomControls.MapBase).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            var folder = Path.Combine(Path.GetTempPath(), "dnx-" + Guid.NewGuid().ToString("N"));
-            Last = Screen.Start(folder, new Dictionary<string, string>
-            {
-                ["ProvisioningServiceUrl"] = Url,
-                ["W3WServiceUrl"] = Url,
-            });
+        }
+
+        /// <summary>Ends the app and starts it again on the same data folder; returns the first screen.</summary>
+        public string Restart()
+        {
+            Screen.Stop();
+            Fresh();
+            return Last = Screen.Start(Folder, null);
         }
 
         /// <summary>Runs the commands one by one; returns the last screen.</summary>
