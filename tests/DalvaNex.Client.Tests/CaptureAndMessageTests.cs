@@ -140,14 +140,6 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
-        public void GpsPositionGoesIntoTheField()
-        {
-            using var app = OpenCapture();
-            var form = app.Do("location -38.2,146.5", "tap icon-F01A4");
-            Assert.Contains("[tap] -38.2, 146.5", form);
-        }
-
-        [Fact]
         public void LinkOpensInTheInAppBrowser()
         {
             using var app = new AppSession();

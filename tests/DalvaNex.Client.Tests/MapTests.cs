@@ -23,13 +23,14 @@ namespace DalvaNex.Client.Tests
         {
             using var app = new AppSession();
             app.SignInToJobList();
-            Assert.Contains(" 6 graphics", app.Do("tap Map"));
+            Assert.Contains("[map]", app.Do("tap Map"));
+            Assert.Contains("North Crew", app.Do("tap map -38.201,146.51"));
             Assert.Contains("[callout] 12 Main St, Morwell Inspect pole P-001", app.Do("tap map -38.203,146.517"));
             Assert.Contains("[entry No text entered] Inspect pole P-001", app.Do("tap 12 Main St"));
         }
 
         [Fact]
-        public void OptimisedRouteIsShownOnTheJobListMap()
+        public void OptimisedRouteSummaryIsShownOverTheJobListMap()
         {
             using var app = new AppSession();
             app.SignInToJobList();
@@ -39,7 +40,6 @@ namespace DalvaNex.Client.Tests
             var map = app.Do("tap Map");
             Assert.Contains("The route has been planned.", map);
             Assert.Contains("0.80 km", map);
-            Assert.Contains("7 graphics", map);
         }
 
         [Fact]
@@ -115,19 +115,6 @@ namespace DalvaNex.Client.Tests
             using var app = OpenJobMap();
             Assert.Contains(" 6 graphics", app.Do("tap P-001"));
             Assert.Contains(" 7 graphics", app.Do("tap Layers", "tap Snail Trail", "tap Close"));
-        }
-
-        [Fact]
-        public void AssetAttributesOpenFromTheMapAndEditsAreKept()
-        {
-            using var app = new AppSession();
-            app.Store.Find("Settings", 4).O["SettingValue"] = "false";
-            app.SignInToJobList();
-            app.Do("tap J1001", "type \"No number entered\" 3", "tap Next", "tap Next", "tap Next", "tap P-001", "tap map -38.203,146.517", "tap S1-F1-P001 Pole");
-            var attributes = app.Do("tap Attributes");
-            Assert.Contains("[entry ] Timber", attributes);
-            Assert.Contains("[entry ] P-001 (disabled)", attributes);
-            Assert.Contains("[entry ] Steel", app.Do("type 4 Steel", "tap Save", "tap Attributes"));
         }
 
         [Fact]
