@@ -65,7 +65,7 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[entry No number entered] 7", form);
             Assert.Contains("[tap] Wet (selected)", form);
             Assert.Contains("[x]", form);
-            Assert.Contains("22. [tap] Major", form);
+            Assert.Contains("[tap] Major\n", form);
             app.Do("tap No date and time selected");
             Assert.Contains("[tap] Save", app.Last);
             Assert.DoesNotContain("No date and time selected", app.Do("tap Save"));
@@ -98,7 +98,7 @@ namespace DalvaNex.Client.Tests
         public void ChangeStatusGoesToTheServerOnSave()
         {
             using var app = OpenInspection();
-            app.Do($"type {Poles} 5", "tap 2");
+            app.Do($"type {Poles} 5", "tap Allocated");
             Assert.Contains("== Change status from Allocated ==", app.Last);
             Assert.Contains("[tap] On site", app.Do("tap On site"));
             Assert.Contains("[row] J1001 | Inspect pole P-001 | 12 Main St, Morwell | On site", app.Do("tap Save and close"));

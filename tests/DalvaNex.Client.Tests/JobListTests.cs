@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
 using DalvaNex.Server;
 using Xunit;
@@ -22,6 +23,13 @@ namespace DalvaNex.Client.Tests
                 job[field] = value;
                 app.Store.Change("Jobs", job);
             }
+        }
+
+        /// <summary>The number of the screen item right after the first one containing text.</summary>
+        private static string After(string screen, string text)
+        {
+            var items = screen.Split('\n').Where(l => Regex.IsMatch(l, @"^\d+\. ")).ToList();
+            return items[items.FindIndex(l => l.Contains(text)) + 1].Split('.')[0];
         }
 
         [Fact]
@@ -113,9 +121,9 @@ namespace DalvaNex.Client.Tests
         public void FavouriteStarsTheJobAndTheFavouritesFilterKeepsIt()
         {
             using var app = new AppSession();
-            app.SignInToJobList();
             // the star button right after J1001's row
-            Assert.Contains("13. [button] icon-F04CE", app.Do("tap 13"));
+            string star = After(app.SignInToJobList(), "[row] J1001");
+            Assert.Contains(star + ". [button] icon-F04CE", app.Do("tap " + star));
             app.Do("tap Filter jobs", "tap All jobs", "tap Favourite");
             string list = app.Do("tap Apply");
             Assert.Contains("[row] J1001", list);
@@ -126,8 +134,8 @@ namespace DalvaNex.Client.Tests
         public void ChildJobsAndBackToParents()
         {
             using var app = new AppSession();
-            app.SignInToJobList();
-            string children = app.Do("tap 15");
+            // the child count button right after J1002's row
+            string children = app.Do("tap " + After(app.SignInToJobList(), "[row] J1002"));
             Assert.Contains("Feeder 1 patrol", children);
             Assert.Contains("[row] J1003 | Replace cross-arm on P-002", children);
             Assert.DoesNotContain("J1001", children);
