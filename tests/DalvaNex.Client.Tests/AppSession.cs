@@ -41,6 +41,9 @@ namespace DalvaNex.Client.Tests
             {
                 all[setting.Key] = setting.Value;
             }
+            // a new device: no position fed yet
+            Xamarin.Essentials.Geolocation.LastLocation = null;
+            Plugin.Geolocator.CrossGeolocator.Current = new Plugin.Geolocator.GeolocatorImplementation();
             Fresh();
             Last = Screen.Start(Folder, all);
         }
