@@ -72,7 +72,7 @@ namespace DalvaNex.Client.Tests
             var job = app.Store.Find("Jobs", 1001).O.ToJsonString();
             Assert.Contains("DefectLatitude=-38.2035", job);
         }
-    
+
         [Fact]
         public void OnlyTheChosenLayersAreIdentified()
         {
@@ -95,7 +95,7 @@ namespace DalvaNex.Client.Tests
             Assert.Equal(10, (int)added["AssetClassId"]);
             Assert.StartsWith("POINT (1631014", (string)added["Wkt"]);
         }
-    
+
         [Fact]
         public void InspectionPanelIdentifiesTheInspectedAssetAndItsHierarchy()
         {
@@ -107,6 +107,61 @@ namespace DalvaNex.Client.Tests
             var tree = app.Do("tap Hierarchy");
             Assert.Contains("[row] P-002", tree);
             Assert.Contains("[row] P-003", tree);
+        }
+
+        [Fact]
+        public void OtherCrewsSnailTrailIsShownWithItsLayer()
+        {
+            using var app = OpenJobMap();
+            Assert.Contains(" 6 graphics", app.Do("tap P-001"));
+            Assert.Contains(" 7 graphics", app.Do("tap Layers", "tap Snail Trail", "tap Close"));
+        }
+
+        [Fact]
+        public void AssetAttributesOpenFromTheMapAndEditsAreKept()
+        {
+            using var app = new AppSession();
+            app.Store.Find("Settings", 4).O["SettingValue"] = "false";
+            app.SignInToJobList();
+            app.Do("tap J1001", "type \"No number entered\" 3", "tap Next", "tap Next", "tap Next", "tap P-001", "tap map -38.203,146.517", "tap S1-F1-P001 Pole");
+            var attributes = app.Do("tap Attributes");
+            Assert.Contains("[entry ] Timber", attributes);
+            Assert.Contains("[entry ] P-001 (disabled)", attributes);
+            Assert.Contains("[entry ] Steel", app.Do("type 4 Steel", "tap Save", "tap Attributes"));
+        }
+
+        [Fact]
+        public void RuleButtonPlacesTheDefectAtTheMapCentre()
+        {
+            using var app = OpenJobMap();
+            app.Do("tap P-001", "tap Close", "tap Place defect here", "tap Save and close", "tap icon-F04E6");
+            Assert.Contains("DefectLatitude=-38.203", app.Store.Find("Jobs", 1001).O.ToJsonString());
+        }
+
+        [Fact]
+        public void AddingAnAssetNeedsExactlyOneLayer()
+        {
+            using var app = OpenJobMap();
+            var refused = app.Do("tap P-001", "tap Add asset");
+            Assert.Contains("Select exactly one layer on the map to add an asset to.", refused);
+            Assert.DoesNotContain("[button] Point", app.Do("answer OK"));
+        }
+
+        [Fact]
+        public void AssetAddedByAnotherCrewArrivesInAGisDeltaAndIsMerged()
+        {
+            using var app = new AppSession();
+            app.Store.Find("Settings", 8).O["SettingValue"] = "1";
+            app.SignInToJobList();
+            using var http = new System.Net.Http.HttpClient();
+            http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",
+                (string)app.Store.Issue(app.Store.User("sam@example.com"))["access_token"]);
+            var body = "{\"AssetId\":\"P-009\",\"AssetClassId\":10,\"AssetGeometry\":\"POINT (16310142.17 -4608114.4)\"}";
+            Assert.True(http.PostAsync(app.Url + "/Asset/Detail", new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/json")).Result.IsSuccessStatusCode);
+            // GIS sync runs at most once a GisSyncSeconds
+            System.Threading.Thread.Sleep(1500);
+            app.Do("tap icon-F04E6", "tap J1001", "type \"No number entered\" 3", "tap Next", "tap Next", "tap Next");
+            Assert.Contains("P-009 Pole", app.Do("tap P-001", "tap map -38.2028,146.5165"));
         }
     }
 }
