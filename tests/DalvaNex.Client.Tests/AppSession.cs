@@ -28,6 +28,8 @@ namespace DalvaNex.Client.Tests
         /// <summary>Starts the server and the app; settings are written over the default ones.</summary>
         public AppSession(IDictionary<string, string> settings = null)
         {
+            // no config file watchers: each one takes an inotify instance, and the user's limit is small
+            Environment.SetEnvironmentVariable("DOTNET_hostBuilder__reloadConfigOnChange", "false");
             _server = ServerApp.Build(new[] { "--urls", "http://127.0.0.1:0" });
             _server.StartAsync().Wait();
             Url = _server.Urls.First();
