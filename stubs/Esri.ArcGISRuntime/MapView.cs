@@ -78,7 +78,7 @@ namespace Esri.ArcGISRuntime.Xamarin.Forms
                 _map.BasemapChanged += ShowBasemap;
                 if (LocationDisplay == null)
                 {
-                    LocationDisplay = new LocationDisplay();
+                    LocationDisplay = new LocationDisplay(this);
                     OnPropertyChanged(nameof(LocationDisplay));
                 }
                 ShowBasemap();

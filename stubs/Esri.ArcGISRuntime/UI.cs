@@ -213,12 +213,39 @@ namespace Esri.ArcGISRuntime.UI
     /// <summary>Shows the device location from a data source.</summary>
     public class LocationDisplay
     {
-        internal LocationDisplay()
+        private readonly Xamarin.Forms.MapView _view;
+        private LocationDataSource _dataSource;
+
+        internal LocationDisplay(Xamarin.Forms.MapView view)
         {
+            _view = view;
         }
 
-        /// <summary>Source of locations.</summary>
-        public LocationDataSource DataSource { get; set; }
+        /// <summary>Source of locations; in Recenter mode each fix centres the view on it.</summary>
+        public LocationDataSource DataSource
+        {
+            get => _dataSource;
+            set
+            {
+                if (_dataSource != null)
+                {
+                    _dataSource.LocationChanged -= OnLocationChanged;
+                }
+                _dataSource = value;
+                if (_dataSource != null)
+                {
+                    _dataSource.LocationChanged += OnLocationChanged;
+                }
+            }
+        }
+
+        private void OnLocationChanged(object sender, Location.Location location)
+        {
+            if (AutoPanMode == LocationDisplayAutoPanMode.Recenter && location?.Position != null)
+            {
+                _view.SetViewpoint(new Mapping.Viewpoint(location.Position, _view.MapScale));
+            }
+        }
         /// <summary>True while the data source is started.</summary>
         public bool Started => DataSource?.IsStarted == true;
         /// <summary>Same as Started; setting it starts or stops the data source.</summary>
@@ -233,7 +260,7 @@ namespace Esri.ArcGISRuntime.UI
                 }
             }
         }
-        /// <summary>Auto-pan mode (the stand-in does not pan).</summary>
+        /// <summary>Auto-pan mode.</summary>
         public LocationDisplayAutoPanMode AutoPanMode { get; set; }
     }
 

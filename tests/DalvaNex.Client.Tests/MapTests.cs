@@ -150,5 +150,17 @@ namespace DalvaNex.Client.Tests
             app.Do("tap icon-F04E6", "tap J1001", "type \"No number entered\" 3", "tap Next", "tap Next", "tap Next");
             Assert.Contains("P-009 Pole", app.Do("tap P-001", "tap map -38.2028,146.5165"));
         }
+
+        [Fact]
+        public void AssetsAreFoundByKeyAndTheMapFollowsOwnPosition()
+        {
+            using var app = OpenJobMap();
+            app.Do("tap P-001", "tap Search", "type 11 P-00");
+            var found = app.Do("tap Find");
+            Assert.Contains("[row] P-001 Pole", found);
+            Assert.Contains("[row] P-003 Pole", found);
+            app.Do("tap Close", "tap Location");
+            Assert.Contains("[map] -38.26,146.56", app.Do("location -38.26,146.56"));
+        }
     }
 }
