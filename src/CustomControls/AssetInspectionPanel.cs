@@ -23,12 +23,16 @@ namespace DalvaNex.Client.CustomControls
         public AssetInspectionPanel()
         {
             _hierarchyButton = new Button { Text = "Hierarchy", Command = new Command(ShowHierarchy), IsVisible = false };
+            // the asset the job's map field takes: the inspected one, or the sub-asset picked in the hierarchy
+            var selected = new Label();
+            selected.SetBinding(Label.TextProperty, nameof(MapBase.AssetKey), stringFormat: "Selected {0}");
             Content = new StackLayout
             {
                 BackgroundColor = Color.White,
                 Children =
                 {
                     _assetLabel,
+                    selected,
                     CommandButton("Defect", nameof(MapBase.DefectInspectionTappedCommand)),
                     CommandButton("Condition", nameof(MapBase.ConditionInspectionTappedCommand)),
                     _hierarchyButton,

@@ -228,5 +228,18 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("Some fields on this page are missing or invalid.", app.Last);
             Assert.Contains("1. Details", app.Do("answer OK"));
         }
+
+        [Fact]
+        public void HierarchyPickMakesTheSubAssetTheJobsMapAsset()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap J1004", "tap P-003", "tap Layers", "tap Electrical", "tap Land", "tap Pole", "tap Close",
+                "tap Inspect", "tap map -38.2025,146.516");
+            Assert.Contains("Selected P-003", app.Last);
+            Assert.Contains("Selected P-002", app.Do("tap Hierarchy", "tap P-002", "tap Close"));
+            app.Do("tap Close", "tap Save and close", "tap icon-F04E6");
+            Assert.Contains("AssetKey=P-002", FieldValue(ServerJob(app, 1004), "Map"));
+        }
     }
 }
