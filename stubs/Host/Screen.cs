@@ -218,6 +218,10 @@ namespace DalvaNex.Host
                     string value = input is Entry entry && entry.IsPassword ? new string('*', input.Text?.Length ?? 0) : input.Text;
                     Add(element, $"[entry {input.Placeholder}] {value}{State(input)}", input.Placeholder);
                     return;
+                case IconLabelButton icon when texts == null && Clean(icon.LabelText).Length == 0:
+                    // an icon that only shows a state, e.g. the job list's connectivity icon
+                    Add(element, "[icon] " + Glyphs(icon.IconText), Glyphs(icon.IconText));
+                    return;
                 case Button button:
                     string caption = Clean(button.Text).Length > 0 ? Clean(button.Text) : Glyphs(button.Text);
                     Add(element, $"[button] {caption}{State(button)}", caption);
@@ -397,6 +401,11 @@ namespace DalvaNex.Host
                         return $"at {at[0].ToString(CultureInfo.InvariantCulture)},{at[1].ToString(CultureInfo.InvariantCulture)}";
                     case "link":
                         app.SendOnAppLinkRequestReceived(new Uri(rest));
+                        return string.Empty;
+                    case "network":
+                        // none | internet (over WiFi)
+                        Xamarin.Essentials.Implementation.ConnectivityImplementation.Set(rest == "none" ? NetworkAccess.None : NetworkAccess.Internet,
+                            rest == "none" ? new ConnectionProfile[0] : new[] { ConnectionProfile.WiFi });
                         return string.Empty;
                     case "sleep":
                         app.SendSleep();

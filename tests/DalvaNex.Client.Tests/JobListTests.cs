@@ -214,5 +214,23 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("Fix the gate", app.Do("tap Save and close"));
             Assert.Contains(app.Store.Set("Jobs"), r => (string)r.O["JobDescription"] == "Fix the gate" && (int)r.O["CrewId"] == 1);
         }
+
+        [Fact]
+        public void ConnectivityIconFollowsTheNetwork()
+        {
+            using var app = new AppSession();
+            // icon-F05A9 online (wifi), icon-F0929 offline (wifi-off)
+            Assert.Contains("[icon] icon-F05A9", app.SignInToJobList());
+            try
+            {
+                string offline = app.Do("network none");
+                Assert.Contains("[icon] icon-F0929", offline);
+                Assert.DoesNotContain("icon-F05A9", offline);
+            }
+            finally
+            {
+                Assert.Contains("[icon] icon-F05A9", app.Do("network internet"));
+            }
+        }
     }
 }
