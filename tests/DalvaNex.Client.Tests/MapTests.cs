@@ -162,5 +162,16 @@ namespace DalvaNex.Client.Tests
             app.Do("tap Close", "tap Location");
             Assert.Contains("[map] -38.26,146.56", app.Do("location -38.26,146.56"));
         }
+
+        [Fact]
+        public void DefectPlacedNearAPoleFillsItsMaterialFromTheMap()
+        {
+            using var app = OpenJobMap();
+            // FindAssetNearestDefect (Pole, 50 m) selects P-003 14 m away; GetAssetAttribute reads its Material
+            app.Do("tap P-001", "tap Add defect", "tap map -38.2026,146.5161");
+            var form = app.Do("tap Close");
+            Assert.Contains("[tap] P-003", form);
+            Assert.Contains(". Concrete", form);
+        }
     }
 }
