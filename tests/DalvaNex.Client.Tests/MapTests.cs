@@ -173,5 +173,17 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[tap] P-003", form);
             Assert.Contains(". Concrete", form);
         }
+
+        [Fact]
+        public void SnailTrailRecordedFromLocationFixesIsUploadedOnSync()
+        {
+            using var app = OpenJobMap();
+            // the map's location display exists once the map has been shown
+            app.Do("tap P-001", "tap Close", "tap Start trail", "location -38.203,146.517", "location -38.204,146.518",
+                "location -38.205,146.519", "tap Stop trail", "tap Save and close", "tap icon-F04E6");
+            var wkt = (string)app.Store.Set("SnailTrails").Select(r => r.O).Single(t => (string)t["TransactionId"] != "trail-sam-1")["Wkt"];
+            Assert.StartsWith("LINESTRING (16310197.8", wkt);
+            Assert.Equal(3, wkt.Split(',').Length);
+        }
     }
 }
