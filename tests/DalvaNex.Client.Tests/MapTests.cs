@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Linq;
 using Xunit;
 
@@ -202,6 +203,25 @@ namespace DalvaNex.Client.Tests
             var wkt = (string)app.Store.Set("SnailTrails").Select(r => r.O).Single(t => (string)t["TransactionId"] != "trail-sam-1")["Wkt"];
             Assert.StartsWith("LINESTRING (16310197.8", wkt);
             Assert.Equal(3, wkt.Split(',').Length);
+        }
+
+        [Fact]
+        public void MapIsRestyledAfterAStyleSync()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap Map");
+            lock (app.Store)
+            {
+                var pole = (System.Text.Json.Nodes.JsonObject)app.Store.Set("MapStyles").First(r => (int)r.O["StyleId"] == 1).O.DeepClone();
+                pole["FillColor"] = "#00FF00";
+                app.Store.Upsert("MapStyles", pole, new[] { "StyleId" });
+            }
+            app.Do("tap icon-F04E6");
+            var map = typeof(CustomControls.MapBase).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var points = (Esri.ArcGISRuntime.UI.GraphicsOverlay)map.GetType().GetField("_assetPointOverlay", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(map);
+            var symbol = ((Esri.ArcGISRuntime.Symbology.UniqueValueRenderer)points.Renderer).UniqueValues.First(v => (int)v.Values[0] == 1).Symbol;
+            Assert.Equal(System.Drawing.Color.FromArgb(255, 0, 255, 0), ((Esri.ArcGISRuntime.Symbology.SimpleMarkerSymbol)symbol).Color);
         }
     }
 }
