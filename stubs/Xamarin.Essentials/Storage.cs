@@ -52,12 +52,6 @@ namespace Xamarin.Essentials
         private static readonly KeyStore _store = new KeyStore("preferences.json");
         private static readonly CultureInfo _inv = CultureInfo.InvariantCulture;
 
-        /// <summary>Whether a value is stored under the key.</summary>
-        public static bool ContainsKey(string key) => _store.Get(key) != null;
-
-        /// <summary>Removes the key.</summary>
-        public static void Remove(string key) => _store.Remove(key);
-
         /// <summary>Removes every key.</summary>
         public static void Clear() => _store.Clear();
 
@@ -69,12 +63,6 @@ namespace Xamarin.Essentials
 
         /// <summary>Reads an int.</summary>
         public static int Get(string key, int defaultValue) => int.TryParse(_store.Get(key), NumberStyles.Integer, _inv, out int v) ? v : defaultValue;
-
-        /// <summary>Reads a long.</summary>
-        public static long Get(string key, long defaultValue) => long.TryParse(_store.Get(key), NumberStyles.Integer, _inv, out long v) ? v : defaultValue;
-
-        /// <summary>Reads a double.</summary>
-        public static double Get(string key, double defaultValue) => double.TryParse(_store.Get(key), NumberStyles.Float, _inv, out double v) ? v : defaultValue;
 
         /// <summary>Reads a DateTime (kind kept).</summary>
         public static DateTime Get(string key, DateTime defaultValue) =>
@@ -88,12 +76,6 @@ namespace Xamarin.Essentials
 
         /// <summary>Stores an int.</summary>
         public static void Set(string key, int value) => _store.Set(key, value.ToString(_inv));
-
-        /// <summary>Stores a long.</summary>
-        public static void Set(string key, long value) => _store.Set(key, value.ToString(_inv));
-
-        /// <summary>Stores a double.</summary>
-        public static void Set(string key, double value) => _store.Set(key, value.ToString("R", _inv));
 
         /// <summary>Stores a DateTime.</summary>
         public static void Set(string key, DateTime value) => _store.Set(key, value.ToString("o", _inv));
