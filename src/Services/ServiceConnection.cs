@@ -52,14 +52,14 @@ namespace DalvaNex.Client.Services
         }
 
         /// <summary>
-        /// True only if HaveInternetConnection passes, including the Wi-Fi-only rule, and the
-        /// client service URL answers a ping.
+        /// True when there is internet access and the client service URL answers a ping. Mobile
+        /// data under the Wi-Fi-only rule counts, so the lite sync of a Partial connection can call.
         /// </summary>
         public async Task<bool> HaveServiceConnection()
         {
-            //If have an confimed internet connection on Wifi and can ping server 
+            //If have an confimed internet connection and can ping server
             var haveServiceConnection = false;
-            if (HaveInternetConnection())
+            if (_connectivity.NetworkAccess == NetworkAccess.Internet)
             {
                 var pingTimeout = await _staticDataService.GetSystemSettingInt("PingTimeout", 5000);
                 haveServiceConnection = await _apiPingService.Ping(_settingsService.ClientServiceUrl, pingTimeout);
@@ -72,8 +72,7 @@ namespace DalvaNex.Client.Services
             var haveInternetConnection = false;
             if (_connectivity.NetworkAccess == NetworkAccess.Internet)
             {
-                // With Wi-Fi-only sync on, mobile data counts as no connection here, unlike the
-                // ReadOnly result above.
+                // With Wi-Fi-only sync on, mobile data counts as no connection here.
                 if (!_settingsService.CanSyncOnlyOnWifi || _connectivity.ConnectionProfiles.Contains(ConnectionProfile.WiFi))
                 {
                     haveInternetConnection = true;

@@ -34,7 +34,7 @@ namespace DalvaNex.Host
     public sealed class Screen
     {
         private const string Help = "commands: tap N|text, type N|text VALUE, pick N|text [ITEM], back, menu, answer TEXT, " +
-            "touch N x,y x,y ..., photo FILE, scan FILE, tag TEXT, location LAT,LON, link URI, sleep, resume, quit";
+            "touch N x,y x,y ..., photo FILE, scan FILE, tag TEXT, location LAT,LON, link URI, network none|internet|mobile, sleep, resume, quit";
         private readonly List<Item> _items = new List<Item>();
         private Platform _platform;
         private bool _quit;
@@ -403,9 +403,9 @@ namespace DalvaNex.Host
                         app.SendOnAppLinkRequestReceived(new Uri(rest));
                         return string.Empty;
                     case "network":
-                        // none | internet (over WiFi)
+                        // none | internet (over WiFi) | mobile (internet over cellular data)
                         Xamarin.Essentials.Implementation.ConnectivityImplementation.Set(rest == "none" ? NetworkAccess.None : NetworkAccess.Internet,
-                            rest == "none" ? new ConnectionProfile[0] : new[] { ConnectionProfile.WiFi });
+                            rest == "none" ? new ConnectionProfile[0] : new[] { rest == "mobile" ? ConnectionProfile.Cellular : ConnectionProfile.WiFi });
                         return string.Empty;
                     case "sleep":
                         app.SendSleep();

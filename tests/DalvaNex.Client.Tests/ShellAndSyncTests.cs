@@ -341,6 +341,28 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void OnMobileDataUnderWiFiOnlyOnlyTheLiteSyncRuns()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("menu", "tap Settings", "tap 13", "menu", "tap Jobs");
+            AddJob(app, 1103, "Waits for Wi-Fi");
+            try
+            {
+                app.Do("network mobile", "location -38.27,146.57", "tap icon-F04E6");
+                lock (app.Store)
+                {
+                    Assert.Equal(-38.27, (double)app.Store.Set("UserLocations").Last().O["Latitude"]);
+                }
+                Assert.Equal(0, Count(app, "select count(*) from JobMaster where JobMasterId = 1103"));
+            }
+            finally
+            {
+                app.Do("network internet");
+            }
+        }
+
+        [Fact]
         public void InspectionMetadataAndHistoriesAreSynced()
         {
             using var app = new AppSession();
