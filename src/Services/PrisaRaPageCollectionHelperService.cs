@@ -285,7 +285,7 @@ namespace DalvaNex.Client.Services
 
         /*
          * The 'Parent' type is basically whatever control is displayed before the 'Child' control
-         * In this scenario (in prisara) we will disable the child control when the parent isn't set, and re-enable it when the parent is set.
+         * In this scenario (in prisara) the child's list is refiltered by the parent's value whenever the parent changes.
          */
         private void AssignLookupBusinessRule(PageFieldView parent, PageFieldView child)
         {
@@ -294,7 +294,7 @@ namespace DalvaNex.Client.Services
 
             // This reads back the lookup table and prefilter parameters that GeneratePageFieldView
             // wrote for combo types 5 and 18. The numeric ids here must stay in step with the
-            // ParameterType values used there. Any other child type gets no cascade rule.
+            // PageFieldParameterType values used there. Any other child type gets no cascade rule.
             if (child.FieldTypeId == 5)
             {
                 luTablename = child.Parameters.Where(parameter => parameter.TypeId == 36)?.FirstOrDefault()?.Value;
@@ -313,7 +313,12 @@ namespace DalvaNex.Client.Services
             // The rule lives on the parent and targets the child. When the parent changes, the
             // child's list is refiltered by "prefilter|parent value", so the child's trailing
             // "|[&parent]" macro is left out of the prefilter.
-            preFilterExpression = preFilterExpression?.Substring(0, Math.Max(0, preFilterExpression.LastIndexOf("|[&", StringComparison.Ordinal)));
+            // A prefilter without that macro (e.g. the class id alone) is kept whole.
+            var macroIndex = preFilterExpression?.LastIndexOf("|[&", StringComparison.Ordinal) ?? -1;
+            if (macroIndex >= 0)
+            {
+                preFilterExpression = preFilterExpression.Substring(0, macroIndex);
+            }
             BusinessRuleView lookupBR = new BusinessRuleView
             {
                 BusinessRuleCategoryId = (int)BusinessRuleCategoryType.Event,
