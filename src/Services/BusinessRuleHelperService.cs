@@ -143,7 +143,7 @@ namespace DalvaNex.Client.Services
                     // CalculateTotal, PopulateListWithAssets and toggled rule types fire even when
                     // the condition is false. All other rule types fire only when the condition
                     // holds.
-                    if (rule.BusinessRuleTypeId == (int)BusinessRuleType.CalculateTotal || rule.BusinessRuleTypeId == (int)BusinessRuleType.PopulateListWithAssets || rule.BusinessRuleTypeId == (int)BusinessRuleType.ValidateField || rule.IsToggled || result)
+                    if (rule.BusinessRuleTypeId == (int)BusinessRuleType.CalculateTotal || rule.BusinessRuleTypeId == (int)BusinessRuleType.PopulateListWithAssets || rule.IsToggled || result)
                     {
                         // An exception from one rule is logged and swallowed so the remaining
                         // rules still run. In that case retval keeps the value it had from the
