@@ -9,7 +9,7 @@ namespace DalvaNex.Client.Helpers
     {
         private static readonly Double Epsilon = 0.001;
 
-        public static bool Near(this double a, double b) => Math.Abs(a - b) <= Epsilon;
+        public static bool Near(double a, double b) => Math.Abs(a - b) <= Epsilon;
         public static bool NotNear(this double a, double b) => Math.Abs(a - b) > Epsilon;
         /// <summary>
         /// Greater and Less need a gap above the tolerance, so 1.0 against 1.0005 is neither.

@@ -1,5 +1,6 @@
 using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Models;
+using Esri.ArcGISRuntime.Geometry;
 using FreshMvvm;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -5,6 +5,6 @@ namespace DalvaNex.Client.Models
     /// </summary>
     public class MessageReceiptStatusIdWrapper
     {
-        public int MessageReceiptStatusId { get; set; }
+        public int MessageReceiptStatusId;
     }
 }

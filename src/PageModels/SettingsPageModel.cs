@@ -5,6 +5,7 @@ using DalvaNex.Client.Enums;
 using DalvaNex.Client.Interfaces;
 using DalvaNex.Client.Messages;
 using DalvaNex.Client.Models;
+using Microsoft.AppCenter.Analytics;
 using Newtonsoft.Json;
 using Xamarin.Forms;
 

@@ -1,5 +1,10 @@
+using FreshMvvm;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+
+using DalvaNex.Client.CustomControls;
+using Xamarin.Forms.Xaml.Diagnostics;
 
 namespace DalvaNex.Client.Pages
 {

@@ -1,6 +1,8 @@
 using DalvaNex.Client.CustomControls;
+using DalvaNex.Client.Helpers;
 using DalvaNex.Client.ItemViews;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 
 namespace DalvaNex.Client.Pages
 {

@@ -1,5 +1,6 @@
 using System;
 using FreshMvvm;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using DalvaNex.Client.Enums;
 using DalvaNex.Client.Interfaces;
@@ -36,7 +37,7 @@ namespace DalvaNex.Client.Pages
             MasterBehavior = MasterBehavior.Popover;
             // Swipe to open the menu is turned off on iOS, so the menu opens there only when
             // IsPresented is set.
-            IsGestureEnabled = Device.RuntimePlatform != Device.iOS;
+            IsGestureEnabled = DeviceInfo.Platform != DevicePlatform.iOS;
 
             Master = FreshPageModelResolver.ResolvePageModel<MainMasterPageModel>();
         }

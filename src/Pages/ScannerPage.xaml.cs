@@ -31,6 +31,7 @@ namespace DalvaNex.Client.Pages
             // back in.
             this.SetBinding(ScanCodeProperty, nameof(ScanCode), BindingMode.OneWayToSource);
             this.SetBinding(ScanInfoProperty, nameof(ScanInfo), BindingMode.OneWay);
+            this.SetBinding(ScanInfoProperty, nameof(ScanInfo), BindingMode.OneWay);
         }
 
         private void OnTagReceived(ITagInfo tagInfo)

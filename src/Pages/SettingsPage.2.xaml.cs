@@ -1,3 +1,4 @@
+using System.Resources;
 using DalvaNex.Client.Behaviors;
 using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Helpers;

@@ -1,5 +1,13 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Rg.Plugins.Popup;
+using Rg.Plugins.Popup.Pages;
+using Esri.ArcGISRuntime.Geometry;
+using Esri.ArcGISRuntime.Data;
+using Esri.ArcGISRuntime.Security;
+using Microsoft.Identity.Client;
+
+using Esri.ArcGISRuntime.Data.UtilityNetworks;
 
 namespace DalvaNex.Client.Pages
 {

@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
+using Plugin.Media.Abstractions;
 using Xamarin.Forms;
 using DalvaNex.Client.Models;
 /* ReSharper disable once CheckNamespace */
