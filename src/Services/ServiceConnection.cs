@@ -24,7 +24,7 @@ namespace DalvaNex.Client.Services
         }
 
         /// <summary>
-        /// None when offline or the ping fails; ReadOnly when the server is reachable off Wi-Fi
+        /// None when offline or the ping fails; Partial when the server is reachable off Wi-Fi
         /// under the Wi-Fi-only sync setting; otherwise Full.
         /// </summary>
         public async Task<ServiceConnectionType> GetServiceConnectionType()

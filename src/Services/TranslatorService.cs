@@ -40,8 +40,6 @@ namespace DalvaNex.Client.Services
             // changed.
             var ci = new CultureInfo(languageCode);
             Thread.CurrentThread.CurrentUICulture = ci;
-            // Threads started later (timers, the thread pool) take the new language too.
-            CultureInfo.DefaultThreadCurrentUICulture = ci;
             // The culture is also set on the resource class, so its typed properties use the same
             // language.
             AppResources.Culture = ci;
