@@ -321,7 +321,7 @@ namespace DalvaNex.Server
                         var ok = s.CrewsOf(user).Contains(crewId) && jobs.Count > 0 && jobs.All(r => r != null && Int(r.O["CrewId"]) == crewId && r.O["Latitude"] != null && r.O["Longitude"] != null);
                         if (ok)
                         {
-                            Plan(s, crewId, start, jobs);
+                            Plan(s, crewId, start, jobs, jobIds.Count == 0);
                         }
                         plan["RoutePlanState"] = ok ? Obj(("RoutePlanStateId", 6), ("Description", "Finished")) : Obj(("RoutePlanStateId", 7), ("Description", "Rejected: unknown crew or job, or a job without a location"));
                     }
@@ -331,10 +331,11 @@ namespace DalvaNex.Server
         }
 
         /// <summary>
-        /// Nearest-neighbour order from the start point: each job gets its drive from the stop
-        /// before (metres, seconds) and a StartOn on arrival; the crew's route summary is kept.
+        /// The jobs in the order named, or nearest-neighbour order from the start point when
+        /// nearestFirst (an optimise): each job gets its drive from the stop before (metres,
+        /// seconds) and a StartOn on arrival; the crew's route summary is kept.
         /// </summary>
-        static void Plan(Store s, int crewId, (double Lat, double Lon) at, List<Row> jobs)
+        static void Plan(Store s, int crewId, (double Lat, double Lon) at, List<Row> jobs, bool nearestFirst)
         {
             var now = s.Now();
             var time = now;
@@ -344,7 +345,7 @@ namespace DalvaNex.Server
             var left = jobs.ToList();
             while (left.Count > 0)
             {
-                var next = left.OrderBy(r => Metres(at, Place(r))).First();
+                var next = nearestFirst ? left.OrderBy(r => Metres(at, Place(r))).First() : left[0];
                 left.Remove(next);
                 var metres = Metres(at, Place(next));
                 var secs = (int)Math.Round(metres / SpeedMetresPerSecond);
