@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Windows.Input;
+using DalvaNex.Client.Interfaces;
 using Xamarin.Forms;
 
 namespace DalvaNex.Client.CustomControls
@@ -30,7 +31,9 @@ namespace DalvaNex.Client.CustomControls
 
     /// <summary>
     /// A plain scrolling list: one row per item of ItemsSource, made from ItemTemplate. When
-    /// IsClickable, tapping a row selects its item (highlighted) and raises ItemClicked.
+    /// IsClickable, tapping a row selects its item (highlighted) and raises ItemClicked. When
+    /// IsPullToRefreshEnabled, pulling the rows down runs RefreshCommand; when IsReorderable, a row
+    /// dragged onto another takes its place in the bound IOrderableCollection.
     /// </summary>
     public class LiteList : ContentView
     {
@@ -39,7 +42,7 @@ namespace DalvaNex.Client.CustomControls
         public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(LiteList), null, BindingMode.TwoWay, propertyChanged: (b, o, n) => ((LiteList)b).Highlight());
         public static readonly BindableProperty IsClickableProperty = BindableProperty.Create(nameof(IsClickable), typeof(bool), typeof(LiteList), false);
         public static readonly BindableProperty ItemHighlightColorProperty = BindableProperty.Create(nameof(ItemHighlightColor), typeof(Color), typeof(LiteList), Color.Default, propertyChanged: (b, o, n) => ((LiteList)b).Highlight());
-        public static readonly BindableProperty IsRefreshingProperty = BindableProperty.Create(nameof(IsRefreshing), typeof(bool), typeof(LiteList), false);
+        public static readonly BindableProperty IsRefreshingProperty = BindableProperty.Create(nameof(IsRefreshing), typeof(bool), typeof(LiteList), false, BindingMode.TwoWay);
         public static readonly BindableProperty RefreshAllowedProperty = BindableProperty.Create(nameof(RefreshAllowed), typeof(bool), typeof(LiteList), false);
         public static readonly BindableProperty IsPullToRefreshEnabledProperty = BindableProperty.Create(nameof(IsPullToRefreshEnabled), typeof(bool), typeof(LiteList), false);
         public static readonly BindableProperty RefreshCommandProperty = BindableProperty.Create(nameof(RefreshCommand), typeof(ICommand), typeof(LiteList));
@@ -47,13 +50,19 @@ namespace DalvaNex.Client.CustomControls
 
         private readonly StackLayout _rows = new StackLayout { Spacing = 0 };
         private readonly List<KeyValuePair<object, ContentView>> _rowViews = new List<KeyValuePair<object, ContentView>>();
+        private object _dragged;
 
         public LiteList()
         {
             var busy = new ActivityIndicator { VerticalOptions = LayoutOptions.Start };
             busy.SetBinding(ActivityIndicator.IsRunningProperty, new Binding(nameof(IsRefreshing), source: this));
             busy.SetBinding(IsVisibleProperty, new Binding(nameof(IsRefreshing), source: this));
-            Content = new Grid { Children = { new ScrollView { Content = _rows }, busy } };
+            // The pull: the RefreshView's renderer sets IsRefreshing when the rows are pulled down, which runs the command.
+            var pull = new RefreshView { Content = new ScrollView { Content = _rows } };
+            pull.SetBinding(IsEnabledProperty, new Binding(nameof(IsPullToRefreshEnabled), source: this));
+            pull.SetBinding(RefreshView.CommandProperty, new Binding(nameof(RefreshCommand), source: this));
+            pull.SetBinding(RefreshView.IsRefreshingProperty, new Binding(nameof(IsRefreshing), BindingMode.TwoWay, source: this));
+            Content = new Grid { Children = { pull, busy } };
         }
 
         /// <summary>
@@ -95,7 +104,7 @@ namespace DalvaNex.Client.CustomControls
         }
 
         /// <summary>
-        /// Shows a busy indicator over the list.
+        /// Shows a busy indicator over the list; set by a pull.
         /// </summary>
         public bool IsRefreshing
         {
@@ -104,7 +113,7 @@ namespace DalvaNex.Client.CustomControls
         }
 
         /// <summary>
-        /// Kept for the pages; there is no pull gesture here, so RefreshCommand is run by nobody.
+        /// Kept for the pages; IsPullToRefreshEnabled lets the rows be pulled.
         /// </summary>
         public bool RefreshAllowed
         {
@@ -125,7 +134,7 @@ namespace DalvaNex.Client.CustomControls
         }
 
         /// <summary>
-        /// Kept for the pages; rows are not dragged here.
+        /// Rows can be dragged onto another's place (the ItemsSource must be an IOrderableCollection).
         /// </summary>
         public bool IsReorderable
         {
@@ -174,6 +183,14 @@ namespace DalvaNex.Client.CustomControls
                 (view as LiteListItem)?.OnBuildContent(this);
                 var row = new ContentView { Content = view };
                 row.GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(() => OnRowTapped(item)) });
+                var drag = new DragGestureRecognizer();
+                drag.SetBinding(DragGestureRecognizer.CanDragProperty, new Binding(nameof(IsReorderable), source: this));
+                drag.DragStarting += (sender, e) => _dragged = item;
+                row.GestureRecognizers.Add(drag);
+                var drop = new DropGestureRecognizer();
+                drop.SetBinding(DropGestureRecognizer.AllowDropProperty, new Binding(nameof(IsReorderable), source: this));
+                drop.Drop += (sender, e) => OnRowDropped(item, e);
+                row.GestureRecognizers.Add(drop);
                 _rowViews.Add(new KeyValuePair<object, ContentView>(item, row));
                 _rows.Children.Add(row);
             }
@@ -190,6 +207,21 @@ namespace DalvaNex.Client.CustomControls
 
             SelectedItem = item;
             ItemClicked?.Invoke(this, new ItemClickedEventArgs { Item = item });
+        }
+
+        /// <summary>
+        /// The dragged row's item takes the place of the item it was dropped on.
+        /// </summary>
+        private void OnRowDropped(object target, DropEventArgs e)
+        {
+            e.Handled = true;
+            int from = _rowViews.FindIndex(r => Equals(r.Key, _dragged));
+            int to = _rowViews.FindIndex(r => Equals(r.Key, target));
+            _dragged = null;
+            if (ItemsSource is IOrderableCollection orderable && from >= 0 && to >= 0)
+            {
+                orderable.ChangeOrdinal(from, to);
+            }
         }
 
         private void Highlight()

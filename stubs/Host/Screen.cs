@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using DalvaNex.Client;
 using DalvaNex.Client.CustomControls;
 using DalvaNex.Client.Effects;
@@ -34,7 +35,7 @@ namespace DalvaNex.Host
     public sealed class Screen
     {
         private const string Help = "commands: tap N|text, type N|text VALUE, pick N|text [ITEM], back, menu, answer TEXT, " +
-            "touch N x,y x,y ..., photo FILE, scan FILE, tag TEXT, location LAT,LON, link URI, network none|internet|mobile, sleep, resume, quit";
+            "touch N x,y x,y ..., pull N, drag N M, pinch N SCALE, pan N DX,DY, photo FILE, scan FILE, tag TEXT, location LAT,LON, link URI, network none|internet|mobile, sleep, resume, quit";
         private readonly List<Item> _items = new List<Item>();
         private Platform _platform;
         private bool _quit;
@@ -175,7 +176,7 @@ namespace DalvaNex.Host
         /// <summary>Adds the visible element to the screen; inside a row or tappable view (texts not null) its label texts go to that line.</summary>
         private void Walk(Element element, List<string> texts)
         {
-            if (element is Page || (element is VisualElement visual && !visual.IsVisible))
+            if (element is Page || (element is VisualElement visual && !visual.IsVisible) || Narrowed(element))
             {
                 return;
             }
@@ -208,6 +209,10 @@ namespace DalvaNex.Host
                     else if (Clean(Text(label)).Length > 0)
                     {
                         Add(element, Clean(Text(label)), Clean(Text(label))).Plain = true;
+                    }
+                    else if (Glyphs(Text(label)).Length > 0)
+                    {
+                        Add(element, "[icon] " + Glyphs(Text(label)), Glyphs(Text(label))).Plain = true;
                     }
                     return;
                 case TextCell cell:
@@ -248,13 +253,14 @@ namespace DalvaNex.Host
                     var centre = map.GetCurrentViewpoint(ViewpointType.CenterAndScale)?.TargetGeometry is MapPoint at
                         ? (MapPoint)GeometryEngine.Project(at, SpatialReferences.Wgs84) : null;
                     string shown = centre == null ? "no viewpoint" : FormattableString.Invariant($"{centre.Y:0.#####},{centre.X:0.#####} 1:{map.MapScale:0}");
-                    Add(element, $"[map] {shown}, {map.GraphicsOverlays.Sum(o => o.Graphics.Count)} graphics (tap N LAT,LON)", "map");
+                    Add(element, $"[map] {shown}, {map.GraphicsOverlays.Where(o => o.IsVisible).Sum(o => o.Graphics.Count)} graphics (tap N LAT,LON)", "map");
                     if (map.IsCalloutVisible)
                     {
-                        Add(element, $"[callout] {map.Callout.Text} {map.Callout.DetailText}", map.Callout.Text ?? string.Empty).Callout = true;
+                        // the callout's button is there only when it has an image
+                        Add(map.Callout.ButtonImage == null ? null : element, $"[callout] {map.Callout.Text} {map.Callout.DetailText}", map.Callout.Text ?? string.Empty).Callout = true;
                     }
                     return;
-                case Image image when image.Source is StreamImageSource:
+                case Image image when image.Source is StreamImageSource picture && Drawn(picture):
                     // a photo or signature the app holds
                     if (texts != null)
                     {
@@ -262,7 +268,9 @@ namespace DalvaNex.Host
                     }
                     else
                     {
-                        Add(element, "[image]", "image");
+                        string zoom = image.Scale == 1 && image.TranslationX == 0 && image.TranslationY == 0 ? string.Empty
+                            : FormattableString.Invariant($" zoomed {image.Scale:0.##}x, moved {image.TranslationX:0},{image.TranslationY:0}");
+                        Add(element, "[image]" + zoom, "image");
                     }
                     return;
                 case DocumentView document:
@@ -278,6 +286,20 @@ namespace DalvaNex.Host
             foreach (Element child in _platform.Children(element))
             {
                 Walk(child, texts);
+            }
+        }
+
+        /// <summary>Whether the view stands only in grid columns of no width, where a phone shows nothing of it.</summary>
+        private static bool Narrowed(Element element) =>
+            element.Parent is Grid grid && grid.ColumnDefinitions.Skip(Grid.GetColumn(element)).Take(Grid.GetColumnSpan(element)).ToList() is var columns
+            && columns.Count > 0 && columns.All(c => c.Width.IsAbsolute && c.Width.Value == 0);
+
+        /// <summary>Whether the image's stream has bytes to draw.</summary>
+        private static bool Drawn(StreamImageSource source)
+        {
+            using (Stream stream = source.Stream(CancellationToken.None).Result)
+            {
+                return stream != null && stream.ReadByte() >= 0;
             }
         }
 
@@ -306,7 +328,9 @@ namespace DalvaNex.Host
             string cleaned = string.Join(" | ", texts.Select(Clean).Where(t => t.Length > 0));
             item.Name = cleaned.Length > 0 ? cleaned : Captions(element).FirstOrDefault(t => t.Length > 0)
                 ?? string.Join(" ", texts.Select(Glyphs).Where(t => t.Length > 0));
-            item.Line = $"[{kind}] {item.Name}{(element is VisualElement visual ? State(visual) : "")}{(Selected(element) ? " (selected)" : "")}";
+            // Beside texts, labels that are only an icon (e.g. the Layers page's ticks) show by their glyphs at the end.
+            string icons = cleaned.Length > 0 ? string.Concat(texts.Where(t => Clean(t).Length == 0 && Glyphs(t).Length > 0).Select(t => " " + Glyphs(t))) : string.Empty;
+            item.Line = $"[{kind}] {item.Name}{(element is VisualElement visual ? State(visual) : "")}{(Selected(element) ? " (selected)" : "")}{icons}";
             return item;
         }
 
@@ -383,6 +407,13 @@ namespace DalvaNex.Host
                         return Answer(rest);
                     case "touch":
                         return Touch(rest);
+                    case "pull":
+                        return Pull(Find(rest));
+                    case "drag":
+                        return Drag(rest);
+                    case "pinch":
+                    case "pan":
+                        return Gesture(verb, rest);
                     case "photo":
                         if (!File.Exists(rest))
                         {
@@ -674,6 +705,81 @@ namespace DalvaNex.Host
                 }
             }
             return string.Empty;
+        }
+
+        /// <summary>pull N: the finger pulls the list of N down, as its RefreshView's renderer reports it.</summary>
+        private static string Pull(Item item)
+        {
+            Element element = item?.View;
+            while (element != null && !(element is RefreshView))
+            {
+                element = element.Parent;
+            }
+            if (!(element is RefreshView refresh) || !refresh.IsEnabled)
+            {
+                return "pull N: N must be in a list that pulls";
+            }
+            ((IElementController)refresh).SetValueFromRenderer(RefreshView.IsRefreshingProperty, true);
+            return string.Empty;
+        }
+
+        /// <summary>drag N M: the finger holds row N and drops it on row M of the same list.</summary>
+        private string Drag(string text)
+        {
+            (string target, string place) = Split(text);
+            Item item = Find(target);
+            var rows = item?.List == null ? null : _platform.Rows(item.List);
+            if (rows == null || !int.TryParse(place, out int to) || to < 1 || to > rows.Count)
+            {
+                return "drag N M: N a list row, M its place";
+            }
+            var from = item.View as View;
+            DragGestureRecognizer drag = from?.GestureRecognizers.OfType<DragGestureRecognizer>().FirstOrDefault(d => d.CanDrag);
+            if (drag == null)
+            {
+                return "this row does not move";
+            }
+            DragStartingEventArgs start = drag.SendDragStarting(from);
+            var onto = start.Cancel ? null : rows[to - 1].Row as View;
+            foreach (DropGestureRecognizer drop in onto?.GestureRecognizers.OfType<DropGestureRecognizer>().ToList() ?? new List<DropGestureRecognizer>())
+            {
+                drop.SendDragOver(new DragEventArgs(start.Data));
+                drop.SendDrop(new DropEventArgs(start.Data.View));
+            }
+            drag.SendDropCompleted(new DropCompletedEventArgs());
+            return string.Empty;
+        }
+
+        /// <summary>pinch N SCALE (two fingers spread or close) and pan N DX,DY (one finger moves): started, changed, ended on N's own recognizers.</summary>
+        private string Gesture(string verb, string text)
+        {
+            (string target, string value) = Split(text);
+            var view = Find(target)?.View as View;
+            double[] amount = value.Split(',').Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+            var recognizers = view?.GestureRecognizers.ToList() ?? new List<IGestureRecognizer>();
+            _platform.Layout();
+            if (verb == "pinch" && recognizers.OfType<PinchGestureRecognizer>().Any())
+            {
+                var centre = new Point(0.5, 0.5);
+                foreach (PinchGestureRecognizer pinch in recognizers.OfType<PinchGestureRecognizer>())
+                {
+                    pinch.SendPinchStarted(view, centre);
+                    pinch.SendPinch(view, amount[0], centre);
+                    pinch.SendPinchEnded(view);
+                }
+                return string.Empty;
+            }
+            if (verb == "pan" && amount.Length == 2 && recognizers.OfType<PanGestureRecognizer>().Any())
+            {
+                foreach (PanGestureRecognizer pan in recognizers.OfType<PanGestureRecognizer>())
+                {
+                    pan.SendPanStarted(view, 1);
+                    pan.SendPan(view, amount[0], amount[1], 1);
+                    pan.SendPanCompleted(view, 1);
+                }
+                return string.Empty;
+            }
+            return verb == "pinch" ? "pinch N SCALE: N must zoom" : "pan N DX,DY: N must move";
         }
 
         private string Scan(string file)

@@ -125,6 +125,7 @@ namespace DalvaNex.Client.Tests
         {
             using var app = OpenCapture();
             Assert.Contains("1. [image]", app.Do("tap 7"));
+            Assert.Contains("[image] zoomed 2x, moved 50,-20", app.Do("pinch image 2", "pan image 50,-20"));
             Assert.Contains("7. [tap] [image]", app.Do("tap Close"));
         }
 
@@ -136,7 +137,7 @@ namespace DalvaNex.Client.Tests
             app.Store.Binaries.Add(new Server.Binary { Id = 5, JobMasterId = 1001, PageFieldId = 207, Bytes = plan });
             app.SignInToJobList();
             app.Do("tap J1001", "type \"No number entered\" 3", "tap Next");
-            Assert.Contains($"[document PNG, {plan.Length} bytes]", app.Do("tap 27"));
+            Assert.Contains($"[document PNG, {plan.Length} bytes]", app.Do("tap 28"));
         }
 
         [Fact]
@@ -172,7 +173,7 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("Sync runs every minute.", app.Do("tap Welcome"));
             app.Do("tap Close", "tap icon-F04E6");
             Assert.Equal(2, app.Store.Receipts[(1, 1)]);
-            Assert.DoesNotContain("Welcome", app.Do("tap 9", "answer Yes"));
+            Assert.DoesNotContain("Welcome", app.Do("tap 10", "answer Yes"));
         }
 
         [Fact]
@@ -180,7 +181,7 @@ namespace DalvaNex.Client.Tests
         {
             using var app = new AppSession();
             app.SignInToJobList();
-            Assert.Contains("Read this message before deleting it.", app.Do("tap icon-F06CF", "tap 5"));
+            Assert.Contains("Read this message before deleting it.", app.Do("tap icon-F06CF", "tap 6"));
             Assert.Contains("[row] South yard closed", app.Do("answer OK"));
         }
     }

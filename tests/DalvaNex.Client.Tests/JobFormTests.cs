@@ -87,11 +87,12 @@ namespace DalvaNex.Client.Tests
         {
             using var app = new AppSession();
             app.SignInToJobList();
-            app.Do("tap J2001", "tap Delete job");
+            // a new job whose type lets its maker delete it
+            app.Do("tap Add job", "tap Pole and feeder", "tap North Crew", "type \"No text entered\" Check the stay", "tap Delete job");
             Assert.Contains("[Yes]", app.Last);
             string list = app.Do("answer Yes");
             Assert.Contains("[row] J1001", list);
-            Assert.DoesNotContain("J2001", list);
+            Assert.DoesNotContain("Check the stay", list);
         }
 
         [Fact]
@@ -113,7 +114,7 @@ namespace DalvaNex.Client.Tests
             app.Do("location -38.203,146.517", "tap J1001", $"type {Poles} 5", "tap Next");
             string page = app.Do("tap No location entered");
             Assert.Contains("[tap] -38.203, 146.517", page);
-            Assert.Matches(@"\n\d+\. [a-z]+\.[a-z]+\.[a-z]+\n\d+\. what3words", page);
+            Assert.Matches(@"\n\d+\. [a-z]+\.[a-z]+\.[a-z]+\n\d+\. \[icon\] icon-F033E\n\d+\. what3words", page);
         }
 
         [Fact]
@@ -122,12 +123,12 @@ namespace DalvaNex.Client.Tests
             using var app = new AppSession();
             app.SignInToJobList();
             // J1004's side panel: Asset, Attributes, Extra fields; RenderPrisaRaPage builds the page
-            app.Do("tap J1004", "tap icon-F035C", "tap 14");
+            app.Do("tap J1004", "tap icon-F035C", "tap 15");
             Assert.Contains("[tap] Concrete", app.Last);
             Assert.Contains("[entry No number entered] 14", app.Last);
             // SavePrisaRaPageData stores the edit (the upload waits for AssetAttributeSyncSeconds)
             app.Do("type \"No number entered\" 15", "tap Save", "tap Save and close");
-            Assert.Contains("[entry No number entered] 15", app.Do("tap J1004", "tap icon-F035C", "tap 14"));
+            Assert.Contains("[entry No number entered] 15", app.Do("tap J1004", "tap icon-F035C", "tap 15"));
         }
 
         [Fact]

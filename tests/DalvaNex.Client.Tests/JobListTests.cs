@@ -65,6 +65,15 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void PullingTheListSyncs()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            ChangeJob(app, 1001, "JobDescription", "Inspect pole P-001 again");
+            Assert.Contains("[row] J1001 | Inspect pole P-001 again", app.Do("pull J1001"));
+        }
+
+        [Fact]
         public void SyncUpdatesChangedRowsAndDropsRemovedJobs()
         {
             using var app = new AppSession();
@@ -180,6 +189,23 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("Route planned", app.Last);
             Assert.NotNull(app.Store.Find("Routes", 1));
             Assert.DoesNotContain("Remaining distance\n11. 0.00 km", app.Do("answer OK"));
+        }
+
+        [Fact]
+        public void RerouteKeepsTheOrderDraggedByHand()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            // North Crew's jobs, planned from its depot: nearest-first would be J1004, J1001, J1002
+            app.Do("tap Filter jobs", "tap All crews", "tap North Crew", "tap Close", "tap Apply");
+            app.Do("location -38.201,146.51", "tap Reroute", "drag J1002 1", "tap Reroute");
+            var clock = Stopwatch.StartNew();
+            while (!app.Last.Contains("Route planned") && clock.Elapsed.TotalSeconds < 20)
+            {
+                System.Threading.Thread.Sleep(500);
+                app.Do("");
+            }
+            Assert.Matches(@"(?s)\[row\] J1002.*\[row\] J1001.*\[row\] J1004", app.Last);
         }
 
         [Fact]

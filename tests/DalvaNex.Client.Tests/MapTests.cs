@@ -25,7 +25,8 @@ namespace DalvaNex.Client.Tests
             using var app = new AppSession();
             app.SignInToJobList();
             Assert.Contains("[map]", app.Do("tap Map"));
-            Assert.Contains("North Crew", app.Do("tap map -38.201,146.51"));
+            // a depot's callout has no button
+            Assert.Contains("   [callout] 1 Depot Rd, Morwell North Crew", app.Do("tap map -38.201,146.51"));
             Assert.Contains("[callout] 12 Main St, Morwell Inspect pole P-001", app.Do("tap map -38.203,146.517"));
             Assert.Contains("[entry No text entered] Inspect pole P-001", app.Do("tap 12 Main St"));
         }
@@ -170,7 +171,7 @@ namespace DalvaNex.Client.Tests
             using var app = new AppSession();
             app.SignInToJobList();
             // J1003 (Repair: may change its asset, can't add one) under J1002's child count button
-            app.Do("tap 16", "tap J1003", "tap P-002");
+            app.Do("tap 17", "tap J1003", "tap P-002");
             Assert.DoesNotContain("Add asset", app.Do("tap Link assets"));
             // link P-003; unlink P-002 from the list of the two assets at its place
             app.Do("tap map -38.2025,146.516", "tap map -38.204,146.518", "tap P-002 Pole", "tap Link assets");
