@@ -1383,6 +1383,7 @@ namespace DalvaNex.Client.CustomControls
                 else if (!await ValidatePage(_currentPage, true, false)
                          || _inValidatePageWithCustomMessageFlag)
                 {
+                    _inValidatePageWithCustomMessageFlag = false;
                     // Check system setting to allow / don't allow user to close a wizard with an invalid page
                     var isAllowed = await FieldHelper.GetSystemSettingBool("CanCloseJobWithErrors");
                     if (isAllowed)

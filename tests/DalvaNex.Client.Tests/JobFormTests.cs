@@ -211,6 +211,14 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void CloseRefusedForARuleMessageGoesOnceTheValueIsCorrected()
+        {
+            using var app = OpenInspection();
+            Assert.Contains("cannot be closed", app.Do($"type {Poles} 64", "tap Save and close"));
+            Assert.Contains("Search jobs", app.Do("answer OK", $"type {Poles} 20", "tap Save and close"));
+        }
+
+        [Fact]
         public void BoundedNumberMustBeFilledAndAnInvalidJobCannotClose()
         {
             using var app = OpenInspection();
