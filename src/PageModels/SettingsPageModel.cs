@@ -178,6 +178,7 @@ namespace DalvaNex.Client.PageModels
             RaisePropertyChanged(nameof(IndicatorColourFieldCaption));
             RaisePropertyChanged(nameof(PriorityCaption));
             RaisePropertyChanged(nameof(StatusCaption));
+            RaisePropertyChanged(nameof(ServiceUrlCaption));
             RaisePropertyChanged(nameof(SyncOnlyOnWifiCaption));
             RaisePropertyChanged(nameof(SavePhotosToGalleryCaption));
             RaisePropertyChanged(nameof(YesCaption));

@@ -73,6 +73,7 @@ namespace DalvaNex.Client.Tests
         {
             using var app = new AppSession();
             Assert.Contains("== Paramètres ==", app.Do("menu", "tap Settings", "tap French"));
+            Assert.DoesNotContain("Service URL", app.Last);
             Assert.Contains("[row] À propos", app.Do("menu"));
             Assert.Contains("== Ajustes ==", app.Do("tap Paramètres", "tap Espagnol"));
         }
