@@ -137,7 +137,7 @@ namespace DalvaNex.Client.PageModels
 
         private async Task ShowWebPage()
         {
-            await _fieldHelperService.ShowBrowserPopup(_initData.Url, _initData.PageTitle);
+            await _fieldHelperService.ShowBrowserPopup(_initData.Url, _initData.PageTitle, translateTitle: false);
         }
 
     }

@@ -148,6 +148,15 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void MessageLinkOpensInTheBrowserUnderTheMessagesTitle()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            Assert.Contains("== South yard closed ==\n1. [web] https://example.com/notices/yard",
+                app.Do("tap icon-F06CF", "tap South yard closed", "tap https://example.com/notices/yard"));
+        }
+
+        [Fact]
         public void MessagesAreListedSearchedAndRefreshed()
         {
             using var app = new AppSession();
