@@ -40,7 +40,7 @@ namespace DalvaNex.Client.PageModels
         }
 
 
-        public ImagePanZoomPageModel(ILogService logService, IMessagingService messagingService, ITranslator translator) : base(nameof(DocumentPreviewPageModel), logService, messagingService, translator)
+        public ImagePanZoomPageModel(ILogService logService, IMessagingService messagingService, ITranslator translator) : base(nameof(ImagePanZoomPageModel), logService, messagingService, translator)
         {
         }
 

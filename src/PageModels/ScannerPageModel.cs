@@ -16,7 +16,7 @@ namespace DalvaNex.Client.PageModels
 		public ScannerPageModel(ILogService logService,
 								IMessagingService messagingService,
 								ITranslator translator)
-		: base(nameof(TreeViewPageModel), logService, messagingService, translator)
+		: base(nameof(ScannerPageModel), logService, messagingService, translator)
 		{
 		}
 
