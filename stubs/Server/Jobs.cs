@@ -39,11 +39,17 @@ namespace DalvaNex.Server
         static JsonObject Status(Store s, int id) => s.Set("JobStatusTypeTrees").SelectMany(t => t.O["JobStatusTypes"].AsArray())
             .Cast<JsonObject>().FirstOrDefault(st => Int(st["JobStatusTypeId"]) == id);
 
-        /// <summary>A job as downloaded: its binaries listed, list members never null.</summary>
+        /// <summary>A job as downloaded: its binaries listed, its status and priority texts and colours, list members never null.</summary>
         static JsonObject JobOut(Store s, Row r)
         {
             var o = (JsonObject)r.O.DeepClone();
             var id = Int(o["JobMasterId"]);
+            var status = Status(s, Int(o["JobStatusTypeId"]));
+            var priority = s.Set("JobPriorityTypes").Select(p => p.O).FirstOrDefault(p => Int(p["JobPriorityTypeId"]) == Int(o["JobPriorityTypeId"]));
+            o["JobStatusDescription"] = (string)status?["Description"];
+            o["JobStatusColourHex"] = (string)status?["ColorHex"];
+            o["JobPriorityDescription"] = (string)priority?["PriorityValue"];
+            o["JobPriorityColourHex"] = (string)priority?["ColorHex"];
             var bins = s.Binaries.Where(b => b.JobMasterId == id).ToList();
             o["FieldBinaryDetails"] = Arr(bins.Where(b => b.GridColumnId == null).Select(FieldBin));
             o["GridBinaryDetails"] = Arr(bins.Where(b => b.GridColumnId != null).Select(GridBin));

@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
+using System.Threading;
 using DalvaNex.Server;
 using Xunit;
 
@@ -77,6 +79,20 @@ namespace DalvaNex.Client.Tests
             string list = app.Do(Sync);
             Assert.Contains("[row] J1001 | Inspect pole P-001 again", list);
             Assert.DoesNotContain("J2001", list);
+        }
+
+        [Fact]
+        public void TimerSyncKeepsTheStatusTextOfAChangedRow()
+        {
+            using var app = new AppSession(new Dictionary<string, string> { ["SyncCheckSeconds"] = "1" });
+            lock (app.Store)
+            {
+                app.Store.Find("Settings", 1).O["SettingValue"] = "1";
+            }
+            app.SignInToJobList();
+            ChangeJob(app, 1002, "JobStatusTypeId", 3);
+            Thread.Sleep(4000);
+            Assert.Contains("[row] J1002 | Feeder 1 patrol | Feeder 1, Morwell | On site", app.Do("menu", "menu"));
         }
 
         [Fact]
