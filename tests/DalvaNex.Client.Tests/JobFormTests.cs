@@ -126,8 +126,9 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[tap] Concrete", app.Last);
             Assert.Contains("[entry No number entered] 14", app.Last);
             // SavePrisaRaPageData stores the edit (the upload waits for AssetAttributeSyncSeconds)
-            app.Do("type \"No number entered\" 15", "tap Save", "tap Save and close");
+            app.Do("type \"No number entered\" 15", "tap Concrete", "tap Steel", "tap Save", "tap Save and close");
             Assert.Contains("[entry No number entered] 15", app.Do("tap J1004", "tap icon-F035C", "tap 14"));
+            Assert.Contains("[tap] Steel", app.Last);
         }
 
         [Fact]

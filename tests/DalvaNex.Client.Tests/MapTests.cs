@@ -190,7 +190,7 @@ namespace DalvaNex.Client.Tests
             app.Do("tap P-001", "tap Add defect", "tap map -38.2026,146.5161");
             var form = app.Do("tap Close");
             Assert.Contains("[tap] P-003", form);
-            Assert.Contains(". Concrete", form);
+            Assert.Contains("[tap] Concrete", form);
         }
 
         [Fact]
