@@ -25,11 +25,6 @@ namespace SkiaSharp.Views.Forms
         /// </summary>
         public event EventHandler<SKPaintSurfaceEventArgs> PaintSurface;
 
-        /// <summary>
-        /// Size of the surface used while the view has not been laid out.
-        /// </summary>
-        public static SKSizeI NominalSize { get; set; } = new SKSizeI(400, 400);
-
         public bool IgnorePixelScaling
         {
             get => (bool)GetValue(IgnorePixelScalingProperty);
@@ -43,7 +38,7 @@ namespace SkiaSharp.Views.Forms
         }
 
         /// <summary>
-        /// The surface size in pixels: the view's size (one pixel a unit), or NominalSize before layout.
+        /// The surface size in pixels: the view's size (one pixel a unit), empty before layout.
         /// </summary>
         public SKSize CanvasSize => PixelSize;
 
@@ -54,13 +49,18 @@ namespace SkiaSharp.Views.Forms
 
         private SKSizeI PixelSize => Width > 0 && Height > 0
             ? new SKSizeI((int)Math.Ceiling(Width), (int)Math.Ceiling(Height))
-            : NominalSize;
+            : SKSizeI.Empty;
 
         /// <summary>
-        /// Paints now; a call made from inside a paint handler paints again once that paint ends.
+        /// Paints now once the view has a size (before layout, the size's arrival paints); a call
+        /// made from inside a paint handler paints again once that paint ends.
         /// </summary>
         public void InvalidateSurface()
         {
+            if (PixelSize.IsEmpty)
+            {
+                return;
+            }
             if (_painting)
             {
                 _pending = true;

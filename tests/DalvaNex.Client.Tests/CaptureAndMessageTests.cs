@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
 using SkiaSharp;
 using Xunit;
 using ZXing;
@@ -69,6 +70,21 @@ namespace DalvaNex.Client.Tests
             app.Do("tap Save and close", "tap icon-F04E6");
             var binary = app.Store.Binaries.Single(b => b.JobMasterId == 1001 && b.PageFieldId == 201);
             Assert.Equal(SKEncodedImageFormat.Jpeg, SKCodec.Create(new MemoryStream(binary.Bytes)).EncodedFormat);
+        }
+
+        [Fact]
+        public void SignatureReopenedAndAddedToKeepsItsStrokesInPlace()
+        {
+            using var app = OpenCapture();
+            app.Do("tap 5", "touch 1 10,10 50,50 90,20", "tap Save", "tap 4", "touch 1 100,100 150,150 190,120", "tap Save", "tap Save and close", "tap icon-F04E6");
+            JsonNode pad;
+            lock (app.Store)
+            {
+                var details = JsonNode.Parse((string)app.Store.Find("Jobs", 1001).O["JobDetails"])["FieldDetails"].AsArray();
+                pad = JsonNode.Parse((string)details.First(f => (int)f["PageFieldId"] == 201)["FieldValue"]);
+            }
+            JsonNode first = pad["Points"][0][0], added = pad["Points"][1][0];
+            Assert.Equal((90.0, 90.0), ((double)added["X"] - (double)first["X"], (double)added["Y"] - (double)first["Y"]));
         }
 
         [Fact]
