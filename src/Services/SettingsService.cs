@@ -91,6 +91,20 @@ namespace DalvaNex.Client.Services
 
             _lastStaticSyncTime = null;
 
+            _lastTreeNodeSyncTime = null;
+            _lastTreeNodeToTime = null;
+            _lastDefectInspectionHistorySyncTime = null;
+            _lastDefectInspectionHistoryToTime = null;
+            _lastConditionInspectionHistorySyncTime = null;
+            _lastConditionInspectionHistoryToTime = null;
+            _lastInspectionNoDefectHistorySyncTime = null;
+            _lastInspectionNoDefectHistoryToTime = null;
+            _lastAssetClassPermissionsSyncTime = null;
+            _lastAssetAttributeSyncTime = null;
+            _lastAssetAttributeToTime = null;
+            _lastAssetExtraFieldSyncTime = null;
+            _lastAssetExtraFieldToTime = null;
+            _lastGisSyncTimeServer = null;
             _lastGisSyncTime = null;
             _lastMessageSyncTime = null;
 
@@ -109,6 +123,15 @@ namespace DalvaNex.Client.Services
             _parentTitle = null;
 
             _loginPayload = null;
+            _authProvider = AuthProvider.Unknown;
+            _authenticationScheme = null;
+            _clientServiceUrl = null;
+            _authServiceUrl = null;
+            _crews = null;
+            _externalUserId = null;
+            _canManageAllJobTypes = null;
+            _canSyncOnlyOnWifi = null;
+            _canSavePhotosToGallery = null;
 
             _isDarkTheme = null;
             _isStatusIndicator = null;
@@ -128,8 +151,7 @@ namespace DalvaNex.Client.Services
 
             _prisaRaStaticDataVersionNumber = null;
             
-            // Clears every stored key, including keys whose caches are not reset above. A field
-            // that keeps its in-memory value still returns that value until the app restarts.
+            // Clears every stored key.
             Preferences.Clear();
         }
 

@@ -303,6 +303,12 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("== Login ==", app.Do("answer Yes"));
             Assert.Equal(0, Count(app, "select count(*) from sqlite_master where name = 'JobMaster'"));
             Assert.DoesNotContain("Alex Field", app.Do("menu", "tap About"));
+            // the next sign-in finds the service again and syncs from the start
+            app.Do("menu", "tap Login");
+            app.SignInToJobList();
+            Assert.Contains("[tap] Concrete", app.Do("tap J1004", "tap icon-F035C", "tap 14"));
+            app.Restart();
+            Assert.Contains("== Login ==", app.Do("menu", "tap Logout"));
         }
 
         [Fact]
