@@ -127,8 +127,9 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[tap] Concrete", app.Last);
             Assert.Contains("[entry No number entered] 14", app.Last);
             // SavePrisaRaPageData stores the edit (the upload waits for AssetAttributeSyncSeconds)
-            app.Do("type \"No number entered\" 15", "tap Save", "tap Save and close");
+            app.Do("type \"No number entered\" 15", "tap Concrete", "tap Steel", "tap Save", "tap Save and close");
             Assert.Contains("[entry No number entered] 15", app.Do("tap J1004", "tap icon-F035C", "tap 15"));
+            Assert.Contains("[tap] Steel", app.Last);
         }
 
         [Fact]
@@ -209,6 +210,14 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("At most 20 poles per job", app.Last);
             Assert.Contains("1. Details", app.Do("answer OK"));
             Assert.Contains("1. Capture", app.Do($"type {Poles} 20", "tap Next"));
+        }
+
+        [Fact]
+        public void CloseRefusedForARuleMessageGoesOnceTheValueIsCorrected()
+        {
+            using var app = OpenInspection();
+            Assert.Contains("cannot be closed", app.Do($"type {Poles} 64", "tap Save and close"));
+            Assert.Contains("Search jobs", app.Do("answer OK", $"type {Poles} 20", "tap Save and close"));
         }
 
         [Fact]

@@ -73,6 +73,7 @@ namespace DalvaNex.Client.Tests
         {
             using var app = new AppSession();
             Assert.Contains("== Paramètres ==", app.Do("menu", "tap Settings", "tap French"));
+            Assert.DoesNotContain("Service URL", app.Last);
             Assert.Contains("[row] À propos", app.Do("menu"));
             Assert.Contains("== Ajustes ==", app.Do("tap Paramètres", "tap Espagnol"));
         }
@@ -280,6 +281,12 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("== Login ==", app.Do("answer Yes"));
             Assert.Equal(0, Count(app, "select count(*) from sqlite_master where name = ?", "JobMaster"));
             Assert.DoesNotContain("Alex Field", app.Do("menu", "tap About"));
+            // the next sign-in finds the service again and syncs from the start
+            app.Do("menu", "tap Login");
+            app.SignInToJobList();
+            Assert.Contains("[tap] Concrete", app.Do("tap J1004", "tap icon-F035C", "tap 14"));
+            app.Restart();
+            Assert.Contains("== Login ==", app.Do("menu", "tap Logout"));
         }
 
         [Fact]
