@@ -284,7 +284,7 @@ namespace DalvaNex.Client.Tests
             // the next sign-in finds the service again and syncs from the start
             app.Do("menu", "tap Login");
             app.SignInToJobList();
-            Assert.Contains("[tap] Concrete", app.Do("tap J1004", "tap icon-F035C", "tap 14"));
+            Assert.Contains("[tap] Concrete", app.Do("tap J1004", "tap icon-F035C", "tap 15"));
             app.Restart();
             Assert.Contains("== Login ==", app.Do("menu", "tap Logout"));
         }
