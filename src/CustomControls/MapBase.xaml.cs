@@ -654,7 +654,7 @@ namespace DalvaNex.Client.CustomControls
             returnType: typeof(IPageModelCoreMethods),
             declaringType: typeof(MapBase),
             defaultValue: null,
-            defaultBindingMode: BindingMode.TwoWay);
+            defaultBindingMode: BindingMode.OneWay);
 
         public IPageModelCoreMethods PageModelCoreMethods
         {

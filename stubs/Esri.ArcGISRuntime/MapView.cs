@@ -4,6 +4,7 @@
 // the host through SimulateTap.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Geometry;
@@ -37,6 +38,8 @@ namespace Esri.ArcGISRuntime.Xamarin.Forms
         private Map _map;
         private Basemap _shownBasemap;
         private MapPoint _center;
+        private readonly List<XF.Element> _parents = new List<XF.Element>();
+        private XF.Page _page;
 
         /// <summary>Creates an empty view.</summary>
         public MapView()
@@ -272,11 +275,36 @@ namespace Esri.ArcGISRuntime.Xamarin.Forms
             return true;
         }
 
-        /// <summary>A view moved onto another page draws its layers again, as on the device.</summary>
+        /// <summary>
+        /// A view that comes to be shown on another page, itself or a container of it moved there,
+        /// draws its layers again, as on the device: each parent on the way up is watched.
+        /// </summary>
         protected override void OnParentSet()
         {
             base.OnParentSet();
-            if (Parent != null && _shownBasemap != null)
+            WatchParents(this, new PropertyChangedEventArgs(nameof(Parent)));
+        }
+
+        private void WatchParents(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName != nameof(Parent))
+            {
+                return;
+            }
+            _parents.ForEach(p => p.PropertyChanged -= WatchParents);
+            _parents.Clear();
+            for (var p = Parent; p != null; p = p.Parent)
+            {
+                _parents.Add(p);
+                p.PropertyChanged += WatchParents;
+            }
+            var page = _parents.OfType<XF.Page>().FirstOrDefault();
+            if (page == null || page == _page)
+            {
+                return;
+            }
+            _page = page;
+            if (_shownBasemap != null)
             {
                 _shownBasemap = null;
                 global::Xamarin.Forms.Device.BeginInvokeOnMainThread(ShowBasemap);
