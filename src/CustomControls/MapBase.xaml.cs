@@ -1660,6 +1660,13 @@ namespace DalvaNex.Client.CustomControls
                 Tag = graphic,
                 IsSelected = isSelected
             };
+
+            // In PrisaRa mode the placeholder gives way to the asset's info fields once they are read.
+            if (PrisaRaModeIsEnabled)
+            {
+                Device.BeginInvokeOnMainThread(async () => listPickItem.Description2 = await _prisaRaMetadataService.GetAssetPopupDetail(
+                    jobAsset.AssetKey, assetClassId, assetClass?.AssetClassGroupId ?? 0, true, true));
+            }
             return listPickItem;
         }
 

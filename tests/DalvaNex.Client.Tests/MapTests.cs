@@ -168,7 +168,7 @@ namespace DalvaNex.Client.Tests
             using var app = OpenJobMap();
             app.Do("tap P-001", "tap Search", "type 11 P-00");
             var found = app.Do("tap Find");
-            Assert.Contains("[row] P-001 Pole", found);
+            Assert.Contains("[row] P-001 Pole | AssetId : P-001", found);
             Assert.Contains("[row] P-003 Pole", found);
             app.Do("tap Close", "tap Location");
             Assert.Contains("[map] -38.26,146.56", app.Do("location -38.26,146.56"));
