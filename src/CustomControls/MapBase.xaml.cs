@@ -2539,7 +2539,7 @@ namespace DalvaNex.Client.CustomControls
         public async Task<string> StopSnailTrail(TrailType trailType)
         {
             String wkt = null;
-            if (trailType == TrailType.OVERVIEW)
+            if (trailType == TrailType.POLYGON)
             {
                 if (_overviewSnailTrailBuilder.Started == true)
                 {
@@ -2610,7 +2610,7 @@ namespace DalvaNex.Client.CustomControls
 
         public async Task StartSnailTrail(TrailType trailType)
         {
-            if (trailType == TrailType.OVERVIEW)
+            if (trailType == TrailType.POLYGON)
             {
                 // A trail already in progress is not restarted, so repeated starts keep the
                 // recorded points.
@@ -2914,13 +2914,7 @@ namespace DalvaNex.Client.CustomControls
             _closeMapSearchPanelTappedCommand ?? (_closeMapSearchPanelTappedCommand = new Command(async () => await CloseMapSearchPanel()));
 
         public Command MapSearchPanelSelectedCommand =>
-            _mapSearchPanelSelectedCommand ?? (_mapSearchPanelSelectedCommand = new Command(async item =>
-            {
-                // A tap on a row of the search panel toggles its tick.
-                if (item is ListPickerItem listItem)
-                    listItem.IsSelected = !listItem.IsSelected;
-                await MapSearchPanelSelectedHandler(item);
-            }));
+            _mapSearchPanelSelectedCommand ?? (_mapSearchPanelSelectedCommand = new Command(async item => await MapSearchPanelSelectedHandler(item)));
 
         public Command SearchKeywordCommand =>
             _searchKeywordCommand ?? (_searchKeywordCommand = new Command(async () => await SearchKeywordAsync()));

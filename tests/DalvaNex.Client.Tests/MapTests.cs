@@ -182,8 +182,8 @@ namespace DalvaNex.Client.Tests
             // J1003 (Repair: may change its asset, can't add one) under J1002's child count button
             app.Do("tap 16", "tap J1003", "tap P-002");
             Assert.DoesNotContain("Add asset", app.Do("tap Link assets"));
-            // link P-003; unlink P-002 from the list of the two assets at its place
-            app.Do("tap map -38.2025,146.516", "tap map -38.204,146.518", "tap P-002 Pole", "tap Link assets");
+            // link P-003; unlink P-002 by its tick (the first) in the list of the two assets at its place
+            app.Do("tap map -38.2025,146.516", "tap map -38.204,146.518", "tap checkbox", "tap Link assets");
             Assert.Contains("[tap] P-003", app.Do("tap Close"));
             app.Do("tap Save and close", "tap icon-F04E6");
             lock (app.Store)
