@@ -1083,12 +1083,6 @@ namespace DalvaNex.Client.CustomControls
                             }
                         }
                     }
-                    else if (extent.SpatialReference != null && MapHelper.IsValid(extent.GetCenter()))
-                    {
-                        // Already WGS84: the centre is the defect as it is.
-                        DefectLocation = MapHelper.ToLocation(extent.GetCenter());
-                        await OnDefectSelectedAsync();
-                    }
                 }
             }
         }
