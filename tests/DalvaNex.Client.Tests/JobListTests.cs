@@ -170,7 +170,8 @@ namespace DalvaNex.Client.Tests
         {
             using var app = new AppSession();
             app.SignInToJobList();
-            app.Do("location -38.201,146.51", "tap Reroute", "tap Optimise");
+            // the job-list map: 4 jobs and 2 depots
+            Assert.Contains(" 6 graphics", app.Do("tap Map", "location -38.201,146.51", "tap Reroute", "tap Optimise"));
             var clock = Stopwatch.StartNew();
             while (!app.Last.Contains("Route planned") && clock.Elapsed.TotalSeconds < 20)
             {
@@ -179,7 +180,10 @@ namespace DalvaNex.Client.Tests
             }
             Assert.Contains("Route planned", app.Last);
             Assert.NotNull(app.Store.Find("Routes", 1));
-            Assert.DoesNotContain("Remaining distance\n11. 0.00 km", app.Do("answer OK"));
+            // the route's distance over the map, and its line on it
+            var map = app.Do("answer OK");
+            Assert.Contains("0.80 km", map);
+            Assert.Contains(" 7 graphics", map);
         }
 
         [Fact]

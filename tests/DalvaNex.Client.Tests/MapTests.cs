@@ -31,19 +31,6 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
-        public void OptimisedRouteSummaryIsShownOverTheJobListMap()
-        {
-            using var app = new AppSession();
-            app.SignInToJobList();
-            app.Do("location -38.201,146.51", "tap Reroute", "tap Optimise");
-            // the plan is polled every 5 s
-            System.Threading.Thread.Sleep(6000);
-            var map = app.Do("tap Map");
-            Assert.Contains("The route has been planned.", map);
-            Assert.Contains("0.80 km", map);
-        }
-
-        [Fact]
         public void MapFieldOpensTheMapOnTheJobAndZoomsAndSwitchesBasemap()
         {
             using var app = OpenJobMap();
