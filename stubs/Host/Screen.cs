@@ -18,6 +18,8 @@ using DalvaNex.Client.ExtendedControls;
 using DalvaNex.Client.Models;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Mapping;
+using Esri.ArcGISRuntime.Symbology;
+using Esri.ArcGISRuntime.UI;
 using Esri.ArcGISRuntime.Xamarin.Forms;
 using Plugin.Geolocator;
 using Plugin.Media;
@@ -249,6 +251,11 @@ namespace DalvaNex.Host
                         ? (MapPoint)GeometryEngine.Project(at, SpatialReferences.Wgs84) : null;
                     string shown = centre == null ? "no viewpoint" : FormattableString.Invariant($"{centre.Y:0.#####},{centre.X:0.#####} 1:{map.MapScale:0}");
                     Add(element, $"[map] {shown}, {map.GraphicsOverlays.Sum(o => o.Graphics.Count)} graphics (tap N LAT,LON)", "map");
+                    var colours = map.GraphicsOverlays.Where(o => o.IsVisible).SelectMany(o => o.Graphics.Select(g => Colour(o.Renderer, g))).Where(c => c != null).Distinct().ToList();
+                    if (colours.Count > 0)
+                    {
+                        Add(null, "[drawn in] " + string.Join(", ", colours), null);
+                    }
                     if (map.IsCalloutVisible)
                     {
                         Add(element, $"[callout] {map.Callout.Text} {map.Callout.DetailText}", map.Callout.Text ?? string.Empty).Callout = true;
@@ -325,6 +332,19 @@ namespace DalvaNex.Host
             var item = new Item { View = view, Line = line, Name = name ?? string.Empty };
             _items.Add(item);
             return item;
+        }
+
+        /// <summary>The colour a graphic is drawn in: its renderer's symbol for the graphic's value, else the default one.</summary>
+        private static string Colour(Renderer renderer, Graphic graphic)
+        {
+            if (!(renderer is UniqueValueRenderer unique))
+            {
+                return null;
+            }
+            string value = unique.FieldNames.Select(f => graphic.Attributes.TryGetValue(f, out object v) ? v?.ToString() : null).FirstOrDefault();
+            Symbol symbol = unique.UniqueValues.FirstOrDefault(u => u.Values[0]?.ToString() == value)?.Symbol ?? unique.DefaultSymbol;
+            System.Drawing.Color? colour = (symbol as SimpleMarkerSymbol)?.Color ?? (symbol as SimpleLineSymbol)?.Color ?? (symbol as SimpleFillSymbol)?.Color;
+            return colour == null ? null : $"#{colour.Value.R:X2}{colour.Value.G:X2}{colour.Value.B:X2}";
         }
 
         private static string State(VisualElement element) =>

@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Linq;
 using Xunit;
 
@@ -6,7 +5,7 @@ namespace DalvaNex.Client.Tests
 {
     /// <summary>
     /// The job-list map and the job form's map page, walked on the Host's screen against the server.
-    /// The map draws nothing: the screen prints its centre, scale, graphics count and callout.
+    /// The map draws nothing: the screen prints its centre, scale, graphics count, their colours and callout.
     /// </summary>
     public class MapTests
     {
@@ -207,18 +206,17 @@ namespace DalvaNex.Client.Tests
         {
             using var app = new AppSession();
             app.SignInToJobList();
-            app.Do("tap Map");
+            // zoomed in, the job-list map draws the assets: timber poles in the pole style's colour
+            Assert.Contains("#D32F2F", app.Do("tap Map", "tap +"));
             lock (app.Store)
             {
                 var pole = (System.Text.Json.Nodes.JsonObject)app.Store.Set("MapStyles").First(r => (int)r.O["StyleId"] == 1).O.DeepClone();
                 pole["FillColor"] = "#00FF00";
                 app.Store.Upsert("MapStyles", pole, new[] { "StyleId" });
             }
-            app.Do("tap icon-F04E6");
-            var map = typeof(CustomControls.MapBase).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var points = (Esri.ArcGISRuntime.UI.GraphicsOverlay)map.GetType().GetField("_assetPointOverlay", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(map);
-            var symbol = ((Esri.ArcGISRuntime.Symbology.UniqueValueRenderer)points.Renderer).UniqueValues.First(v => (int)v.Values[0] == 1).Symbol;
-            Assert.Equal(System.Drawing.Color.FromArgb(255, 0, 255, 0), ((Esri.ArcGISRuntime.Symbology.SimpleMarkerSymbol)symbol).Color);
+            var map = app.Do("tap icon-F04E6");
+            Assert.Contains("#00FF00", map);
+            Assert.DoesNotContain("#D32F2F", map);
         }
     }
 }
