@@ -654,7 +654,7 @@ namespace DalvaNex.Client.CustomControls
             returnType: typeof(IPageModelCoreMethods),
             declaringType: typeof(MapBase),
             defaultValue: null,
-            defaultBindingMode: BindingMode.TwoWay);
+            defaultBindingMode: BindingMode.OneWay);
 
         public IPageModelCoreMethods PageModelCoreMethods
         {
@@ -1660,6 +1660,13 @@ namespace DalvaNex.Client.CustomControls
                 Tag = graphic,
                 IsSelected = isSelected
             };
+
+            // In PrisaRa mode the placeholder gives way to the asset's info fields once they are read.
+            if (PrisaRaModeIsEnabled)
+            {
+                Device.BeginInvokeOnMainThread(async () => listPickItem.Description2 = await _prisaRaMetadataService.GetAssetPopupDetail(
+                    jobAsset.AssetKey, assetClassId, assetClass?.AssetClassGroupId ?? 0, true, true));
+            }
             return listPickItem;
         }
 
@@ -2532,7 +2539,7 @@ namespace DalvaNex.Client.CustomControls
         public async Task<string> StopSnailTrail(TrailType trailType)
         {
             String wkt = null;
-            if (trailType == TrailType.OVERVIEW)
+            if (trailType == TrailType.POLYGON)
             {
                 if (_overviewSnailTrailBuilder.Started == true)
                 {
@@ -2603,7 +2610,7 @@ namespace DalvaNex.Client.CustomControls
 
         public async Task StartSnailTrail(TrailType trailType)
         {
-            if (trailType == TrailType.OVERVIEW)
+            if (trailType == TrailType.POLYGON)
             {
                 // A trail already in progress is not restarted, so repeated starts keep the
                 // recorded points.
@@ -2907,13 +2914,7 @@ namespace DalvaNex.Client.CustomControls
             _closeMapSearchPanelTappedCommand ?? (_closeMapSearchPanelTappedCommand = new Command(async () => await CloseMapSearchPanel()));
 
         public Command MapSearchPanelSelectedCommand =>
-            _mapSearchPanelSelectedCommand ?? (_mapSearchPanelSelectedCommand = new Command(async item =>
-            {
-                // A tap on a row of the search panel toggles its tick.
-                if (item is ListPickerItem listItem)
-                    listItem.IsSelected = !listItem.IsSelected;
-                await MapSearchPanelSelectedHandler(item);
-            }));
+            _mapSearchPanelSelectedCommand ?? (_mapSearchPanelSelectedCommand = new Command(async item => await MapSearchPanelSelectedHandler(item)));
 
         public Command SearchKeywordCommand =>
             _searchKeywordCommand ?? (_searchKeywordCommand = new Command(async () => await SearchKeywordAsync()));

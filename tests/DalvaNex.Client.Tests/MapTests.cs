@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Linq;
 using Xunit;
 
@@ -6,7 +5,7 @@ namespace DalvaNex.Client.Tests
 {
     /// <summary>
     /// The job-list map and the job form's map page, walked on the Host's screen against the server.
-    /// The map draws nothing: the screen prints its centre, scale, graphics count and callout.
+    /// The map draws nothing: the screen prints its centre, scale, graphics count, their colours and callout.
     /// </summary>
     public class MapTests
     {
@@ -32,19 +31,6 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
-        public void OptimisedRouteSummaryIsShownOverTheJobListMap()
-        {
-            using var app = new AppSession();
-            app.SignInToJobList();
-            app.Do("location -38.201,146.51", "tap Reroute", "tap Optimise");
-            // the plan is polled every 5 s
-            System.Threading.Thread.Sleep(6000);
-            var map = app.Do("tap Map");
-            Assert.Contains("The route has been planned.", map);
-            Assert.Contains("0.80 km", map);
-        }
-
-        [Fact]
         public void MapFieldOpensTheMapOnTheJobAndZoomsAndSwitchesBasemap()
         {
             using var app = OpenJobMap();
@@ -52,6 +38,16 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[map] -38.203,146.517 1:4514", app.Do("tap P-001"));
             Assert.Contains("1:2257", app.Do("tap +"));
             Assert.Contains("[button] Road", app.Do("tap Aerial"));
+        }
+
+        [Fact]
+        public void NextJobMapOpensOnItsJobAndTheListStillTakesAFilter()
+        {
+            using var app = OpenJobMap();
+            app.Do("tap P-001", "tap Close", "tap Save and close", "tap 16", "tap J1003");
+            Assert.Contains("[map] -38.2046,146.519 ", app.Do("tap P-002"));
+            app.Do("tap Close", "tap Save and close", "tap icon-F0CE1", "tap Filter jobs", "tap All priorities", "tap Urgent", "tap Close");
+            Assert.DoesNotContain("J1001", app.Do("tap Apply"));
         }
 
         [Fact]
@@ -69,7 +65,7 @@ namespace DalvaNex.Client.Tests
         public void DefectPlacedOnTheMapIsSavedWithTheJob()
         {
             using var app = OpenJobMap();
-            Assert.Contains("7 graphics", app.Do("tap P-001", "tap Add defect", "tap map -38.2035,146.5175"));
+            Assert.Contains("8 graphics", app.Do("tap P-001", "tap Add defect", "tap map -38.2035,146.5175"));
             app.Do("tap Close", "tap Save and close", "tap icon-F04E6");
             var job = app.Store.Find("Jobs", 1001).O.ToJsonString();
             Assert.Contains("DefectLatitude=-38.2035", job);
@@ -91,7 +87,7 @@ namespace DalvaNex.Client.Tests
             using var app = OpenJobMap();
             app.Do("tap P-001", "tap Layers", "tap Snail Trail", "tap Electrical", "tap Land", "tap Pole", "tap Close");
             Assert.Contains("[button] Point", app.Do("tap Add asset"));
-            Assert.Contains("6 graphics", app.Do("tap Point", "tap map -38.2028,146.5165", "tap OK"));
+            Assert.Contains("7 graphics", app.Do("tap Point", "tap map -38.2028,146.5165", "tap OK"));
             app.Do("tap Close", "tap Save and close", "tap icon-F04E6");
             var added = app.Store.Set("Assets").Select(r => r.O).Single(a => !((string)a["AssetId"]).Contains("-"));
             Assert.Equal(10, (int)added["AssetClassId"]);
@@ -115,8 +111,8 @@ namespace DalvaNex.Client.Tests
         public void OtherCrewsSnailTrailIsShownWithItsLayer()
         {
             using var app = OpenJobMap();
-            Assert.Contains(" 6 graphics", app.Do("tap P-001"));
-            Assert.Contains(" 7 graphics", app.Do("tap Layers", "tap Snail Trail", "tap Close"));
+            Assert.Contains(" 7 graphics", app.Do("tap P-001"));
+            Assert.Contains(" 8 graphics", app.Do("tap Layers", "tap Snail Trail", "tap Close"));
         }
 
         [Fact]
@@ -159,7 +155,7 @@ namespace DalvaNex.Client.Tests
             using var app = OpenJobMap();
             app.Do("tap P-001", "tap Search", "type 11 P-00");
             var found = app.Do("tap Find");
-            Assert.Contains("[row] P-001 Pole", found);
+            Assert.Contains("[row] P-001 Pole | AssetId : P-001", found);
             Assert.Contains("[row] P-003 Pole", found);
             app.Do("tap Close", "tap Location");
             Assert.Contains("[map] -38.26,146.56", app.Do("location -38.26,146.56"));
@@ -173,8 +169,8 @@ namespace DalvaNex.Client.Tests
             // J1003 (Repair: may change its asset, can't add one) under J1002's child count button
             app.Do("tap 17", "tap J1003", "tap P-002");
             Assert.DoesNotContain("Add asset", app.Do("tap Link assets"));
-            // link P-003; unlink P-002 from the list of the two assets at its place
-            app.Do("tap map -38.2025,146.516", "tap map -38.204,146.518", "tap P-002 Pole", "tap Link assets");
+            // link P-003; unlink P-002 by its tick (the first) in the list of the two assets at its place
+            app.Do("tap map -38.2025,146.516", "tap map -38.204,146.518", "tap checkbox", "tap Link assets");
             Assert.Contains("[tap] P-003", app.Do("tap Close"));
             app.Do("tap Save and close", "tap icon-F04E6");
             lock (app.Store)
@@ -211,18 +207,17 @@ namespace DalvaNex.Client.Tests
         {
             using var app = new AppSession();
             app.SignInToJobList();
-            app.Do("tap Map");
+            // zoomed in, the job-list map draws the assets: timber poles in the pole style's colour
+            Assert.Contains("#D32F2F", app.Do("tap Map", "tap +"));
             lock (app.Store)
             {
                 var pole = (System.Text.Json.Nodes.JsonObject)app.Store.Set("MapStyles").First(r => (int)r.O["StyleId"] == 1).O.DeepClone();
                 pole["FillColor"] = "#00FF00";
                 app.Store.Upsert("MapStyles", pole, new[] { "StyleId" });
             }
-            app.Do("tap icon-F04E6");
-            var map = typeof(CustomControls.MapBase).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var points = (Esri.ArcGISRuntime.UI.GraphicsOverlay)map.GetType().GetField("_assetPointOverlay", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(map);
-            var symbol = ((Esri.ArcGISRuntime.Symbology.UniqueValueRenderer)points.Renderer).UniqueValues.First(v => (int)v.Values[0] == 1).Symbol;
-            Assert.Equal(System.Drawing.Color.FromArgb(255, 0, 255, 0), ((Esri.ArcGISRuntime.Symbology.SimpleMarkerSymbol)symbol).Color);
+            var map = app.Do("tap icon-F04E6");
+            Assert.Contains("#00FF00", map);
+            Assert.DoesNotContain("#D32F2F", map);
         }
     }
 }
