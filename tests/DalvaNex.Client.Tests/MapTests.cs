@@ -44,7 +44,7 @@ namespace DalvaNex.Client.Tests
         public void NextJobMapOpensOnItsJobAndTheListStillTakesAFilter()
         {
             using var app = OpenJobMap();
-            app.Do("tap P-001", "tap Close", "tap Save and close", "tap 16", "tap J1003");
+            app.Do("tap P-001", "tap Close", "tap Save and close", "tap 17", "tap J1003");
             Assert.Contains("[map] -38.2046,146.519 ", app.Do("tap P-002"));
             app.Do("tap Close", "tap Save and close", "tap icon-F0CE1", "tap Filter jobs", "tap All priorities", "tap Urgent", "tap Close");
             Assert.DoesNotContain("J1001", app.Do("tap Apply"));
