@@ -20,7 +20,7 @@ namespace DalvaNex.Client.PageModels
             ILogService logService,
             IMessagingService messagingService,
             ITranslator translator
-        ) : base("ListPickerPageModel", logService, messagingService, translator)
+        ) : base("MapGroupPageModel", logService, messagingService, translator)
         {
             PageTitle = Translator.Translate("SelectMapGroups");
         }

@@ -50,7 +50,7 @@ namespace DalvaNex.Client.PageModels
             IMessagingService messagingService,
             ITranslator translator,
             IPrisaRaMetadataService prisaRaMetadataService)
-            : base(nameof(ListPickerPageModel), logService, messagingService, translator)
+            : base(nameof(ParentChildHierarchyPage), logService, messagingService, translator)
         {
             _prisaRaMetadataService = prisaRaMetadataService;
 		}
