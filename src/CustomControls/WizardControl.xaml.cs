@@ -1453,7 +1453,8 @@ namespace DalvaNex.Client.CustomControls
         /// <summary>
         /// With saveGridData true, page-closed rules run and the row is pushed back into the parent
         /// grid. With false both are skipped; a row added for this edit (_newRowNumber above -1) is
-        /// deleted from the parent, while an edited existing row keeps its old values.
+        /// deleted from the parent; otherwise an edited existing row keeps its old values and the
+        /// parent grid is refreshed, showing rows kept by an earlier row move.
         /// </summary>
         private async Task CloseGridPage(bool saveGridData)
         {
@@ -1469,6 +1470,10 @@ namespace DalvaNex.Client.CustomControls
             else if (_newRowNumber > -1)
             {
                 await _stashedGridPage.DeleteGridRow(_currentPage.GridPageFieldId, _newRowNumber);
+            }
+            else
+            {
+                await _stashedGridPage.RefreshGrid(_currentPage.GridPageFieldId);
             }
 
             // The parent page is shown before scrolling to the originating field, and the stash is

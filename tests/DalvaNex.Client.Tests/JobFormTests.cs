@@ -191,6 +191,17 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void RowKeptByARowMoveShowsAfterACancelOnTheNextRow()
+        {
+            using var app = OpenInspection();
+            app.Do($"type {Poles} 5", "tap Next", "tap Next", "tap icon-F0416", "type \"No text entered\" P-002", "tap Save");
+            app.Do("tap P-001", "type \"No number entered\" 99", "tap Next", "tap Cancel");
+            string grid = app.Do("answer Yes");
+            Assert.Contains("[row] P-001 | 99\n", grid);
+            Assert.Contains(". 99.0\n", grid);
+        }
+
+        [Fact]
         public void TreePickChoosesAnAssetUnderTheParent()
         {
             using var app = OpenInspection();
