@@ -3368,7 +3368,11 @@ namespace DalvaNex.Client.CustomControls
                 }
 
                 if (MapView.Map == null)
+                {
                     InitialMap();
+                    // The new overlays lack the job's place that a map field drew when it loaded.
+                    ShowLocationOnJobGraphicsOverlay(JobLocation);
+                }
 
                 // A change of mode resets first-show handling, so MoveMapAsync positions the map
                 // for the job again.

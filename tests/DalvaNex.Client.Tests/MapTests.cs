@@ -65,7 +65,7 @@ namespace DalvaNex.Client.Tests
         public void DefectPlacedOnTheMapIsSavedWithTheJob()
         {
             using var app = OpenJobMap();
-            Assert.Contains("8 graphics", app.Do("tap P-001", "tap Add defect", "tap map -38.2035,146.5175"));
+            Assert.Contains("9 graphics", app.Do("tap P-001", "tap Add defect", "tap map -38.2035,146.5175"));
             app.Do("tap Close", "tap Save and close", "tap icon-F04E6");
             var job = app.Store.Find("Jobs", 1001).O.ToJsonString();
             Assert.Contains("DefectLatitude=-38.2035", job);
@@ -87,7 +87,7 @@ namespace DalvaNex.Client.Tests
             using var app = OpenJobMap();
             app.Do("tap P-001", "tap Layers", "tap Snail Trail", "tap Electrical", "tap Land", "tap Pole", "tap Close");
             Assert.Contains("[button] Point", app.Do("tap Add asset"));
-            Assert.Contains("7 graphics", app.Do("tap Point", "tap map -38.2028,146.5165", "tap OK"));
+            Assert.Contains("8 graphics", app.Do("tap Point", "tap map -38.2028,146.5165", "tap OK"));
             app.Do("tap Close", "tap Save and close", "tap icon-F04E6");
             var added = app.Store.Set("Assets").Select(r => r.O).Single(a => !((string)a["AssetId"]).Contains("-"));
             Assert.Equal(10, (int)added["AssetClassId"]);
@@ -111,8 +111,8 @@ namespace DalvaNex.Client.Tests
         public void OtherCrewsSnailTrailIsShownWithItsLayer()
         {
             using var app = OpenJobMap();
-            Assert.Contains(" 7 graphics", app.Do("tap P-001"));
-            Assert.Contains(" 8 graphics", app.Do("tap Layers", "tap Snail Trail", "tap Close"));
+            Assert.Contains(" 8 graphics", app.Do("tap P-001"));
+            Assert.Contains(" 9 graphics", app.Do("tap Layers", "tap Snail Trail", "tap Close"));
         }
 
         [Fact]
