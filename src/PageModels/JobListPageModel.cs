@@ -565,7 +565,7 @@ namespace DalvaNex.Client.PageModels
 
                 _jobs = value;
                 // JobCount and JobLocations are computed from Jobs, so they are raised with it.
-                // Items added or removed later raise no change for these two.
+                // Items added or removed later raise JobCount where they change the list.
                 RaisePropertyChanged("JobCount");
                 RaisePropertyChanged("JobLocations");
                 RaisePropertyChanged("Jobs");
@@ -1075,6 +1075,7 @@ namespace DalvaNex.Client.PageModels
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             Jobs.Add(message.Job);
+                            RaisePropertyChanged("JobCount");
                         });
                     }
                 }
@@ -1105,6 +1106,7 @@ namespace DalvaNex.Client.PageModels
                         {
                             Device.BeginInvokeOnMainThread(() => {
                                 Jobs.Remove(job);
+                                RaisePropertyChanged("JobCount");
                             });
                         }
                     }

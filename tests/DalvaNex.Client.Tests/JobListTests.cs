@@ -100,8 +100,15 @@ namespace DalvaNex.Client.Tests
             }
             app.SignInToJobList();
             ChangeJob(app, 1002, "JobStatusTypeId", 3);
+            lock (app.Store)
+            {
+                app.Store.Remove("Jobs", 2001);
+            }
             Thread.Sleep(4000);
-            Assert.Contains("[row] J1002 | Feeder 1 patrol | Feeder 1, Morwell | On site", app.Do("menu", "menu"));
+            string list = app.Do("menu", "menu");
+            Assert.Contains("[row] J1002 | Feeder 1 patrol | Feeder 1, Morwell | On site", list);
+            // the job count badge, last on the screen, follows the rows the sync removed
+            Assert.Matches(@"\n\d+\. 3\s*$", list);
         }
 
         [Fact]
