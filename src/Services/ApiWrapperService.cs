@@ -123,15 +123,15 @@ namespace DalvaNex.Client.Services
         }
 
         /// <summary>
-        /// Replaces every client with a new HttpClient and handler, so nothing held by the previous
-        /// ones is reused after the user or crews change.
+        /// Drops every client, so the next use builds a new HttpClient and handler and nothing held
+        /// by the previous ones is reused after the user or crews change.
         /// </summary>
         public void ClearSessions()
         {
-            RebuildApiClientVersion();
-            RebuildApiPermission();
-            RebuildApiClient();
-            RebuildApiPrisaRaMetadata();
+            _apiClientVersion = null;
+            _apiPermission = null;
+            _apiClient = null;
+            _apiPrisaRaMetadata = null;
         }
 
     }

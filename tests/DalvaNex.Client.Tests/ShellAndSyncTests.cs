@@ -290,6 +290,14 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void DeleteOfflineDataBeforeAnySignInGoesBackToLogin()
+        {
+            using var app = new AppSession();
+            app.Do("menu", "tap Settings", "tap Delete offline data");
+            Assert.Contains("== Login ==", app.Do("answer Yes"));
+        }
+
+        [Fact]
         public void WhileEditingOnlyTheLiteSyncRuns()
         {
             using var app = new AppSession(new Dictionary<string, string> { ["SyncCheckSeconds"] = "1" });
