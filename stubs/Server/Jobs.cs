@@ -320,9 +320,10 @@ namespace DalvaNex.Server
                 {
                     lock (s)
                     {
-                        // An optimise request names no jobs: it plans over all the crew's jobs.
+                        // An optimise request names no jobs: it plans over all the crew's open jobs.
                         var jobs = jobIds.Count == 0
-                            ? s.Set("Jobs").Where(r => Int(r.O["CrewId"]) == crewId && r.O["Latitude"] != null && r.O["Longitude"] != null).ToList()
+                            ? s.Set("Jobs").Where(r => !r.Gone && Int(r.O["CrewId"]) == crewId && (bool?)Status(s, Int(r.O["JobStatusTypeId"]))?["IsClosed"] != true
+                                && r.O["Latitude"] != null && r.O["Longitude"] != null).ToList()
                             : jobIds.Select(j => s.Find("Jobs", j)).ToList();
                         var ok = s.CrewsOf(user).Contains(crewId) && jobs.Count > 0 && jobs.All(r => r != null && Int(r.O["CrewId"]) == crewId && r.O["Latitude"] != null && r.O["Longitude"] != null);
                         if (ok)

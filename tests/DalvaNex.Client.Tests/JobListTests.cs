@@ -219,6 +219,22 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void OptimiseLeavesClosedJobsOutOfTheRoute()
+        {
+            using var app = new AppSession();
+            ChangeJob(app, 1001, "JobStatusTypeId", 5);
+            app.SignInToJobList();
+            app.Do("location -38.201,146.51", "tap Reroute", "tap Optimise");
+            SpinWait.SpinUntil(() => app.Store.Find("Routes", 1) != null, 10000);
+            lock (app.Store)
+            {
+                // the cancelled job got no drive and no arrival time
+                Assert.Null(app.Store.Find("Jobs", 1001).O["DriveTime"]);
+                Assert.NotNull(app.Store.Find("Jobs", 1002).O["DriveTime"]);
+            }
+        }
+
+        [Fact]
         public void RerouteKeepsTheOrderDraggedByHand()
         {
             using var app = new AppSession();
