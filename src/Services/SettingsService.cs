@@ -161,14 +161,18 @@ namespace DalvaNex.Client.Services
         /// </summary>
         private void ClearLoggedOutUserSettings()
         {
+            // The list goes back from the user's child jobs to the top level first.
+            IsChildJobs = false;
+            ParentJobMasterId = null;
+            ParentTitle = string.Empty;
+
             // A single empty list is shared by all four filters. Each setter serializes it at once
             // to "[]", so they never share state afterwards.
             var emptyList = new List<string>();
             FilteredJobStatuses = emptyList;
             FilteredJobTypes = emptyList;
             FilteredPriorities = emptyList;
-            // These setters use GetFilterPreferenceName, so only the filter set for the current
-            // ParentJobMasterId (top-level or child) is reset.
+            // These setters use GetFilterPreferenceName, so the top-level filter set is reset.
             FilteredCrews = emptyList;
 
             // "0" matches the default the getters fall back to when no value is stored.

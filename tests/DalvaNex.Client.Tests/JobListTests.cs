@@ -177,6 +177,14 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void TheNextUserSignsInToTheTopLevelList()
+        {
+            using var app = new AppSession();
+            app.Do("tap " + After(app.SignInToJobList(), "[row] J1002"), "menu", "tap Logout");
+            Assert.Contains("[row] J2001", app.SignIn("sam@example.com", "sam-pass-2"));
+        }
+
+        [Fact]
         public void MarkAllReadEmptiesTheNewJobsFilter()
         {
             using var app = new AppSession();
