@@ -53,7 +53,7 @@ namespace DalvaNex.Client.Models
         public bool IsParent { get; set; }
         public bool IsNew { get; set; }
         /// <summary>
-        /// IsDirty and IsFavourite are not copied from the view, so both keep their current values.
+        /// IsDirty is not copied from the view; the savers set it.
         /// </summary>
         public bool IsDirty { get; set; }
         public bool IsFavourite { get; set; }
@@ -65,7 +65,7 @@ namespace DalvaNex.Client.Models
 
         /// <summary>
         /// Copies Id from the view, so a non-zero Id maps onto an existing row instead of a new
-        /// insert. IsDirty and IsFavourite are not set and stay false on a new instance.
+        /// insert. IsDirty is not set and stays false on a new instance.
         /// </summary>
         public JobMaster(JobMasterView view)
         {
@@ -110,6 +110,7 @@ namespace DalvaNex.Client.Models
             JobDetails = view.JobDetails;
             AssetDetails = view.AssetDetails;
             IsNew = view.IsNew;
+            IsFavourite = view.IsFavourite;
         }
     }
 

@@ -130,13 +130,15 @@ namespace DalvaNex.Client.Services
 
         /// <summary>
         /// Upserts by server JobMasterId, so a job received again updates its existing row. The job
-        /// is marked new, and asset data is serialized onto the view before the record is built.
+        /// is marked new and keeps the favourite flag the device gave it, and asset data is
+        /// serialized onto the view before the record is built.
         /// </summary>
         public async Task<int> SaveExternalJob(JobMasterView view)
         {
             SQLite.SQLiteAsyncConnection connection = await _sqliteService.GetDatabaseConnection();
             var checkSql = $"SELECT Id FROM JobMaster WHERE JobMasterId={view.JobMasterId}";
             view.IsNew = true;
+            view.IsFavourite = await _sqliteService.AttemptAndRetry(() => connection.ExecuteScalarAsync<bool>("SELECT IsFavourite FROM JobMaster WHERE JobMasterId = ?", view.JobMasterId));
             view.SerializeAssetData();
             var job = new JobMaster(view);
             return await _sqliteService.UpsertRecordGetId(connection, checkSql, job);

@@ -156,7 +156,9 @@ namespace DalvaNex.Client.Tests
             // the star button right after J1001's row
             string star = After(app.SignInToJobList(), "[row] J1001");
             Assert.Contains(star + ". [button] icon-F04CE", app.Do("tap " + star));
-            app.Do("tap Filter jobs", "tap All jobs", "tap Favourite");
+            // the star stays when a sync brings the job changed on the server
+            ChangeJob(app, 1001, "JobDescription", "Inspect pole P-001 again");
+            app.Do(Sync, "tap Filter jobs", "tap All jobs", "tap Favourite");
             string list = app.Do("tap Apply");
             Assert.Contains("[row] J1001", list);
             Assert.DoesNotContain("J1002", list);
