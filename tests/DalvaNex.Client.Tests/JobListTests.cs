@@ -100,8 +100,15 @@ namespace DalvaNex.Client.Tests
             }
             app.SignInToJobList();
             ChangeJob(app, 1002, "JobStatusTypeId", 3);
+            lock (app.Store)
+            {
+                app.Store.Remove("Jobs", 2001);
+            }
             Thread.Sleep(4000);
-            Assert.Contains("[row] J1002 | Feeder 1 patrol | Feeder 1, Morwell | On site", app.Do("menu", "menu"));
+            string list = app.Do("menu", "menu");
+            Assert.Contains("[row] J1002 | Feeder 1 patrol | Feeder 1, Morwell | On site", list);
+            // the job count badge, last on the screen, follows the rows the sync removed
+            Assert.Matches(@"\n\d+\. 3\s*$", list);
         }
 
         [Fact]
@@ -149,7 +156,9 @@ namespace DalvaNex.Client.Tests
             // the star button right after J1001's row
             string star = After(app.SignInToJobList(), "[row] J1001");
             Assert.Contains(star + ". [button] icon-F04CE", app.Do("tap " + star));
-            app.Do("tap Filter jobs", "tap All jobs", "tap Favourite");
+            // the star stays when a sync brings the job changed on the server
+            ChangeJob(app, 1001, "JobDescription", "Inspect pole P-001 again");
+            app.Do(Sync, "tap Filter jobs", "tap All jobs", "tap Favourite");
             string list = app.Do("tap Apply");
             Assert.Contains("[row] J1001", list);
             Assert.DoesNotContain("J1002", list);
@@ -167,6 +176,14 @@ namespace DalvaNex.Client.Tests
             string parents = app.Do("tap icon-F0CE1");
             Assert.Contains("[row] J1001", parents);
             Assert.DoesNotContain("J1003", parents);
+        }
+
+        [Fact]
+        public void TheNextUserSignsInToTheTopLevelList()
+        {
+            using var app = new AppSession();
+            app.Do("tap " + After(app.SignInToJobList(), "[row] J1002"), "menu", "tap Logout");
+            Assert.Contains("[row] J2001", app.SignIn("sam@example.com", "sam-pass-2"));
         }
 
         [Fact]
@@ -209,6 +226,22 @@ namespace DalvaNex.Client.Tests
             var map = app.Do("answer OK");
             Assert.Contains("0.80 km", map);
             Assert.Contains(" 7 graphics", map);
+        }
+
+        [Fact]
+        public void OptimiseLeavesClosedJobsOutOfTheRoute()
+        {
+            using var app = new AppSession();
+            ChangeJob(app, 1001, "JobStatusTypeId", 5);
+            app.SignInToJobList();
+            app.Do("location -38.201,146.51", "tap Reroute", "tap Optimise");
+            SpinWait.SpinUntil(() => app.Store.Find("Routes", 1) != null, 10000);
+            lock (app.Store)
+            {
+                // the cancelled job got no drive and no arrival time
+                Assert.Null(app.Store.Find("Jobs", 1001).O["DriveTime"]);
+                Assert.NotNull(app.Store.Find("Jobs", 1002).O["DriveTime"]);
+            }
         }
 
         [Fact]
