@@ -44,7 +44,7 @@ namespace DalvaNex.Client.Services
             get
             {
                 // Clients are built on first use, after the service URLs and versions are in
-                // settings, and then reused until ClearSessions rebuilds them.
+                // settings, and then reused until ClearSessions drops them.
                 if (_apiClientVersion == null)
                 {
                     RebuildApiClientVersion();
