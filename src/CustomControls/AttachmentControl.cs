@@ -17,7 +17,6 @@ namespace DalvaNex.Client.CustomControls
 
         public AttachmentControl()
         {
-            IsBinaryData = true;
             UseDisabledLabelForReadOnlyState = false;
             _button.TapCommand = new Command(async () => await Preview());
             AddBodyControl(_button);
@@ -25,6 +24,7 @@ namespace DalvaNex.Client.CustomControls
 
         public override async Task Initialize()
         {
+            IsBinaryData = true;
             _button.LabelText = FieldLabel;
             await base.Initialize();
         }

@@ -80,6 +80,8 @@ namespace DalvaNex.Client.Tests
             JsonObject job = ServerJob(app, 1001);
             Assert.Equal("Inspect pole P-001 and stay", (string)job["JobDescription"]);
             Assert.Equal("12", FieldValue(job, "PolesChecked"));
+            // the Document field holds no document: nothing is uploaded for it
+            Assert.DoesNotContain(app.Store.Binaries, b => b.JobMasterId == 1001 && b.PageFieldId == 207);
         }
 
         [Fact]
