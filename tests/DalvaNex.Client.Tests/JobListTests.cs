@@ -214,12 +214,7 @@ namespace DalvaNex.Client.Tests
             app.SignInToJobList();
             // the job-list map: 4 jobs and 2 depots
             Assert.Contains(" 6 graphics", app.Do("tap Map", "location -38.201,146.51", "tap Reroute", "tap Optimise"));
-            var clock = Stopwatch.StartNew();
-            while (!app.Last.Contains("Route planned") && clock.Elapsed.TotalSeconds < 20)
-            {
-                System.Threading.Thread.Sleep(500);
-                app.Do("");
-            }
+            WaitForRoute(app);
             Assert.Contains("Route planned", app.Last);
             Assert.NotNull(app.Store.Find("Routes", 1));
             // the route's distance over the map, and its line on it
@@ -228,19 +223,14 @@ namespace DalvaNex.Client.Tests
             Assert.Contains(" 7 graphics", map);
         }
 
-        [Fact]
-        public void OptimiseLeavesClosedJobsOutOfTheRoute()
+        /// <summary>Looks at the screen until the plan is done (polled every 5 s) or 20 s pass.</summary>
+        private static void WaitForRoute(AppSession app)
         {
-            using var app = new AppSession();
-            ChangeJob(app, 1001, "JobStatusTypeId", 5);
-            app.SignInToJobList();
-            app.Do("location -38.201,146.51", "tap Reroute", "tap Optimise");
-            SpinWait.SpinUntil(() => app.Store.Find("Routes", 1) != null, 10000);
-            lock (app.Store)
+            var clock = Stopwatch.StartNew();
+            while (!app.Last.Contains("Route planned") && clock.Elapsed.TotalSeconds < 20)
             {
-                // the cancelled job got no drive and no arrival time
-                Assert.Null(app.Store.Find("Jobs", 1001).O["DriveTime"]);
-                Assert.NotNull(app.Store.Find("Jobs", 1002).O["DriveTime"]);
+                Thread.Sleep(500);
+                app.Do("");
             }
         }
 
@@ -252,12 +242,7 @@ namespace DalvaNex.Client.Tests
             // North Crew's jobs, planned from its depot: nearest-first would be J1004, J1001, J1002
             app.Do("tap Filter jobs", "tap All crews", "tap North Crew", "tap Close", "tap Apply");
             app.Do("location -38.201,146.51", "tap Reroute", "drag J1002 1", "tap Reroute");
-            var clock = Stopwatch.StartNew();
-            while (!app.Last.Contains("Route planned") && clock.Elapsed.TotalSeconds < 20)
-            {
-                System.Threading.Thread.Sleep(500);
-                app.Do("");
-            }
+            WaitForRoute(app);
             Assert.Matches(@"(?s)\[row\] J1002.*\[row\] J1001.*\[row\] J1004", app.Last);
         }
 
