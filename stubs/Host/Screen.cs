@@ -698,7 +698,7 @@ namespace DalvaNex.Host
         private static IEnumerable<string> Choices(ActionSheetArguments sheet) =>
             (sheet.Buttons ?? Enumerable.Empty<string>()).Concat(new[] { sheet.Destruction, sheet.Cancel }).Where(b => b != null);
 
-        /// <summary>touch N x,y x,y ...: a finger pressed at the first point, moved through the others, lifted at the last.</summary>
+        /// <summary>touch N x,y x,y ...: a finger pressed at the first point, moved to each of the others, lifted where it last moved.</summary>
         private string Touch(string text)
         {
             string[] parts = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -715,7 +715,7 @@ namespace DalvaNex.Host
                 .Select(p => new Point(double.Parse(p[0], CultureInfo.InvariantCulture), double.Parse(p[1], CultureInfo.InvariantCulture))).ToList();
             _platform.Layout();
             var steps = new List<(TouchActionType Type, Point At)> { (TouchActionType.Pressed, points[0]) };
-            steps.AddRange(points.Skip(1).Take(points.Count - 2).Select(p => (TouchActionType.Moved, p)));
+            steps.AddRange(points.Skip(1).Select(p => (TouchActionType.Moved, p)));
             steps.Add((TouchActionType.Released, points[points.Count - 1]));
             foreach ((TouchActionType type, Point at) in steps)
             {

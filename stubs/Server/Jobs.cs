@@ -305,7 +305,8 @@ namespace DalvaNex.Server
 
         /// <summary>
         /// Accepts a plan request and works it out in the background: state 1 (queued) until
-        /// done, then 6 (finished) or 7 (rejected: unknown crew or job, or a job without a place).
+        /// done, then 6 (finished) or 7 (rejected: a crew not the user's, an unknown job, a job of none of
+        /// the user's crews, or a job without a place).
         /// </summary>
         static IResult RequestPlan(Store s, JsonObject user, int crewId, JsonNode body)
         {
@@ -325,7 +326,9 @@ namespace DalvaNex.Server
                             ? s.Set("Jobs").Where(r => !r.Gone && Int(r.O["CrewId"]) == crewId && (bool?)Status(s, Int(r.O["JobStatusTypeId"]))?["IsClosed"] != true
                                 && r.O["Latitude"] != null && r.O["Longitude"] != null).ToList()
                             : jobIds.Select(j => s.Find("Jobs", j)).ToList();
-                        var ok = s.CrewsOf(user).Contains(crewId) && jobs.Count > 0 && jobs.All(r => r != null && Int(r.O["CrewId"]) == crewId && r.O["Latitude"] != null && r.O["Longitude"] != null);
+                        // Named jobs may belong to any crew of the user's (one plan over a list of two crews).
+                        var crews = s.CrewsOf(user);
+                        var ok = crews.Contains(crewId) && jobs.Count > 0 && jobs.All(r => r != null && crews.Contains(Int(r.O["CrewId"])) && r.O["Latitude"] != null && r.O["Longitude"] != null);
                         if (ok)
                         {
                             Plan(s, crewId, start, jobs, jobIds.Count == 0);

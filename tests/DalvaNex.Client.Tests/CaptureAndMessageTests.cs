@@ -133,7 +133,8 @@ namespace DalvaNex.Client.Tests
             app.Do("touch 1 5,5 300,300 5,300", "tap Save");
             using var picture = Uploaded(app, 202);
             Assert.Equal(64, picture.Width);
-            Assert.Contains(Enumerable.Range(0, picture.Width).SelectMany(x => Enumerable.Range(0, picture.Height).Select(y => picture.GetPixel(x, y))), p => p.Green < 128);
+            // the stroke reaches its last point (5,300), at the picture's left edge
+            Assert.True(picture.GetPixel(2, 10).Green < 128);
         }
 
         [Fact]

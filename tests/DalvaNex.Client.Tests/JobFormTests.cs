@@ -260,7 +260,7 @@ namespace DalvaNex.Client.Tests
             app.Do("tap J1004", "tap P-003", "tap Layers", "tap Electrical", "tap Land", "tap Pole", "tap Close",
                 "tap Inspect", "tap map -38.2025,146.516");
             Assert.Contains("Selected P-003", app.Last);
-            Assert.Contains("Selected P-002", app.Do("tap Hierarchy", "tap P-002", "tap Close"));
+            Assert.Contains("Selected P-002", app.Do("tap Hierarchy", "tap Distribution pole", "tap Timber 11 m", "tap P-002", "tap Close"));
             app.Do("tap Close", "tap Save and close", "tap icon-F04E6");
             Assert.Contains("AssetKey=P-002", FieldValue(ServerJob(app, 1004), "Map"));
         }

@@ -239,11 +239,12 @@ namespace DalvaNex.Client.Tests
         {
             using var app = new AppSession();
             app.SignInToJobList();
-            // North Crew's jobs, planned from its depot: nearest-first would be J1004, J1001, J1002
-            app.Do("tap Filter jobs", "tap All crews", "tap North Crew", "tap Close", "tap Apply");
+            // the whole list, of North and South Crew, planned for the first from its depot:
+            // nearest-first would be J1004, J1001, J1002
             app.Do("location -38.201,146.51", "tap Reroute", "drag J1002 1", "tap Reroute");
             WaitForRoute(app);
-            Assert.Matches(@"(?s)\[row\] J1002.*\[row\] J1001.*\[row\] J1004", app.Last);
+            Assert.Contains("Route planned", app.Last);
+            Assert.Matches(@"(?s)\[row\] J1002.*\[row\] J1001.*\[row\] J1004.*\[row\] J2001", app.Last);
         }
 
         [Fact]

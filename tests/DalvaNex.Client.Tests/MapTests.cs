@@ -102,9 +102,9 @@ namespace DalvaNex.Client.Tests
             app.Do("tap J1004", "tap P-003", "tap Layers", "tap Electrical", "tap Land", "tap Pole", "tap Close");
             Assert.Contains("[button] Condition", app.Do("tap Inspect"));
             Assert.Contains("Pole P-003", app.Do("tap map -38.2025,146.516"));
-            var tree = app.Do("tap Hierarchy");
-            Assert.Contains("[row] P-002", tree);
-            Assert.Contains("[row] P-003", tree);
+            // the inspected pole's branch is open: its group, type and sub type by name
+            Assert.Matches(@"(?s)\[row\] Overhead network.*\[row\] Transmission pole.*\[row\] Concrete 14 m.*\[row\] P-003", app.Do("tap Hierarchy"));
+            Assert.Contains("[row] P-002", app.Do("tap Distribution pole", "tap Timber 11 m"));
         }
 
         [Fact]
