@@ -1163,7 +1163,7 @@ namespace DalvaNex.Client.Services
             {
                 return connection.QueryAsync<MapStyleAssetClass>(sql);
             });
-            return results.Select(record => new MapStyleAssetClassView(record)).ToList();
+            return results.Where(record => record.AssetClassId == assetClassId).Select(record => new MapStyleAssetClassView(record)).ToList();
         }
         public async Task<bool> StyleAssetClassesIsEmpty()
         {

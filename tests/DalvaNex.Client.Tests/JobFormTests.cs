@@ -130,7 +130,9 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[entry No number entered] 14", app.Last);
             // SavePrisaRaPageData stores the edit (the upload waits for AssetAttributeSyncSeconds)
             app.Do("type \"No number entered\" 15", "tap Concrete", "tap Steel", "tap Save", "tap Save and close");
-            Assert.Contains("[entry No number entered] 15", app.Do("tap J1004", "tap icon-F035C", "tap 15"));
+            // the style rules restyle P-003: no longer in the concrete pole's grey
+            Assert.DoesNotContain("#757575", app.Do("tap J1004", "tap P-003"));
+            Assert.Contains("[entry No number entered] 15", app.Do("tap Close", "tap icon-F035C", "tap 15"));
             Assert.Contains("[tap] Steel", app.Last);
         }
 
