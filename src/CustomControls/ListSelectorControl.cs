@@ -133,9 +133,10 @@ namespace DalvaNex.Client.CustomControls
 			// initialise line breaking buttons based on the ListItems
 			await InitializeButtons();
 
-			// An empty key clears the current value after the tiles are rebuilt. The
-			// selectIfJustOne argument is not read here.
-			await ButtonSelected(string.Empty);
+			// Keep the current value if it is still in the list, or pick the only item when
+			// selectIfJustOne is set. A value no longer in the list is cleared.
+			var key = selectIfJustOne && items != null && items.Count == 1 ? items[0].Key : (Text ?? string.Empty);
+			await ButtonSelected(key);
 		}
 
 		public async Task HideListItems(List<string> items)
