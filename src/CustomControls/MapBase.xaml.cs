@@ -2285,8 +2285,8 @@ namespace DalvaNex.Client.CustomControls
             var assetKey = InspectionPanel?.AssetKey ?? string.Empty;
             var assetLayer = InspectionPanel?.AssetLayer ?? string.Empty;
 
-            int.TryParse(AssetLayer, out int AssetClassId);
-            int compId = await _gisDataService.GetComponentId(AssetKey, AssetClassId);
+            int.TryParse(assetLayer, out int AssetClassId);
+            int compId = await _gisDataService.GetComponentId(assetKey, AssetClassId);
 
 
             JobAssetView inspectedAsset = new JobAssetView(assetLayer, assetKey, compId.ToString());
@@ -2413,7 +2413,7 @@ namespace DalvaNex.Client.CustomControls
                             AssetId = assetId,
                             Asset = asset,
                             IsReadOnly = MapBaseMode == MapBaseMode.JobList || !CanEditAsset,
-                            IdAttributeKey = assetClass.IdAttributeKey
+                            IdAttributeKey = assetClass?.IdAttributeKey
                         };
 
                         await SafePushPageModel<AssetAttributesPageModel>(initData);
