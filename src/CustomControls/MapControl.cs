@@ -1067,20 +1067,21 @@ namespace DalvaNex.Client.CustomControls
                 if (extent != null)
                 {
                     // Not all maps use WGS84 - project the viewpoint extent to WGS84.
+                    Envelope projectedExtent = extent;
                     if (extent.SpatialReference != null && !(extent.SpatialReference.Equals(SpatialReferences.Wgs84)))
                     {
                         // Project returns a Geometry; the cast yields null if the result is not an
                         // Envelope, which the next check handles.
-                        Envelope projectedExtent = GeometryEngine.Project(extent, SpatialReferences.Wgs84) as Envelope;
+                        projectedExtent = GeometryEngine.Project(extent, SpatialReferences.Wgs84) as Envelope;
+                    }
 
-                        if (projectedExtent != null)
+                    if (projectedExtent != null)
+                    {
+                        var center = projectedExtent.GetCenter();
+                        if (MapHelper.IsValid(center))
                         {
-                            var center = projectedExtent.GetCenter();
-                            if (MapHelper.IsValid(center))
-                            {
-                                DefectLocation = MapHelper.ToLocation(center);
-                                await OnDefectSelectedAsync();
-                            }
+                            DefectLocation = MapHelper.ToLocation(center);
+                            await OnDefectSelectedAsync();
                         }
                     }
                 }
