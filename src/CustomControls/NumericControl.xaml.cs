@@ -153,7 +153,7 @@ namespace DalvaNex.Client.CustomControls
             {
                 // Only reached when a bound is configured, so text that is not a number passes
                 // when no bound is set; an empty value here fails with a not-a-number message.
-                if (!double.TryParse(text, out var numberEntry))
+                if (!double.TryParse(text, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out var numberEntry))
                 {
                     var messageNumberFieldNotNumber = string.Format(FieldHelper.GetTranslation("NumericFieldNotNumber"), FieldLabel);
                     FieldHelper.PublishValidationMessage(messageNumberFieldNotNumber);
