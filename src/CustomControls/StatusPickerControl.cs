@@ -62,9 +62,12 @@ namespace DalvaNex.Client.CustomControls
             if (selectedItem != null)
             {
                 var jobStatusSelected = JobStatusTree.GetJobStatusType(selectedItem.Key);
-                WizardControl?.SaveJobStatusHistory(jobStatusSelected.JobStatusTypeId);
                 // isLoading is false, so validation and event rules run for a user choice.
                 await UpdateFieldValue(selectedItem.Key, null, false);
+                if (Text.SameAs(selectedItem.Key))
+                {
+                    WizardControl?.SaveJobStatusHistory(jobStatusSelected.JobStatusTypeId);
+                }
             }
         }
 
