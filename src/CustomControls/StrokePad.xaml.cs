@@ -381,13 +381,16 @@ namespace DalvaNex.Client.CustomControls
             /// </summary>
             public async Task<byte[]> GetImageData()
             {
+                var strokes = GetPoints().Select(points => { var copy = new Stroke(); points.ForEach(p => copy.AddPoint(p.X, p.Y)); return copy; }).ToList();
+                Rectangle bounds = GetBounds();
+
                 return await Task.Run<byte[]>(() => {
-                    if (_strokes.Count == 0)
+                    if (strokes.Count == 0)
                     {
                         return null;
                     }
 
-                    Rectangle rect = GetBounds();
+                    Rectangle rect = bounds;
 
                     // Add a small boundary so that if the width or height is 0, we won't get an error later
                     double distance = 15.0f;
@@ -411,7 +414,7 @@ namespace DalvaNex.Client.CustomControls
 
                     var paint = SKHelper.CreateStrokePaint(StrokeColor, StrokeWidth);
 
-                    _strokes.ForEach(stroke => { stroke.Draw(canvas, paint); });
+                    strokes.ForEach(stroke => { stroke.Draw(canvas, paint); });
 
                     var snapshot = surface.Snapshot();
                     var data = snapshot.Encode(SkiaSharp.SKEncodedImageFormat.Jpeg, 100);
@@ -616,6 +619,7 @@ namespace DalvaNex.Client.CustomControls
             }
 
             _drawing.Resize(data.Width, data.Height);
+            _reposition = true;
             _drawing.SetPoints(data.Points);
             CanvasView.InvalidateSurface();
         }
