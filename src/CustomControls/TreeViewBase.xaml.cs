@@ -22,6 +22,7 @@ namespace DalvaNex.Client.CustomControls
         private TreeViewRoot _root;
         private ObservableCollection<TreeNodeAttributeView> _attributes;
 	    private bool _hasNoAttributes;
+	    private int _selectionVersion;
 
         public TreeViewRoot Root
         {
@@ -155,6 +156,9 @@ namespace DalvaNex.Client.CustomControls
 
         public void Loaded(object sender, EventArgs e)
         {
+            if (ParentChildData == null)
+                return;
+
             var root = new TreeViewRoot();
             LoadTree(root, ParentChildData);
         }
@@ -272,8 +276,10 @@ namespace DalvaNex.Client.CustomControls
 			if (item == null)
 				return;
 
+		    var version = ++_selectionVersion;
 			ClearAttributes();
 		    HasNoAttributes = false;
+		    IsLoadingAttributes = false;
 
 			var node = item.Data as TreeNodeView;
 			if (node == null)
@@ -287,6 +293,9 @@ namespace DalvaNex.Client.CustomControls
                 (await _staticDataService.GetTreeNodeAttributes(node.ExternalId))?.ForEach((v) => attributes.Add(v));
                 node.TreeNodeAttributes = attributes;
                 await Task.Delay(200);
+
+                if (version != _selectionVersion)
+                    return;
 
                 IsLoadingAttributes = false;
             }
@@ -313,6 +322,7 @@ namespace DalvaNex.Client.CustomControls
 
 		private void OnItemUnselected(TreeViewItem item)
 		{
+		    _selectionVersion++;
 			ClearAttributes();
 
             IsLoadingAttributes = false;
