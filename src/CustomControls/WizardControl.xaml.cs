@@ -1023,7 +1023,7 @@ namespace DalvaNex.Client.CustomControls
         /// </summary>
         private async Task DeleteJob()
         {
-            if (_currentPage.IsGridPage)
+            if (_currentPage?.IsGridPage == true)
             {
                 var okToCancelGridPage = await DialogService.DisplayAlert("CancelGridEditTitle", "CancelGridEditMessage", "Yes", "No");
                 if (okToCancelGridPage)
