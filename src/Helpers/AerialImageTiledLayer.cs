@@ -35,9 +35,9 @@ namespace DalvaNex.Client.Helpers
             // for that cell.
             if (mapTile != null)
             {
-                // The coordinates come from the returned tile, so they are in the service's
-                // inverted row numbering.
-                imageTileData = new ImageTileData(mapTile.ZoomLevel, mapTile.Row, mapTile.Column, mapTile.TileData, "");
+                // The coordinates are the requested ones, so they are in the runtime's
+                // row numbering.
+                imageTileData = new ImageTileData(level, row, column, mapTile.TileData, "");
             }
 
             return imageTileData;
