@@ -26,6 +26,7 @@ namespace DalvaNex.Client.Helpers
         private MapPoint _fakeLocation;
         private bool _useFakeLocation;
         private MapPoint _lastLocation;
+        private DateTime _lastLocationTime;
 
         public MapLocationDataSource() : base()
         {
@@ -45,10 +46,10 @@ namespace DalvaNex.Client.Helpers
                     _fakeRoute = await TryGetFakeRoute();
                     _fakeLocation = await TryGetFakeLocation();
                     // Fake mode with no usable route or point falls back to device events.
-                    // _useFakeLocation stays true, though, so DoStartAsync still takes the timer
-                    // branch.
+                    // _useFakeLocation is cleared, so DoStartAsync takes the device path.
                     if (_fakeRoute == null && _fakeLocation == null)
                     {
+                        _useFakeLocation = false;
                         _locationService.LocationChanged += _locationService_LocationChanged;
                     }
                     else
@@ -159,6 +160,7 @@ namespace DalvaNex.Client.Helpers
             // measure from.
             if (_lastLocation == null)
             {
+                _lastLocationTime = DateTime.UtcNow;
                 _lastLocation = point;                
                 
                 //Initial speed must NOT be NaN
@@ -175,9 +177,11 @@ namespace DalvaNex.Client.Helpers
                 if (!_lastLocation.Equals(point))
                 {
                     GeodeticDistanceResult distanceResult = GeometryEngine.DistanceGeodetic(_lastLocation, point, LinearUnits.Meters, AngularUnits.Degrees, GeodeticCurveType.Geodesic);
-                    // Assumes fixes arrive every _timerInterval ms, which holds only for the fake
-                    // timer. For example, 20 m over 2000 ms is 20 / 2000 * 1000 = 10 m/s.
-                    var speed = distanceResult.Distance / _timerInterval * 1000;
+                    // Uses the time elapsed since the previous fix. For example, 20 m over 2000 ms
+                    // is 20 / 2000 * 1000 = 10 m/s.
+                    var now = DateTime.UtcNow;
+                    var speed = distanceResult.Distance / (now - _lastLocationTime).TotalMilliseconds * 1000;
+                    _lastLocationTime = now;
 
                     _lastLocation = point;
                     ELocation location = new ELocation(point, double.NaN, speed, 0, false);
