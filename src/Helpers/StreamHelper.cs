@@ -15,7 +15,9 @@ namespace DalvaNex.Client.Helpers
 
             byte[] bytes = new byte[stream.Length];
             stream.Position = 0;
-            stream.Read(bytes, 0, bytes.Length);
+            int offset = 0, read;
+            while (offset < bytes.Length && (read = stream.Read(bytes, offset, bytes.Length - offset)) > 0)
+                offset += read;
             return bytes;
         }
     }
