@@ -27,10 +27,10 @@ namespace DalvaNex.Client.Interfaces
         Task<JobDataResponse> GetJobData(string jobMasterIds);
         
         /// <summary>
-        /// The job list is sent form-url-encoded rather than as a JSON body.
+        /// The job list is sent as a JSON body.
         /// </summary>
         [Post("/api/jobs")]
-        Task<JobDataUpdateResponse> UploadJobs([Body(BodySerializationMethod.UrlEncoded)]List<JobMasterView> jobs);
+        Task<JobDataUpdateResponse> UploadJobs([Body]List<JobMasterView> jobs);
         
         /// <summary>
         /// Returns the raw response, so the caller must check the status code itself.
@@ -47,20 +47,19 @@ namespace DalvaNex.Client.Interfaces
         Task<HttpResponseMessage> GetFieldBinaryData(int fieldBinaryDataId);
 
         /// <summary>
-        /// The fixed multipart Content-Type header and the url-encoded body attribute both describe
-        /// how the file part is sent.
+        /// The Multipart attribute describes how the file part is sent.
         /// </summary>
-        [Headers("Content-Type: multipart/form-data")]
+        [Multipart]
         [Post("/api/jobs/{jobMasterId}/uploadfieldbinarydata")]
-        Task<List<JobFieldBinaryDetailView>> UploadFieldBinaryData(int jobMasterId, [Body(BodySerializationMethod.UrlEncoded)]ByteArrayPart bytes);
+        Task<List<JobFieldBinaryDetailView>> UploadFieldBinaryData(int jobMasterId, [AliasAs("files")]ByteArrayPart bytes);
 
         [Headers("Accept: application/octet-stream")]
         [Get("/api/jobs/getgridbinarydata/{gridBinaryDataId}")]
         Task<HttpResponseMessage> GetGridBinaryData(int gridBinaryDataId);
 
-        [Headers("Content-Type: multipart/form-data")]
+        [Multipart]
         [Post("/api/jobs/{jobMasterId}/uploadgridbinarydata")]
-        Task<List<JobGridBinaryDetailView>> UploadGridBinaryData(int jobMasterId, [Body(BodySerializationMethod.UrlEncoded)]ByteArrayPart bytes);
+        Task<List<JobGridBinaryDetailView>> UploadGridBinaryData(int jobMasterId, [AliasAs("files")]ByteArrayPart bytes);
 
         #endregion
         #region FieldConfig Methods
@@ -86,7 +85,7 @@ namespace DalvaNex.Client.Interfaces
         Task<GoneJobTypesResponse> GetGoneJobTypes(DateTime? from = null);
 
         [Post("/api/landing/GetPageCollections")]
-        Task<List<PageCollectionView>> GetPageCollections([Body(BodySerializationMethod.UrlEncoded)]List<int> pageCollectionSnapshotIds);
+        Task<List<PageCollectionView>> GetPageCollections([Body]List<int> pageCollectionSnapshotIds);
         
         [Get("/api/landing/GetCrews")]
         Task<CrewsResponse> GetCrews(DateTime? from = null);
