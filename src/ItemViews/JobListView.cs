@@ -78,9 +78,9 @@ namespace DalvaNex.Client.ItemViews
             itemChildGrid.ColumnDefinitions.Add(new ColumnDefinition {Width = new GridLength(5)});
 
             // Column count comes from the highest configured column index; with indexes 0 and 1
-            // this gives 2, adding four columns. Throws on an empty field list.
-            var numColumns = jobListCfgView.JobListConfigFields.Max(
-                (jobListConfigField) => jobListConfigField.JobListConfigColumn + 1);
+            // this gives 2, adding four columns. An empty field list gives 1.
+            var numColumns = jobListCfgView.JobListConfigFields.Select(
+                (jobListConfigField) => jobListConfigField.JobListConfigColumn + 1).DefaultIfEmpty(1).Max();
 
             // Each config column gets a star column for the label and an auto column for the
             // value.
@@ -144,6 +144,13 @@ namespace DalvaNex.Client.ItemViews
                     // taken from NumColumns rather than the computed count.
                     Grid.SetColumnSpan(valueLabel, jobListCfgView.NumColumns * 2);
                 }
+            }
+
+            // A layout with no fields still gets one row, so the spans below are at least 1.
+            if (rowCount == 0)
+            {
+                itemChildGrid.RowDefinitions.Add(AutoRow());
+                rowCount = 1;
             }
 
             // The bottom spacer makes rowCount one past the last field row; with 2 field rows it

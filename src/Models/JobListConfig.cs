@@ -32,7 +32,7 @@ namespace DalvaNex.Client.Models
             IsTablet = view.IsTablet;
             NumColumns = view.NumColumns;
             // Null properties are left out of the JSON. A null list serializes as the literal
-            // null, which the view constructor cannot order.
+            // null, which the view constructor reads as an empty list.
             JobListConfigFields = JsonConvert.SerializeObject(view.JobListConfigFields, new JsonSerializerSettings
             {
                 NullValueHandling = NullValueHandling.Ignore
@@ -61,8 +61,9 @@ namespace DalvaNex.Client.Models
             Description = type.Description;
             IsTablet = type.IsTablet;
             NumColumns = type.NumColumns == 0 ? 1 : type.NumColumns;
-            // Null JSON or the literal null gives a null list, and the ordering then throws.
-            var configFields = JsonConvert.DeserializeObject<List<JobListConfigFieldView>>(type.JobListConfigFields);
+            // The literal null gives a null list, which is read as an empty list.
+            var configFields = JsonConvert.DeserializeObject<List<JobListConfigFieldView>>(type.JobListConfigFields)
+                ?? new List<JobListConfigFieldView>();
             // Fields are ordered by row, then by column, so a 2-column layout reads left to right
             // across each row.
             JobListConfigFields = configFields.OrderBy(x => x.JobListConfigRow).ThenBy(x => x.JobListConfigColumn).ToList();
