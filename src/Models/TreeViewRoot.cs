@@ -197,7 +197,17 @@ namespace DalvaNex.Client.Models
                 if (item.State == TreeViewItem.ItemState.Initial)
                 {
                     item.State = TreeViewItem.ItemState.Loading;
-                    if (await OnLoadItem?.Invoke(item))
+                    bool loaded;
+                    try
+                    {
+                        Func<TreeViewItem, Task<bool>> onLoadItem = OnLoadItem;
+                        loaded = onLoadItem != null && await onLoadItem(item);
+                    }
+                    catch (Exception)
+                    {
+                        loaded = false;
+                    }
+                    if (loaded)
                     {
                         item.State = TreeViewItem.ItemState.Loaded;
                     }
