@@ -281,7 +281,7 @@ namespace DalvaNex.Client.PageModels
 
         private void OnTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            UpdateTimeSinceCreated();
+            Device.BeginInvokeOnMainThread(UpdateTimeSinceCreated);
         }
 
         private void UpdateTimeSinceCreated()
