@@ -60,10 +60,10 @@ namespace DalvaNex.Client.PageModels
 
 		protected override async Task SaveAction(object returnObject = null)
 		{
-			// The base pops the popup before anything is saved, so the page closes even when
-			// serialising or the save call below fails.
-			await base.SaveAction(returnObject);
+			// The base pops the popup only after the save below succeeds, so the page stays open
+			// with the edited values when serialising or the save call fails.
 			if (Attributes == null) {
+				await base.SaveAction(returnObject);
 				return;
 			}
 			try {
@@ -82,12 +82,15 @@ namespace DalvaNex.Client.PageModels
 					AssetClassId = _initData.AssetClassId,
 					AttributesJson = serializedAttributes
 				};
-				await _prisaRaMetadataService.SaveDirtyAssetAttributes(attributeObj);
+				if (!await _prisaRaMetadataService.SaveDirtyAssetAttributes(attributeObj)) {
+					return;
+				}
 			}
 			catch (Exception e) {
 				LogService.LogException(e);
+				return;
 			}
-
+			await base.SaveAction(returnObject);
 		}
 
 		public override void Init(object initData)
