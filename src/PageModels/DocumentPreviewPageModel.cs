@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using DalvaNex.Client.Helpers;
 using DalvaNex.Client.Interfaces;
@@ -76,10 +77,20 @@ namespace DalvaNex.Client.PageModels
                 DocumentHelper.GetTypeFromHeader(_initData.DocumentData);
 
             IsLoading = true;
-            // The service is initialised on every open, before each preview is prepared.
-            await _documentService.Init();
-            Document = await _documentService.PreparePreview(_initData.DocumentData, type);
-            IsLoading = false;
+            try
+            {
+                // The service is initialised on every open, before each preview is prepared.
+                await _documentService.Init();
+                Document = await _documentService.PreparePreview(_initData.DocumentData, type);
+            }
+            catch (Exception)
+            {
+                Document = null;
+            }
+            finally
+            {
+                IsLoading = false;
+            }
         }
 
         protected override async Task CancelAction(object returnObject = null)
@@ -91,7 +102,7 @@ namespace DalvaNex.Client.PageModels
                 await _documentService.CleanupPreview(Document.Type);
             }
 
-            await base.SaveAction(returnObject);
+            await base.CancelAction(returnObject);
         }
     }
 }
