@@ -315,6 +315,7 @@ namespace DalvaNex.Client.PageModels
             /// </summary>
             public async Task<byte[]> GetImageData()
             {
+                var strokes = _strokes.ConvertAll(stroke => (Path: new SKPath(stroke.Path), stroke.Paint));
                 return await Task.Run(() =>
                     {
                         int w = _bitmap.Width;
@@ -324,9 +325,9 @@ namespace DalvaNex.Client.PageModels
                         canvas.Clear();
                         canvas.SetMatrix(SKMatrix.CreateIdentity());
                         canvas.DrawBitmap(_bitmap, new SKPoint());
-                        _strokes.ForEach(stroke =>
+                        strokes.ForEach(stroke =>
                             {
-                                stroke.Draw(canvas);
+                                canvas.DrawPath(stroke.Path, stroke.Paint);
                             });
                         SKImage image = surface.Snapshot();
                         SKData data = image.Encode(SKEncodedImageFormat.Jpeg, 100);
@@ -719,8 +720,8 @@ namespace DalvaNex.Client.PageModels
                     case GestureState.Active:
                         // Translation is the total since the start of the pinch, so only the
                         // change since the last event is applied.
-                        double dtx = e.Translation.X - _tx;
-                        double dty = e.Translation.Y - _ty;
+                        double dtx = _canvasHandler.PointsToPixels(e.Translation.X - _tx);
+                        double dty = _canvasHandler.PointsToPixels(e.Translation.Y - _ty);
                         _tx = e.Translation.X;
                         _ty = e.Translation.Y;
                         double x = _canvasHandler.PointsToPixels(e.Origin.X + _tx);
@@ -746,6 +747,7 @@ namespace DalvaNex.Client.PageModels
                         _canvasHandler.InvalidateSurface();
                         break;
                     case GestureState.Finished:
+                    default:
                         // Clears any finger id left from the pinch's touches, so the next single
                         // touch is accepted.
                         _touchId = -1;
