@@ -181,9 +181,10 @@ namespace DalvaNex.Client.PageModels
                     }
                     else if (selectedCount == 1)
                     {
-                        // First throws if the saved key is no longer in the crew list, which is
-                        // unlike the FirstOrDefault fallback used for job types.
-                        output = _crews.First(x => x.Key == _filteredCrews[0]).FullDescription;
+                        // A single saved key missing from the crew list falls back to the "all"
+                        // text instead of throwing, like the fallback used for job types.
+                        var itemToFind = _crews.FirstOrDefault(x => x.Key == _filteredCrews[0]);
+                        output = itemToFind != null ? itemToFind.FullDescription : Translator.Translate("AllCrews");
                     }
                     else
                     {
@@ -236,7 +237,7 @@ namespace DalvaNex.Client.PageModels
                 {
                     // Statuses are matched by Id as text because their picker runs with UseIds,
                     // storing Ids rather than Keys.
-                    output = _jobStatuses.First(x => x.Id.ToString() == _filteredJobStatuses[0]).Description1;
+                    output = _jobStatuses.FirstOrDefault(x => x.Id.ToString() == _filteredJobStatuses[0])?.Description1 ?? Translator.Translate("AllJobStatuses");
                 }
                 else
                 {
@@ -259,9 +260,9 @@ namespace DalvaNex.Client.PageModels
                 }
                 else if (selectedCount == 1)
                 {
-                    // Matched by Id as text for the same reason as statuses; First throws if a
-                    // saved Id is no longer listed.
-                    output = _priorities.First(x => x.Id.ToString() == _filteredPriorities[0]).Description1;
+                    // Matched by Id as text for the same reason as statuses; a saved Id that is
+                    // no longer listed falls back to the "all" text.
+                    output = _priorities.FirstOrDefault(x => x.Id.ToString() == _filteredPriorities[0])?.Description1 ?? Translator.Translate("AllPriorities");
                 }
                 else
                 {
