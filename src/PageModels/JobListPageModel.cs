@@ -999,9 +999,11 @@ namespace DalvaNex.Client.PageModels
             }
             catch (Exception e)
             {
-                // Errors are only logged, so a failed sync still leaves the current list on
-                // screen.
+                // Errors are logged and the busy state is cleared, so a failed sync still leaves
+                // the current list on screen.
                 Console.WriteLine(e);
+                IsBusy = false;
+                IsRefreshing = false;
             }
 
             // Resumed even when the sync or load threw, so background syncing never stays paused.
@@ -1159,7 +1161,7 @@ namespace DalvaNex.Client.PageModels
                 double remainingDriveDistance = 0.0;
                 // The remaining distance is the sum over the loaded jobs. For example, 2.5, null
                 // and 4.0 give 6.5. It overwrites whatever the route summary returned.
-                foreach (var j in result)
+                foreach (var j in jobs)
                 {
                     if (j.DriveDistance.HasValue)
                     {
