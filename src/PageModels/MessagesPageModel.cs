@@ -102,7 +102,7 @@ namespace DalvaNex.Client.PageModels
         /// </summary>
         void OnTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            UpdateTimeSinceCreated();
+            Device.BeginInvokeOnMainThread(UpdateTimeSinceCreated);
         }
 
         void UpdateTimeSinceCreated()
@@ -112,18 +112,23 @@ namespace DalvaNex.Client.PageModels
             if (_updatingTimeSinceCreated) return;
             _updatingTimeSinceCreated = true;
 
-            if (Messages != null)
+            try
             {
-                var dtNow = DateTime.UtcNow;
-                foreach (var item in Messages)
+                if (Messages != null)
                 {
-                    // The timer raises Elapsed on a pool thread, so this write and its change
-                    // notification may not run on the UI thread.
-                    item.TimeSinceCreated = $"{DateHelper.TimeSinceToString(dtNow, item.CreatedTime, Translator)}.";
+                    var dtNow = DateTime.UtcNow;
+                    foreach (var item in Messages)
+                    {
+                        // The timer handler passes this call to the UI thread, so this write and
+                        // its change notification run there.
+                        item.TimeSinceCreated = $"{DateHelper.TimeSinceToString(dtNow, item.CreatedTime, Translator)}.";
+                    }
                 }
             }
-
-            _updatingTimeSinceCreated = false;
+            finally
+            {
+                _updatingTimeSinceCreated = false;
+            }
         }
 
         ObservableCollection<MessageItem> _messages = new ObservableCollection<MessageItem>();
