@@ -380,7 +380,7 @@ namespace DalvaNex.Client.PageModels
                         {
                             var itemToRemove = ListData[i];
                             if (itemToRemove != null &&
-                                itemToRemove.Id.Contains(selectedItem.Id)
+                                itemToRemove.Id.StartsWith(selectedItem.Id + "_", StringComparison.Ordinal)
                                 && itemToRemove.Depth > selectedItem.Depth)
                             {
                                 selectedItem.RemovedChildren
