@@ -93,10 +93,10 @@ namespace DalvaNex.Client.PageModels
 
         protected override async Task SaveAction(object returnObject = null)
         {
-            // With no handler, json is null, but awaiting the null-conditional call on
-            // GetImageData would throw because there is no task to await.
+            // With no handler, json is null, and GetImageData is not awaited because there is
+            // no task to await.
             var json = _strokePadHandler?.GetJsonData();
-            var imageData = await _strokePadHandler?.GetImageData();
+            var imageData = _strokePadHandler != null ? await _strokePadHandler.GetImageData() : default;
 
             // Note: It may be appropriate to be in control of raising the SignatureResult from the caller here instead of
             // relying on the client callback as it has the potential to be null (e.g. start page)
