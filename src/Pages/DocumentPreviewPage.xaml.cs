@@ -15,6 +15,7 @@ namespace DalvaNex.Client.Pages
             if (control != null)
             {
                 control.LoadingLabel.CancelAnimations();
+                control.LoadingLabel.AbortAnimation("LoadingAnimation");
 
                 if ((bool)newvalue)
                 {
