@@ -85,8 +85,8 @@ namespace DalvaNex.Client.Services
                     };
 
                     var loginSuccess = await _authWrapperService.ApiAuth.Login(request);
-                    //Save the password so we don't have to ask again.
-                    loginSuccess.Password = password;
+                    //The password is not needed after login, so it is not kept.
+                    loginSuccess.Password = null;
                     _settingsService.LoginPayload = loginSuccess;
 
                     returnValue = LoginResultType.Success;
@@ -199,8 +199,8 @@ namespace DalvaNex.Client.Services
                     };
 
                     var loginSuccess = await _authWrapperService.ApiAuth.Refresh(request);
-                    //Save the password so we don't have to ask again.
-                    loginSuccess.Password = password;
+                    //The password is not needed after login, so it is not kept.
+                    loginSuccess.Password = null;
                     _settingsService.LoginPayload = loginSuccess;
                     _settingsService.IsLoggedIn = true;
 
