@@ -56,6 +56,7 @@ namespace DalvaNex.Client.Services
         public async Task<byte[]> GetFieldBinaryData(int fieldBinaryDataId)
         {
             var response = await _apiWrapperService.ApiClient.GetFieldBinaryData(fieldBinaryDataId);
+            response.EnsureSuccessStatusCode();
 
             // Not wrapped in a try block, so a failed request or read throws to the caller. The
             // whole body is buffered into memory.
@@ -65,6 +66,7 @@ namespace DalvaNex.Client.Services
         public async Task<byte[]> GetGridBinaryData(int gridBinaryDataId)
         {
             var response = await _apiWrapperService.ApiClient.GetGridBinaryData(gridBinaryDataId);
+            response.EnsureSuccessStatusCode();
 
             return await response.Content.ReadAsByteArrayAsync();
         }
