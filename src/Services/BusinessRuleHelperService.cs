@@ -1165,6 +1165,7 @@ namespace DalvaNex.Client.Services
 
                             if (!found)
                             {
+                                newField.Field.FieldValue = newSubValue;
                                 newJobSubFields.Add(newField);
                             }
                         }
@@ -1183,6 +1184,7 @@ namespace DalvaNex.Client.Services
             if (error)
             {
                 _messagingService.Publish(message);
+                return false;
             }
 
             var job = new JobMasterView();
@@ -1674,7 +1676,10 @@ namespace DalvaNex.Client.Services
             if (FieldHelper.GetControlByPageFieldId(sourcePageFieldId) is IMapControl sourceControlField)
             {
                 var distance = 10.0;
-                double.TryParse(distanceParam, out distance);
+                if (distanceParam.NotEmpty())
+                {
+                    double.TryParse(distanceParam, out distance);
+                }
                 await sourceControlField.GetAssetNearestDefectAsync(layerNameParam, distance);
             }
         }
@@ -1997,13 +2002,13 @@ namespace DalvaNex.Client.Services
 
                 // The grids are filled or cleared before the input checks below. An invalid asset
                 // still clears the grid, and then the exception is raised.
-                rule.TargetPageFieldIds.Select(targetPageFieldId => FieldHelper.GetControlByPageFieldId(targetPageFieldId)).ToList().ForEach(async targetControlField =>
+                foreach (var targetControlField in rule.TargetPageFieldIds.Select(targetPageFieldId => FieldHelper.GetControlByPageFieldId(targetPageFieldId)).ToList())
                 {
                     if (targetControlField is GridControl grid)
                     {
                         await PopulateGridFromModels(grid, defectInspectionHistoryMapping, models);
                     }
-                });
+                }
 
                 if (string.IsNullOrEmpty(assetId))
                 {
@@ -2339,9 +2344,18 @@ namespace DalvaNex.Client.Services
                 }
             });
 
-            models.ForEach(async record =>
+            foreach (var record in models)
             {
-                await targetGrid.AddRowWithData(async row =>
+                var macroValues = new Dictionary<string, string>();
+                foreach (var mappedProperty in gridPageFieldIdMappings.Values)
+                {
+                    if (!record.ContainsKey(mappedProperty) && !macroValues.ContainsKey(mappedProperty))
+                    {
+                        macroValues[mappedProperty] = await FieldHelper.ExpandMacro(mappedProperty, JobData, "", 0, true, true);
+                    }
+                }
+
+                await targetGrid.AddRowWithData(row =>
                 {
                     foreach (var cell in row.CellData)
                     {
@@ -2359,7 +2373,7 @@ namespace DalvaNex.Client.Services
                                 // A mapped name that is not a model key is treated as a macro. The
                                 // cell is set only if expansion changed the text, so literal names
                                 // never end up as cell values.
-                                var modelPropertyMacro = await FieldHelper.ExpandMacro(modelProperty, JobData, "", 0, true, true);
+                                var modelPropertyMacro = macroValues[modelProperty];
                                 if (modelPropertyMacro != modelProperty)
                                 {
                                     cell.FieldValue = modelPropertyMacro;
@@ -2368,7 +2382,7 @@ namespace DalvaNex.Client.Services
                         }
                     }
                 });
-            });
+            }
         }
 
         /// <summary>
