@@ -65,6 +65,11 @@ namespace DalvaNex.Client.Services
         {
             try
             {
+                if (!IsCloudDeviceRegistrationSupported())
+                {
+                    return;
+                }
+
                 // The null-conditional returns a null task when there is no installation service,
                 // and awaiting that throws. The catch below then reports it as a registration
                 // failure.
