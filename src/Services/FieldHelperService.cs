@@ -1384,9 +1384,10 @@ namespace DalvaNex.Client.Services
                         else if (property.PropertyType == typeof(double?))
                         {
                             double? newDouble = null;
-                            // Double.TryParse here uses the current culture, unlike the invariant
-                            // formatting in GetSystemField and GetCurrentLocation.
-                            if (Double.TryParse(replacement, out double parsedDouble))
+                            // Invariant text, as written by GetSystemField and GetCurrentLocation,
+                            // is parsed first; the current culture is the fallback.
+                            if (Double.TryParse(replacement, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedDouble)
+                                || Double.TryParse(replacement, out parsedDouble))
                             {
                                 newDouble = parsedDouble;
                             }
