@@ -601,10 +601,10 @@ namespace DalvaNex.Client.Services
             try
             {
                 // assetClassId, x and y are written into the SQL text. Doubles are formatted with
-                // the current culture, so a culture that uses a comma as the decimal separator
-                // changes the SQL text.
+                // the invariant culture, so the decimal separator in the SQL text is always a
+                // point.
                 var assetClassTableWhereClause = $"where m.asset_class_id = {assetClassId}";
-                var closestPointIsNotCached = $"((xmax + xmin)/2 - {x})*((xmax + xmin)/2 - {x}) + ((ymax + ymin)/2 - {y})*((ymax + ymin)/2 - {y}) as distance";
+                var closestPointIsNotCached = FormattableString.Invariant($"((xmax + xmin)/2 - {x})*((xmax + xmin)/2 - {x}) + ((ymax + ymin)/2 - {y})*((ymax + ymin)/2 - {y}) as distance");
                 var joinCondition = " join LUT_Asset_Class ac on m.asset_class_id = ac.Asset_Class_ID + 0 ";
 
                 var query = $"select * from (select      m.*, ac.Asset_Class, 1 as type, {closestPointIsNotCached} from map_point_index m {joinCondition} {assetClassTableWhereClause}"
@@ -676,7 +676,7 @@ namespace DalvaNex.Client.Services
                 {
                     // This is a strict bounding-box overlap test. A box that only touches the edge
                     // of the extent, for example xmin equal to maxx, is left out.
-                    var whereExtentClause = $"xmin < { maxx } AND xmax > { minx } AND ymin < { maxy } AND ymax > { miny }";
+                    var whereExtentClause = FormattableString.Invariant($"xmin < { maxx } AND xmax > { minx } AND ymin < { maxy } AND ymax > { miny }");
                     var whereAssetClauseId = $"m.asset_class_id = {assetClassId}";
                     var whereConditions = $"where {whereAssetClauseId} and {whereExtentClause} ";
                     var joinCondition = " join LUT_Asset_Class ac on m.asset_class_id = ac.Asset_Class_ID + 0 ";
@@ -860,7 +860,7 @@ namespace DalvaNex.Client.Services
             var graphics = new List<Graphic>();
             try
             {
-                var extentWhereClause = $"xmin < { maxx } AND xmax > { minx } AND ymin < { maxy } AND ymax > { miny }";
+                var extentWhereClause = FormattableString.Invariant($"xmin < { maxx } AND xmax > { minx } AND ymin < { maxy } AND ymax > { miny }");
                 var query = $@"select * from snail_trail_index where {extentWhereClause}";
                 var queryResult = await connection.QueryAsync<SnailTrail>(query);
 
@@ -981,7 +981,7 @@ namespace DalvaNex.Client.Services
                 // The extent values and the ids are written into the SQL text, so the culture note
                 // on GetNearestAssetGraphic applies to the coordinates here as well.
                 var insertAssetSql = $"insert into {indexTableName} (xmin, xmax, ymin, ymax, asset_id, asset_class_id, component_id, symbol, disposal_date, geom, is_dirty) " +
-                                    $"values ({geometry.Extent.XMin}, {geometry.Extent.XMax}, {geometry.Extent.YMin}, {geometry.Extent.YMax}, ?, {assetClassId}, {componentId}, '{symbol}', null, ?, 1); ";
+                                    FormattableString.Invariant($"values ({geometry.Extent.XMin}, {geometry.Extent.XMax}, {geometry.Extent.YMin}, {geometry.Extent.YMax}, ?, {assetClassId}, {componentId}, '{symbol}', null, ?, 1); ");
                 await connection.ExecuteAsync(insertAssetSql, assetId, geometryBytes);
             }
             catch (Exception e)
