@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using DalvaNex.Client.Enums;
@@ -41,7 +42,7 @@ namespace DalvaNex.Client.Services
         public async Task<List<VersionNumber>> GetVersionNumbers()
         {
             var connection = await _sqliteService.GetDatabaseConnection();
-            var sql = @" SELECT * FROM VersionNumber WHERE IsPrisaRa=1 LIMIT 1";
+            var sql = @" SELECT * FROM VersionNumber WHERE IsPrisaRa=1";
 
             return await _sqliteService.AttemptAndRetry(() =>
             {
@@ -711,7 +712,7 @@ namespace DalvaNex.Client.Services
             // The depth band is open at the bottom and closed at the top. With DepthMin 1 and
             // DepthMax 2, a depth of 1 does not match the band and a depth of 2 does. Only the
             // first matching row is returned.
-            var sql = string.Format(@"SELECT * FROM AssetClassUtilityPointDepth WHERE AssetClassId={0} AND DepthMin < {1} AND DepthMax >= {2}", assetClassId, depthValue, depthValue);
+            var sql = string.Format(CultureInfo.InvariantCulture, @"SELECT * FROM AssetClassUtilityPointDepth WHERE AssetClassId={0} AND DepthMin < {1} AND DepthMax >= {2}", assetClassId, depthValue, depthValue);
 
             var results = await _sqliteService.AttemptAndRetry(() =>
             {
