@@ -383,13 +383,14 @@ namespace DalvaNex.Client.Services
             string deNormalisedEquation = string.Join("|", deNormalisedList);
             PageFieldView targetControl = null;
             // Operands are sorted by FieldId. The rule goes on the lowest operand only when the
-            // calculated field's id lies between the two lowest operand ids; otherwise it goes on
-            // the second lowest. With operands 10 and 30, a total with id 20 puts the rule on 10,
+            // calculated field's id lies between the two lowest operand ids, or when there is only
+            // one operand; otherwise it goes on the second lowest. With no operand page field, no
+            // rule is added. With operands 10 and 30, a total with id 20 puts the rule on 10,
             // and a total with id 40 puts it on 30.
             pageFieldViewsUsedInCalculation = pageFieldViewsUsedInCalculation.OrderBy(item => item.FieldId).ToList();
-            if ((pageFieldViewsUsedInCalculation[0].FieldId < child.FieldId && pageFieldViewsUsedInCalculation[1].FieldId > child.FieldId))
+            if (pageFieldViewsUsedInCalculation.Count < 2 || (pageFieldViewsUsedInCalculation[0].FieldId < child.FieldId && pageFieldViewsUsedInCalculation[1].FieldId > child.FieldId))
             {
-                targetControl = pageFieldViewsUsedInCalculation[0];
+                targetControl = pageFieldViewsUsedInCalculation.FirstOrDefault();
             }
             else
             {
