@@ -698,6 +698,7 @@ namespace DalvaNex.Client.Services
                 connection.DropTableAsync<JobFieldBinaryData>().Wait();
                 connection.DropTableAsync<JobGridBinaryData>().Wait();
                 connection.DropTableAsync<JobStatusHistory>().Wait();
+                connection.DropTableAsync<RouteSummary>().Wait();
                 connection.DropTableAsync<JobType>().Wait();
                 connection.DropTableAsync<PageCollection>().Wait();
                 connection.DropTableAsync<VersionNumber>().Wait();
@@ -718,6 +719,7 @@ namespace DalvaNex.Client.Services
                 connection.DropTableAsync<TreeNodeAttribute>().Wait();
 
                 connection.DropTableAsync<Message>().Wait();
+                connection.DropTableAsync<MessageStatus>().Wait();
 
                 connection.DropTableAsync<DefectType>().Wait();
                 connection.DropTableAsync<DefectInspectionInfo>().Wait();
@@ -737,10 +739,21 @@ namespace DalvaNex.Client.Services
                 connection.DropTableAsync<AssetExtraFieldData>().Wait();
 
                 connection.DropTableAsync<AssetClassPermission>().Wait();
+                connection.DropTableAsync<ContractTypePermission>().Wait();
+                connection.DropTableAsync<ServiceTypePermission>().Wait();
 
                 connection.DropTableAsync<AssetClassGroupReference>().Wait();
                 connection.DropTableAsync<AssetClassComponent>().Wait();
                 connection.DropTableAsync<AssetClassUtilityPointDepth>().Wait();
+                connection.DropTableAsync<ContractActivityItem>().Wait();
+
+                connection.DropTableAsync<InspectionNoDefectInfo>().Wait();
+
+                connection.DropTableAsync<MapStyle>().Wait();
+                connection.DropTableAsync<MapStyleAssetClass>().Wait();
+                connection.DropTableAsync<MapStyleStaticRule>().Wait();
+
+                connection.DropTableAsync<PrisaRaSetting>().Wait();
 
                 // Cleared only when every drop succeeds; the next GetDatabaseConnection then opens
                 // a new connection and creates the tables again.
