@@ -2162,7 +2162,8 @@ namespace DalvaNex.Client.Services
 
 				var connection = await _sqliteService.GetDatabaseConnection();
 				var sql = $"SELECT JobStatusTypeId FROM JobStatusType WHERE JobStatusCode IN ({codeString})";
-				jobStatusTypeIds = await _sqliteService.AttemptAndRetry(() => { return connection.QueryAsync<int>(sql); });
+				var statusTypes = await _sqliteService.AttemptAndRetry(() => { return connection.QueryAsync<JobStatusType>(sql); });
+				jobStatusTypeIds = statusTypes.Select(s => s.JobStatusTypeId).ToList();
             }
 
             return jobStatusTypeIds;
