@@ -83,13 +83,13 @@ namespace DalvaNex.Client.Services
 		/// <summary>
 		/// Callers that arrive while a sync is running await the same task instead of starting
 		/// another, so their overrideSyncSecs value is not used. A new run starts only once the
-		/// stored task has RanToCompletion.
+		/// stored task has completed, whether or not it failed.
 		/// </summary>
 		public async Task Synchronise(bool overrideSyncSecs)
 		{
 			lock (_syncTaskLock)
 			{
-				if (_syncTask.Status == TaskStatus.RanToCompletion)
+				if (_syncTask.IsCompleted)
 				{
 					_syncTask = ExecuteSynchronise(overrideSyncSecs);
 				}
@@ -520,6 +520,7 @@ namespace DalvaNex.Client.Services
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 		}
 		#endregion SyncGisData
@@ -1287,19 +1288,27 @@ namespace DalvaNex.Client.Services
 
 					// Batched requests for several types at once need client API version 5. Older
 					// servers get one request series per lookup type.
-					if (_versionService.IsVersionAvailable(ApiType.Client, 5, App.MaxClientApiVersion) == VersionCheckResultType.VersionAvailable)
+					try
 					{
-						await DownloadLookupsBatched(lookupTypesResponse.LookupTypes, lastUpdated, take);
-						if (lastUpdated != null)
+						if (_versionService.IsVersionAvailable(ApiType.Client, 5, App.MaxClientApiVersion) == VersionCheckResultType.VersionAvailable)
 						{
-							// on updates, not initial downloads, we also want to check if there are
-							// any lookups we previously downloaded that are no longer in the web portal's list of lookups
-							await DownloadGoneLookupsBatched(lookupTypesResponse.LookupTypes, lastUpdated, take);
+							await DownloadLookupsBatched(lookupTypesResponse.LookupTypes, lastUpdated, take);
+							if (lastUpdated != null)
+							{
+								// on updates, not initial downloads, we also want to check if there are
+								// any lookups we previously downloaded that are no longer in the web portal's list of lookups
+								await DownloadGoneLookupsBatched(lookupTypesResponse.LookupTypes, lastUpdated, take);
+							}
+						}
+						else
+						{
+							await DownloadLookupsSequentially(lookupTypesResponse.LookupTypes, lastUpdated, take);
 						}
 					}
-					else
+					catch (HttpRequestException ex)
 					{
-						await DownloadLookupsSequentially(lookupTypesResponse.LookupTypes, lastUpdated, take);
+						_logService.LogException(ex);
+						return;
 					}
 				}
 
@@ -1317,7 +1326,7 @@ namespace DalvaNex.Client.Services
 		}
 
 		/// <summary>
-		/// Pages through the lookups of each type. A missing or short page ends that type. Each
+		/// Pages through the lookups of each type. A short page ends that type; a missing page throws. Each
 		/// lookup is stamped with its type id, because the per-type response does not carry it.
 		/// </summary>
 		private async Task DownloadLookupsSequentially(List<LookupTypeView> lookupTypes, DateTime? lastUpdated, int take)
@@ -1330,6 +1339,10 @@ namespace DalvaNex.Client.Services
 				do
 				{
 					LookupsResponse response = await _apiClientService.GetLookups(lookupType.LookupTypeId, lastUpdated, skip, take);
+					if (response == null)
+					{
+						throw new HttpRequestException("Lookups page request failed");
+					}
 					if (response?.Lookups != null)
 					{
 						response.Lookups.ForEach(delegate (LookupView lookup)
@@ -1349,7 +1362,7 @@ namespace DalvaNex.Client.Services
 
 		/// <summary>
 		/// One request series covers all the type ids. Lookups are saved as returned, so each one
-		/// must already carry its type id.
+		/// must already carry its type id. A missing page throws.
 		/// </summary>
 		private async Task DownloadLookupsBatched(List<LookupTypeView> lookupTypes, DateTime? lastUpdated, int take)
 		{
@@ -1361,6 +1374,10 @@ namespace DalvaNex.Client.Services
 			do
 			{
 				LookupsResponse response = await _apiClientService.GetLookups(lookupsRequestView, lastUpdated, skip, take);
+				if (response == null)
+				{
+					throw new HttpRequestException("Lookups page request failed");
+				}
 				if (response != null && response.Lookups != null)
 				{
 					await _staticDataService.SaveLookups(response.Lookups);
@@ -2237,6 +2254,10 @@ namespace DalvaNex.Client.Services
 				succeeded &= await ProcessMapStyles(versionNumber?.LastUpdated);
 				succeeded &= await ProcessMapStyleAssetClasses(versionNumber?.LastUpdated);
 				succeeded &= await ProcessStyleStaticRules(versionNumber?.LastUpdated);
+				if (!succeeded)
+				{
+					return false;
+				}
 				if (versionNumber == null)
 				{
 					versionNumber = new VersionNumber { VersionNumberTypeId = 12 };
