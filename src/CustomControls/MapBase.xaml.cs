@@ -1321,8 +1321,7 @@ namespace DalvaNex.Client.CustomControls
 
             using (Stream resourceStream = GetType().GetTypeInfo().Assembly.GetManifestResourceStream(iconPath))
             {
-                var stream = new byte[resourceStream.Length];
-                resourceStream.Read(stream, 0, (int)resourceStream.Length);
+                var stream = resourceStream.AsBytes();
 
                 _jobCalloutImage = new RuntimeImage(stream);
                 _callout.ButtonImage = _jobCalloutImage;
@@ -2264,8 +2263,8 @@ namespace DalvaNex.Client.CustomControls
             if (!asset.IsNullOrEmpty())
             {
                 // A layer that is not a number gives class id 0.
-                int.TryParse(AssetLayer, out int AssetClassId);
-                int compId = await _gisDataService.GetComponentId(AssetKey, AssetClassId);
+                int.TryParse(InspectionPanel?.AssetLayer, out int AssetClassId);
+                int compId = await _gisDataService.GetComponentId(InspectionPanel?.AssetKey ?? string.Empty, AssetClassId);
                 asset.ComponentId = compId.ToString();
 
                 SetAssetSelection(asset);
