@@ -154,24 +154,24 @@ namespace DalvaNex.Client.CustomControls
             // '|' or '=' inside one would change how the string is split on reading. Example: job
             // at -36.85, 174.76 with no defect gives
             // "Latitude=-36.85|Longitude=174.76|DefectLatitude=0|DefectLongitude=0|TransactionId=|AssetLayer=|AssetKey=|ComponentId=".
-            return string.Format("Latitude={0}|Longitude={1}|DefectLatitude={2}|DefectLongitude={3}|TransactionId={4}|AssetLayer={5}|AssetKey={6}|ComponentId={7}",
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "Latitude={0}|Longitude={1}|DefectLatitude={2}|DefectLongitude={3}|TransactionId={4}|AssetLayer={5}|AssetKey={6}|ComponentId={7}",
                 latitude, longitude, defectLatitude, defectLongitude, transactionId, assetLayer, assetKey, componentId);
         }
 
         /// <summary>
-        /// Reverse of GetMapFieldText. A missing or unparsable coordinate leaves TryParse's out
-        /// value at 0, so a blank field gives a Location at (0, 0) rather than null.
+        /// Reverse of GetMapFieldText. A missing or unparsable coordinate reads as 0, so a blank
+        /// field gives a Location at (0, 0) rather than null.
         /// </summary>
         public void SetMapFieldText()
         {
-            double.TryParse(FieldHelper.GetSubField("Latitude", Text), out double latitude);
-            double.TryParse(FieldHelper.GetSubField("Longitude", Text), out double longitude);
+            var latitude = FieldHelper.GetSubField("Latitude", Text).ToDouble();
+            var longitude = FieldHelper.GetSubField("Longitude", Text).ToDouble();
             // Each setter here also writes the value through to MapBase.Instance, so this call
             // updates the shared map state as well as this control.
             JobLocation = new Location(latitude, longitude);
 
-            double.TryParse(FieldHelper.GetSubField("DefectLatitude", Text), out double defectLatitude);
-            double.TryParse(FieldHelper.GetSubField("DefectLongitude", Text), out double defectLongitude);
+            var defectLatitude = FieldHelper.GetSubField("DefectLatitude", Text).ToDouble();
+            var defectLongitude = FieldHelper.GetSubField("DefectLongitude", Text).ToDouble();
             DefectLocation = new Location(defectLatitude, defectLongitude);
 
             TransactionId = FieldHelper.GetSubField("TransactionId", Text);

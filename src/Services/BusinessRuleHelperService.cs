@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -1288,7 +1289,7 @@ namespace DalvaNex.Client.Services
                 return false;
             }
 
-            if (!double.TryParse(latitude, out var locat) || !double.TryParse(longitude, out var longit))
+            if (!double.TryParse(latitude, NumberStyles.Float, CultureInfo.InvariantCulture, out var locat) || !double.TryParse(longitude, NumberStyles.Float, CultureInfo.InvariantCulture, out var longit))
             {
                 return false;
             }
@@ -1665,8 +1666,8 @@ namespace DalvaNex.Client.Services
         }
 
         /// <summary>
-        /// Falls back to a search distance of 10 only when no distance is given. TryParse sets a
-        /// non-numeric value to 0.
+        /// Falls back to a search distance of 10 only when no distance is given. A non-numeric
+        /// value reads as 0.
         /// </summary>
         private async Task FireSelectAssetNearestDefectOnMap(BusinessRuleView rule, int sourcePageFieldId)
         {
@@ -1678,7 +1679,7 @@ namespace DalvaNex.Client.Services
                 var distance = 10.0;
                 if (distanceParam.NotEmpty())
                 {
-                    double.TryParse(distanceParam, out distance);
+                    distance = distanceParam.ToDouble();
                 }
                 await sourceControlField.GetAssetNearestDefectAsync(layerNameParam, distance);
             }
@@ -1692,7 +1693,7 @@ namespace DalvaNex.Client.Services
 
             if (FieldHelper.GetControlByPageFieldId(sourcePageFieldId) is IMapControl sourceControlField)
             {
-                double.TryParse(distance, out var targetDistance);
+                var targetDistance = distance.ToDouble();
                 var attributeValue = await sourceControlField.GetAssetAttributeNearestDefectAsync(layerName, targetDistance, attributeKey);
 
                 foreach (var targetPageFieldId in rule.TargetPageFieldIds)
@@ -2281,13 +2282,13 @@ namespace DalvaNex.Client.Services
                     {
                         // A value that does not parse leaves the factor at 0, so the Total becomes
                         // 0.
-                        decimal.TryParse(dataRow["Quantity"].Text, out quantity);
+                        decimal.TryParse(dataRow["Quantity"].Text, NumberStyles.Float, CultureInfo.InvariantCulture, out quantity);
                     }
 
                     decimal rate = 0;
                     if (dataRow.ContainsKey("Rate") && dataRow["Rate"] != null && !string.IsNullOrEmpty(dataRow["Rate"].Text))
                     {
-                        decimal.TryParse(dataRow["Rate"].Text, out rate);
+                        decimal.TryParse(dataRow["Rate"].Text, NumberStyles.Float, CultureInfo.InvariantCulture, out rate);
                     }
 
                     var total = quantity * rate;
@@ -2603,7 +2604,7 @@ namespace DalvaNex.Client.Services
                 {
                     control.CustomControlValidator = controlValue =>
                     {
-                        double.TryParse(string.IsNullOrEmpty(controlValue) ? "0" : controlValue, out var depth);
+                        var depth = controlValue.ToDouble();
 
                         return depthToInvertValidRanges.Any(r => depth > r.DepthMin && depth <= r.DepthMax);
                     };
@@ -3129,7 +3130,7 @@ namespace DalvaNex.Client.Services
                 }
                 double value;
                 if (token.StartsWith("[&") && token.EndsWith("]"))
-                    double.TryParse(FieldHelper.GetControlByFieldName(token.Substring(2, token.Length - 3))?.Text, out value);
+                    value = (FieldHelper.GetControlByFieldName(token.Substring(2, token.Length - 3))?.Text).ToDouble();
                 else
                     value = await GetCalculationValue(token, controlValue);
                 total = op switch
@@ -3199,7 +3200,7 @@ namespace DalvaNex.Client.Services
                 calcValueString = await ExpandMacro(calcValueString, controlValue);
             }
 
-            double.TryParse(calcValueString, out var calcValue);
+            var calcValue = calcValueString.ToDouble();
             return calcValue;
         }
 
@@ -3516,8 +3517,8 @@ namespace DalvaNex.Client.Services
             {
                 // Both sides must parse as doubles. For example, "10" > "9" is true here, but
                 // "abc" > "1" is false rather than an error.
-                var checkIsDouble = double.TryParse(checkValue, out var checkNumeric);
-                var triggerIsDouble = double.TryParse(triggerValue, out var triggerNumeric);
+                var checkIsDouble = double.TryParse(checkValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var checkNumeric) || double.TryParse(checkValue, out checkNumeric);
+                var triggerIsDouble = double.TryParse(triggerValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var triggerNumeric) || double.TryParse(triggerValue, out triggerNumeric);
                 return checkIsDouble && triggerIsDouble && checkNumeric > triggerNumeric;
             }
 
@@ -3541,8 +3542,8 @@ namespace DalvaNex.Client.Services
             }
             else if (controlType == ControlType.Numeric || controlType == ControlType.Textbox)
             {
-                var checkIsDouble = double.TryParse(checkValue, out var checkNumeric);
-                var triggerIsDouble = double.TryParse(triggerValue, out var triggerNumeric);
+                var checkIsDouble = double.TryParse(checkValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var checkNumeric) || double.TryParse(checkValue, out checkNumeric);
+                var triggerIsDouble = double.TryParse(triggerValue, NumberStyles.Float, CultureInfo.InvariantCulture, out var triggerNumeric) || double.TryParse(triggerValue, out triggerNumeric);
                 return checkIsDouble && triggerIsDouble && checkNumeric < triggerNumeric;
             }
 

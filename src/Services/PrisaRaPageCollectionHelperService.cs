@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using DalvaNex.Client.Enums;
@@ -639,9 +640,9 @@ namespace DalvaNex.Client.Services
             if (fieldType == AssetFieldType.Numeric)
             {
                 decimal result;
-                // This parses with the current culture. Unparsable or empty text is stored as
-                // null, not as 0.
-                var success = decimal.TryParse(controlValue, out result);
+                // This parses invariant text, as the numeric control holds. Unparsable or empty
+                // text is stored as null, not as 0.
+                var success = decimal.TryParse(controlValue, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
                 if (success)
                 {
                     return result;
