@@ -95,6 +95,7 @@ namespace DalvaNex.Client.CustomControls
             if (control != null)
             {
                 control.NodesLoadingLabel.CancelAnimations();
+                control.NodesLoadingLabel.AbortAnimation("NodesLoadingAnimation");
                 if ((bool) newvalue)
                 {
                     var animation = new Animation((v) => control.NodesLoadingLabel.Rotation = v, 0, 360, Easing.Linear);
@@ -128,6 +129,7 @@ namespace DalvaNex.Client.CustomControls
             if (control != null)
             {
                 control.AttributesLoadingLabel.CancelAnimations();
+                control.AttributesLoadingLabel.AbortAnimation("AttributesLoadingAnimation");
                 if ((bool) newvalue)
                 {
                     var animation = new Animation((v) => control.AttributesLoadingLabel.Rotation = v, 0, 360, Easing.Linear);
