@@ -976,7 +976,7 @@ namespace DalvaNex.Client.Services
 				//	There's no reason the count should ever be more than expected, other than we're
 				//	relying on the core well-formedness
 				var connection = await _sqliteService.GetDatabaseConnection();
-				var jobTypes = await _sqliteService.AttemptAndRetry(() => { return connection.QueryAsync<int>(querySql); });
+				var jobTypes = await _sqliteService.AttemptAndRetry(() => { return connection.QueryScalarsAsync<int>(querySql); });
 				// If the counts match, all ids are assumed present and the per-id check is
 				// skipped. This assumes each snapshot id is stored once. Duplicate ids in
 				// requiredIds make the counts differ, so the full check runs; it still reports
