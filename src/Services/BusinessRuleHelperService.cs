@@ -2113,13 +2113,13 @@ namespace DalvaNex.Client.Services
                     models.ForEach(model => { model["AssetId"] = new FieldValue { Text = assetId }; });
                 }
 
-                rule.TargetPageFieldIds.Select(targetPageFieldId => FieldHelper.GetControlByPageFieldId(targetPageFieldId)).ToList().ForEach(async targetControlField =>
+                foreach (var targetControlField in rule.TargetPageFieldIds.Select(targetPageFieldId => FieldHelper.GetControlByPageFieldId(targetPageFieldId)).ToList())
                 {
                     if (targetControlField is GridControl grid)
                     {
                         await PopulateGridFromModels(grid, inspectionConditionsMapping, models);
                     }
-                });
+                }
             }
             catch (Exception ex)
             {
@@ -2171,13 +2171,13 @@ namespace DalvaNex.Client.Services
                     }
                 }
 
-                rule.TargetPageFieldIds.Select(targetPageFieldId => FieldHelper.GetControlByPageFieldId(targetPageFieldId)).ToList().ForEach(async targetControlField =>
+                foreach (var targetControlField in rule.TargetPageFieldIds.Select(targetPageFieldId => FieldHelper.GetControlByPageFieldId(targetPageFieldId)).ToList())
                 {
                     if (targetControlField is GridControl grid)
                     {
                         await PopulateGridFromModels(grid, conditionInspectionMapping, models);
                     }
-                });
+                }
 
                 if (string.IsNullOrEmpty(assetId))
                 {
@@ -2225,13 +2225,13 @@ namespace DalvaNex.Client.Services
                     return dict;
                 }).ToList();
 
-                rule.TargetPageFieldIds.Select(targetPageFieldId => FieldHelper.GetControlByPageFieldId(targetPageFieldId)).ToList().ForEach(async targetControlField =>
+                foreach (var targetControlField in rule.TargetPageFieldIds.Select(targetPageFieldId => FieldHelper.GetControlByPageFieldId(targetPageFieldId)).ToList())
                 {
                     if (targetControlField is GridControl grid)
                     {
                         await PopulateGridFromModels(grid, lookupMapping, models, clearGridParam == "Y");
                     }
-                });
+                }
 
                 // A missing repeater list still runs the grid population with no rows, and the
                 // exception is raised afterwards.
@@ -2296,13 +2296,13 @@ namespace DalvaNex.Client.Services
                     dataRow["Total"] = new FieldValue { Text = total.ToString() };
                 }
 
-                rule.TargetPageFieldIds.Select(targetPageFieldId => FieldHelper.GetControlByPageFieldId(targetPageFieldId)).ToList().ForEach(async targetControlField =>
+                foreach (var targetControlField in rule.TargetPageFieldIds.Select(targetPageFieldId => FieldHelper.GetControlByPageFieldId(targetPageFieldId)).ToList())
                 {
                     if (targetControlField is GridControl grid)
                     {
                         await PopulateGridFromModels(grid, lookupMapping, models, clearGridParam == "Y");
                     }
-                });
+                }
             }
             catch (Exception ex)
             {
