@@ -11,7 +11,7 @@ namespace DalvaNex.Client.Pages
   [XamlCompilation(XamlCompilationOptions.Compile)]
   public partial class JobListPage : ContentPage
   {
-    // Set by InitializeComponent (JobListPage.2); CreateJobItemTemplate (JobListPage.3) binds to MainList.
+    // Set by InitializeComponent (JobListPage.Layout); CreateJobItemTemplate (JobListPage.ItemTemplate) binds to MainList.
     Grid InternalMainGrid;
     Grid InternalMapGrid;
     LiteList MainList;

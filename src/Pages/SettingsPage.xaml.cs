@@ -1,3 +1,6 @@
+using FreshMvvm;
+using Newtonsoft.Json;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Rg.Plugins.Popup;
@@ -20,7 +23,7 @@ namespace DalvaNex.Client.Pages
         /// </summary>
         public SettingsPage()
         {
-            // Builds the layout in code (SettingsPage.2); this page has no XAML.
+            // Builds the layout in code (SettingsPage.Layout); this page has no XAML.
             InitializeComponent();
             
         }
