@@ -1705,13 +1705,13 @@ namespace DalvaNex.Client.CustomControls
         {
             //set current asset to the first asset. Assets is null or has no assets
             //means current asset is not a linked asset but the main asset
-            var ass = Assets?.FirstOrDefault();
+            var firstAsset = Assets?.FirstOrDefault();
 
             // The selection is set back to the first linked asset, and the job location moves to
             // the tapped asset's geometry.
-            if (ass != null)
+            if (firstAsset != null)
             {
-                SetAssetSelection(ass);
+                SetAssetSelection(firstAsset);
 
                 if (asset != null && asset.Geometry != null)
                     JobLocation = MapHelper.GetLocation(asset.Geometry);
@@ -3079,16 +3079,15 @@ namespace DalvaNex.Client.CustomControls
 
                     if (geom.IsValid())
                     {
-                        viewpoint = new Viewpoint(geom);
-                        var scale2 = MapHelper.ScaleByExtent(MapView, geom);
+                        var scale = MapHelper.ScaleByExtent(MapView, geom);
 
                         // A single graphic has an extent with no area, so the default zoom is used
                         // in that case. The default is also used when the computed scale is zero,
                         // negative or NaN.
-                        if (graphics.Count == 1 || scale2 <= 0 || double.IsNaN(scale2))
-                            scale2 = DefaultZoomScale;
+                        if (graphics.Count == 1 || scale <= 0 || double.IsNaN(scale))
+                            scale = DefaultZoomScale;
 
-                        viewpoint = new Viewpoint((geom).GetCenter(), scale2);
+                        viewpoint = new Viewpoint(geom.GetCenter(), scale);
                     }
                 }
                 else

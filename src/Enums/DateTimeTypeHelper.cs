@@ -11,10 +11,10 @@ namespace DalvaNex.Client.Enums
         public static DateTimeType GetDateTimeType(string dateTimeTypeString)
         {
             DateTimeType dateTimeType = DateTimeType.DateTime;
-            foreach (var suit in Enum.GetValues(typeof(DateTimeType)) )
+            foreach (var member in Enum.GetValues(typeof(DateTimeType)) )
             {
-                if (StringHelper.SameAs(suit.ToString(), dateTimeTypeString)) {
-                    dateTimeType = (DateTimeType)suit;
+                if (StringHelper.SameAs(member.ToString(), dateTimeTypeString)) {
+                    dateTimeType = (DateTimeType)member;
                     // The first matching member wins.
                     break;   
                 }

@@ -927,21 +927,21 @@ namespace DalvaNex.Client.Models
         /// </summary>
         public void DeserializeJobData()
         {
-            List<JobFieldDetailView> list1 = new List<JobFieldDetailView>();
-            List<JobGridDetailView> list2 = new List<JobGridDetailView>();
+            List<JobFieldDetailView> fieldDetails = new List<JobFieldDetailView>();
+            List<JobGridDetailView> gridDetails = new List<JobGridDetailView>();
             if (StringHelper.NotEmpty(this.JobDetails))
             {
                 JobDataView jobDataView = JsonConvert.DeserializeObject<JobDataView>(this.JobDetails);
                 if (jobDataView != null)
                 {
-                    list1 = jobDataView.FieldDetails;
-                    list2 = jobDataView.GridDetails;
+                    fieldDetails = jobDataView.FieldDetails;
+                    gridDetails = jobDataView.GridDetails;
                 }
             }
             // Both lists are assigned only after parsing finishes. A parse failure therefore never
             // leaves one list updated and the other stale.
-            this.FieldDetails = list1;
-            this.GridDetails = list2;
+            this.FieldDetails = fieldDetails;
+            this.GridDetails = gridDetails;
         }
 
         /// <summary>

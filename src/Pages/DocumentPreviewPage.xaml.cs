@@ -19,9 +19,9 @@ namespace DalvaNex.Client.Pages
 
                 if ((bool)newvalue)
                 {
-                    Animation weatherButtonAnimation = new Animation(v => control.LoadingLabel.Rotation = v, 0, 360, Easing.Linear);
+                    Animation loadingAnimation = new Animation(v => control.LoadingLabel.Rotation = v, 0, 360, Easing.Linear);
 
-                    control.LoadingLabel.Animate("LoadingAnimation", weatherButtonAnimation, 16, 1000, repeat: () => true);
+                    control.LoadingLabel.Animate("LoadingAnimation", loadingAnimation, 16, 1000, repeat: () => true);
                 }
             }
         }

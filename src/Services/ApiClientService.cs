@@ -534,9 +534,9 @@ namespace DalvaNex.Client.Services
             {
                 // The part's file name packs page field id, grid column id and row number, for
                 // example "15,4,2", to identify one grid cell.
-                string pfgrr = $"{gridBinary.PageFieldId},{gridBinary.GridColumnId},{gridBinary.RowNumber}";
+                string fileName = $"{gridBinary.PageFieldId},{gridBinary.GridColumnId},{gridBinary.RowNumber}";
 
-                var byteArray = new ByteArrayPart(gridBinary.FieldValueBytes, pfgrr);
+                var byteArray = new ByteArrayPart(gridBinary.FieldValueBytes, fileName);
 
                 await _apiWrapperService.ApiClient.UploadGridBinaryData(jobMasterId, byteArray);
             }

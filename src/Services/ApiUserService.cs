@@ -40,11 +40,11 @@ namespace DalvaNex.Client.Services
 
                 // Both directions of Except are needed: crews [1,2] against cached [1] differ one
                 // way, crews [1] against cached [1,2] the other.
-                bool crewsDiff1 = crews.Except(currentCrews).Count() > 0;
-                bool crewsDiff2 = currentCrews.Except(crews).Count() > 0;
+                bool crewsAdded = crews.Except(currentCrews).Count() > 0;
+                bool crewsRemoved = currentCrews.Except(crews).Count() > 0;
 
                 //Has the user changed?
-                if ((currentUserId != 0 && currentUserId != userId) || crewsDiff1 || crewsDiff2)
+                if ((currentUserId != 0 && currentUserId != userId) || crewsAdded || crewsRemoved)
                 {
                     //Clear any cached sessions
                     _apiWrapperService.ClearSessions();

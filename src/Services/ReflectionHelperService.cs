@@ -135,16 +135,16 @@ namespace DalvaNex.Client.Services
         public static List<string> GetColumnNames(Type type)
         {
             var properties = type.GetProperties();
-            var uot = new List<string>();
+            var columnNames = new List<string>();
             foreach (var property in properties)
             {
                 var hasIgnoreAttribute = property.CustomAttributes.Any(customAttribute => customAttribute.AttributeType == typeof(SQLite.IgnoreAttribute));
                 if (!hasIgnoreAttribute)
                 {
-                    uot.Add(property.Name);
+                    columnNames.Add(property.Name);
                 }
             }
-            return uot;
+            return columnNames;
         }
 
         /// <summary>
