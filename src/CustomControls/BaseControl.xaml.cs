@@ -671,11 +671,11 @@ namespace DalvaNex.Client.CustomControls
 
             // if we have a single control on the page, don't show the label.  
             // or if it is a control type that shows the field label itself then hide the text field label
-            if (IsSingleControlOnPage || PageFieldInfo.FieldTypeId == 13 ||
-                PageFieldInfo.FieldTypeId == 14 || PageFieldInfo.FieldTypeId == 17)
+            if (IsSingleControlOnPage || PageFieldInfo.FieldTypeId == (int)ControlType.Button ||
+                PageFieldInfo.FieldTypeId == (int)ControlType.Instruction || PageFieldInfo.FieldTypeId == (int)ControlType.LinkButton)
             {
-                // Field types 13, 14 and 17 get no label here. The same three ids are also
-                // special-cased in FireBusinessRules.
+                // Buttons, instructions and link buttons get no label here. The same three types
+                // are also special-cased in FireBusinessRules.
                 position = LabelPositionType.None;
             }
 
@@ -904,14 +904,14 @@ namespace DalvaNex.Client.CustomControls
             if (PageFieldInfo != null)
             {
                 // some control types always run their business rules in their own methods
-                var handledByAnotherMethod = PageFieldInfo.FieldTypeId == 14;
+                var handledByAnotherMethod = PageFieldInfo.FieldTypeId == (int)ControlType.Instruction;
 
                 // others run them in their own methods unless it is a source changed event that is not scaffolding
-                if (PageFieldInfo.FieldTypeId == 13 && (eventType != TriggerEventType.SourceChanged || isScaffolding))
+                if (PageFieldInfo.FieldTypeId == (int)ControlType.Button && (eventType != TriggerEventType.SourceChanged || isScaffolding))
                 {
                     handledByAnotherMethod = true;
                 }
-                if (PageFieldInfo.FieldTypeId == 17 && (eventType != TriggerEventType.SourceChanged || isScaffolding))
+                if (PageFieldInfo.FieldTypeId == (int)ControlType.LinkButton && (eventType != TriggerEventType.SourceChanged || isScaffolding))
                 {
                     handledByAnotherMethod = true;
                 }
@@ -934,10 +934,10 @@ namespace DalvaNex.Client.CustomControls
             {
                 foreach (var rule in PageFieldInfo.BusinessRules)
                 {
-                    // Only rules of type 116 whose triggers include this event run. Each is fired
+                    // Only FocusField rules whose triggers include this event run. Each is fired
                     // alone with event None, and the result of the last match wins. With no match
                     // the result is true.
-                    if (rule.BusinessRuleTypeId == 116 &&
+                    if (rule.BusinessRuleTypeId == (int)BusinessRuleType.FocusField &&
                         rule.TriggerEventTypeIds.Contains((int) eventType))
                     {
                         var value = GetControlValue();

@@ -44,7 +44,7 @@ namespace DalvaNex.Client.CustomControls
         /// <summary>
         /// The default zoom for a job, defect or current location is the scale of zoom level 18.
         /// </summary>
-        private double DefaultZoomScale = MapHelper.ScaleByZoomLevel(18);
+        private double DefaultZoomScale = MapHelper.ScaleByZoomLevel(MapHelper.DefaultZoomLevel);
 
         private List<FeatureLayer> _layers = new List<FeatureLayer>();
         private GraphicsOverlay _jobEditGraphicsOverlay = new GraphicsOverlay(); // Can accommodate dynamic job location

@@ -717,7 +717,7 @@ namespace DalvaNex.Client.CustomControls
         {
 			foreach (var thisPageField in page.PageFields)
 			{
-				if (thisPageField.FieldTypeId == 23)
+				if (thisPageField.FieldTypeId == (int)ControlType.StatusPicker)
 				{
                     if (_statusPickerPageFieldInfo != null)
                     {

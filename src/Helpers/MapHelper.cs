@@ -51,11 +51,11 @@ namespace DalvaNex.Client.Helpers
             SpatialReference mapType = SpatialReferences.WebMercator;
 
             List<LevelOfDetail> listOfLevels = new List<LevelOfDetail>();
-            listOfLevels.Add(new LevelOfDetail(0, 156543.033928, 5.91657527591555E+08));
+            listOfLevels.Add(new LevelOfDetail(0, LevelZeroResolution, LevelZeroScale));
             double tempRes = LevelZeroResolution;
             double tempScale = LevelZeroScale;
-            // Runs to level 23 inclusive, which gives the same count as MaxLevel.
-            for (int i = 1; i <= 23; i++)
+            // Runs to MaxLevel inclusive.
+            for (int i = 1; i <= MaxLevel; i++)
             {
                 // Halving keeps each level twice as detailed as the one before; for example, level
                 // 1 has resolution 78271.516964 and scale about 2.958e8.

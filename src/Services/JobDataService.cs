@@ -345,9 +345,9 @@ namespace DalvaNex.Client.Services
             JobTypeView jobType = await _staticDataService.GetJobType(jobTypeId);
             if (jobType?.Parameters?.Count > 0)
             {
-                // Parameter type 5 with value "Y" marks the job type as a parent. Any other value,
+                // The IsParent parameter with value "Y" marks the job type as a parent. Any other value,
                 // or a missing parameter, means not a parent.
-                var parameter = jobType.Parameters.Find(param => (param.TypeId == 5));
+                var parameter = jobType.Parameters.Find(param => (param.TypeId == (int)JobTypeParameterTypes.IsParent));
                 if (parameter?.Value == "Y")
                 {
                     retval = true;

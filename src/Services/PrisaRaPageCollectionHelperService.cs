@@ -294,17 +294,16 @@ namespace DalvaNex.Client.Services
             string preFilterExpression;
 
             // This reads back the lookup table and prefilter parameters that GeneratePageFieldView
-            // wrote for combo types 5 and 18. The numeric ids here must stay in step with the
-            // PageFieldParameterType values used there. Any other child type gets no cascade rule.
-            if (child.FieldTypeId == 5)
+            // wrote for list pickers and list selectors. Any other child type gets no cascade rule.
+            if (child.FieldTypeId == (int)ControlType.ListPicker)
             {
-                luTablename = child.Parameters.Where(parameter => parameter.TypeId == 36)?.FirstOrDefault()?.Value;
-                preFilterExpression = child.Parameters.Where(parameter => parameter.TypeId == 46)?.FirstOrDefault()?.Value;
+                luTablename = child.Parameters.Where(parameter => parameter.TypeId == (int)PageFieldParameterType.ListPickerLookupType)?.FirstOrDefault()?.Value;
+                preFilterExpression = child.Parameters.Where(parameter => parameter.TypeId == (int)PageFieldParameterType.ListPickerPreFilterLookupValue)?.FirstOrDefault()?.Value;
             }
-            else if (child.FieldTypeId == 18)
+            else if (child.FieldTypeId == (int)ControlType.ListSelector)
             {
-                luTablename = child.Parameters.Where(parameter => parameter.TypeId == 37)?.FirstOrDefault()?.Value;
-                preFilterExpression = child.Parameters.Where(parameter => parameter.TypeId == 47)?.FirstOrDefault()?.Value;
+                luTablename = child.Parameters.Where(parameter => parameter.TypeId == (int)PageFieldParameterType.ListSelectorLookupType)?.FirstOrDefault()?.Value;
+                preFilterExpression = child.Parameters.Where(parameter => parameter.TypeId == (int)PageFieldParameterType.ListSelectorPreFilterLookupValue)?.FirstOrDefault()?.Value;
             }
             else
             {

@@ -413,12 +413,12 @@ namespace DalvaNex.Client.Services
 		}
 
 		/// <summary>
-		/// A job type is valid for a user when it appears in the write-access picker with parameter
-		/// type 1 equal to "Y". The id is compared as a string against the item Key.
+		/// A job type is valid for a user when it appears in the write-access picker with its
+		/// CanAddJob parameter equal to "Y". The id is compared as a string against the item Key.
 		/// </summary>
 		public async Task<bool> GetJobTypeIsValid(string jobTypeId, int userId)
 		{
-			var jobTypes = await GetJobTypes(userId, AccessType.Write, 1, "Y");
+			var jobTypes = await GetJobTypes(userId, AccessType.Write, (int)JobTypeParameterTypes.CanAddJob, "Y");
 			return jobTypes.Any(jobType => jobType.Key.SameAs(jobTypeId));
 		}
 

@@ -1198,7 +1198,7 @@ namespace DalvaNex.Client.Services
 		{
 			foreach (VersionNumber versionNumber in versionNumbers)
 			{
-				if (versionNumber.VersionNumberTypeId == 1)
+				if (versionNumber.VersionNumberTypeId == (int)VersionNumberType.StaticData)
 				{
 					_settingsService.StaticDataVersionNumber = versionNumber.CurrentNumber;
 					break;
@@ -1562,9 +1562,9 @@ namespace DalvaNex.Client.Services
 		/// </summary>
 		private VersionNumber CheckVersionNumber(VersionNumber versionNumber, List<VersionNumber> localVersions, bool justSettings)
 		{
-			if (versionNumber.VersionNumberTypeId == 1) { return null; }   // Skip this version
+			if (versionNumber.VersionNumberTypeId == (int)VersionNumberType.StaticData) { return null; }   // Skip this version
 
-			if ((versionNumber.VersionNumberTypeId == 9) != justSettings) { return null; }   // Just settings and not settings
+			if ((versionNumber.VersionNumberTypeId == (int)VersionNumberType.SettingData) != justSettings) { return null; }   // Just settings and not settings
 
 			VersionNumber localVersion = null;
 			foreach (VersionNumber localVersionNumber in localVersions)
@@ -2218,7 +2218,7 @@ namespace DalvaNex.Client.Services
 			// response, LastUpdated becomes null and the next run starts over.
 			if (versionNumber == null)
 			{
-				versionNumber = new VersionNumber { VersionNumberTypeId = 4 };
+				versionNumber = new VersionNumber { VersionNumberTypeId = (int)VersionNumberType.TreeNodeData };
 			}
 			versionNumber.LastUpdated = lastSync;
 			if (!await _staticDataService.SaveVersionNumber(versionNumber))
@@ -2260,7 +2260,7 @@ namespace DalvaNex.Client.Services
 				}
 				if (versionNumber == null)
 				{
-					versionNumber = new VersionNumber { VersionNumberTypeId = 12 };
+					versionNumber = new VersionNumber { VersionNumberTypeId = (int)VersionNumberType.MapStyleData };
 				}
 				versionNumber.LastUpdated = DateTime.UtcNow;
 				if (!await _staticDataService.SaveVersionNumber(versionNumber))
