@@ -179,7 +179,7 @@ namespace DalvaNex.Client.CustomControls
                 if(_dateTimeType == null)
                 {
                     string fieldParameter = FieldHelper.GetPageFieldParameter(this.PageFieldInfo, PageFieldParameterType.DateTimeType, "DATETIME");
-                    _dateTimeType = (DateTimeType)Enums.DateTimeTypeHelper.GetDateTimeType(fieldParameter);
+                    _dateTimeType = Enums.DateTimeTypeHelper.GetDateTimeType(fieldParameter);
                 }
 
                 return _dateTimeType.Value;

@@ -20,7 +20,7 @@ namespace DalvaNex.Client.ExtendedControls
             set
             {
                 // Skips equal values so two-way binding does not loop between view and source.
-                if (object.Equals((object)this.Data, (object)value))
+                if (object.Equals(this.Data, value))
                 {
                     return;
                 }

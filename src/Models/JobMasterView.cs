@@ -800,7 +800,7 @@ namespace DalvaNex.Client.Models
             PropertyChangedEventHandler propertyChanged = this.PropertyChanged;
             if (propertyChanged == null)
                 return;
-            propertyChanged((object) this, new PropertyChangedEventArgs(propertyName));
+            propertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
 
         public List<JobAssetView> Assets
@@ -812,7 +812,7 @@ namespace DalvaNex.Client.Models
                 // identical contents still notifies. Adding to or removing from the current list
                 // never notifies, because List<T> raises no change events. The other list setters
                 // below behave the same way.
-                if (object.Equals((object) this._assets, (object) value))
+                if (object.Equals(this._assets, value))
                     return;
                 this._assets = value;
                 this.OnPropertyChanged(nameof (Assets));
@@ -824,7 +824,7 @@ namespace DalvaNex.Client.Models
             get => this._fieldDetails;
             set
             {
-                if (object.Equals((object) this._fieldDetails, (object) value))
+                if (object.Equals(this._fieldDetails, value))
                     return;
                 this._fieldDetails = value;
                 this.OnPropertyChanged(nameof (FieldDetails));
@@ -836,7 +836,7 @@ namespace DalvaNex.Client.Models
             get => this._fieldBinaryDetails;
             set
             {
-                if (object.Equals((object) this._fieldBinaryDetails, (object) value))
+                if (object.Equals(this._fieldBinaryDetails, value))
                     return;
                 this._fieldBinaryDetails = value;
                 this.OnPropertyChanged(nameof (FieldBinaryDetails));
@@ -848,7 +848,7 @@ namespace DalvaNex.Client.Models
             get => this._fieldBinaryData;
             set
             {
-                if (object.Equals((object) this._fieldBinaryData, (object) value))
+                if (object.Equals(this._fieldBinaryData, value))
                     return;
                 this._fieldBinaryData = value;
                 this.OnPropertyChanged(nameof (FieldBinaryData));
@@ -860,7 +860,7 @@ namespace DalvaNex.Client.Models
             get => this._gridDetails;
             set
             {
-                if (object.Equals((object) this._gridDetails, (object) value))
+                if (object.Equals(this._gridDetails, value))
                     return;
                 this._gridDetails = value;
                 this.OnPropertyChanged(nameof (GridDetails));
@@ -872,7 +872,7 @@ namespace DalvaNex.Client.Models
             get => this._gridBinaryDetails;
             set
             {
-                if (object.Equals((object) this._gridBinaryDetails, (object) value))
+                if (object.Equals(this._gridBinaryDetails, value))
                     return;
                 this._gridBinaryDetails = value;
                 this.OnPropertyChanged(nameof (GridBinaryDetails));
@@ -884,7 +884,7 @@ namespace DalvaNex.Client.Models
             get => this._gridBinaryData;
             set
             {
-                if (object.Equals((object) this._gridBinaryData, (object) value))
+                if (object.Equals(this._gridBinaryData, value))
                     return;
                 this._gridBinaryData = value;
                 this.OnPropertyChanged(nameof (GridBinaryData));
@@ -896,7 +896,7 @@ namespace DalvaNex.Client.Models
             get => this._treeExternalIds;
             set
             {
-                if (object.Equals((object) this._treeExternalIds, (object) value))
+                if (object.Equals(this._treeExternalIds, value))
                     return;
                 this._treeExternalIds = value;
                 this.OnPropertyChanged(nameof (TreeExternalIds));
@@ -916,7 +916,7 @@ namespace DalvaNex.Client.Models
                 GridDetails = this.GridDetails
             };
             // JobDetails notifies only if the new JSON text differs from the current one.
-            this.JobDetails = JsonConvert.SerializeObject((object) jobDataView);
+            this.JobDetails = JsonConvert.SerializeObject(jobDataView);
         }
 
         /// <summary>
@@ -952,7 +952,7 @@ namespace DalvaNex.Client.Models
         {
             if (this.Assets == null)
                 this.Assets = new List<JobAssetView>();
-            this.AssetDetails = JsonConvert.SerializeObject((object) this.Assets);
+            this.AssetDetails = JsonConvert.SerializeObject(this.Assets);
         }
 
         public void DeserializeAssetData()

@@ -190,7 +190,6 @@ namespace DalvaNex.Client.PageModels
             App.ExternalUri = null;
 
             string host = uri.Host;
-            string query = uri.Query;
             NameValueCollection qscoll = System.Web.HttpUtility.ParseQueryString(uri.Query);
 
             if (host.SameAs("add"))

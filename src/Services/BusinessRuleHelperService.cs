@@ -2618,7 +2618,6 @@ namespace DalvaNex.Client.Services
 		/// </summary>
 		private async Task SavePrisaRaPageData(PageRulePanel pageRulePanel, BusinessRuleView rule)
         {
-            var pageType = pageRulePanel.PageType;
             var assetId = pageRulePanel.AssetId;
             var assetClassGroupId = pageRulePanel.AssetClassGroupId;
             var assetClassId = pageRulePanel.AssetClassId;
@@ -2640,7 +2639,6 @@ namespace DalvaNex.Client.Services
             if (pageRulePanel != null && (!string.IsNullOrEmpty(assetId) && assetClassId != 0))
             {
                 var currentPageWizardPageControl = FieldHelper.WizardPages.CurrentPage;
-                var currentPage = currentPageWizardPageControl.Page;
                 var attributeControls =
                     currentPageWizardPageControl.GetControls(FieldSourceType.AssetAttribute);
                 var extraControls = currentPageWizardPageControl.GetControls(FieldSourceType.AssetExtraField);

@@ -16,7 +16,6 @@ namespace DalvaNex.Client.Services
     {
         public static string GetObjectPropertyAsString(object obj, PropertyInfo propertyInfo, bool datesAreStoredAsUTCWhenActuallyLocal = false)
         {
-            var type = obj.GetType();
             var value = GetObjectProperty(obj, propertyInfo);
             if (value == null)
             {
@@ -35,7 +34,6 @@ namespace DalvaNex.Client.Services
 
         public static string GetObjectPropertyAsString(object obj, string property, bool datesAreStoredAsUTCWhenActuallyLocal = false)
         {
-            var type = obj.GetType();
             var value = GetObjectProperty(obj, property);
             if (value == null)
             {
