@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -95,6 +96,21 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void AssetAddedOnTheMapIsUploadedOnSyncOnACommaDecimalDevice()
+        {
+            var (current, byDefault) = (CultureInfo.CurrentCulture, CultureInfo.DefaultThreadCurrentCulture);
+            try
+            {
+                CultureInfo.CurrentCulture = CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+                AssetAddedOnTheMapIsUploadedOnSync();
+            }
+            finally
+            {
+                (CultureInfo.CurrentCulture, CultureInfo.DefaultThreadCurrentCulture) = (current, byDefault);
+            }
+        }
+
+        [Fact]
         public void InspectionPanelIdentifiesTheInspectedAssetAndItsHierarchy()
         {
             using var app = new AppSession();
@@ -158,6 +174,16 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[row] P-001 Pole | AssetId : P-001", found);
             Assert.Contains("[row] P-003 Pole", found);
             app.Do("tap Close", "tap Location");
+            Assert.Contains("[map] -38.26,146.56", app.Do("location -38.26,146.56"));
+        }
+
+        [Fact]
+        public void WithFakeLocationOnButNoFakeRouteOrPointTheMapFollowsTheDevice()
+        {
+            using var app = new AppSession();
+            app.Store.Find("Settings", 22).O["SettingValue"] = "true";
+            app.SignInToJobList();
+            app.Do("tap J1001", "type \"No number entered\" 3", "tap Next", "tap Next", "tap Next", "tap P-001", "tap Location");
             Assert.Contains("[map] -38.26,146.56", app.Do("location -38.26,146.56"));
         }
 
