@@ -36,7 +36,7 @@ namespace DalvaNex.Server
             {
                 lock (s)
                 {
-                    return J(s.PrisaRaVersion > Q(c, "staticDataVersionNumber", 0) ? Arr(new[] { Obj(("VersionNumberTypeId", 1), ("CurrentNumber", s.PrisaRaVersion),
+                    return Json(s.PrisaRaVersion > QueryValue(c, "staticDataVersionNumber", 0) ? Arr(new[] { Obj(("VersionNumberTypeId", 1), ("CurrentNumber", s.PrisaRaVersion),
                         ("AutoSync", true), ("IsPrisaRa", true), ("LastUpdated", Stamp(s.Now()))) }) : new JsonArray());
                 }
             });
@@ -46,7 +46,7 @@ namespace DalvaNex.Server
                 ("/AssetClasses/GroupReferences", "AssetClassGroupReferences"), ("/AssetClasses/Components", "AssetClassComponents"),
                 ("/AssetClasses/UtilityPointDepths", "AssetClassUtilityPointDepths"), ("/ContractActivities", "ContractActivities") })
             {
-                g.MapGet(route, () => { lock (s) return J(Arr(s.Since(set, DateTime.MinValue))); });
+                g.MapGet(route, () => { lock (s) return Json(Arr(s.Since(set, DateTime.MinValue))); });
             }
             foreach (var (route, set, key) in new[] { ("/DefectInspection/History", "DefectInspectionHistory", "DefectInspectionHistory"),
                 ("/ConditionInspection/History", "ConditionInspectionHistory", "ConditionInspectionHistory"),
@@ -59,13 +59,13 @@ namespace DalvaNex.Server
                     lock (s)
                     {
                         var to = Stamp(s.Now());
-                        var page = s.Since(set, From(Q(c, "from"))).Skip(Q(c, "skip", 0)).Take(Q(c, "take", int.MaxValue));
-                        return J(Obj((key, Arr(page)), ("To", to)));
+                        var page = s.Since(set, From(QueryValue(c, "from"))).Skip(QueryValue(c, "skip", 0)).Take(QueryValue(c, "take", int.MaxValue));
+                        return Json(Obj((key, Arr(page)), ("To", to)));
                     }
                 });
             }
-            g.MapGet("/DefectInspection/HistoryMedia", (HttpContext c) => Media(s, Q(c, "worksRequestNumber")));
-            g.MapGet("/ConditionInspection/HistoryMedia", (HttpContext c) => Media(s, Q(c, "inspectionDataId")));
+            g.MapGet("/DefectInspection/HistoryMedia", (HttpContext c) => Media(s, QueryValue(c, "worksRequestNumber")));
+            g.MapGet("/ConditionInspection/HistoryMedia", (HttpContext c) => Media(s, QueryValue(c, "inspectionDataId")));
             g.MapPost("/AssetAttributes", async Task<IResult> (HttpContext c) => Accept(s, "AssetAttributeData", (await Body(c)).AsArray(), "AssetClassId", "AssetId"));
             g.MapPost("/AssetAttributes/ExtraFields", async Task<IResult> (HttpContext c) => Accept(s, "AssetExtraFieldData", (await Body(c)).AsArray(), "AssetClassId", "AssetId", "ComponentId"));
             g.MapPost("/Asset/Detail", async (HttpContext c) =>
@@ -104,12 +104,12 @@ namespace DalvaNex.Server
             });
             g.MapGet("/Gis/GisExports", (HttpContext c) =>
             {
-                var from = From(Q(c, "from"));
+                var from = From(QueryValue(c, "from"));
                 lock (s)
                 {
                     var list = from == DateTime.MinValue ? new[] { Full(s) }.Concat(s.Exports.Where(e => e.Type > 2))
                         : s.Exports.Where(e => e.Type == 2 && e.Time > from);
-                    return J(Obj(("Timestamp", Stamp(s.Now())), ("GisExportInfoList", Arr(list.Select(e => Obj(("GisExportId", e.Id), ("ExportTypeId", e.Type)))))));
+                    return Json(Obj(("Timestamp", Stamp(s.Now())), ("GisExportInfoList", Arr(list.Select(e => Obj(("GisExportId", e.Id), ("ExportTypeId", e.Type)))))));
                 }
             });
             g.MapGet("/Gis/GisExport/{id:int}", (HttpContext c, int id) =>
@@ -128,15 +128,15 @@ namespace DalvaNex.Server
             });
             app.MapGet("/convert-to-3wa", (HttpContext c) =>
             {
-                var ll = Q(c, "coordinates").Split(',');
-                if (Q(c, "key") == "" || ll.Length != 2 || !double.TryParse(ll[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var lat)
+                var ll = QueryValue(c, "coordinates").Split(',');
+                if (QueryValue(c, "key") == "" || ll.Length != 2 || !double.TryParse(ll[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var lat)
                     || !double.TryParse(ll[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var lon) || Math.Abs(lat) > 90 || Math.Abs(lon) > 180)
                 {
                     return Results.BadRequest();
                 }
                 var words = Words(lat, lon);
                 var (clat, clon) = Coordinates(words).Value;
-                return J(Obj(("words", words), ("coordinates", Obj(("lat", clat), ("lng", clon))), ("language", "en")));
+                return Json(Obj(("words", words), ("coordinates", Obj(("lat", clat), ("lng", clon))), ("language", "en")));
             });
         }
 
@@ -144,7 +144,7 @@ namespace DalvaNex.Server
         {
             lock (s)
             {
-                return J(Arr(s.Since("HistoryMedia", DateTime.MinValue).Where(m => (string)m["LinkedId"] == linkedId)));
+                return Json(Arr(s.Since("HistoryMedia", DateTime.MinValue).Where(m => (string)m["LinkedId"] == linkedId)));
             }
         }
 
@@ -160,7 +160,7 @@ namespace DalvaNex.Server
                     s.Upsert(set, row, keys);
                     accepted.Add(row.DeepClone());
                 }
-                return J(accepted);
+                return Json(accepted);
             }
         }
 

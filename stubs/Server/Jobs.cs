@@ -64,10 +64,10 @@ namespace DalvaNex.Server
         {
             g.MapGet("/jobs/synclist", (HttpContext c) =>
             {
-                var from = From(Q(c, "lastSyncTime"));
+                var from = From(QueryValue(c, "lastSyncTime"));
                 lock (s)
                 {
-                    var crews = s.CrewsOf(U(c));
+                    var crews = s.CrewsOf(UserOf(c));
                     var down = new JsonArray();
                     var remove = new JsonArray();
                     foreach (var r in s.Set("Jobs").Where(r => r.Changed > from))
@@ -78,15 +78,15 @@ namespace DalvaNex.Server
                             (mine ? down : remove).Add(Int(r.O["JobMasterId"]));
                         }
                     }
-                    return J(Obj(("Timestamp", Stamp(s.Now())), ("DownloadJobs", down), ("RemoveJobs", remove)));
+                    return Json(Obj(("Timestamp", Stamp(s.Now())), ("DownloadJobs", down), ("RemoveJobs", remove)));
                 }
             });
             g.MapGet("/jobs/jobdata", (HttpContext c) =>
             {
-                var ids = Ids(Q(c, "jobMasterIds"));
+                var ids = Ids(QueryValue(c, "jobMasterIds"));
                 lock (s)
                 {
-                    return J(Stamped("Jobs", Arr(ids.Select(id => s.Find("Jobs", id)).Where(r => r != null).Select(r => JobOut(s, r))), s));
+                    return Json(Stamped("Jobs", Arr(ids.Select(id => s.Find("Jobs", id)).Where(r => r != null).Select(r => JobOut(s, r))), s));
                 }
             });
             g.MapPost("/jobs/jobdata", async (HttpContext c) =>
@@ -94,7 +94,7 @@ namespace DalvaNex.Server
                 var jobs = (await Body(c)).AsArray();
                 lock (s)
                 {
-                    return J(Stamped("Jobs", Arr(jobs.Select(j => SaveJob(s, Own(j))).ToList()), s));
+                    return Json(Stamped("Jobs", Arr(jobs.Select(j => SaveJob(s, Own(j))).ToList()), s));
                 }
             });
             g.MapPost("/jobs/changestatus", async (HttpContext c) =>
@@ -139,31 +139,31 @@ namespace DalvaNex.Server
             g.MapGet("/jobs/gridbinarydata/{id:int}", (int id) => GetBinary(s, id));
             g.MapGet("/crews/routes", (HttpContext c) =>
             {
-                var crews = Ids(Q(c, "crewIds"));
+                var crews = Ids(QueryValue(c, "crewIds"));
                 lock (s)
                 {
-                    return J(Stamped("Routes", Arr(s.Since("Routes", DateTime.MinValue).Where(r => crews.Contains(Int(r["CrewId"])))), s));
+                    return Json(Stamped("Routes", Arr(s.Since("Routes", DateTime.MinValue).Where(r => crews.Contains(Int(r["CrewId"])))), s));
                 }
             });
-            g.MapPost("/crews/{crewId:int}/routeplans", async (HttpContext c, int crewId) => RequestPlan(s, U(c), crewId, await Body(c)));
+            g.MapPost("/crews/{crewId:int}/routeplans", async (HttpContext c, int crewId) => RequestPlan(s, UserOf(c), crewId, await Body(c)));
             g.MapGet("/crews/{crewId:int}/routeplans/{planId:int}", (int crewId, int planId) =>
             {
                 lock (s)
                 {
                     var plan = s.Set("RoutePlans").Select(r => r.O).FirstOrDefault(p => Int(p["RoutePlanId"]) == planId && Int(p["CrewId"]) == crewId);
-                    return plan == null ? Results.NotFound() : J(Obj(("RoutePlanId", planId), ("RoutePlanState", plan["RoutePlanState"].DeepClone())));
+                    return plan == null ? Results.NotFound() : Json(Obj(("RoutePlanId", planId), ("RoutePlanState", plan["RoutePlanState"].DeepClone())));
                 }
             });
             g.MapGet("/messages", (HttpContext c) =>
             {
-                var crews = Ids(Q(c, "crewIds"));
-                var from = From(Q(c, "from"));
+                var crews = Ids(QueryValue(c, "crewIds"));
+                var from = From(QueryValue(c, "from"));
                 lock (s)
                 {
-                    var user = Int(U(c)["UserId"]);
+                    var user = Int(UserOf(c)["UserId"]);
                     var list = s.Since("Messages", from).Where(m => m["CrewIds"] is not JsonArray a || a.Count == 0 || a.Select(Int).Intersect(crews).Any()).ToList();
                     list.ForEach(m => m["MessageReceiptStatusId"] = s.Receipts.TryGetValue((user, Int(m["MessageId"])), out var st) ? st : 0);
-                    return J(Stamped("Messages", Arr(list), s));
+                    return Json(Stamped("Messages", Arr(list), s));
                 }
             });
             g.MapPost("/messages/{id:int}/receipts", async (HttpContext c, int id) =>
@@ -175,7 +175,7 @@ namespace DalvaNex.Server
                     {
                         return Results.NotFound();
                     }
-                    var key = (Int(U(c)["UserId"]), id);
+                    var key = (Int(UserOf(c)["UserId"]), id);
                     s.Receipts[key] = Math.Max(status, s.Receipts.GetValueOrDefault(key));
                     return Results.StatusCode(202);
                 }
@@ -185,7 +185,7 @@ namespace DalvaNex.Server
                 var body = await Body(c);
                 lock (s)
                 {
-                    s.Set("UserLocations").Add(new Row { O = Obj(("UserId", Int(U(c)["UserId"])), ("Latitude", (double?)body["Latitude"]), ("Longitude", (double?)body["Longitude"])), Changed = s.Now() });
+                    s.Set("UserLocations").Add(new Row { O = Obj(("UserId", Int(UserOf(c)["UserId"])), ("Latitude", (double?)body["Latitude"]), ("Longitude", (double?)body["Longitude"])), Changed = s.Now() });
                     return Results.Ok();
                 }
             });
@@ -194,7 +194,7 @@ namespace DalvaNex.Server
                 var device = (string)(await Body(c))["DeviceId"];
                 lock (s)
                 {
-                    s.Installations[device ?? ""] = Int(U(c)["UserId"]);
+                    s.Installations[device ?? ""] = Int(UserOf(c)["UserId"]);
                     return Results.Ok();
                 }
             });
@@ -290,7 +290,7 @@ namespace DalvaNex.Server
                 s.Binaries.Add(bin);
                 s.Change("Jobs", job.O);
                 var mine = s.Binaries.Where(b => b.JobMasterId == jobMasterId && (b.GridColumnId != null) == grid);
-                return J(Arr(mine.Select(grid ? GridBin : (Func<Binary, JsonNode>)FieldBin)));
+                return Json(Arr(mine.Select(grid ? GridBin : (Func<Binary, JsonNode>)FieldBin)));
             }
         }
 
@@ -336,7 +336,7 @@ namespace DalvaNex.Server
                         plan["RoutePlanState"] = ok ? Obj(("RoutePlanStateId", 6), ("Description", "Finished")) : Obj(("RoutePlanStateId", 7), ("Description", "Rejected: unknown crew or job, or a job without a location"));
                     }
                 });
-                return J(Obj(("RoutePlanId", id), ("RoutePlanState", plan["RoutePlanState"].DeepClone())));
+                return Json(Obj(("RoutePlanId", id), ("RoutePlanState", plan["RoutePlanState"].DeepClone())));
             }
         }
 

@@ -95,13 +95,13 @@ namespace DalvaNex.Server
             Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         };
 
-        static IResult J(JsonNode n) => Results.Text(n?.ToJsonString(Relaxed) ?? "null", "application/json");
+        static IResult Json(JsonNode n) => Results.Text(n?.ToJsonString(Relaxed) ?? "null", "application/json");
 
-        static string Q(HttpContext c, string key) => c.Request.Query[key].ToString();
+        static string QueryValue(HttpContext c, string key) => c.Request.Query[key].ToString();
 
-        static int Q(HttpContext c, string key, int def) => int.TryParse(Q(c, key), out var v) ? v : def;
+        static int QueryValue(HttpContext c, string key, int def) => int.TryParse(QueryValue(c, key), out var v) ? v : def;
 
-        static JsonObject U(HttpContext c) => (JsonObject)c.Items["user"];
+        static JsonObject UserOf(HttpContext c) => (JsonObject)c.Items["user"];
 
         static async Task<JsonNode> Body(HttpContext c) => await JsonNode.ParseAsync(c.Request.Body, Ci);
 
@@ -110,28 +110,28 @@ namespace DalvaNex.Server
         /// <summary>Sign-in, versions, provisioning, the user and permissions.</summary>
         static void MapAuth(WebApplication app, RouteGroupBuilder authed, Store s)
         {
-            app.MapGet("/ping", () => J(true));
+            app.MapGet("/ping", () => Json(true));
             app.MapGet("/info", (HttpContext c) =>
             {
                 lock (s)
                 {
                     var key = (c.Items["svc"] as string) == "auth" ? "AuthApiVersions" : "ClientApiVersions";
-                    return J(Obj(("ApiVersions", s.Config[key].DeepClone())));
+                    return Json(Obj(("ApiVersions", s.Config[key].DeepClone())));
                 }
             });
             app.MapGet("/servicelocation", (HttpContext c) =>
             {
-                var service = Q(c, "serviceName").ToLowerInvariant();
+                var service = QueryValue(c, "serviceName").ToLowerInvariant();
                 lock (s)
                 {
-                    if (s.User(Q(c, "email")) == null || Q(c, "version") != "v1" || (service != "dalvanex.api.client" && service != "dalvanex.api.auth"))
+                    if (s.User(QueryValue(c, "email")) == null || QueryValue(c, "version") != "v1" || (service != "dalvanex.api.client" && service != "dalvanex.api.auth"))
                     {
                         return Results.NotFound();
                     }
                 }
-                return J(Obj(("Url", $"{c.Request.Scheme}://{c.Request.Host}/dalvaNex.api.{service.Substring(13)}/api/v1")));
+                return Json(Obj(("Url", $"{c.Request.Scheme}://{c.Request.Host}/dalvaNex.api.{service.Substring(13)}/api/v1")));
             });
-            app.MapGet("/login/scheme", () => { lock (s) return J(s.Config["AuthenticationScheme"].DeepClone()); });
+            app.MapGet("/login/scheme", () => { lock (s) return Json(s.Config["AuthenticationScheme"].DeepClone()); });
             app.MapPost("/login", async (HttpContext c) =>
             {
                 var body = await Body(c);
@@ -142,7 +142,7 @@ namespace DalvaNex.Server
                     {
                         return Results.Unauthorized();
                     }
-                    return J(s.Issue(user));
+                    return Json(s.Issue(user));
                 }
             });
             app.MapPost("/login/refresh", async (HttpContext c) =>
@@ -156,40 +156,40 @@ namespace DalvaNex.Server
                     {
                         return Results.Unauthorized();
                     }
-                    return J(s.Issue(user));
+                    return Json(s.Issue(user));
                 }
             });
             authed.MapGet("/user", (HttpContext c) =>
             {
                 lock (s)
                 {
-                    var o = (JsonObject)U(c).DeepClone();
+                    var o = (JsonObject)UserOf(c).DeepClone();
                     foreach (var k in new[] { "Password", "CrewIds", "SystemPermissions", "JobTypePermissions", "AssetClassPermissions", "ContractIds", "ServiceTypeIds" })
                     {
                         o.Remove(k);
                     }
-                    var crews = s.CrewsOf(U(c));
+                    var crews = s.CrewsOf(UserOf(c));
                     o["Crews"] = Arr(crews.Select(id => s.Find("Crews", id)?.O).Where(x => x != null).Select(crew => Obj(("CrewId", Int(crew["CrewId"])),
                         ("CrewName", (string)crew["CrewName"]), ("IsPrimary", Int(crew["CrewId"]) == crews[0]), ("StatusTypeId", Int(crew["StatusTypeId"])))));
-                    return J(o);
+                    return Json(o);
                 }
             });
             authed.MapGet("/permissions/crewusers", (HttpContext c) =>
             {
-                var crews = Ids(Q(c, "crewIds"));
+                var crews = Ids(QueryValue(c, "crewIds"));
                 lock (s)
                 {
-                    return J(Arr(s.Set("Users").Select(r => r.O).Where(u => s.CrewsOf(u).Intersect(crews).Any()).Select(u => Obj(("UserId", Int(u["UserId"])),
+                    return Json(Arr(s.Set("Users").Select(r => r.O).Where(u => s.CrewsOf(u).Intersect(crews).Any()).Select(u => Obj(("UserId", Int(u["UserId"])),
                         ("SystemPermissions", u["SystemPermissions"].DeepClone()), ("JobTypePermissions", u["JobTypePermissions"].DeepClone())))));
                 }
             });
-            authed.MapGet("/permissions/assetclasses", (HttpContext c) => { lock (s) return J(U(c)["AssetClassPermissions"].DeepClone()); });
+            authed.MapGet("/permissions/assetclasses", (HttpContext c) => { lock (s) return Json(UserOf(c)["AssetClassPermissions"].DeepClone()); });
             authed.MapGet("/permissions/prisara", (HttpContext c) =>
             {
                 lock (s)
                 {
-                    var u = U(c);
-                    return J(Obj(("AssetClassPermissions", u["AssetClassPermissions"].DeepClone()),
+                    var u = UserOf(c);
+                    return Json(Obj(("AssetClassPermissions", u["AssetClassPermissions"].DeepClone()),
                         ("ContractTypePermissions", Arr(u["ContractIds"].AsArray().Select(id => Obj(("ContractId", Int(id)))))),
                         ("ServiceTypePermissions", Arr(u["ServiceTypeIds"].AsArray().Select(id => Obj(("ServiceTypeId", Int(id))))))));
                 }
@@ -199,27 +199,27 @@ namespace DalvaNex.Server
         /// <summary>Static data answered from the server's own change times.</summary>
         static void MapStatic(RouteGroupBuilder g, Store s)
         {
-            g.MapGet("/versions", (HttpContext c) => { lock (s) return J(s.Versions(Q(c, "staticDataVersionNumber", 0))); });
+            g.MapGet("/versions", (HttpContext c) => { lock (s) return Json(s.Versions(QueryValue(c, "staticDataVersionNumber", 0))); });
             foreach (var (route, set, key) in new[] { ("/settings", "Settings", "Settings"), ("/jobtypes", "JobTypes", "JobTypes"), ("/crews", "Crews", "Crews"),
                 ("/joblistconfig", "JobListConfigs", "JobListConfigs"), ("/lookuptypes", "LookupTypes", "LookupTypes"),
                 ("/jobstatustypetrees", "JobStatusTypeTrees", "JobStatusTypeTrees"), ("/jobprioritytypes", "JobPriorityTypes", "JobPriorityTypes") })
             {
-                g.MapGet(route, (HttpContext c) => { lock (s) return J(Stamped(key, Arr(s.Since(set, From(Q(c, "from")))), s)); });
+                g.MapGet(route, (HttpContext c) => { lock (s) return Json(Stamped(key, Arr(s.Since(set, From(QueryValue(c, "from")))), s)); });
                 if (set == "JobTypes")
                 {
-                    g.MapGet(route + "/gone", (HttpContext c) => { lock (s) return J(Stamped("JobTypeIds", Arr(s.GoneSince(set, From(Q(c, "from"))).Select(i => (JsonNode)i)), s)); });
+                    g.MapGet(route + "/gone", (HttpContext c) => { lock (s) return Json(Stamped("JobTypeIds", Arr(s.GoneSince(set, From(QueryValue(c, "from"))).Select(i => (JsonNode)i)), s)); });
                 }
                 else if (set != "Settings")
                 {
-                    g.MapGet(route + "/gone", (HttpContext c) => { lock (s) return J(Arr(s.GoneSince(set, From(Q(c, "from"))).Select(i => (JsonNode)i))); });
+                    g.MapGet(route + "/gone", (HttpContext c) => { lock (s) return Json(Arr(s.GoneSince(set, From(QueryValue(c, "from"))).Select(i => (JsonNode)i))); });
                 }
             }
             g.MapGet("/jobtypes/pagecollections", (HttpContext c) =>
             {
-                var ids = Ids(Q(c, "pageCollectionSnapshotIds"));
+                var ids = Ids(QueryValue(c, "pageCollectionSnapshotIds"));
                 lock (s)
                 {
-                    return J(Arr(s.Since("PageCollections", DateTime.MinValue).Where(p => ids.Contains(Int(p["PageCollectionSnapshotId"])))));
+                    return Json(Arr(s.Since("PageCollections", DateTime.MinValue).Where(p => ids.Contains(Int(p["PageCollectionSnapshotId"])))));
                 }
             });
             g.MapGet("/lookuptypes/{id:int}/lookups", (HttpContext c, int id) => Lookups(c, s, new List<int> { id }, false));
@@ -228,44 +228,44 @@ namespace DalvaNex.Server
             g.MapPost("/lookuptypes/lookups/gone", async Task<IResult> (HttpContext c) => Lookups(c, s, (await Body(c))["LookupTypeIds"].AsArray().Select(Int).ToList(), true));
             g.MapGet("/treenodes/sync", (HttpContext c) =>
             {
-                var from = From(Q(c, "from"));
-                var onlyActive = Q(c, "onlyActive").Equals("true", StringComparison.OrdinalIgnoreCase);
+                var from = From(QueryValue(c, "from"));
+                var onlyActive = QueryValue(c, "onlyActive").Equals("true", StringComparison.OrdinalIgnoreCase);
                 lock (s)
                 {
                     var nodes = s.Set("TreeNodes").Where(r => r.Changed > from && !(onlyActive && r.Gone)).OrderBy(r => Int(r.O["TreeNodeId"]))
-                        .Skip(Q(c, "skip", 0)).Take(Q(c, "take", int.MaxValue)).Select(r => { var o = (JsonObject)r.O.DeepClone(); o["Removed"] = r.Gone; return o; });
-                    return J(Stamped("TreeNodes", Arr(nodes), s));
+                        .Skip(QueryValue(c, "skip", 0)).Take(QueryValue(c, "take", int.MaxValue)).Select(r => { var o = (JsonObject)r.O.DeepClone(); o["Removed"] = r.Gone; return o; });
+                    return Json(Stamped("TreeNodes", Arr(nodes), s));
                 }
             });
             g.MapGet("/treenodes", (HttpContext c) =>
             {
-                var ids = Ids(Q(c, "treeNodeIds"));
+                var ids = Ids(QueryValue(c, "treeNodeIds"));
                 lock (s)
                 {
-                    return J(Stamped("TreeNodes", Arr(s.Since("TreeNodes", DateTime.MinValue).Where(n => ids.Contains(Int(n["TreeNodeId"])))), s));
+                    return Json(Stamped("TreeNodes", Arr(s.Since("TreeNodes", DateTime.MinValue).Where(n => ids.Contains(Int(n["TreeNodeId"])))), s));
                 }
             });
-            g.MapGet("/treenodes/changed", (HttpContext c) => { lock (s) return J(Stamped("TreeNodeIds", Arr(TreeNodeIds(c, s, false)), s)); });
-            g.MapGet("/treenodes/gone", (HttpContext c) => { lock (s) return J(Arr(TreeNodeIds(c, s, true))); });
+            g.MapGet("/treenodes/changed", (HttpContext c) => { lock (s) return Json(Stamped("TreeNodeIds", Arr(TreeNodeIds(c, s, false)), s)); });
+            g.MapGet("/treenodes/gone", (HttpContext c) => { lock (s) return Json(Arr(TreeNodeIds(c, s, true))); });
         }
 
         /// <summary>Lookups of the given types changed (or, gone: ids removed) since from, paged.</summary>
         static IResult Lookups(HttpContext c, Store s, List<int> types, bool gone)
         {
-            var from = From(Q(c, "from"));
+            var from = From(QueryValue(c, "from"));
             lock (s)
             {
                 var rows = s.Set("Lookups").Where(r => r.Gone == gone && r.Changed > from && types.Contains(Int(r.O["LookupTypeId"]))).OrderBy(r => Int(r.O["LookupId"]))
-                    .Skip(Q(c, "skip", 0)).Take(Q(c, "take", int.MaxValue)).ToList();
-                return J(gone ? Arr(rows.Select(r => r.O["LookupId"].DeepClone())) : Stamped("Lookups", Arr(rows.Select(r => r.O.DeepClone())), s));
+                    .Skip(QueryValue(c, "skip", 0)).Take(QueryValue(c, "take", int.MaxValue)).ToList();
+                return Json(gone ? Arr(rows.Select(r => r.O["LookupId"].DeepClone())) : Stamped("Lookups", Arr(rows.Select(r => r.O.DeepClone())), s));
             }
         }
 
         /// <summary>Ids of the tree nodes with these external ids changed (or gone) since from.</summary>
         static List<JsonNode> TreeNodeIds(HttpContext c, Store s, bool gone)
         {
-            var ext = Q(c, "externalIds").Split(',');
-            var from = From(Q(c, "from"));
+            var ext = QueryValue(c, "externalIds").Split(',');
+            var from = From(QueryValue(c, "from"));
             return s.Set("TreeNodes").Where(r => r.Gone == gone && r.Changed > from && ext.Contains((string)r.O["ExternalId"])).Select(r => r.O["TreeNodeId"].DeepClone()).ToList();
         }
     }
