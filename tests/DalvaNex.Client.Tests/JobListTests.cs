@@ -51,6 +51,22 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void ListConfigWithNoFieldListStillShowsTheRows()
+        {
+            using var app = new AppSession();
+            lock (app.Store)
+            {
+                app.Store.Find("JobListConfigs", 1).O["JobListConfigFields"] = null;
+            }
+            Assert.Contains("Storm warning", app.SignIn());
+            string list = app.Do("tap Storm", "tap Close", "tap Close");
+            Assert.DoesNotContain("! crash", list);
+            Assert.Contains("[row] icon-F012F", list);
+            // the job count badge, last on the screen: Alex's four top-level jobs
+            Assert.Matches(@"\n\d+\. 4\s*$", list);
+        }
+
+        [Fact]
         public void SyncBringsAJobAddedOnTheServer()
         {
             using var app = new AppSession();
@@ -134,6 +150,23 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("[row] J1002 | Feeder 1 patrol", list);
             Assert.DoesNotContain("J1001", list);
             Assert.DoesNotContain("J2001", list);
+        }
+
+        [Fact]
+        public void FilterOfACrewTheUserLeftReadsAllCrews()
+        {
+            using var app = new AppSession();
+            app.SignInToJobList();
+            app.Do("tap Filter jobs", "tap All crews", "tap South Crew", "tap Close", "tap Apply");
+            // Alex moves from North and South Crew to North and East Crew; the crew change syncs his crews
+            lock (app.Store)
+            {
+                app.Store.Find("Users", 1).O["CrewIds"] = new JsonArray(1, 3);
+                app.Store.Change("Crews", app.Store.Find("Crews", 3).O);
+            }
+            string filter = app.Do(Sync, "tap Filter jobs");
+            Assert.DoesNotContain("! crash", filter);
+            Assert.Contains("[button] All crews", filter);
         }
 
         [Fact]
