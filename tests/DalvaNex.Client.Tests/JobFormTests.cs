@@ -109,6 +109,26 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void ParentWhoseChildrenAreAllInTheStatusPassesTheChildStatusRule()
+        {
+            using var app = new AppSession();
+            lock (app.Store)
+            {
+                // ValidateJobStatusByChildren on the status: every child must be Allocated
+                JsonObject pages = app.Store.Find("PageCollections", 1).O;
+                pages["Pages"][0]["PageFields"][6]["BusinessRules"].AsArray().Add(JsonNode.Parse(
+                    "{\"BusinessRuleTypeId\":60,\"TargetPageFieldIds\":[],\"TriggerEventTypeIds\":[1],\"BusinessRuleCategoryId\":2," +
+                    "\"Parameters\":[{\"TypeId\":49,\"Value\":\"ALLOC\"},{\"TypeId\":50,\"Value\":\"Children not done\"}]}"));
+                app.Store.Change("PageCollections", pages);
+            }
+            app.SignInToJobList();
+            // J1002's one child, J1003, is Allocated
+            string form = app.Do("tap J1002", "tap Allocated", "tap On site");
+            Assert.DoesNotContain("Children not done", form);
+            Assert.Contains("[tap] On site", form);
+        }
+
+        [Fact]
         public void What3WordsRuleFillsTheFieldFromTheLocation()
         {
             using var app = new AppSession();
@@ -265,6 +285,31 @@ namespace DalvaNex.Client.Tests
             Assert.Contains("Selected P-002", app.Do("tap Hierarchy", "tap Distribution pole", "tap Timber 11 m", "tap P-002", "tap Close"));
             app.Do("tap Close", "tap Save and close", "tap icon-F04E6");
             Assert.Contains("AssetKey=P-002", FieldValue(ServerJob(app, 1004), "Map"));
+        }
+
+        [Fact]
+        public void CollapsingASubTypeLeavesTheSiblingWhoseKeyItPrefixes()
+        {
+            using var app = new AppSession();
+            lock (app.Store)
+            {
+                // sub type 11 beside sub type 1 (Timber 11 m), with pole P-004 under it
+                app.Store.Change("Lookups", JsonNode.Parse("{\"LookupId\":20,\"LookupTypeId\":7,\"FilterCode\":\"10|1|1\",\"LookupKey\":\"11\",\"LookupValue\":\"Timber 15 m\",\"SortOrder\":3}").AsObject());
+                JsonObject pole = (JsonObject)app.Store.Set("AssetAttributeData").First(r => (string)r.O["AssetId"] == "P-002").O.DeepClone();
+                pole["AssetId"] = "P-004";
+                pole["AttributesJson"] = ((string)pole["AttributesJson"]).Replace("P-002", "P-004").Replace("\"Asset sub type\",\"value\":1}", "\"Asset sub type\",\"value\":11}");
+                app.Store.Upsert("AssetAttributeData", pole, new[] { "AssetClassId", "AssetId" });
+            }
+            app.SignInToJobList();
+            app.Do("tap J1004", "tap P-003", "tap Layers", "tap Electrical", "tap Land", "tap Pole", "tap Close",
+                "tap Inspect", "tap map -38.2025,146.516", "tap Hierarchy", "tap Distribution pole");
+            // the popup opens with Timber 11 m (id ..._1, a prefix of Timber 15 m's ..._11) folded
+            const string underTimber15 = @"Timber 15 m [^\n]*\n\d+\. \[row\] P-004 ";
+            Assert.Matches(underTimber15, app.Do("tap Timber 15 m"));
+            // open and close Timber 11 m again
+            string tree = app.Do("tap Timber 11 m", "tap Timber 11 m");
+            Assert.DoesNotContain("P-002", tree);
+            Assert.Matches(underTimber15, tree);
         }
     }
 }
