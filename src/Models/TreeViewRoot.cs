@@ -200,8 +200,7 @@ namespace DalvaNex.Client.Models
                     bool loaded;
                     try
                     {
-                        Func<TreeViewItem, Task<bool>> onLoadItem = OnLoadItem;
-                        loaded = onLoadItem != null && await onLoadItem(item);
+                        loaded = OnLoadItem != null && await OnLoadItem(item);
                     }
                     catch (Exception)
                     {

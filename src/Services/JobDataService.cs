@@ -345,8 +345,8 @@ namespace DalvaNex.Client.Services
             JobTypeView jobType = await _staticDataService.GetJobType(jobTypeId);
             if (jobType?.Parameters?.Count > 0)
             {
-                // The IsParent parameter with value "Y" marks the job type as a parent. Any other value,
-                // or a missing parameter, means not a parent.
+                // The IsParent parameter with value "Y" marks the job type as a parent. Any other
+                // value, or a missing parameter, means not a parent.
                 var parameter = jobType.Parameters.Find(param => (param.TypeId == (int)JobTypeParameterTypes.IsParent));
                 if (parameter?.Value == "Y")
                 {

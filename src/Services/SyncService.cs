@@ -1326,8 +1326,9 @@ namespace DalvaNex.Client.Services
 		}
 
 		/// <summary>
-		/// Pages through the lookups of each type. A short page ends that type; a missing page throws. Each
-		/// lookup is stamped with its type id, because the per-type response does not carry it.
+		/// Pages through the lookups of each type. A short page ends that type; a missing page
+		/// throws. Each lookup is stamped with its type id, because the per-type response does not
+		/// carry it.
 		/// </summary>
 		private async Task DownloadLookupsSequentially(List<LookupTypeView> lookupTypes, DateTime? lastUpdated, int take)
 		{
