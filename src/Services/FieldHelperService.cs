@@ -113,8 +113,8 @@ namespace DalvaNex.Client.Services
         }
 
         /// <summary>
-        /// Returns true when the list is null or empty. Otherwise it returns whether the given job
-        /// uses any of the status codes' type ids.
+        /// Returns true when the list is null or empty. Otherwise it returns false when any other
+        /// job uses one of the status codes' type ids.
         /// </summary>
         public async Task<bool> ValidateJobStatus(int jobId, List<string> invalidStatuses)
         {
@@ -122,7 +122,7 @@ namespace DalvaNex.Client.Services
             if (invalidStatuses?.Count > 0)
             {
                 var statusTypeIdsAsStrings = await _staticDataService.GetJobStatusTypeIdsForJobStatusCodes(invalidStatuses);
-                retval = await _jobDataService.GetAreStatusesUsedByAnyJobs(jobId, statusTypeIdsAsStrings);
+                retval = !await _jobDataService.GetAreStatusesUsedByAnyJobs(jobId, statusTypeIdsAsStrings);
             }
 
             return retval;

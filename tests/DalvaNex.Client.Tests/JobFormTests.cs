@@ -109,23 +109,31 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
-        public void ParentWhoseChildrenAreAllInTheStatusPassesTheChildStatusRule()
+        public void StatusRulesCheckTheChildJobsAndTheOtherJobs()
         {
             using var app = new AppSession();
             lock (app.Store)
             {
-                // ValidateJobStatusByChildren on the status: every child must be Allocated
+                // on the status: every child must be Allocated (ValidateJobStatusByChildren), and one
+                // job is on site at a time (ValidateJobStatusByJobs)
                 JsonObject pages = app.Store.Find("PageCollections", 1).O;
-                pages["Pages"][0]["PageFields"][6]["BusinessRules"].AsArray().Add(JsonNode.Parse(
+                var rules = pages["Pages"][0]["PageFields"][6]["BusinessRules"].AsArray();
+                rules.Add(JsonNode.Parse(
                     "{\"BusinessRuleTypeId\":60,\"TargetPageFieldIds\":[],\"TriggerEventTypeIds\":[1],\"BusinessRuleCategoryId\":2," +
                     "\"Parameters\":[{\"TypeId\":49,\"Value\":\"ALLOC\"},{\"TypeId\":50,\"Value\":\"Children not done\"}]}"));
+                rules.Add(JsonNode.Parse(
+                    "{\"BusinessRuleTypeId\":61,\"TargetPageFieldIds\":[],\"TriggerEventTypeIds\":[1],\"BusinessRuleCategoryId\":2," +
+                    "\"Parameters\":[{\"TypeId\":51,\"Value\":\"ONSITE\"},{\"TypeId\":52,\"Value\":\"Another job is on site\"}]}"));
                 app.Store.Change("PageCollections", pages);
             }
             app.SignInToJobList();
-            // J1002's one child, J1003, is Allocated
+            // J1002's one child, J1003, is Allocated, and no other job is on site
             string form = app.Do("tap J1002", "tap Allocated", "tap On site");
             Assert.DoesNotContain("Children not done", form);
+            Assert.DoesNotContain("Another job is on site", form);
             Assert.Contains("[tap] On site", form);
+            // with J1002 on site, J1001 may not go
+            Assert.Contains("Another job is on site", app.Do($"type {Poles} 5", "tap Save and close", "tap J1001", "tap Allocated", "tap On site"));
         }
 
         [Fact]
