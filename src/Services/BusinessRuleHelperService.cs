@@ -1666,8 +1666,7 @@ namespace DalvaNex.Client.Services
         }
 
         /// <summary>
-        /// Falls back to a search distance of 10 only when no distance is given. A non-numeric
-        /// value reads as 0.
+        /// Falls back to a search distance of 10 when no number is given.
         /// </summary>
         private async Task FireSelectAssetNearestDefectOnMap(BusinessRuleView rule, int sourcePageFieldId)
         {
@@ -1677,9 +1676,9 @@ namespace DalvaNex.Client.Services
             if (FieldHelper.GetControlByPageFieldId(sourcePageFieldId) is IMapControl sourceControlField)
             {
                 var distance = 10.0;
-                if (distanceParam.NotEmpty())
+                if (double.TryParse(distanceParam, NumberStyles.Float, CultureInfo.InvariantCulture, out var givenDistance) || double.TryParse(distanceParam, out givenDistance))
                 {
-                    distance = distanceParam.ToDouble();
+                    distance = givenDistance;
                 }
                 await sourceControlField.GetAssetNearestDefectAsync(layerNameParam, distance);
             }

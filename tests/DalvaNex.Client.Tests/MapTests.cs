@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Linq;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace DalvaNex.Client.Tests
@@ -214,6 +215,22 @@ namespace DalvaNex.Client.Tests
             var form = app.Do("tap Close");
             Assert.Contains("[tap] P-003", form);
             Assert.Contains("[tap] Concrete", form);
+        }
+
+        [Fact]
+        public void DefectRuleWhoseDistanceIsNoNumberSearchesTenMetres()
+        {
+            using var app = new AppSession();
+            lock (app.Store)
+            {
+                JsonObject pages = app.Store.Find("PageCollections", 1).O;
+                pages["Pages"][3]["PageFields"][0]["BusinessRules"][1]["Parameters"][1]["Value"] = "near";
+                app.Store.Change("PageCollections", pages);
+            }
+            app.SignInToJobList();
+            // P-003 is 7 m from the defect
+            app.Do("tap J1001", "type \"No number entered\" 3", "tap Next", "tap Next", "tap Next", "tap P-001", "tap Add defect", "tap map -38.20255,146.51605");
+            Assert.Contains("[tap] P-003", app.Do("tap Close"));
         }
 
         [Fact]
