@@ -445,7 +445,7 @@ namespace DalvaNex.Client.Services
             await AttachDatabase(GisDatabaseType.Gis, path, deltaAlias);
 
             await MergeTableFromDeltaPackage("map_group", new List<string>{ "Map_Group_ID" }, deltaAlias);
-            await MergeTableFromDeltaPackage("asset_class_web_map_zoom_level", new List<string>{ "id" }, deltaAlias);
+            await MergeTableFromDeltaPackage("asset_class_web_map_zoom_level", new List<string>{ "asset_class_id" }, deltaAlias);
             await MergeTableFromDeltaPackage("LUT_Asset_Class", new List<string>{ "Asset_Class_ID" }, deltaAlias);
 
             // For the geometry index tables, a row is identified by the pair of asset class and
