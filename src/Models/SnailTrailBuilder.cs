@@ -55,8 +55,8 @@ namespace DalvaNex.Client.Models
         }
 
         /// <summary>
-        /// Returns null with no points; with one point it first replaces that point by the corners
-        /// of its buffer, which changes the stored points.
+        /// Returns null with no points; with one point the line runs between the corners of its
+        /// buffer, and the stored point is kept.
         /// </summary>
         public Polyline SnailTrail 
         { 
@@ -109,11 +109,8 @@ namespace DalvaNex.Client.Models
                 Envelope mapPointExtent = Esri.ArcGISRuntime.Geometry.GeometryEngine.Buffer(_points[0], 1)?.Extent;
                 if(mapPointExtent != null)
                 {
-                    _points.Clear();
                     MapPoint bottomLeftCorner = new MapPoint(mapPointExtent.XMin, mapPointExtent.YMin, mapPointExtent.SpatialReference);
                     MapPoint upperRightCorner = new MapPoint(mapPointExtent.XMax, mapPointExtent.YMax, mapPointExtent.SpatialReference);
-                    _points.Add(bottomLeftCorner);
-                    _points.Add(upperRightCorner);
                     _snailTrail = new Polyline(new List<MapPoint>() { bottomLeftCorner, upperRightCorner });
                 }
 
