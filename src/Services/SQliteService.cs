@@ -666,9 +666,9 @@ namespace DalvaNex.Client.Services
 
             try
             {
-                // Only files ending in .db3 are removed; the store opened by OpenConnection has a
-                // different extension.
-                string[] files = Directory.GetFiles(Path.Combine(FileSystem.AppDataDirectory), "*.db3");
+                // The store opened by OpenConnection (unity.sq3) is removed with its write-ahead
+                // log files.
+                string[] files = Directory.GetFiles(Path.Combine(FileSystem.AppDataDirectory), "*.sq3*");
                 foreach (string i in files)
                 {
                     File.Delete(i);
