@@ -36,7 +36,7 @@ namespace DalvaNex.Client.Interfaces
         /// Returns the raw response, so the caller must check the status code itself.
         /// </summary>
         [Post("/api/jobs/addhistory")]
-        Task<HttpResponseMessage> ChangeStatus([Body(BodySerializationMethod.UrlEncoded)] JobStatusHistoryViewWrapper wrapper);
+        Task<HttpResponseMessage> ChangeStatus([Body] JobStatusHistoryViewWrapper wrapper);
 
         /// <summary>
         /// Returns the raw response so the binary content can be read as a stream or bytes instead
