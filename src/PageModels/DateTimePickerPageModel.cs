@@ -308,9 +308,10 @@ namespace DalvaNex.Client.PageModels
             // becomes 10:55, and 10:58 with a 15 minute step becomes 11:00.
             var dtModified = dt.AddMinutes(roundingMinutes);
 
+            // The year comes first, so the month's day list is built for the right year (29 Feb).
+            YearListPosition = dtModified.Year - (DateTime.Now.Year - YearRange);
             DayListPosition = dtModified.Day - 1;
             MonthListPosition = dtModified.Month - 1;
-            YearListPosition = dtModified.Year - (DateTime.Now.Year - YearRange);
 
 
             var hour = dtModified.Hour;
@@ -417,6 +418,7 @@ namespace DalvaNex.Client.PageModels
         private void YearChanged(string year)
         {
             _year = year;
+            SelectionChanged();
         }
 
         private void HourChanged(string hour)
@@ -443,8 +445,8 @@ namespace DalvaNex.Client.PageModels
 
         private void SelectionChanged()
         {
-            // Only a month change rebuilds the day list; a year change alone does not, so 29 Feb
-            // is handled only when the month is moved.
+            // A month or year change rebuilds the day list, so 29 Feb moved to a common year
+            // becomes 28 Feb.
             var month = MonthListPosition + 1;
 
             var newDays = DateTime.DaysInMonth(YearListPosition + (DateTime.Now.Year - YearRange), month);

@@ -72,6 +72,23 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void DateOn29FebruaryMovedToACommonYearSaves28February()
+        {
+            using var app = new AppSession();
+            lock (app.Store)
+            {
+                JsonObject job = app.Store.Find("Jobs", 1001).O;
+                var details = JsonNode.Parse((string)job["JobDetails"]);
+                details["FieldDetails"].AsArray().Add(JsonNode.Parse(
+                    "{\"JobFieldDetailId\":10013,\"PageFieldId\":103,\"FieldId\":3,\"IsSystemField\":false,\"FieldName\":\"InspectedOn\",\"FieldValue\":\"2028-02-29 10:00:00\",\"AlternativeKey\":0}"));
+                job["JobDetails"] = details.ToJsonString();
+            }
+            app.SignInToJobList();
+            // the year wheel's up button (7) moves it to 2029
+            Assert.Contains("[tap] 28 Feb 2029 10:00", app.Do("tap J1001", "tap 29 Feb 2028 10:00", "tap 7", "tap Save"));
+        }
+
+        [Fact]
         public void SaveAndCloseQueuesTheJobAndTheServerHoldsItAfterTheSync()
         {
             using var app = OpenInspection();
