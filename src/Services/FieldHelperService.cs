@@ -803,10 +803,7 @@ namespace DalvaNex.Client.Services
                 #endregion
 
                 #region PrisaRaOpenStatus
-                // ReplaceMacro replaces only the first occurrence per call, so a macro repeated in
-                // one segment is expanded once and later copies lose their brackets through
-                // StripBrackets. The setting is read even when the macro is absent; "2" is the
-                // fallback value.
+                // The setting is read even when the macro is absent; "2" is the fallback value.
                 checkString = ReplaceMacro(checkString, "[PrisaRaOpenStatus]", await _staticDataService.GetSystemSetting("PrisaRaOpenStatus", "2"));
                 #endregion
 
@@ -1118,9 +1115,9 @@ namespace DalvaNex.Client.Services
         }
         
         /// <summary>
-        /// Replaces the first case-insensitive occurrence of macro with replacement. It cuts up to
-        /// the first ']' after the match, which for a bracketed macro is its own closing bracket.
-        /// If no ']' is found, the text is returned unchanged.
+        /// Replaces each case-insensitive occurrence of macro with replacement. It cuts up to the
+        /// first ']' after the match, which for a bracketed macro is its own closing bracket. If no
+        /// ']' is found, the text is returned unchanged.
         /// </summary>
         private string ReplaceMacro(string checkString, string macro, string replacement)
         {
@@ -1144,7 +1141,7 @@ namespace DalvaNex.Client.Services
                         closeText = checkString.Substring(indexClose + 1);
                     }
 
-                    retval = openText + replacement + closeText;
+                    retval = openText + replacement + ReplaceMacro(closeText, macro, replacement);
                 }
             }
 

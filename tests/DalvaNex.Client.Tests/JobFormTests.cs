@@ -126,6 +126,20 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
+        public void MacroRepeatedInOneTextIsExpandedEachTime()
+        {
+            using var app = new AppSession();
+            lock (app.Store)
+            {
+                JsonObject pages = app.Store.Find("PageCollections", 1).O;
+                pages["Pages"][0]["PageFields"][9]["BusinessRules"][0]["Parameters"][0]["Value"] = "[CurrentUserName][Space]-[Space][Now]";
+                app.Store.Change("PageCollections", pages);
+            }
+            app.SignInToJobList();
+            Assert.Contains("Alex Field - 20", app.Do("tap J1001", "tap Stamp inspector"));
+        }
+
+        [Fact]
         public void StatusRulesCheckTheChildJobsAndTheOtherJobs()
         {
             using var app = new AppSession();
