@@ -441,7 +441,7 @@ namespace DalvaNex.Client.Services
                     await FieldHelper.ExpandMacro(assetClassIdMacro, JobData, "");
                 var chosenAssetClassIdInt = StringHelper.ToInt(assetClassIdString);
                 var chosenComponentIdList = CommaListHelper
-                    .BarStringToIntList(await FieldHelper.ExpandMacro(componentIdsParam, JobData, ""));
+                    .BarStringToIntList(await FieldHelper.ExpandMacro(componentIdsParam, JobData, "", retainPipes: true));
 
                 var attributeFieldNames =
                     await _staticDataService.GetLookupItems(lookupDescription);
@@ -653,7 +653,7 @@ namespace DalvaNex.Client.Services
         {
             var retval = false;
             var keysToRemove = GetRuleParameter(rule, BusinessRuleParameterType.HideListItems_KeysToHide);
-            var hideItems = await FieldHelper.ExpandMacro(keysToRemove, JobData, "");
+            var hideItems = await FieldHelper.ExpandMacro(keysToRemove, JobData, "", retainPipes: true);
             foreach (var targetPageFieldId in rule.TargetPageFieldIds)
             {
                 var targetControlField = FieldHelper.GetControlByPageFieldId(targetPageFieldId);
@@ -677,7 +677,7 @@ namespace DalvaNex.Client.Services
         {
             var retval = false;
             var keysToRemove = GetRuleParameter(rule, BusinessRuleParameterType.HideListItems_KeysToShow);
-            var showItems = await FieldHelper.ExpandMacro(keysToRemove, JobData, "");
+            var showItems = await FieldHelper.ExpandMacro(keysToRemove, JobData, "", retainPipes: true);
             foreach (var targetPageFieldId in rule.TargetPageFieldIds)
             {
                 var targetControlField = FieldHelper.GetControlByPageFieldId(targetPageFieldId);

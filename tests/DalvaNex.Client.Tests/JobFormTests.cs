@@ -126,17 +126,23 @@ namespace DalvaNex.Client.Tests
         }
 
         [Fact]
-        public void MacroRepeatedInOneTextIsExpandedEachTime()
+        public void RuleTextsExpandEachMacroAndKeepTheirBars()
         {
             using var app = new AppSession();
             lock (app.Store)
             {
+                // Stamp inspector: a macro used twice, and HideListItems on the severity with two keys
                 JsonObject pages = app.Store.Find("PageCollections", 1).O;
                 pages["Pages"][0]["PageFields"][9]["BusinessRules"][0]["Parameters"][0]["Value"] = "[CurrentUserName][Space]-[Space][Now]";
+                pages["Pages"][0]["PageFields"][9]["BusinessRules"].AsArray().Add(JsonNode.Parse(
+                    "{\"BusinessRuleTypeId\":98,\"TargetPageFieldIds\":[112],\"TriggerEventTypeIds\":[1],\"BusinessRuleCategoryId\":1,\"Parameters\":[{\"TypeId\":136,\"Value\":\"MINOR|SMALL\"}]}"));
                 app.Store.Change("PageCollections", pages);
             }
             app.SignInToJobList();
             Assert.Contains("Alex Field - 20", app.Do("tap J1001", "tap Stamp inspector"));
+            string severities = app.Do("tap Select an item");
+            Assert.Contains("[row] Major", severities);
+            Assert.DoesNotContain("[row] Minor", severities);
         }
 
         [Fact]
