@@ -151,7 +151,7 @@ namespace DalvaNex.Client.Services
                         // previous rule.
                         try
                         {
-                            retval = await FireBusinessRule(pageFieldId, rule, controlValue, result, isScaffolding);
+                            retval &= await FireBusinessRule(pageFieldId, rule, controlValue, result, isScaffolding);
                         }
                         catch (Exception ex)
                         {

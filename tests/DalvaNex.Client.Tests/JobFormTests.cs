@@ -151,16 +151,16 @@ namespace DalvaNex.Client.Tests
             using var app = new AppSession();
             lock (app.Store)
             {
-                // on the status: every child must be Allocated (ValidateJobStatusByChildren), and one
-                // job is on site at a time (ValidateJobStatusByJobs)
+                // on the status: one job is on site at a time (ValidateJobStatusByJobs), and every
+                // child must be Allocated (ValidateJobStatusByChildren)
                 JsonObject pages = app.Store.Find("PageCollections", 1).O;
                 var rules = pages["Pages"][0]["PageFields"][6]["BusinessRules"].AsArray();
                 rules.Add(JsonNode.Parse(
-                    "{\"BusinessRuleTypeId\":60,\"TargetPageFieldIds\":[],\"TriggerEventTypeIds\":[1],\"BusinessRuleCategoryId\":2," +
-                    "\"Parameters\":[{\"TypeId\":49,\"Value\":\"ALLOC\"},{\"TypeId\":50,\"Value\":\"Children not done\"}]}"));
-                rules.Add(JsonNode.Parse(
                     "{\"BusinessRuleTypeId\":61,\"TargetPageFieldIds\":[],\"TriggerEventTypeIds\":[1],\"BusinessRuleCategoryId\":2," +
                     "\"Parameters\":[{\"TypeId\":51,\"Value\":\"ONSITE\"},{\"TypeId\":52,\"Value\":\"Another job is on site\"}]}"));
+                rules.Add(JsonNode.Parse(
+                    "{\"BusinessRuleTypeId\":60,\"TargetPageFieldIds\":[],\"TriggerEventTypeIds\":[1],\"BusinessRuleCategoryId\":2," +
+                    "\"Parameters\":[{\"TypeId\":49,\"Value\":\"ALLOC\"},{\"TypeId\":50,\"Value\":\"Children not done\"}]}"));
                 app.Store.Change("PageCollections", pages);
             }
             app.SignInToJobList();
@@ -169,8 +169,10 @@ namespace DalvaNex.Client.Tests
             Assert.DoesNotContain("Children not done", form);
             Assert.DoesNotContain("Another job is on site", form);
             Assert.Contains("[tap] On site", form);
-            // with J1002 on site, J1001 may not go
-            Assert.Contains("Another job is on site", app.Do($"type {Poles} 5", "tap Save and close", "tap J1001", "tap Allocated", "tap On site"));
+            // with J1002 on site, J1001 may not go, though its child rule (the last) passes
+            form = app.Do($"type {Poles} 5", "tap Save and close", "tap J1001", "tap Allocated", "tap On site");
+            Assert.Contains("Another job is on site", form);
+            Assert.Contains("[tap] Allocated", form);
         }
 
         [Fact]
