@@ -1573,6 +1573,12 @@ namespace DalvaNex.Client.Services
 
                             if (shouldAdd)
                             {
+                                // The rule fires again each time the job opens, so a key that is
+                                // already in the grid is not added twice.
+                                if (grid.GetAllRows().Any(row => row.CellData.Any(cell => cell.GridColumnId == col.GridColumnId && cell.FieldValue == keyValue.Text)))
+                                {
+                                    continue;
+                                }
                                 await grid.AddRowWithData(row =>
                                 {
                                     foreach (var cell in row.CellData)
