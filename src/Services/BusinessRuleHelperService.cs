@@ -1320,7 +1320,7 @@ namespace DalvaNex.Client.Services
 
         /// <summary>
         /// Adds one grid row per bar-separated value in the control value, with each value placed
-        /// in the key column. For example, "A | B" adds rows "A" and "B".
+        /// in the key column. For example, "A | B" adds rows "A" and "B", and "" adds none.
         /// </summary>
         private async Task<bool> FireAddGridRowsFromField(BusinessRuleView rule, string controlValue)
         {
@@ -1350,7 +1350,7 @@ namespace DalvaNex.Client.Services
                         {
                             var columnId = grid.GetGridPageFieldIdByFieldName(gridKeyColumn);
                             var col = grid.GetColumnByPageFieldId(columnId);
-                            var fieldValues = controlValue.Split('|').Select(str => str.Trim()).ToList();
+                            var fieldValues = controlValue.Split('|').Select(str => str.Trim()).Where(str => str.NotEmpty()).ToList();
                             foreach (var str in fieldValues)
                             {
                                 await grid.AddRowWithData(row =>

@@ -132,13 +132,16 @@ namespace DalvaNex.Client.Tests
             lock (app.Store)
             {
                 // Stamp inspector: a macro used twice, and HideListItems on the severity with two
-                // keys; Hazard found: AddDeleteGridRow adds an HZ reading
+                // keys; Hazard found: AddDeleteGridRow adds an HZ reading; the empty Repair method:
+                // AddGridRowsFromField adds none
                 JsonObject pages = app.Store.Find("PageCollections", 1).O;
                 pages["Pages"][0]["PageFields"][9]["BusinessRules"][0]["Parameters"][0]["Value"] = "[CurrentUserName][Space]-[Space][Now]";
                 pages["Pages"][0]["PageFields"][9]["BusinessRules"].AsArray().Add(JsonNode.Parse(
                     "{\"BusinessRuleTypeId\":98,\"TargetPageFieldIds\":[112],\"TriggerEventTypeIds\":[1],\"BusinessRuleCategoryId\":1,\"Parameters\":[{\"TypeId\":136,\"Value\":\"MINOR|SMALL\"}]}"));
                 pages["Pages"][0]["PageFields"][3]["BusinessRules"].AsArray().Add(JsonNode.Parse(
                     "{\"BusinessRuleTypeId\":50,\"TargetPageFieldIds\":[301],\"TriggerEventTypeIds\":[1],\"BusinessRuleCategoryId\":1,\"Parameters\":[{\"TypeId\":12,\"Value\":\"Pole\"},{\"TypeId\":13,\"Value\":\"HZ\"}]}"));
+                pages["Pages"][0]["PageFields"][12]["BusinessRules"].AsArray().Add(JsonNode.Parse(
+                    "{\"BusinessRuleTypeId\":79,\"TargetPageFieldIds\":[301],\"TriggerEventTypeIds\":[1],\"BusinessRuleCategoryId\":1,\"Parameters\":[{\"TypeId\":95,\"Value\":\"Pole\"}]}"));
                 app.Store.Change("PageCollections", pages);
             }
             app.SignInToJobList();
@@ -149,6 +152,7 @@ namespace DalvaNex.Client.Tests
             // the rule fires again when the job opens, and the row is still there once
             app.Do("tap Close", "tap checkbox", $"type {Poles} 5", "tap Save and close", "tap J1001", "tap Select an item", "tap Fallen line", "tap Next", "tap Next");
             Assert.Single(System.Text.RegularExpressions.Regex.Matches(app.Last, @"\[row\] HZ"));
+            Assert.DoesNotContain("[row] - |", app.Last);
         }
 
         [Fact]
